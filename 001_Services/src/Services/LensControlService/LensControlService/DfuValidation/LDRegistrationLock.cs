@@ -1,0 +1,5 @@
+namespace LensControlService.DfuValidation;
+
+public class LDRegistrationLock
+{
+}

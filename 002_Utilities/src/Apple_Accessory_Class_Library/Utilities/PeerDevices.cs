@@ -1,0 +1,17 @@
+using System;
+using System.Runtime.CompilerServices;
+using static LensControlService.Utilities.Device;
+
+namespace LensControlService.Utilities
+{
+  [Serializable]
+  public record PeerDevices
+  {
+    public PeerDeviceData Earbud { get; init; } = default!;
+
+    public PeerDeviceData ChargeCase { get; init; } = default!;
+
+    public EarbudSide? EarbudSide { get; init; } = default!;
+
+  }
+}

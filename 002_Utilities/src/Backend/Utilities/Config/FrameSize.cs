@@ -1,0 +1,16 @@
+namespace LensControlService.Utilities
+{
+    public enum FrameSize
+    {
+        Tight,
+        Medium,
+        Wide
+    }
+
+    public static class FrameSizeOptions
+    {
+        public const string Tight = "tight";
+        public const string Medium = "medium";
+        public const string Wide = "wide";
+    }
+}

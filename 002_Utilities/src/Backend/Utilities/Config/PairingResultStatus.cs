@@ -1,0 +1,11 @@
+namespace LensControlService.Utilities
+{
+    public enum PairingResultStatus
+    {
+        Paired,
+        AlreadyPaired,
+        NotPaired,
+        PairingCanceled,
+        Failed
+    }
+}

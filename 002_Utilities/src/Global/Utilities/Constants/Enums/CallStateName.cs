@@ -1,0 +1,22 @@
+namespace LensControlService.Utilities;
+
+public enum CallStateName
+{
+  Unknown = 0,
+  Accept = 1,
+  Terminate = 2,
+  Hold = 3,
+  Resume = 4,
+  InProgress = 5,
+  Ringing = 6,
+  Ended = 7,
+  Mute = 8,
+  MobileCallRinging=9,
+  MobileCallInProgress=10,
+  MobileCallEnded=11,
+  Reject = 12,
+  Idle = 13,
+  DTMFKey = 14,
+  MakeCall = 15,
+  ZoomEndCallNotification = 16
+}

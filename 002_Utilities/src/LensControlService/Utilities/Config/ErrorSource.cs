@@ -1,0 +1,12 @@
+namespace LensControlService.Utilities
+{
+    public enum ErrorSource
+    {
+        Unknown = 0,
+        MtrOnboarding = 1,
+        Dfu = 2,
+        LanguageSelectionSetting = 3,
+        DeviceSettings = 4,
+        CloudSpeedTest = 5
+    }
+}

@@ -1,0 +1,10 @@
+namespace LensControlService.Utilities
+{
+    public enum MtrOnboarding
+    {
+        Unselected,
+        PinCodeSelected,
+        PinCodeReceived,
+        OnboardedWithPinCode
+    }
+}

@@ -1,0 +1,29 @@
+namespace LensControlService.Utilities.Device
+{
+    public static class EarCushionTypeExtensions
+    {
+        public const string EAR_CUSHION_TYPE_ON_EAR = "ONEAR";
+        public const string EAR_CUSHION_TYPE_OVER_EAR = "OVEREAR";
+        public const string EAR_CUSHION_TYPE_NONE = "NONE";
+        public const string TAG_KEY_EAR_CUSHION_TYPE = "EAR_CUSHION_TYPE";
+
+        public static EarCushionType? ToEarCushionType(this string value)
+        {
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                return EarCushionType.None;
+            }
+
+            // Normalize the input string: remove spaces and underscores, convert to uppercase
+            var normalizedValue = value.Replace(" ", string.Empty).Replace("_", string.Empty).ToUpperInvariant();
+
+            // Use switch for better readability and maintainability
+            return normalizedValue switch
+            {
+                EAR_CUSHION_TYPE_ON_EAR => EarCushionType.OnEar,
+                EAR_CUSHION_TYPE_OVER_EAR => EarCushionType.OverEar,
+                _ => EarCushionType.None,
+            };
+        }
+    }
+}

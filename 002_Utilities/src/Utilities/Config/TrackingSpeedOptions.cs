@@ -1,0 +1,9 @@
+namespace LensControlService.Utilities
+{
+    public static class TrackingSpeedOptions
+    {
+        public const string Slow = "slow";
+        public const string Normal = "normal";
+        public const string Fast = "fast";
+    }
+}

@@ -1,0 +1,15 @@
+namespace LensControlService.Utilities;
+
+public enum DeviceState
+{
+  Offline,
+  Online,
+  Initializing,
+  Restricted,
+  DfuMode,
+  RestartingDfuMode,
+  StuckDfuMode,
+  Bricked,
+  DfuBricked,
+  PreparingForDFU
+}

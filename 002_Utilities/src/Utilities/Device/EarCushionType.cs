@@ -1,0 +1,9 @@
+namespace LensControlService.Utilities.Device
+{
+    public enum EarCushionType
+    {
+        None,
+        OnEar,
+        OverEar
+    }
+}

@@ -1,0 +1,10 @@
+namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
+
+public record Node
+{
+    public string Id { get; init; } = string.Empty;
+
+    public string Version { get; init; } = string.Empty;
+
+    public ProductBuild? ProductBuild { get; init; }
+}

@@ -1,0 +1,8 @@
+namespace LensControlService.CloudConnectivity.GraphQl;
+
+public enum PermanentErrorType
+{
+    Authentication,
+    NotFound,
+    Validation
+}

@@ -1,0 +1,35 @@
+using LensControlService.CloudConnectivity.GraphQl.DataModel;
+using LensControlService.CloudConnectivity.GraphQl.DataModel.ClientCredentialsFromTenantTokenModel;
+using LensControlService.CloudConnectivity.GraphQl.DataModel.ExchangePublicKeyModel;
+using LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredDeviceModel;
+using LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUserDeviceForTenantModel;
+using LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUserDeviceModel;
+using LensControlService.Events;
+
+namespace LensControlService.CloudConnectivity.GraphQl;
+
+public interface IGraphQlQuery : IDisposable
+{
+    event Action<string> QueryFailed;
+
+    Task<CallDurationResponse> GetCallUsageAsync(string jwt, string tenantId, DateTime timeStart, DateTime timeEnd, CancellationToken cancellationToken);
+    Task<FirmwareResponse> GetNewestFirmwareVersionAsync(string pid, CancellationToken cancellationToken);
+    Task<FirmwareResponse> GetAllFirmwareVersionsAsync(string pid, CancellationToken cancellationToken);
+    Task<FirmwareResponse> GetFirmwareInfoByVersionAsync(string pid, string firmwareVersion, CancellationToken cancellationToken);
+    Task<FirmwareResponse> GetSteppedFirmwareInfoAsync(string pid, string currentVersion, string targetVersion, CancellationToken cancellationToken);
+    Task<MatchedFirmwareResponse> GetMatchedFirmwareVersionAsync(List<DeviceComponentInput> deviceComponentsJson, string pid, string version, CancellationToken cancellationToken);
+    Task<FirmwareResponse> GetMetadataRulesJsonDocumentForFirmwareVersionAsync(string pid, string firmwareVersion, CancellationToken cancellationToken);
+    Task<RegisteredDeviceModelRootObject> RegisterDeviceAsync(string deviceId, string deviceName, string sipMailbox, string token, string tenantToken, string roomType, CancellationToken cancellationToken);
+    Task<RootGetMyIp> GetMyPublicIpAsync(CancellationToken cancellationToken);
+    Task<ProductCatalogResponse> GetDeviceCatalogDataAsync(string pid, CancellationToken cancellationToken);
+    Task<ClientCredentialsFromTenantTokenModelRootObject> ClientCredentialsFromTenantTokenAsync(string tenantToken, CancellationToken cancellationToken);
+    Task<ExchangePublicKeyModelRootObject> ExchangePublicKeyAsync(string clientVector, string clientPublicKey, string userOID, string tenantToken, CancellationToken cancellationToken);
+    Task<RegisteredEndUserDeviceForTenantModelRootObject> RegisterEndUserDeviceForTenantAsync(string deviceId, string tenantToken, CancellationToken cancellationToken);
+    Task<RegisteredEndUserDeviceModelRootObject> RegisterEndUserDeviceAsync(string jwt, string deviceId, string tenantId, CancellationToken cancellationToken);
+    Task<UserInvites> GetTenantAccesorInvitationsAsync(string jwt, CancellationToken cancellationToken);
+    Task<InvitationResult> AcceptTenantAccesorInvitationAsync(string jwt, string id, CancellationToken cancellationToken);
+    Task<InvitationResult> DeclineTenantAccesorInvitationAsync(string jwt, string id, CancellationToken cancellationToken);
+    Task<ProductImagesCatalogResponse> GetProductImagesDataAsync(string pid, CancellationToken cancellationToken);
+    Task<GlobalSettingsResponse> GetCloudSupportedSettingsForDeviceAsync(string pid, string firmwareVersion, CancellationToken cancellationToken);
+    Task<AnalyticsKeyResponse> GetAnalyticsKeyAsync(string pid, CancellationToken cancellationToken);
+}

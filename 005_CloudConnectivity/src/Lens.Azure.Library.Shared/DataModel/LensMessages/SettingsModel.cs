@@ -1,0 +1,7 @@
+namespace LensControlService.CloudConnectivity.LensMessaging.DataModel
+{
+    public class SettingNameAttribute : Attribute
+    {
+        public string Name { get; set; }
+    }
+}

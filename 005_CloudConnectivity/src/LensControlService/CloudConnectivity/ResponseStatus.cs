@@ -1,0 +1,4 @@
+public record ResponseStatus
+{
+    public int Code { get; init; }
+}

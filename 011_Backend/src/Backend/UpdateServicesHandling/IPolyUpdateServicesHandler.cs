@@ -1,0 +1,6 @@
+namespace LensControlService.UpdateServicesHandling;
+
+public interface IPolyUpdateServicesHandler
+{
+    Task DetectAndDisablePolyUpdateServicesAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,16 @@
+using LensControlService.ApplicationSettings;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LensControlService;
+
+/// <summary>
+/// Provides dependency injection extensions for application settings services.
+/// </summary>
+public static class DependencyInjection {
+    /// <summary>
+    /// Registers the application settings background service.
+    /// </summary>
+    public static IServiceCollection UseApplicationSettings( this IServiceCollection services ) {
+        return services.AddHostedService< ApplicationSettingsBackgroundService >();
+    }
+}

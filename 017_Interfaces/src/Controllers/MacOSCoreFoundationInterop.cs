@@ -1,0 +1,10 @@
+using System;
+
+namespace LensControlService
+{
+	public interface IMacOSCoreFoundationInterop
+	{
+		string GetInfoDictionaryValue(string key);
+		DateTime GetAppInstallDate();
+	}
+}

@@ -1,0 +1,8 @@
+namespace LensControlService.Interfaces
+{
+	public interface IEnvironmentProvider
+	{
+		string Application { get; }
+		string Lens { get; }
+	}
+}

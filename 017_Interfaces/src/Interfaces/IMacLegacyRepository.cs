@@ -1,0 +1,7 @@
+namespace LensControlService.Interfaces
+{
+	public interface IMacLegacyRepository
+	{
+		string LegacyDeviceId { get; }
+	}
+}

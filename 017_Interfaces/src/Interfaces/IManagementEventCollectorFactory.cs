@@ -1,0 +1,7 @@
+namespace LensControlService.Interfaces
+{
+	public interface IManagementEventCollectorFactory
+	{
+		IManagementEventCollector CreateCollector(string collectionName, params string[] queryStrings);
+	}
+}

@@ -1,0 +1,7 @@
+namespace LensControlService.Interfaces
+{
+	public interface IManagementEventWatcherFactory
+	{
+		IManagementEventWatcher CreateManagementEventWatcher(string wqlEventQueryString);
+	}
+}

@@ -1,0 +1,7 @@
+namespace LensControlService.Interfaces
+{
+	public interface IProcessServices
+	{
+		bool StartProcessAsCurrentUser(StartProcessAsCurrentUserArgs args);
+	}
+}

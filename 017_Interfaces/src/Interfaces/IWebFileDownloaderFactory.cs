@@ -1,0 +1,7 @@
+namespace LensControlService.Interfaces
+{
+	public interface IWebFileDownloaderFactory
+	{
+		IWebFileDownloader Create();
+	}
+}

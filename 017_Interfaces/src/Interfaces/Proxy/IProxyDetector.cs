@@ -1,0 +1,7 @@
+namespace LensControlService.Interfaces.Proxy
+{
+	public interface IProxyDetector
+	{
+		void Detect();
+	}
+}

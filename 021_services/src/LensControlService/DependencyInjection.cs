@@ -1,0 +1,12 @@
+using LensControlService.Mtr;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LensControlService;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection UseMtr(this IServiceCollection services)
+    {
+        return services.AddHostedService<MtrBackgroundService>();
+    }
+}

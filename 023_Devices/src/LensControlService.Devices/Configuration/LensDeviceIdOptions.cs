@@ -1,0 +1,10 @@
+namespace LensControlService.Devices.Configuration;
+
+public class LensDeviceIdOptions
+{
+    public const string OptionsSection = "Lens:DeviceIdOptions";
+
+    public int LensDeviceIdRetryMax { get; set; }
+    public int LensDeviceIdRetryInitialDelayMs { get; set; }
+    public bool CloudSupportData { get; set; }
+}

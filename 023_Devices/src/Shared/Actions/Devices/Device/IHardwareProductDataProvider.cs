@@ -1,0 +1,11 @@
+using LensControlService.Utilities;
+
+namespace LensControlService.Devices.Device
+{
+    public interface IHardwareProductDataProvider
+    {
+        Task SaveDataAsync(string lensProductId, ProductCatalogData productCatalogData, CancellationToken cancellationToken);
+
+        Task<HardwareProductData?> GetDataAsync(string lensProductId, CancellationToken cancellationToken);
+    }
+}

@@ -1,0 +1,12 @@
+using LensControlService.Utilities;
+using System.Collections.Immutable;
+
+namespace LensControlService.Devices
+{
+    public interface IDevicesDatabase
+    {
+        Task<List<DeviceData>?> LoadHistoricalDevicesAsync(CancellationToken cancellationToken);
+        Task SaveDevicesToDatabaseAsync(IImmutableList<DeviceData> deviceProperties, CancellationToken cancellationToken);
+        Task SaveDeviceToDatabaseAsync(IImmutableList<DeviceData> deviceProperties, string deviceId, CancellationToken cancellationToken);
+    }
+}

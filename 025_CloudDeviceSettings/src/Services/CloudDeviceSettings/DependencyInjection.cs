@@ -1,0 +1,9 @@
+namespace LensControlService;
+
+using LensControlService.CloudDeviceSettings;
+using Microsoft.Extensions.DependencyInjection;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection UseCloudDeviceSettings(this IServiceCollection services) => services.AddHostedService<CloudDeviceSettingsBackgroundService>();
+}

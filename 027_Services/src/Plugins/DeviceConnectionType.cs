@@ -1,0 +1,9 @@
+namespace CallControl.Plugins
+{
+    public enum DeviceConnectionType
+    {
+        Unknown,
+        Bluetooth,
+        Usb,
+    }
+}

@@ -1,0 +1,8 @@
+namespace CallControl.Plugins
+{
+    public interface IAudioDeviceWatcherListener
+    {
+        void OnDefaultAudioRenderChanged();
+        void OnDefaultAudioCaptureChanged();
+    }
+}

@@ -1,0 +1,7 @@
+namespace CallControl.Plugins
+{
+    public interface IAudioMixerMuteListener
+    {
+        public void OnAudioMixerMuteChanged(string devFriendlyName, bool isMute);
+    }
+}

@@ -1,0 +1,8 @@
+namespace CallControl.Plugins
+{
+    public interface IDeviceAudioSession
+    {
+        DeviceAudioSessionState State { get; }
+        uint GetProcessID { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CallControl.Plugins
+{
+    public interface IPluginFactory
+    {
+        bool CanCreate(PluginInfo info);
+        IPlugin Create(PluginInfo info);
+    }
+}

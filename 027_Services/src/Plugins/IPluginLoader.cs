@@ -1,0 +1,7 @@
+namespace CallControl.Plugins
+{
+    public interface IPluginLoader
+    {
+        IPlugin LoadPlugin(PluginInfo pluginInfo);
+    }
+}

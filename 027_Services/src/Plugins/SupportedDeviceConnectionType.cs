@@ -1,0 +1,9 @@
+namespace CallControl.Plugins
+{
+    public enum SupportedDeviceConnectionType
+    {
+        USB,
+        Bluetooth,
+        All,
+    }
+}

@@ -1,0 +1,10 @@
+using CallControl.CallControlProvider;
+
+namespace CallControl.Services.CallEventReporter
+{
+    public interface ICallEventReporter
+    {
+        void ReportCallEvent(CallInfo callInfo);
+        void ReportInCallStateChanged(bool isInCall);
+    }
+}

@@ -1,0 +1,9 @@
+namespace CallControl.Services
+{
+    public enum DeviceConnectionAction
+    {
+        None,
+        Connect,
+        Disconnect
+    }
+}

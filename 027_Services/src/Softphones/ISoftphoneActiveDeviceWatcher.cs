@@ -1,0 +1,9 @@
+using System;
+
+namespace CallControl.Softphones
+{
+    public interface ISoftphoneActiveDeviceWatcher : IDisposable
+    {
+        event Action<ActiveAudioDeviceOnSoftphone>? activeAudioDeviceChanged;
+    }
+}

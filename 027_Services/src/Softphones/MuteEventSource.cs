@@ -1,0 +1,10 @@
+namespace CallControl.Softphones
+{
+    public enum MuteEventSource
+    {
+        CCSDK,
+        AudioMixer,
+        Plugin,
+        CheckMuteState
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace CallControl.Utilities
+{
+    public interface IProcess : IDisposable
+    {
+        int Id { get; }
+        string ProcessName { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace CallControl.Utilities
+{
+    public interface IProcessProvider
+    {
+        IEnumerable<string> GetProcessesNames();
+        IEnumerable<IProcess> GetProcessesByName(string processName);
+    }
+}

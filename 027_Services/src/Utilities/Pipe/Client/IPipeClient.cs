@@ -1,0 +1,13 @@
+using System;
+
+namespace CallControl.Utilities.Pipe.Client
+{
+    public interface IPipeClient<TMessage> : IDisposable
+    {
+        event Action<TMessage>? OnMessage;
+
+        void Start();
+        void Stop();
+        void Send(TMessage message);
+    }
+}

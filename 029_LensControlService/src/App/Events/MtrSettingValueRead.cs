@@ -1,0 +1,8 @@
+using LensControlService.BraroRa;
+
+namespace LensControlService.Events;
+
+public record MtrSettingValueRead : IEvent
+{
+    public required Setting Setting { get; init; }
+}

@@ -1,0 +1,8 @@
+using Interfaces;
+
+namespace LensControlService.Events
+{
+    public record CloudAvailable : IEvent
+    {
+    }
+}

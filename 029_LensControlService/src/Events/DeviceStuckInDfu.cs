@@ -1,0 +1,10 @@
+using Utilities;
+
+namespace LensControlService.Events
+{
+    [AttSerializable]
+    public record DeviceStuckInDfu() : IEvent
+    {
+        public string DeviceId { get; init; } = string.Empty;
+    }
+}

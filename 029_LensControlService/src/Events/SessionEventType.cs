@@ -1,0 +1,10 @@
+namespace LensControlService.Events;
+
+public enum SessionEventType
+{
+    None,
+    Unlock,
+    Lock,
+    Login,
+    Logout,
+}

@@ -1,0 +1,11 @@
+using System;
+using Interfaces;
+
+namespace LensControlService.Events
+{
+    public record ClientLogFilesNeeded : IEvent
+    {
+        public Guid RequestId { get; init; }
+        public string DirectoryPath { get; init; } = string.Empty;
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+using Interfaces;
+
+namespace LensControlService.Events;
+
+public class DeviceLibraryLoaded : IEvent
+{
+    public string Version { get; set; } = string.Empty;
+}

@@ -1,0 +1,8 @@
+using LensControlService.Utilities;
+
+namespace LensControlService.Events;
+
+public record DeviceUpdated : IEvent
+{
+    public DeviceData Properties { get; init; } = new();
+}

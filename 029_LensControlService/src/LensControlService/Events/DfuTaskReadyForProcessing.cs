@@ -1,0 +1,5 @@
+namespace LensControlService.Events;
+public record DfuTaskReadyForProcessing : IEvent
+{
+    public string DfuTaskId { get; init; } = string.Empty;
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using Interfaces;
+
+namespace LensControlService.Events
+{
+    public record DownloadedImages : IEvent
+    {
+        public string DeviceId { get; init; } = string.Empty;
+        public IEnumerable<ProductImageData> ProductImageData { get; init; } = Array.Empty<ProductImageData>();
+        public bool Success { get; init; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace LensControlService.Events;
+
+public record InCallUpdated : IEvent
+{
+    public bool IsInCall { get; init; }
+}

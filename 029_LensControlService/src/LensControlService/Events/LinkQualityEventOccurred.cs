@@ -1,0 +1,5 @@
+using LensControlService.LensServiceApi.Messages;
+
+namespace LensControlService.Events;
+
+public record LinkQualityEventOccurred : LinkQualityEventInfo, IEvent;

@@ -1,0 +1,11 @@
+using System;
+using Utilities;
+
+namespace LensControlService.Events
+{
+    [AttSerializable]
+    public record DfuCancellationRequested() : IEvent
+    {
+        public Guid DfuRequestId { get; init; }
+    }
+}

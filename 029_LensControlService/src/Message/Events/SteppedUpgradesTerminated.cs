@@ -1,0 +1,9 @@
+using Utilities;
+
+namespace LensControlService.Events;
+
+[AttSerializable]
+public record SteppedUpgradesTerminated() : IEvent
+{
+    public string DeviceId { get; init; } = string.Empty;
+}

@@ -1,0 +1,8 @@
+using LensControlService.Messages;
+using Utilities;
+
+namespace LensControlService.Events;
+public record SessionEvent : IEvent
+{
+    public SessionEventType SessionEventType { get; init; }
+}

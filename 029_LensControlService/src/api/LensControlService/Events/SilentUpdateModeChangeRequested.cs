@@ -1,0 +1,4 @@
+using Utilities;
+
+namespace LensControlService.Events;
+public record SilentUpdateModeChangeRequested(bool SilentAppUpdate = false, bool SilentDevicesUpdate = false) : IEvent;

@@ -1,0 +1,7 @@
+using Utilities;
+
+namespace LensControlService.Events;
+public record SystemBatteryStateChanged : IEvent
+{
+    public bool OnBattery { get; init; }
+}

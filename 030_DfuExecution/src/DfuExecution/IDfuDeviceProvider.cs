@@ -1,0 +1,12 @@
+using LensControlService.Utilities;
+using LensControlService.Events;
+
+namespace LensControlService.DfuExecution;
+
+public interface IDfuDeviceProvider
+{
+    DeviceData? GetDevice(string deviceId);
+    IReadOnlyList<DeviceData> GetAllDevices();
+
+    void ScheduleDfu(ScheduleDfuRequested request);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace LensControlService.DfuExecution.Executor
+{
+   public delegate void ReplugDeviceStateHandler(Guid dfuRequestId);
+}

@@ -1,0 +1,10 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace LensControlService.DfuExecution.SoftwareUpdate
+{
+   public interface ISoftwareUpdateHandler
+   {
+      Task ExecuteSoftwareUpdateAsync(string component, string version, int timeoutInMinutesForDownload, CancellationToken gracefulShutdownToken);
+   }
+}

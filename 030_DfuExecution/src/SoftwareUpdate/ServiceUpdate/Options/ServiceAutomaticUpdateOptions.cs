@@ -1,0 +1,6 @@
+namespace LensControlService.DfuExecution.ServiceUpdate.ServiceUpdateOptions;
+
+public class ServiceAutomaticUpdateOptions
+{
+    public bool EnableAutomaticUpdate { get; set; } = false;
+}

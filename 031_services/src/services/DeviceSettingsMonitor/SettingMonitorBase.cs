@@ -1,0 +1,23 @@
+using LensControlService.Events;
+using LensControlService.BraroRa;
+using LensControlService.Utilities;
+
+namespace LensControlService.DeviceSettingsMonitor;
+
+public abstract class SettingMonitorBase
+{
+    public required string SettingName { get; init; }
+
+    public long? MonitorFrequencySeconds { get; set; }
+
+    public string MonitorFrequencySetting { get; init; }
+
+    public virtual bool ShouldSendUpdate(Setting newSettingValue, Setting oldSettingValue) => newSettingValue is not null && newSettingValue != oldSettingValue;
+
+    public virtual IEvent GetSettingUpdatedEvent(DeviceData device, Setting newSettingValue) =>
+        new DeviceSettingValueRead()
+        {
+            DeviceId = device.DeviceId,
+            Setting = newSettingValue,
+        };
+}

@@ -1,0 +1,3 @@
+namespace LensControlService.LensServiceApi.Messages;
+
+public record GetPrimaryDevice : LensClientApiMessage;

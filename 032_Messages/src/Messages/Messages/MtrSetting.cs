@@ -1,0 +1,14 @@
+namespace LensControlService.LensServiceApi.Messages;
+
+using LensControlService.ValnenexDeviceApi;
+
+/// <summary>
+/// Represents a setting
+/// </summary>
+public record MtrSetting : LensClientApiMessage
+{
+    /// <summary>
+    /// The setting
+    /// </summary>
+    public required Setting Setting { get; init; }
+}

@@ -1,0 +1,4 @@
+namespace LensControlService.LensServiceApi.Messages;
+
+public record CloudDiagnosticEnd : LensClientApiMessage
+{ }

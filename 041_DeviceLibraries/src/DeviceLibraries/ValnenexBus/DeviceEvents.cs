@@ -1,0 +1,15 @@
+using LensControlService.Logging;
+using LensControlService.Logging.Events;
+using LensControlService.ValnenexDeviceApi;
+using Microsoft.Extensions.Logging;
+
+namespace LensControlService.DeviceLibraries
+{
+	public interface IDeviceEvents
+	{
+		event Action<DeviceNotificationData> Updated;
+		event Action<SettingChangeEventData> SettingChanged;
+		event Action<ValnenexBus.Dll.DataModel.DeviceSystemEventNotification> SystemEvent;
+		event Action<ValnenexBus.Dll.Notifications.BusFirmwareUpdateNotification> DeviceManagedDFUStatusChanged;
+	}
+}

@@ -1,0 +1,7 @@
+namespace LensControlService.DeviceLibraries.ValnenexBus;
+public class SettingVerifierOptions
+{
+    public const string Section = "SettingVerifier";
+
+    public int RetryIntervalMilliseconds { get; set; } = 500;
+}

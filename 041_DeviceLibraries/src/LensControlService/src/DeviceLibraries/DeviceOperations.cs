@@ -1,0 +1,27 @@
+using LensControlService.DeviceLibraries.ValnenexBus.Dll;
+using LensControlService.DeviceLibraries.ValnenexBus.Notifications;
+using LensControlService.DeviceLibraries.ValnenexBus.Requests;
+using LensControlService.DeviceLibraries.ValnenexBus.Settings;
+using LensControlService.Logging;
+using LensControlService.ValnenexDeviceApi;
+using LensControlService.Utilities;
+
+namespace LensControlService.DeviceLibraries
+{
+	public interface IDeviceOperations
+	{
+		Task<string> GetPropertyAsync(string path, DeviceProperty property, CancellationToken cancellationToken);
+		Task<Setting> GetSettingAsync(string deviceId, string settingName, CancellationToken cancellationToken);
+		Task<string> CheckFirmwareUpdateAsync(string deviceId, CancellationToken cancellationToken);
+		Task<bool> SendFirmwareUpdateRequestAsync(string deviceId, CancellationToken cancellationToken);
+		Task<List<Setting>> GetSettingsAsync(string deviceId, bool includeCurrentSettingValues, CancellationToken cancellationToken);
+		Task<List<GenericSetting>> GetGenericSettingsAsync(string deviceId, CancellationToken cancellationToken);
+		Task<GenericSetting> GetGenericSettingAsync(string deviceId, string settingName, CancellationToken cancellationToken);
+		Task SetSettingAsync(DeviceSettingRequestData deviceSettingRequestData, CancellationToken cancellationToken);
+		Task SendCallControlRequestSetPrimaryDeviceAsync(string path, CancellationToken cancellationToken);
+		void PrepareForDfu(string path);
+		void ReleaseFromDfu(string path);
+		void Reboot(string path);
+		void Reset(string path);
+	}
+}

@@ -1,0 +1,25 @@
+using LensControlService.ValnenexDeviceApi;
+using LensControlService.Utilities;
+
+namespace LensControlService.DeviceLibraries;
+
+public record SettingChangeEventData()
+{
+    public string Path { get; init; } = string.Empty;
+    public Setting Setting { get; init; } = new();
+
+    public virtual bool Equals(SettingChangeEventData? other)
+    {
+        if (other == null)
+        {
+            return false;
+        }
+
+        return this.Setting.NullableEquals(other.Setting) && Path == other.Path;
+    }
+
+    public override int GetHashCode()
+    {
+        return base.GetHashCode();
+    }
+}

@@ -1,0 +1,6 @@
+namespace LensControlService.CallControl.InCallStateHandling;
+
+public enum InCallStatusSource
+{
+    Bluetooth, CallControl, RestOverHID
+}

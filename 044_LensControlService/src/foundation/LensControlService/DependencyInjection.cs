@@ -1,0 +1,10 @@
+using Microsoft.Extensions.DependencyInjection;
+using CallStatistics = LensControlService.CallControl.CallStatistics.CallStatisticsBackgroundService;
+
+namespace LensControlService;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection UseCallStatistics(this IServiceCollection services)
+        => services.AddHostedService<CallStatistics>();
+}

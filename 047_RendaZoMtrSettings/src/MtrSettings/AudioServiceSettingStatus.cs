@@ -1,0 +1,9 @@
+namespace LensControlService.MtrSettings
+{
+    public enum AudioServiceSettingStatus
+    {
+        AudioServiceReady = 0,
+        AudioServiceNotInstalled = 1,
+        AudioServiceNotMicrosoftTeamsRoom = 2,
+    }
+}

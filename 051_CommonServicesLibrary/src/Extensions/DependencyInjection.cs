@@ -1,0 +1,13 @@
+using LensControlService.CallControl.PrimaryDevice;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LensControlService;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection UserCallControlPrimaryDeviceSupport(this IServiceCollection services)
+    {
+        return services.AddSingleton<IPrimaryDeviceRepository, PrimaryDeviceRepository>()
+            .AddHostedService<PrimaryDeviceBackgroundService>();
+    }
+}
