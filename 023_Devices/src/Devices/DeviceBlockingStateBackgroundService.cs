@@ -2,7 +2,7 @@ using LensControlService.DeviceLibraries;
 using LensControlService.Events;
 using LensControlService.Interfaces;
 using LensControlService.LensServiceApi.Messages;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 

@@ -102,7 +102,7 @@ namespace LensControlService.Database.System
 
         public Interfaces.ClientContext.Context GetRoomContext()
         {
-            return Interfaces.ClientContext.Context.UNDEFINED_CONTEXT;
+            return Interfaces.ClientContext.Context.Unknown;
         }
 
         public bool IsLensDesktopInstalledInNoDataMode()

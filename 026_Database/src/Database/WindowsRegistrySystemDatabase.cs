@@ -270,13 +270,13 @@ public class WindowsRegistrySystemDatabase(ILogger<WindowsRegistrySystemDatabase
             using IRegistryKey? key = _registryTool.OpenSubKey(Registry.LocalMachine, subKeyName);
             if (key is null)
             {
-                return Context.Lens;
+                return Context.Mtr;
             }
 
             object? value = key.GetValue(name);
             if (value is null)
             {
-                return Context.Lens;
+                return Context.Mtr;
             }
 
             string? valueString = value?.ToString()?.ToLower() ?? string.Empty;
@@ -290,7 +290,7 @@ public class WindowsRegistrySystemDatabase(ILogger<WindowsRegistrySystemDatabase
             logger.LogError(ex, "Error getting room context");
         }
 
-        return Context.Lens;
+        return Context.Mtr;
     }
 
     public string GetRoomLoginlessToken()

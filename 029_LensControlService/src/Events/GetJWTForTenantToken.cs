@@ -1,6 +1,4 @@
 using Destructurama.Attributed;
-using Infrastructure.Messaging;
-using Infrastructure.Messaging.Handling;
 
 namespace LensControlService.Events;
 

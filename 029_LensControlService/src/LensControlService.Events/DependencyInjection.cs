@@ -4,7 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection UseEvents(this IServiceCollection services)
         => services.AddSingleton<IBus, ConcurrentBus>();

@@ -61,15 +61,15 @@ public record SetDeviceSetting : LensClientApiMessage
         return true;
     }
 
-    public List<PolyDeviceApi.BusListSettingsValueCompound>? GetBusListSettingsValueCompound()
+    public List<BraroRa.BusListSettingsValueCompound>? GetBusListSettingsValueCompound()
     {
         if (ValueCompound is null) return null;
-        List<PolyDeviceApi.BusListSettingsValueCompound> compound = [];
+        List<BraroRa.BusListSettingsValueCompound> compound = [];
         foreach (var comp in ValueCompound)
         {
             if (comp.Value is not null)
             {
-                PolyDeviceApi.BusListSettingsValueCompound setting_comp = new()
+                BraroRa.BusListSettingsValueCompound setting_comp = new()
                 {
                     Name = comp.Name,
                     Type = comp.Type,

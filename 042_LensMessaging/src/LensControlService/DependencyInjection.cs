@@ -19,7 +19,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Adds all needed hosted services, and the messaging interface to be used.

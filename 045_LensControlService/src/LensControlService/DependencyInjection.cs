@@ -10,7 +10,7 @@ namespace LensControlService
     /// <summary>
     /// Dependencies
     /// </summary>
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         /// <summary>
         /// Use proxy configuration

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 
 namespace LensControlService.MtrSettings
 {

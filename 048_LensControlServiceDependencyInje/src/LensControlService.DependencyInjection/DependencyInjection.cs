@@ -6,7 +6,7 @@ namespace LensControlService
     /// <summary>
     ///     Service registration for tenant accessor invitation handling.
     /// </summary>
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         /// <summary>
         ///     Registers the tenant accessor invitation background service in a service collection.

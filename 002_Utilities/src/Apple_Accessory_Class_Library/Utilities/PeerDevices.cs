@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using static LensControlService.Utilities.Device;
+using LensControlService.Utilities.Device;
 
 namespace LensControlService.Utilities
 {

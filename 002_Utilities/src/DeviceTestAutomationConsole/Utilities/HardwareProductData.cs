@@ -1,4 +1,3 @@
-using CrossCutting.Helpers.Device;
 
 namespace LensControlService.Utilities;
 public class HardwareProductData {

@@ -38,7 +38,7 @@ namespace LensControlService.Utilities
             {
                 lock (database)
                 {
-                    legacyData = database.Read<MacLegacyDatabase.MacLegacyData>(LegacyStorageFileName, filepath: macOSLibraryApplicationSupportLegacyPath);
+                    legacyData = database.Read<MacLegacyDatabase.MacLegacyData>(LegacyStorageFileName, directory: macOSLibraryApplicationSupportLegacyPath);
                 }
             }
             catch (Exception ex)

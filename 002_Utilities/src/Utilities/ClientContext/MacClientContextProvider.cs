@@ -6,7 +6,7 @@ namespace LensControlService.Utilities.ClientContext;
 
 public class MacClientContextProvider : IClientContextProvider
 {
-    public Context Context { get; init; } = Context.LensMac;
+    public Context Context { get; init; } = Context.LensDesktopMac;
     public string ProxyAgent { get; init; } = "com.valnenex.lens.proxy.agent.lens.base";
     public string AppName { get; init; } = "OZ_APP";
 

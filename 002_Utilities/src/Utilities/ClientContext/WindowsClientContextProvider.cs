@@ -41,7 +41,7 @@ namespace LensControlService.Utilities.ClientContext
       }
       else if (lensDesktopFlavorExists || valnenexStudioFlavorExists)
       {
-        Context = Context.LensWin;
+        Context = Context.LensDesktopWindows;
       }
       else if (standaloneDfuFlavorExists)
       {
@@ -54,49 +54,49 @@ namespace LensControlService.Utilities.ClientContext
 
       ProxyAgent = Context switch
       {
-        Context.LensMTR => "com.valnenex.lens.proxy.agent.lens.mtr",
-        Context.LensZoom => "com.valnenex.lens.proxy.agent.lens.zoom",
-        Context.LensWin => "com.valnenex.lens.proxy.agent.lens.base",
-        Context.LensMac => "com.valnenex.lens.proxy.agent.lens.base",
+        Context.Mtr => "com.valnenex.lens.proxy.agent.lens.mtr",
+        Context.Zoom => "com.valnenex.lens.proxy.agent.lens.zoom",
+        Context.LensDesktopWindows => "com.valnenex.lens.proxy.agent.lens.base",
+        Context.LensDesktopMac => "com.valnenex.lens.proxy.agent.lens.base",
         _ => string.Empty
       };
 
       AppName = Context switch
       {
-        Context.LensMTR => "MTR_APP",
-        Context.LensZoom => "ZOOM_APP",
-        Context.LensWin => "OZ_APP",
-        Context.LensMac => "OZ_APP",
+        Context.Mtr => "MTR_APP",
+        Context.Zoom => "ZOOM_APP",
+        Context.LensDesktopWindows => "OZ_APP",
+        Context.LensDesktopMac => "OZ_APP",
         _ => string.Empty
       };
 
       Pid = Context switch
       {
-        Context.LensMTR => "MTR",
-        Context.LensZoom => "Zoom",
-        Context.LensWin => RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "lens-desktop-windows-arm" : "lens-desktop-windows",
-        Context.LensMac => "lens-desktop-mac",
+        Context.Mtr => "MTR",
+        Context.Zoom => "Zoom",
+        Context.LensDesktopWindows => RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "lens-desktop-windows-arm" : "lens-desktop-windows",
+        Context.LensDesktopMac => "lens-desktop-mac",
         _ => string.Empty
       };
 
       Family = Context switch
       {
-        Context.LensMTR => "Room PC Family",
-        Context.LensZoom => "Room PC Family",
-        Context.LensWin => "Lens App Family",
-        Context.LensMac => "Lens App Family",
+        Context.Mtr => "Room PC Family",
+        Context.Zoom => "Room PC Family",
+        Context.LensDesktopWindows => "Lens App Family",
+        Context.LensDesktopMac => "Lens App Family",
         _ => string.Empty
       };
 
       // Determine whether the detected context is a room context (MTR, Zoom) or a desktop one.
       switch (Context)
       {
-        case Context.LensMTR:
-        case Context.LensZoom:
+        case Context.Mtr:
+        case Context.Zoom:
           IsRoom = true;
           break;
-        case Context.LensWin:
-        case Context.LensMac:
+        case Context.LensDesktopWindows:
+        case Context.LensDesktopMac:
           IsRoom = false;
           break;
         default:
@@ -104,7 +104,7 @@ namespace LensControlService.Utilities.ClientContext
           break;
       }
 
-      IsLensDesktop = Context is Context.LensWin or Context.LensMac;
+      IsLensDesktop = Context is Context.LensDesktopWindows or Context.LensDesktopMac;
       ProductVersion = !this.IsRoom ? systemDatabase.GetProductVersion() ?? string.Empty : systemDatabase.GetRoomProductVersion() ?? string.Empty;
 
       logger.LogInformation(

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Immutable;
-using Calbelia.Service.Interfaces;
-using LensControlService.Utilities.BladeRunner;
 using LensControlService.Utilities.Device;
 
 namespace LensControlService.Utilities
@@ -11,7 +9,7 @@ namespace LensControlService.Utilities
         /// <summary>
         /// Unique Identifier of the Device
         /// </summary>
-        public required string DeviceId { get; init; } = string.Empty;
+        public string DeviceId { get; init; } = string.Empty;
 
         /// <summary>
         /// Unique Identifier of either Device itself or it's parent device

@@ -36,7 +36,7 @@ public record BusRequest
     /// <summary>
     /// The params for the request. The object under this is dependent on the method contained in the request object.
     /// </summary>
-    public required BusRequestParams Params { get; init; }
+    public BusRequestParams Params { get; init; }
 }
 
 /// <summary>

@@ -131,5 +131,5 @@ public record BusDeviceData
     /// Indicates the device encryption mode, defaults to None.
     /// </summary>
     [JsonPropertyName("Device Encryption")]
-    public required DeviceEncryption DeviceEncryption { get; init; } = DeviceEncryption.None;
+    public required DeviceEncryption DeviceEncryption { get; init; } = DeviceEncryption.Unknown;
 }

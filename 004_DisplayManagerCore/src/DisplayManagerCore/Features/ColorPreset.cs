@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DisplayManagerCore.Defines;
-using DisplayManagerCore.Defines.ColorValues;
+using static DisplayManagerCore.Defines.ColorValues;
 using DisplayManagerCore.Utils;
 using HP.ExternalDisplayControl.Enumerations;
 using Serilog;

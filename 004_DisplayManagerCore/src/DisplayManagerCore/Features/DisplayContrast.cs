@@ -1,6 +1,6 @@
 using System;
 using DisplayManagerCore.Defines;
-using DisplayManagerCore.Defines.ColorValues;
+using static DisplayManagerCore.Defines.ColorValues;
 using HP.ExternalDisplayControl.Enumerations;
 using HP.ExternalDisplayControl.Model;
 using Serilog;

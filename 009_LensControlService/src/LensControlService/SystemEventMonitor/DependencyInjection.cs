@@ -9,7 +9,7 @@ namespace LensControlService
     /// <summary>
     /// Provides extension methods for registering system event monitoring services with an IServiceCollection instance.
     /// </summary>
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         public static IServiceCollection UseWindowsSystemEvents(this IServiceCollection services)
         {

@@ -207,18 +207,18 @@ namespace LensDisplayManager
         {
             switch (callbackEvent.Command)
             {
-                case CallBackCommand.DeviceAttached:
+                case CallBackCommand.EVENT_ATTACHED:
                     eventMessage = HandleEventDeviceAttached(callbackEvent.DisplayInfo);
                     break;
-                case CallBackCommand.DeviceDetached:
+                case CallBackCommand.EVENT_DETACHED:
                     eventMessage = HandleEventDeviceDetached(callbackEvent.DeviceId);
                     break;
-                case CallBackCommand.SettingUpdate:
+                case CallBackCommand.EVENT_SETTING_UPDATE:
                     eventMessage = HandleEventSettingUpdate(callbackEvent.DeviceId, callbackEvent.DisplaySetting);
                     break;
-                case CallBackCommand.FirmwareUpdateAvailable:
-                case CallBackCommand.FirmwareUpdateStarted:
-                case CallBackCommand.FirmwareUpdateCompleted:
+                case CallBackCommand.EVENT_FIRMWARE_UPDATE_AVAILABLE:
+                case CallBackCommand.EVENT_FIRMWARE_UPDATE_STARTED:
+                case CallBackCommand.EVENT_FIRMWARE_UPDATE_COMPLETED:
                     eventMessage = HandleEventDeviceFirmwareUpdate(callbackEvent.Command, callbackEvent.DeviceId, callbackEvent.FirmwareVersion?.ToString(), callbackEvent.Success);
                     break;
                 default:
@@ -237,13 +237,13 @@ namespace LensDisplayManager
             string eventState = null;
             switch (command)
             {
-                case CallBackCommand.FirmwareUpdateAvailable:
+                case CallBackCommand.EVENT_FIRMWARE_UPDATE_AVAILABLE:
                     eventState = "firmware_update_available";
                     break;
-                case CallBackCommand.FirmwareUpdateStarted:
+                case CallBackCommand.EVENT_FIRMWARE_UPDATE_STARTED:
                     eventState = "firmware_update_started";
                     break;
-                case CallBackCommand.FirmwareUpdateCompleted:
+                case CallBackCommand.EVENT_FIRMWARE_UPDATE_COMPLETED:
                     eventState = "firmware_update_completed";
                     break;
             }
@@ -421,7 +421,7 @@ namespace LensDisplayManager
             {
                 case DisplayState.Online: return "on-line";
                 case DisplayState.Offline: return "off-line";
-                case DisplayState.Dfumode: return "dfu-mode";
+                case DisplayState.DfuMode: return "dfu-mode";
                 default: return "Unknown";
             }
         }

@@ -6,7 +6,7 @@ namespace LensControlService;
 /// <summary>
 /// Provides dependency injection extensions for application settings services.
 /// </summary>
-public static class DependencyInjection {
+public static partial class DependencyInjection {
     /// <summary>
     /// Registers the application settings background service.
     /// </summary>

@@ -8,7 +8,7 @@ namespace LensControlService;
 /// <summary>
 /// Dependency injection extensions for Google Analytics services
 /// </summary>
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Register Google Analytics as a service in the DI container

@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using LensControlService.Events;
+using AppSetting = LensControlService.LensServiceApi.Messages.AppSetting;
+using UpdateAppSettings = LensControlService.LensServiceApi.Messages.UpdateAppSettings;
 using Microsoft.Extensions.Logging;
 using System;
 
@@ -111,7 +113,7 @@ sealed class LockedSettings
             {
                 Value = s.Value?.ToString() ?? string.Empty,
                 Enabled = false,
-                Statuses = new[] { LensControlService.Utilities.SettingStatus.SsUserGroupValid }
+                Statuses = new[] { LensControlService.Utilities.SettingStatus.DeviceSettingsPolicy }
             });
 
         SendLockedAppSettings?.Invoke(new UpdateAppSettings

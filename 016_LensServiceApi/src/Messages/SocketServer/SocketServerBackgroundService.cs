@@ -10,23 +10,18 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using LensControlService.Events;
-using LensControlService.ValnenexDeviceApi.LibraryApi;
-using LensControlService.LensServiceApi.JsonMessageClient;
+using LensControlService.JsonMessageClient;
 using LensControlService.Interfaces.Database;
-using LensControlService.Interfaces.MessageServer;
 using LensControlService.Interfaces.Version;
-using LensControlService.LensServiceApi.Interfaces;
 using LensControlService.LensServiceApi.Messages;
-using LensControlService.Log.LogLevel;
 using LensControlService.Utilities.Networking;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using LensControlService.Softphone.Message;
 using LensControlService.CallControl.Softphone.Registry;
 using Microsoft.Extensions.Options;
 using LensControlService.Interfaces.Configuration;
-using LensControlService.ValnenexDeviceApi;
-using LensControlService.LensServiceApi.Messages.Session.Messages.Dfu;
+using LensControlService.BraroRa;
+using LensControlService.LensServiceApi.Messages.Dfu;
 using DfuStatus = LensControlService.LensServiceApi.Messages.DfuStatus;
 using SettingStatus = LensControlService.Utilities.SettingStatus;
 using DFUWarning = LensControlService.Utilities.DFUWarning;
@@ -34,11 +29,9 @@ using MultiComponentState = LensControlService.Utilities.MultiComponentState;
 using DeviceState = LensControlService.Utilities.DeviceState;
 using EventsDeviceSettingUpdated = LensControlService.Events.Devices.Settings.DeviceSettingUpdated;
 using EventsUpdateAppSettings = LensControlService.Events.UpdateAppSettings;
+using UpdateAppSettings = LensControlService.LensServiceApi.Messages.UpdateAppSettings;
 using System.Linq;
-using LensControlService.Collections;
 using LensControlService.Events.Events;
-using LensControlService.LensServiceApi.Messages.CallControl;
-using LensControlService.CallsStateService;
 using LensControlService.Events.Events.CallControl;
 
 namespace LensControlService.LensServiceApi.SocketServer;
@@ -287,7 +280,7 @@ public sealed class SocketServerBackgroundService :
                     Value = kvp.Value.Value,
                     Enabled = this.applicationId != null && !lockedSettings.CheckIfSettingIsLocked(this.applicationId, kvp.Key),
                     Statuses = this.applicationId != null && lockedSettings.CheckIfSettingIsLocked(this.applicationId, kvp.Key)
-                        ? (kvp.Value.Statuses ?? Array.Empty<LensControlService.Utilities.SettingStatus>()).Append(LensControlService.Utilities.SettingStatus.SettingLockedByAdmin).ToList()
+                        ? (kvp.Value.Statuses ?? Array.Empty<LensControlService.Utilities.SettingStatus>()).Append(LensControlService.Utilities.SettingStatus.DeviceSettingsPolicy).ToList()
                         : (kvp.Value.Statuses ?? Array.Empty<LensControlService.Utilities.SettingStatus>()).ToList()
                 })
         });
@@ -470,7 +463,7 @@ public sealed class SocketServerBackgroundService :
                 return;
             }
 
-            if (response.Statuses.Contains(DFUWarning.DeviceNotInIdleState))
+            if (response.Statuses.Contains(DFUWarning.DeviceIncorrectState))
             {
                 responseCache.dfuAvailability.Remove(response.DeviceId);
                 return;
@@ -625,7 +618,7 @@ public sealed class SocketServerBackgroundService :
                         Meta = s.Meta with
                         {
                             Enabled = false,
-                            Statuses = (s.Meta.Statuses ?? Enumerable.Empty<SettingStatus>()).Append(SettingStatus.SettingLockedByAdmin)
+                            Statuses = (s.Meta.Statuses ?? Enumerable.Empty<SettingStatus>()).Append(SettingStatus.DeviceSettingsPolicy)
                         }
                     }
                     : s)
@@ -873,7 +866,7 @@ public sealed class SocketServerBackgroundService :
             responseCache.dfuExecutionStatuses.TryGetValue(id, out var originalStatus);
             var oldStatus = originalStatus?.Status;
 
-            if (incomingEvent.ScheduleStatus is (DfuStatus.Finished or DfuStatus.Aborted or DfuStatus.ReInstallFinished))
+            if (incomingEvent.ScheduleStatus is (DfuStatus.Succeeded or DfuStatus.Failed or DfuStatus.Canceled))
             {
                 if (responseCache.dfuExecutionStatuses.Remove(id) || oldStatus != incomingEvent.ScheduleStatus)
                 { this.objects.Save(responseCache.dfuExecutionStatuses, "dfuExecutionStatuses", this.dfuProgramDataPath); }
@@ -974,7 +967,7 @@ public sealed class SocketServerBackgroundService :
                 responseCache.deviceList = new DeviceList
                 {
                     Devices = responseCache.deviceList.Devices.Select(d => d.DeviceId == deviceDetached.Properties.DeviceId ?
-                        (d with { Attached = false, MultiComponentState = d.MultiComponentState ?? new MultiComponentState { LeftEarbud = DeviceState.Deactivated, RightEarbud = DeviceState.Deactivated } }) : d).ToList()
+                        (d with { Attached = false, MultiComponentState = d.MultiComponentState ?? new MultiComponentState { LeftEarbud = DeviceState.Offline, RightEarbud = DeviceState.Offline } }) : d).ToList()
                 };
             }
 
@@ -1052,7 +1045,7 @@ public sealed class SocketServerBackgroundService :
         }
     }
 
-    private ValnenexDeviceApi.Setting ApplyLockedSettingToDeviceSetting(DeviceSettingValueRead incomingEvent)
+    private BraroRa.Setting ApplyLockedSettingToDeviceSetting(DeviceSettingValueRead incomingEvent)
     {
         var setting = incomingEvent.Setting;
         if (lockedSettings.CheckIfSettingIsLocked(incomingEvent.DeviceId, setting.Name))
@@ -1062,7 +1055,7 @@ public sealed class SocketServerBackgroundService :
                 Meta = setting.Meta with
                 {
                     Enabled = false,
-                    Statuses = (setting.Meta.Statuses ?? Enumerable.Empty<SettingStatus>()).Append(SettingStatus.SettingLockedByAdmin)
+                    Statuses = (setting.Meta.Statuses ?? Enumerable.Empty<SettingStatus>()).Append(SettingStatus.DeviceSettingsPolicy)
                 }
             };
         }
@@ -1083,7 +1076,7 @@ public sealed class SocketServerBackgroundService :
                         Meta = s.Meta with
                         {
                             Enabled = false,
-                            Statuses = (s.Meta.Statuses ?? Enumerable.Empty<SettingStatus>()).Append(SettingStatus.SettingLockedByAdmin)
+                            Statuses = (s.Meta.Statuses ?? Enumerable.Empty<SettingStatus>()).Append(SettingStatus.DeviceSettingsPolicy)
                         }
                     };
                 }

@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection UseBluetoothDeviceWatcher(this IServiceCollection services)
     {

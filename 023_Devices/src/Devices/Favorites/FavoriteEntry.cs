@@ -1,4 +1,4 @@
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using System.Collections.Generic;
 
 namespace LensControlService.Devices.Favorites;

@@ -1,6 +1,6 @@
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using Microsoft.Extensions.Logging;
 
 namespace LensControlService.Devices.Settings;

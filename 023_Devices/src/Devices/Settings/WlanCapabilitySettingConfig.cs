@@ -1,5 +1,5 @@
 using LensControlService.Devices.Device;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using LensControlService.Utilities;
 
 namespace LensControlService.Devices.Settings;

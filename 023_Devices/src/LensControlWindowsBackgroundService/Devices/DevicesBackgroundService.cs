@@ -13,7 +13,7 @@ using LensControlService.Events.Devices;
 using LensControlService.Events.Devices.Settings;
 using LensControlService.Interfaces;
 using LensControlService.LensServiceApi.Messages;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using LensControlService.Utilities;
 using LensControlService.Utilities.Device;
 using LensControlService.Utilities.Logging;

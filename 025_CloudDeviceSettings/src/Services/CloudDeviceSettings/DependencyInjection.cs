@@ -3,7 +3,7 @@ namespace LensControlService;
 using LensControlService.CloudDeviceSettings;
 using Microsoft.Extensions.DependencyInjection;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection UseCloudDeviceSettings(this IServiceCollection services) => services.AddHostedService<CloudDeviceSettingsBackgroundService>();
 }

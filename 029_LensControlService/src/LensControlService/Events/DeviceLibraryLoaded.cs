@@ -1,5 +1,5 @@
 using System;
-using Interfaces;
+using LensControlService.Interfaces;
 
 namespace LensControlService.Events;
 

@@ -1,4 +1,4 @@
-using Interfaces;
+using LensControlService.Interfaces;
 
 namespace LensControlService.Events;
 

@@ -11,7 +11,7 @@ public record DfuStatusChanged : IEvent
 
     public DfuStatus ScheduleStatus { get; init; } = DfuStatus.Scheduled;
 
-    public DownloadStatus DfuFileDownloadStatus { get; init; } = DownloadStatus.Started;
+    public DownloadStatus DfuFileDownloadStatus { get; init; } = DownloadStatus.Pending;
 
     public DfuFailedToStartEvents? FailedToStartStatus { get; init; }
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Interfaces;
+using LensControlService.Interfaces;
 
 namespace LensControlService.Events
 {

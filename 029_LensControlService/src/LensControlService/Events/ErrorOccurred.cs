@@ -24,5 +24,5 @@ public record ErrorOccurred : IEvent
     /// <summary>
     /// Gets the error code that identifies the specific error condition.
     /// </summary>
-    public ErrorCode Code { get; init; } = ErrorCode.NotSet;
+    public ErrorCode Code { get; init; } = ErrorCode.Unknown;
 }

@@ -1,7 +1,7 @@
 using LensControlService.LensServiceApi.Messages;
 using System;
 using System.Collections.Generic;
-using Utilities.Events;
+using LensControlService.Utilities;
 
 namespace LensControlService.Events;
 
@@ -23,7 +23,7 @@ public record ScheduleDfuRequested : IEvent
     /// <summary>
     /// Gets the type of Device Firmware Update (DFU) execution to be performed.
     /// </summary>
-    public DfuExecutionType DfuType { get; init; } = DfuExecutionType.Default;
+    public DfuExecutionType DfuType { get; init; } = DfuExecutionType.NewestAvailableFirmware;
 
     /// <summary>
     /// Gets the unique identifier of the firmware to be applied during the scheduled update.

@@ -1,4 +1,4 @@
-using Utilities.Events;
+using LensControlService.Utilities;
 
 namespace LensControlService.Events;
 

@@ -1,6 +1,6 @@
 using LensControlService.LensServiceApi.Messages;
 using System;
-using Utilities.Events;
+using LensControlService.Utilities;
 
 namespace LensControlService.Events;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Interfaces;
-using Messages;
+using LensControlService.Interfaces;
+using LensControlService.LensServiceApi.Messages;
 
 namespace LensControlService.Events
 {

@@ -1,6 +1,6 @@
 using Destructurama.Attributed;
 using System;
-using Utilities.Events;
+using LensControlService.Utilities;
 
 namespace LensControlService.Events;
 

@@ -1,6 +1,6 @@
 using LensControlService.Utilities;
 using System.Collections.Immutable;
-using Utilities;
+using LensControlService.Utilities;
 
 namespace LensControlService.Events
 {

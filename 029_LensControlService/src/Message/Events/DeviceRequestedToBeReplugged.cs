@@ -1,5 +1,5 @@
 using System;
-using Utilities;
+using LensControlService.Utilities;
 
 namespace LensControlService.Events
 {

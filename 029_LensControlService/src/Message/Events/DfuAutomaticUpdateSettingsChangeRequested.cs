@@ -1,4 +1,4 @@
-using Utilities;
+using LensControlService.Utilities;
 
 namespace LensControlService.Events
 {

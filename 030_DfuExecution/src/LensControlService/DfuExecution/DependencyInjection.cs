@@ -10,12 +10,12 @@ using DfuExecution.SoftwareUpdate;
 using DfuExecution.SoftwareUpdate.LensDesktop;
 using Utilities.ConfigurationOptions;
 using Utilities.EventAwaiter;
-using Interfaces;
+using LensControlService.Interfaces;
 using Executors;
 using Utilities.Wrappers;
 using Utilities.Wrappers.Process;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection UseDfuExecution(this IServiceCollection services)
     {

@@ -1,6 +1,6 @@
 namespace LensControlService.LensServiceApi.Messages;
 
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 
 /// <summary>
 /// Represents a setting

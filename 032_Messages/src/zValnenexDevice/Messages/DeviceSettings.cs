@@ -1,4 +1,4 @@
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 
 namespace LensControlService.LensServiceApi.Messages;
 

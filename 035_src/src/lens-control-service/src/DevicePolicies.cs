@@ -15,7 +15,7 @@ using System.Text.Json;
 
 namespace LensControlService
 {
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         public static IServiceCollection UseDevicePolicies(this IServiceCollection services)
         {

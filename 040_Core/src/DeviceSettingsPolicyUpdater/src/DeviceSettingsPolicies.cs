@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 
 namespace LensControlService
 {
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         public static IServiceCollection UseDeviceSettingsPolicies(this IServiceCollection services)
         {

@@ -1,6 +1,6 @@
 using LensControlService.Logging;
 using LensControlService.Logging.Events;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using Microsoft.Extensions.Logging;
 
 namespace LensControlService.DeviceLibraries

@@ -1,4 +1,4 @@
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using LensControlService.Utilities;
 
 namespace LensControlService.DeviceLibraries;

@@ -1,5 +1,5 @@
 using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using LensControlService.Utilities;
 using System.Text.Json.Serialization;
 

@@ -26,7 +26,7 @@ using LensControlService.LensMessaging.DeviceLoggingHelper;
 using LensControlService.LensMessaging.DeviceSettings;
 using LensControlService.LensMessaging.LogFiles;
 using LensControlService.LensMessaging.TelemetryForwarder;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Device;

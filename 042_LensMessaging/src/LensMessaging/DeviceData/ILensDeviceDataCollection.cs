@@ -1,6 +1,6 @@
 using LensControlService.CloudConnectivity.LensMessaging.DataModel;
 using LensControlService.Events;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using System.Collections.Generic;
 using System.Threading;
 

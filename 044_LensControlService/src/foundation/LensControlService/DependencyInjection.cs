@@ -3,7 +3,7 @@ using CallStatistics = LensControlService.CallControl.CallStatistics.CallStatist
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection UseCallStatistics(this IServiceCollection services)
         => services.AddHostedService<CallStatistics>();

@@ -37,7 +37,7 @@ public partial class MtrSettingsRepository(
     
     private const string TeamsAppName = @"MSTeamsRooms_8wekyb3d8bbwe";
 
-    private readonly bool isMtrRoom = clientContextProvider.Context == Context.MtrRoom;
+    private readonly bool isMtrRoom = clientContextProvider.Context == Context.Mtr;
 
     private bool audioServiceRunning = false;
 

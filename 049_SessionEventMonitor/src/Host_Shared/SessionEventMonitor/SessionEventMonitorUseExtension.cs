@@ -7,7 +7,7 @@ using SessionEventMonitor.Interfaces;
 
 namespace LensControlService
 {
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         public static IServiceCollection UseWindowsSessionEvents(this IServiceCollection services) => services.AddSingleton<ISessionWindow, SessionWindow>()
             .AddSingleton<ISessionEvents, SessionSwitchEventWrapper>()

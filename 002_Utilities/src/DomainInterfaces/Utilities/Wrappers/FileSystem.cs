@@ -1,4 +1,3 @@
-using LensControlService.Services.Security.CommandValidator;
 using Microsoft.Extensions.Options;
 
 namespace LensControlService.Utilities.Wrappers {

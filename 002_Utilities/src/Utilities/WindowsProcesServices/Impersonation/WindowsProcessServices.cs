@@ -158,7 +158,7 @@ namespace LensControlService.Utilities.Impersonation
                 environmentBlock,
                 workingDirectory,
                 ref startInfo,
-                ref processInfo);
+                out processInfo);
 
             try
             {

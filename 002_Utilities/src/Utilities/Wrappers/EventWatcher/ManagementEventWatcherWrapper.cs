@@ -1,5 +1,6 @@
 using System.Management;
 using LensControlService.Interfaces;
+using ManagementEventArgs = LensControlService.Interfaces.ManagementEventArgs;
 
 namespace LensControlService.Utilities.Wrappers.EventWatcher;
 

@@ -13,7 +13,7 @@ using LensControlService.DeviceLibraries;
 using LensControlService.Events;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Configuration;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using LensControlService.Utilities;
 using LensControlService.Utilities.Logging;
 using Microsoft.Extensions.DependencyInjection;

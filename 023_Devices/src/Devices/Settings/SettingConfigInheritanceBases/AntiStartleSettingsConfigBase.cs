@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 
 namespace LensControlService.Devices.Settings.SettingConfigInheritanceBases;
 

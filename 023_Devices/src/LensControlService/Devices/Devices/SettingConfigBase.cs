@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using LensControlService.Devices.Device;
 using LensControlService.DeviceLibraries;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 
 namespace LensControlService.Devices;
 

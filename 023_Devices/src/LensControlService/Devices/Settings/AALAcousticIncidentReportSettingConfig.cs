@@ -1,7 +1,7 @@
 using LensControlService.Devices.Device;
 using LensControlService.DeviceLibraries;
 using LensControlService.Events;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using LensControlService.Devices.Device;
 using LensControlService.Devices.Settings.SettingConfigInheritanceBases;
 using LensControlService.DeviceLibraries;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;

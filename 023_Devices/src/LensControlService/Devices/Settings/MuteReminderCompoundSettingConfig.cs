@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using Microsoft.Extensions.Logging;
 
 namespace LensControlService.Devices.Settings;

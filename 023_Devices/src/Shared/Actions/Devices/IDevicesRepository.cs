@@ -1,7 +1,7 @@
 using LensControlService.Devices.Device;
 using LensControlService.Utilities;
 using System.Collections.Immutable;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 
 namespace LensControlService.Devices;
 

@@ -1,5 +1,5 @@
 using LensControlService.DeviceLibraries;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using LensControlService.Utilities;
 
 namespace LensControlService.Devices

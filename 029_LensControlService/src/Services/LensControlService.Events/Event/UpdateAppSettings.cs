@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using LensControlService.Utilities;
 
 namespace LensControlService.Events;
 

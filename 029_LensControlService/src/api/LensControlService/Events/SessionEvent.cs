@@ -1,5 +1,4 @@
-using LensControlService.Messages;
-using Utilities;
+using LensControlService.Utilities;
 
 namespace LensControlService.Events;
 public record SessionEvent : IEvent

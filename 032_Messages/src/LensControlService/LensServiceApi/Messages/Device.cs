@@ -131,7 +131,7 @@ public record Device
 
     public string BluetoothAddress { get; init; } = string.Empty;
 
-    public DeviceType DeviceType { get; init; } = DeviceType.Undefined;
+    public DeviceType DeviceType { get; init; } = DeviceType.Unknown;
 
     public bool IsAbleToBePrimaryForCallControl { get; init; }
 

@@ -164,7 +164,7 @@ internal sealed class PolyBusNotificationsRouter : IDisposable
 			{
 				var receivedBusDeviceNotification = JsonSerializer.Deserialize<BusDeviceNotification>(data, DefaultJsonOptions.Deserialize) ?? throw new Exception("Device notification could not be parsed");
 
-				if (receivedBusDeviceNotification.Data == null || receivedBusDeviceNotification.Data == new PolyDeviceApi.BusDeviceData())
+				if (receivedBusDeviceNotification.Data == null || receivedBusDeviceNotification.Data == new BraroRa.BusDeviceData())
 				{
 					throw new Exception("Device notification contains incorrect device data");
 				}

@@ -52,7 +52,7 @@ internal record BusDeviceNotification
     public string Event { get; init; } = string.Empty;
 
     [JsonPropertyName("data")]
-    public PolyDeviceApi.BusDeviceData Data { get; init; } = new();
+    public BraroRa.BusDeviceData Data { get; init; } = new();
 }
 
 // &&DATA {
@@ -98,7 +98,7 @@ internal record BusSettingChangeNotification
 
 internal record Notification
 {
-    public PolyDeviceApi.Setting Setting { get; init; } = new();
+    public BraroRa.Setting Setting { get; init; } = new();
     public string Type { get; init; } = string.Empty;
 }
 

@@ -2,7 +2,7 @@ using LensControlService.DeviceLibraries.ValnenexBus;
 using LensControlService.DeviceLibraries.ValnenexBus.Dll.DataModel;
 using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
 using LensControlService.Logging.Events;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using LensControlService.Utilities;
 using LensControlService.Utilities.DeviceStructures;
 

@@ -3,7 +3,7 @@ using LensControlService.DeviceLibraries.ValnenexBus.Notifications;
 using LensControlService.DeviceLibraries.ValnenexBus.Requests;
 using LensControlService.DeviceLibraries.ValnenexBus.Settings;
 using LensControlService.Logging;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using LensControlService.Utilities;
 
 namespace LensControlService.DeviceLibraries

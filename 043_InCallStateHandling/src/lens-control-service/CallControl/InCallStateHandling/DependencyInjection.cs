@@ -1,6 +1,6 @@
 using LensControlService.CallControl.InCallStateHandling;
 using LensControlService.Events;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace LensControlService;
@@ -8,7 +8,7 @@ namespace LensControlService;
 /// <summary>
 /// Provides extension methods for the <see cref="IServiceCollection"/> interface to add in-call monitoring.
 /// </summary>
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     /// <summary>
     /// Adds events for monitoring when a call is started or stopped to the specified service collection.

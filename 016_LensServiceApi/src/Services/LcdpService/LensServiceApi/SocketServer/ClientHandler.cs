@@ -8,7 +8,15 @@ using LensControlService.LensServiceApi.Messages.Dfu;
 using LensControlService.LensServiceApi.Messages.Devices.Password;
 using LensControlService.LensServiceApi.Messages.Miscellaneous;
 using LensControlService.BraroRa;
-using LensControlService.Softphone.JsonMessages;
+using DeviceAttached = LensControlService.LensServiceApi.Messages.DeviceAttached;
+using DeviceUpdated = LensControlService.LensServiceApi.Messages.DeviceUpdated;
+using DeviceDetached = LensControlService.LensServiceApi.Messages.DeviceDetached;
+using SetPrimaryDevice = LensControlService.LensServiceApi.Messages.SetPrimaryDevice;
+using GetPrimaryDevice = LensControlService.LensServiceApi.Messages.GetPrimaryDevice;
+using NewPrimaryDeviceSet = LensControlService.LensServiceApi.Messages.NewPrimaryDeviceSet;
+using MtrSettingUpdated = LensControlService.LensServiceApi.Messages.MtrSettingUpdated;
+using ClientRegistered = LensControlService.LensServiceApi.Messages.ClientRegistered;
+using UpdateAppSettings = LensControlService.LensServiceApi.Messages.UpdateAppSettings;
 using LensControlService.Interfaces.Version;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -190,7 +198,7 @@ internal class ClientHandler : IDisposable, IMessageSender
 
     public void Send<T>(T message) where T : LensClientApiMessage
     {
-        client.Send(message, force: false);
+        client.Send(message, bypassEncryption: false);
     }
 
     public void SendMultiple<T>(IEnumerable<T> messages) where T : LensClientApiMessage
@@ -320,7 +328,7 @@ internal class ClientHandler : IDisposable, IMessageSender
 
         if (!registered)
         {
-            subscription.Publish(new ClientRegistered { Name = clientName });
+            subscription.Publish(new Events.ClientRegistered { Name = clientName });
         }
         registered = true;
 
@@ -416,7 +424,7 @@ internal class ClientHandler : IDisposable, IMessageSender
             UseEncryption = client.UseEncryption,
             PublicKey = client.UseEncryption ? client.LcsPublicKey : null
         };
-        client.Send(clientRegisteredMessage, force: true);
+        client.Send(clientRegisteredMessage, bypassEncryption: true);
     }
 
     private void HandleGetApiVersionMessage(GetDeviceLibraryVersion request)
@@ -497,7 +505,7 @@ internal class ClientHandler : IDisposable, IMessageSender
             SettingValue = request.Value,
             AutoMode = request.AutoMode,
             SettingValueCompound = request.GetBusListSettingsValueCompound(),
-            Source = UpdateRequestSource.Preference,
+            Source = UpdateRequestSource.Client,
         });
     }
 
@@ -777,12 +785,12 @@ internal class ClientHandler : IDisposable, IMessageSender
 
     private void HandleTenantAccesorUserAcceptInvitation(TenantAccesorUserAcceptInvitation request)
     {
-        subscription.Publish(new TenantAccessorInvitationUserReceived() { Id = request.Id, ResponseType = TenantAccessorInvitationUserResponseType.Approved });
+        subscription.Publish(new TenantAccessorInvitationUserReceived() { Id = request.Id, ResponseType = TenantAccessorInvitationUserResponseType.Accepted });
     }
 
     private void HandleTenantAccesorUserDeclineInvitation(TenantAccesorUserDeclineInvitation request)
     {
-        subscription.Publish(new TenantAccessorInvitationUserReceived() { Id = request.Id, ResponseType = TenantAccessorInvitationUserResponseType.Refused });
+        subscription.Publish(new TenantAccessorInvitationUserReceived() { Id = request.Id, ResponseType = TenantAccessorInvitationUserResponseType.Declined });
     }
 
     private void HandleCloudDiagnosticStart(CloudDiagnosticStart request)
@@ -805,7 +813,7 @@ internal class ClientHandler : IDisposable, IMessageSender
             ConfigurationFlavor = configuration["Service:ConfigurationFlavor"] ?? string.Empty
         };
 
-        client.Send(configurationMessage, force: false);
+        client.Send(configurationMessage, bypassEncryption: false);
     }
 
     private bool SubscribedTo<T>() where T : LensClientApiMessage => subscribedToAllMessageTypes || subscribedMessageTypes.Contains(typeof(T).Name);

@@ -5,13 +5,13 @@ using System.Text.Json;
 
 using Events;
 
-using Interfaces;
+using LensControlService.Interfaces;
 
 using Microsoft.Extensions.Logging;
 
-using PolyDeviceApi;
+using LensControlService.BraroRa;
 
-using Utilities;
+using LensControlService.Utilities;
 
 public sealed class FavoritesManagerBackgroundService : EventHandlingBackgroundService
 {

@@ -1,6 +1,6 @@
 using CloudConnectivity.IntegrationDevice;
 using LensControlService.DeviceLibraries;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 using LensControlService.Utilities;
 using LensControlService.Utilities.Device;
 using System.Collections.Generic;

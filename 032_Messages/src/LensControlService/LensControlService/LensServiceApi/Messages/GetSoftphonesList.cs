@@ -1,4 +1,4 @@
-using Galdevia.LensControlService.JsonMessages;
+using LensControlService.JsonMessageClient;
 
 namespace LensControlService.LensServiceApi.Messages;
 

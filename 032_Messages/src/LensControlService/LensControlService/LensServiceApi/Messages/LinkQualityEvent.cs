@@ -1,4 +1,4 @@
-using Galdevia.LensControlService.JsonMessages;
+using LensControlService.JsonMessageClient;
 using System.Text.Json.Serialization;
 
 namespace LensControlService.LensServiceApi.Messages;

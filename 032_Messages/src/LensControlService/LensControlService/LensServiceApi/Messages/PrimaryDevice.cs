@@ -1,4 +1,4 @@
-using Galdevia.LensControlService.JsonMessages;
+using LensControlService.JsonMessageClient;
 using LensControlService.Utilities;
 using System.Text.Json.Serialization;
 

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-using PolyDeviceApi;
+using LensControlService.BraroRa;
 
 
 namespace LensControlService.LensServiceApi.Messages

@@ -24,6 +24,6 @@ namespace LensControlService.LensServiceApi.Messages
 		/// </summary>
 
 		[JsonConverter(typeof(EnumToIntConveter))]
-		public ErrorCode Code { get; init; } = ErrorCode.UNKNOWN;
+		public ErrorCode Code { get; init; } = ErrorCode.Unknown;
 	}
 }

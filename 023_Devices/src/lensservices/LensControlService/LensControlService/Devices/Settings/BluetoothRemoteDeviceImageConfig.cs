@@ -1,6 +1,6 @@
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.Devices.Device;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 
 namespace LensControlService.Devices.Settings;
 

@@ -1,6 +1,6 @@
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 
 namespace LensControlService.Devices.Settings;
 

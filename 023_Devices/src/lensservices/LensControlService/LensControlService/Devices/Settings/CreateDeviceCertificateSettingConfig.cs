@@ -1,7 +1,7 @@
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
 using LensControlService.Events;
-using LensControlService.ValnenexDeviceApi;
+using LensControlService.BraroRa;
 
 namespace LensControlService.Devices.Settings;
 

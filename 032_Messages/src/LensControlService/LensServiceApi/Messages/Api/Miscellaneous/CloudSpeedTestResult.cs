@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 using LensControlService.Utilities;
-using PolyDeviceApi;
+using LensControlService.BraroRa;
 using System;
 
 namespace LensControlService.LensServiceApi.Messages.Miscellaneous

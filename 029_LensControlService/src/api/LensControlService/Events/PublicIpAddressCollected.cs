@@ -1,0 +1,6 @@
+namespace LensControlService.Events;
+
+public record PublicIpAddressCollected : IEvent
+{
+    public string PublicIp { get; init; } = string.Empty;
+}
