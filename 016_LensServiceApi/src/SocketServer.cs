@@ -5,6 +5,8 @@ using LensControlService.LensServiceApi.Messages;
 
 namespace LensControlService.LensServiceApi.SocketServer
 {
+    using SystemInformation = LensControlService.LensServiceApi.Messages.SystemInformation;
+
     public interface IMessageProvider
     {
         event Action<UpdateAppSettings> UpdateAppSettingsReceived;

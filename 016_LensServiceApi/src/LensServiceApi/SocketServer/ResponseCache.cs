@@ -4,6 +4,8 @@ using LensControlService.LensServiceApi.Messages.Dfu;
 
 namespace LensControlService.LensServiceApi.SocketServer;
 
+using SystemInformation = LensControlService.LensServiceApi.Messages.SystemInformation;
+
 class ResponseCache
 {
     internal object Lock { get; } = new();

@@ -36,6 +36,8 @@ using LensControlService.Events.Events.CallControl;
 
 namespace LensControlService.LensServiceApi.SocketServer;
 
+using SystemInformation = LensControlService.LensServiceApi.Messages.SystemInformation;
+
 public sealed class SocketServerBackgroundService :
     EventHandlingBackgroundService,
     IMessageProvider

@@ -1,7 +1,6 @@
 using LensControlService.Database;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.Database;
-using LensControlService.Interfaces.EnvironmentProvider;
 using LensControlService.Interfaces.Version;
 using LensControlService.SystemInformation;
 using LensControlService.Utilities;

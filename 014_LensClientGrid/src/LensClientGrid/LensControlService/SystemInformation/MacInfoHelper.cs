@@ -220,6 +220,42 @@ public class MacInfoHelper : IInfoHelper
         return string.Empty;
     }
 
+    // The installed and usable RAM, CPU type, edition, BIOS serial number and base board are not present on a Mac
+    public string GetInstalledRamGb()
+    {
+        return string.Empty;
+    }
+
+    public string GetUsableRamGb()
+    {
+        return string.Empty;
+    }
+
+    public string GetCPUType()
+    {
+        return string.Empty;
+    }
+
+    public string GetEdition()
+    {
+        return string.Empty;
+    }
+
+    public string GetBiosSerialNumber()
+    {
+        return string.Empty;
+    }
+
+    public string GetBaseBoardManufacturer()
+    {
+        return string.Empty;
+    }
+
+    public string GetBaseBoardProduct()
+    {
+        return string.Empty;
+    }
+
     public string GetHardwareRevision()
     {
         try

@@ -137,6 +137,12 @@ public class MacSystemInformation : ISystemInformation
         };
     }
 
+    public bool GetOnBattery()
+    {
+        // The battery state is not read on a Mac
+        throw new NotImplementedException();
+    }
+
     public int GetTouchPoints()
     {
         return 0;

@@ -7,30 +7,30 @@ public record SystemInformationCollected : IEvent
 
 public record SystemInformationData
 {
-    public string DeviceName { get; init; } = string.Empty;
-    public string SystemName { get; init; } = string.Empty;
-    public string InstalledOn { get; init; } = string.Empty;
-    public string ProductId { get; init; } = string.Empty;
-    public string Edition { get; init; } = string.Empty;
-    public string UsableRam { get; init; } = string.Empty;
-    public string SystemType { get; init; } = string.Empty;
-    public string InstalledRam { get; init; } = string.Empty;
-    public string Processor { get; init; } = string.Empty;
-    public string ProcessorType { get; init; } = string.Empty;
-    public string OsBuild { get; init; } = string.Empty;
-    public string Version { get; init; } = string.Empty;
-    public string BiosSerialNumber { get; init; } = string.Empty;
-    public string ApplicationId { get; init; } = string.Empty;
-    public string SystemManufacturer { get; init; } = string.Empty;
-    public string SystemModel { get; init; } = string.Empty;
-    public string TimeZoneUtcOffset { get; init; } = string.Empty;
-    public string MacAddress { get; init; } = string.Empty;
-    public string SoftwareVersion { get; init; } = string.Empty;
-    public string SoftwareBuild { get; init; } = string.Empty;
-    public string BaseBoardManufacturer { get; init; } = string.Empty;
-    public string BaseBoardProduct { get; init; } = string.Empty;
-    public string PenAndTouch { get; init; } = string.Empty;
-    public string HostHardware { get; init; } = string.Empty;
-    public string HardwareRevision { get; init; } = string.Empty;
-    public string PublicIp { get; init; } = string.Empty;
+    public string DeviceName { get; set; } = string.Empty;
+    public string SystemName { get; set; } = string.Empty;
+    public string InstalledOn { get; set; } = string.Empty;
+    public string ProductId { get; set; } = string.Empty;
+    public string Edition { get; set; } = string.Empty;
+    public string UsableRam { get; set; } = string.Empty;
+    public string SystemType { get; set; } = string.Empty;
+    public string InstalledRam { get; set; } = string.Empty;
+    public string Processor { get; set; } = string.Empty;
+    public string ProcessorType { get; set; } = string.Empty;
+    public string OsBuild { get; set; } = string.Empty;
+    public string Version { get; set; } = string.Empty;
+    public string BiosSerialNumber { get; set; } = string.Empty;
+    public string ApplicationId { get; set; } = string.Empty;
+    public string SystemManufacturer { get; set; } = string.Empty;
+    public string SystemModel { get; set; } = string.Empty;
+    public string TimeZoneUtcOffset { get; set; } = string.Empty;
+    public string MacAddress { get; set; } = string.Empty;
+    public string SoftwareVersion { get; set; } = string.Empty;
+    public string SoftwareBuild { get; set; } = string.Empty;
+    public string BaseBoardManufacturer { get; set; } = string.Empty;
+    public string BaseBoardProduct { get; set; } = string.Empty;
+    public string PenAndTouch { get; set; } = string.Empty;
+    public string HostHardware { get; set; } = string.Empty;
+    public string HardwareRevision { get; set; } = string.Empty;
+    public string PublicIp { get; set; } = string.Empty;
 }

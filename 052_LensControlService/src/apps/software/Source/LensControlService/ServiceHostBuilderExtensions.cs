@@ -1,6 +1,9 @@
 namespace LensControlService.Interfaces.ServiceConfiguration;
 
 using LensControlService.CallControl.Softphone.Registry;
+using LensControlService.CloudConnectivity.GraphQl;
+using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
+using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Version;
 using LensControlService.LensServiceApi.SocketServer;
@@ -8,6 +11,7 @@ using LensControlService.Utilities;
 using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Wrappers;
+using LensControlService.Utilities.Wrappers.Process;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -49,6 +53,30 @@ internal static class ServiceHostBuilderExtensions
                 .AddSingleton<IMacOSCoreFoundationInterop, MacOSCoreFoundationInterop>()
                 .AddSingleton<ILensControlServiceVersion, MacLensControlServiceVersion>()
                 .AddSingleton<IClientContextProvider, MacClientContextProvider>();
+        }
+
+        // System events and system information; the local product catalog answers the GraphQL queries without the cloud
+        services
+            .UseSystemEvents()
+            .AddTransient<IProcess, Process>();
+        if (configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
+        {
+            services
+                .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
+                .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>();
+        }
+
+        if (OperatingSystem.IsWindows())
+        {
+            services
+                .UseWindowsSystemEvents()
+                .UseWindowsSystemInformation();
+        }
+        else
+        {
+            services
+                .UseMacSystemEvents()
+                .UseMacSystemInformation();
         }
     }
 }

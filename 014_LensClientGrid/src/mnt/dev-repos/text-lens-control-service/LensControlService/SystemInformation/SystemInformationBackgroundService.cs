@@ -17,7 +17,7 @@ public sealed class SystemInformationBackgroundService : EventHandlingBackground
     private readonly IGraphQlQuery graphQlQuery;
     private readonly IEnvironmentProvider environmentProvider;
     private readonly IDeviceIdResolver deviceIdResolver;
-    private readonly SystemEventMonitor.INetworkChangeEvents networkChangeEvents;
+    private readonly global::SystemEventMonitor.INetworkChangeEvents networkChangeEvents;
 
     public SystemInformationBackgroundService(
         ILogger<SystemInformationBackgroundService> logger,
@@ -26,7 +26,7 @@ public sealed class SystemInformationBackgroundService : EventHandlingBackground
         ISystemInformation systemInformation,
         IGraphQlQuery graphQlQuery,
         IEnvironmentProvider environmentProvider,
-        SystemEventMonitor.INetworkChangeEvents networkChangeEvents,
+        global::SystemEventMonitor.INetworkChangeEvents networkChangeEvents,
         IDeviceIdResolver deviceIdResolver) : base(logger, nameof(SystemInformationBackgroundService), eventBus)
     {
         this.configuration = configuration;
