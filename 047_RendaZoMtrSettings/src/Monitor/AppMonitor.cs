@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Runtime.Versioning;
+using ManagementEventArgs = LensControlService.Interfaces.ManagementEventArgs;
 
 namespace LensControlService.MtrSettings.Monitor;
 

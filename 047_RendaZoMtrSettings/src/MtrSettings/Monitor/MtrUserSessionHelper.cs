@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 using System.Web;
 using LensControlService.Interfaces;
 using Microsoft.Extensions.Logging;
-using NativeMethods = LensControlService.Interfaces.NativeMethods;
+using NativeMethods = LensControlService.MtrSettings.Monitor.NativeMethods;
 
 #nullable enable
 
@@ -364,7 +364,7 @@ namespace LensControlService.MtrSettings.Monitor
                                         userEnvironment,
                                         null,
                                         ref startInfo,
-                                        ref processInfo))
+                                        out processInfo))
                                     {
                                         aResult.successfullySpawned = true;
                                         processId = (int)processInfo.dwProcessId;
@@ -423,7 +423,7 @@ namespace LensControlService.MtrSettings.Monitor
                                 }
                                 else
                                 {
-                                    int exitCode = 0;
+                                    uint exitCode = 0;
                                     if (!wtsMethods.CallGetExitCodeProcess(processInfo.hProcess, out exitCode))
                                     {
                                         var exitCodeErrorCode = Marshal.GetLastWin32Error();

@@ -39,7 +39,7 @@ public sealed class MtrSettingsBackgroundService : EventHandlingBackgroundServic
         logger.LogInformation("Session event received: {Event}",
             sessionEvent.SessionEventType.ToString());
         SessionEventType seType = sessionEvent.SessionEventType;
-        if (seType == SessionEventType.SessionLogon || seType == SessionEventType.OnLogon)
+        if (seType == SessionEventType.Login)
         {
             mtrAppManager.SessionStarted();
         }

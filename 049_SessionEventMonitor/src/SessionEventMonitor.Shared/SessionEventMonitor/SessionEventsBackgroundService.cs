@@ -35,22 +35,22 @@ namespace LensControlService.SessionEventMonitor
 
         private void SessionEventWatcher_SessionUnlock(object? sender, EventArgs e)
         {
-            _ = subscription.Publish(new SessionEvent { SessionEventType = SessionEventType.Unlocked });
+            subscription.Publish(new SessionEvent { SessionEventType = SessionEventType.Unlock });
         }
 
         private void SessionEventWatcher_SessionLogin(object? sender, EventArgs e)
         {
-            _ = subscription.Publish(new SessionEvent { SessionEventType = SessionEventType.Logon });
+            subscription.Publish(new SessionEvent { SessionEventType = SessionEventType.Login });
         }
 
         private void SessionEventWatcher_SessionLogout(object? sender, EventArgs e)
         {
-            _ = subscription.Publish(new SessionEvent { SessionEventType = SessionEventType.Logoff });
+            subscription.Publish(new SessionEvent { SessionEventType = SessionEventType.Logout });
         }
 
         private void SessionEventWatcher_SessionLock(object? sender, EventArgs e)
         {
-            _ = subscription.Publish(new SessionEvent { SessionEventType = SessionEventType.Locked });
+            subscription.Publish(new SessionEvent { SessionEventType = SessionEventType.Lock });
         }
 
         protected override void Dispose(bool disposing)

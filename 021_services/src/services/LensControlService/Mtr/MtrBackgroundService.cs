@@ -203,7 +203,7 @@ public sealed class MtrBackgroundService : EventProducingBackgroundService, IDis
         var appState = response?.Response?.Data?.CurrentState?.Status?.AppState?.ToString() ?? mtrIdleState;
 
         logger.LogInformation("MTR app state received: {Appstate}", appState);
-        _ = subscription.Publish(new DeviceCallConnectionStatusChanged() { CallStatus = appState == mtrIdleState ? CallStatus.Stopped.ToString().ToLower() : CallStatus.Connected.ToString().ToLower(), Source = "Microsoft Teams Rooms" });
+        subscription.Publish(new DeviceCallConnectionStatusChanged() { CallStatus = appState == mtrIdleState ? CallStatus.Stopped.ToString().ToLower() : CallStatus.Connected.ToString().ToLower(), Source = "Microsoft Teams Rooms" });
     }
 
     private void CheckForCallStatusUpdate(global::Mtr.MtrUpdateMessage? message)
@@ -216,7 +216,7 @@ public sealed class MtrBackgroundService : EventProducingBackgroundService, IDis
         var appState = message?.Parameters?.NewValue?.ToString() ?? mtrIdleState;
 
         logger.LogInformation("MTR app state received: {Appstate}", appState);
-        _ = subscription.Publish(new DeviceCallConnectionStatusChanged() { CallStatus = appState == mtrIdleState ? CallStatus.Stopped.ToString().ToLower() : CallStatus.Connected.ToString().ToLower(), Source = "Microsoft Teams Rooms" });
+        subscription.Publish(new DeviceCallConnectionStatusChanged() { CallStatus = appState == mtrIdleState ? CallStatus.Stopped.ToString().ToLower() : CallStatus.Connected.ToString().ToLower(), Source = "Microsoft Teams Rooms" });
     }
 
     private async Task<global::Mtr.MtrUpdateMessage?> GetUpdateMessageFromMtrAsync()
