@@ -5,16 +5,24 @@ using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
+using LensControlService.Interfaces.Validation;
 using LensControlService.Interfaces.Version;
 using LensControlService.LensServiceApi.SocketServer;
+using LensControlService.MtrSettings;
+using LensControlService.MtrSettings.Monitor;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
+using LensControlService.Utilities.Impersonation;
 using LensControlService.Utilities.Wrappers;
+using LensControlService.Utilities.Wrappers.EventWatcher;
+using LensControlService.Utilities.Wrappers.ObjectSearcher;
 using LensControlService.Utilities.Wrappers.Process;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
+using System.Management;
 
 /// <summary>The composition root: joins the service's parts for this platform and configuration flavor.</summary>
 internal static class ServiceHostBuilderExtensions
@@ -71,12 +79,58 @@ internal static class ServiceHostBuilderExtensions
             services
                 .UseWindowsSystemEvents()
                 .UseWindowsSystemInformation();
+            AddWindowsBackgroundParts(services, configuration["Service:ConfigurationFlavor"]);
         }
         else
         {
             services
                 .UseMacSystemEvents()
                 .UseMacSystemInformation();
+        }
+    }
+
+    /// <summary>The Windows-only background parts: Poly update services, session events, Bluetooth pairing, Teams Rooms.</summary>
+    private static void AddWindowsBackgroundParts(IServiceCollection services, string? flavor)
+    {
+        services
+            .AddSingleton<IManagementEventWatcherFactory, WrappedManagementEventWatcherFactory>()
+            .AddSingleton<IManagementEventCollectorFactory, ManagementEventCollectorFactory>()
+            .AddSingleton<IServiceStatusWatcherFactory, ServiceStatusWatcherFactory>()
+            .AddSingleton<IServiceControllerWrapper, ServiceControllerWrapper>();
+        services.TryAddSingleton<IStaticProcess, StaticProcess>();
+        services.TryAddSingleton<IImpersonationImportedMethodsHelper, ImpersonationImportedMethodsHelper>();
+
+        if (flavor != ConfigurationFlavor.StandaloneDFU)
+        {
+            services.UsePolyUpdateServiceHandler();
+        }
+
+        if (flavor is ConfigurationFlavor.LensDesktop or ConfigurationFlavor.ValnenexStudio)
+        {
+            services.TryAddSingleton<IWindowsIdentity, WindowsIdentity>();
+            services.TryAddSingleton<IProcessServices, WindowsProcessServices>();
+            services.TryAddSingleton<UiAppStarter>();
+            services.UseBluetoothDeviceWatcher();
+        }
+
+        if (flavor == ConfigurationFlavor.LensRoom)
+        {
+            services
+                .UseWindowsSessionEvents()
+                .UseMtr()
+                .AddSingleton<IMtrSettingsRepository, MtrSettingsRepository>()
+                .AddSingleton<ISettingsManager, MtrSettingsManager>()
+                .AddSingleton<IWtsMethods, WtsMethods>()
+                .AddSingleton<IMtrUserSessionHelper, MtrUserSessionHelper>()
+                .AddSingleton<Func<string, IManagementObjectSearcher>>(_ => query => new ManagementObjectSearcherWrapper(query))
+                .AddSingleton<Func<ManagementEventWatcher, IManagementEventWatcher>>(_ => watcher => new ManagementEventWatcherWrapper(watcher))
+                .AddSingleton<IAppLauncher, AppLauncher>()
+                .AddSingleton<ISignatureVerificationInterop, SignatureVerificationInterop>()
+                .AddSingleton<ISignatureValidation, SignatureValidation>()
+                .AddSingleton<IAppMonitor, AppMonitor>()
+                .AddSingleton<IMtrAppManager, MtrAppManager>()
+                .AddSingleton<IMtrAudioServiceWatcher, MtrAudioServiceWatcher>()
+                .AddHostedService<MtrSettingsBackgroundService>();
         }
     }
 }
