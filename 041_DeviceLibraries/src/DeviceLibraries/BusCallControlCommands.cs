@@ -9,6 +9,15 @@ namespace LensControlService.DeviceLibraries
 		CallEvent,
 		LinkQualityEvent,
 		ConversationAnalyticsEvent,
-		InCall
+		InCall,
+
+		// the same commands under the names of the events the device service publishes for them
+		PrimaryDeviceUpdated = PrimaryDevice,
+		TwaEventOccurred = TwaEvent,
+		AcousticIncidentOccurred = AcousticIncident,
+		CallStateUpdated = CallEvent,
+		LinkQualityEventOccurred = LinkQualityEvent,
+		ConversationAnalyticsEventOccurred = ConversationAnalyticsEvent,
+		SoftphoneInCallUpdated = InCall
 	}
 }

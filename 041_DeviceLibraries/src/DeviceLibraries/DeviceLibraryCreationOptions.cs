@@ -18,5 +18,14 @@ namespace LensControlService.DeviceLibraries
 		FirmwareComponentsVersions,
 		DeviceState,
 		DeviceType,
+
+		// the same properties under the names the device model (AttachedDevice) reads them by
+		Name = ProductName,
+		SerialNumber = SerialNumberGenes,
+		TattooSerialNumber = SerialNumberTattoo,
+		DevicePlatformVersion = VersionNumber,
+		BladerunnerDeviceAddress = BladeRunnerAddress,
+		CompactFirmwareComponentsVersions = FirmwareComponentsVersions,
+		Category = DeviceType,
 	}
 }

@@ -31,7 +31,7 @@ public record BusRequest
     /// The device ID for the request. This should always be sent along with the resource ID.
     /// </summary>
     [JsonPropertyName("device_id")]
-    public required string DeviceId { get; init; } = string.Empty;
+    public string DeviceId { get; init; } = string.Empty;
 
     /// <summary>
     /// The params for the request. The object under this is dependent on the method contained in the request object.

@@ -27,6 +27,9 @@ public record AdditionalHeadsetState
 /// </summary>
 public record BusDeviceData
 {
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public BusDeviceData() { }
+
     /// <summary>
     /// The device's device lib
     /// </summary>

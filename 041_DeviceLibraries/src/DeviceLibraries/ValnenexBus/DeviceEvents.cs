@@ -1,5 +1,5 @@
-using LensControlService.Logging;
-using LensControlService.Logging.Events;
+using LensControlService.Utilities.Logging;
+using LensControlService.Events;
 using LensControlService.BraroRa;
 using Microsoft.Extensions.Logging;
 
@@ -9,7 +9,7 @@ namespace LensControlService.DeviceLibraries
 	{
 		event Action<DeviceNotificationData> Updated;
 		event Action<SettingChangeEventData> SettingChanged;
-		event Action<ValnenexBus.Dll.DataModel.DeviceSystemEventNotification> SystemEvent;
+		event Action<PolyBus.Dll.DataModel.DeviceSystemEventNotification> SystemEvent;
 		event Action<ValnenexBus.Dll.Notifications.BusFirmwareUpdateNotification> DeviceManagedDFUStatusChanged;
 	}
 }

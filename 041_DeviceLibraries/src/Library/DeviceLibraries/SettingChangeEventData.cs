@@ -15,7 +15,7 @@ public record SettingChangeEventData()
             return false;
         }
 
-        return this.Setting.NullableEquals(other.Setting) && Path == other.Path;
+        return Utilities.Utilities.NullableEquals(this.Setting, other.Setting) && Path == other.Path;
     }
 
     public override int GetHashCode()

@@ -2,8 +2,10 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using LensControlService.DeviceLibraries.PolyBus.Dll;
 using LensControlService.DeviceLibraries.PolyBus.Dll.DataModel;
-using LensControlService.DeviceLibraries.PolyBus.Dll.Notifications;
-using LensControlService.DeviceLibraries.PolyBus.Statistics;
+using LensControlService.DeviceLibraries.ValnenexBus;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
+using LensControlService.DeviceLibraries.ValnenexBus.Statistics;
 using LensControlService.BraroRa;
 using LensControlService.Utilities;
 using LensControlService.Utilities.Logging;
@@ -249,7 +251,7 @@ internal sealed class PolyBusNotificationsRouter : IDisposable
 
 		if (deviceNotification.Event == DeviceDetachedNotification)
 		{
-			deviceHandleToPathVidPid.Remove(deviceNotification.DeviceHandle, out _);
+			deviceHandleToPathVidPid.Remove(deviceNotification.DeviceHandle, out var _);
 		}
 		else
 		{

@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices;
-using LensControlService.Logging;
+using LensControlService.Utilities.Logging;
 using Microsoft.Extensions.Logging;
 using System.Text;
 
@@ -18,16 +18,16 @@ namespace LensControlService.DeviceLibraries.ValnenexBus.Dll
 		ModuleListFilterInclude = 1 << 8
 	}
 
-	public interface IValnenexBusDll
+	public interface IPolyBusDll
 	{
-		ValnenexBusDllResult valnenex_bus_get_devices(byte[] jsBuffer, uint json_buffer_size, ref uint return_bytes, int Flags);
-		ValnenexBusDllResult valnenex_bus_register_notification_callback(BusDeviceNotificationCallback Notification);
-		ValnenexBusDllResult valnenex_bus_unregister_notification_callback(BusDeviceNotificationCallback Notification);
-		ValnenexBusDllResult valnenex_bus_request(byte[] request, ref nint response);
-		string valnenex_bus_get_utf8(nint response);
-		ValnenexBusDllResult valnenex_bus_free(nint response);
-		ValnenexBusDllResult valnenex_initialize_context_ex2(ref nint apiNativeContext, uint flags, byte[] filterData);
-		ValnenexBusDllResult valnenex_cleanup_context(nint apiNativeContext);
+		ValnenexBusDllResult poly_bus_get_devices(byte[] jsBuffer, uint json_buffer_size, ref uint return_bytes, int Flags);
+		ValnenexBusDllResult poly_bus_register_notification_callback(BusDeviceNotificationCallback Notification);
+		ValnenexBusDllResult poly_bus_unregister_notification_callback(BusDeviceNotificationCallback Notification);
+		ValnenexBusDllResult poly_bus_request(byte[] request, ref nint response);
+		string poly_bus_get_utf8(nint response);
+		ValnenexBusDllResult poly_bus_free(nint response);
+		ValnenexBusDllResult poly_initialize_context_ex2(ref nint apiNativeContext, uint flags, byte[] filterData);
+		ValnenexBusDllResult poly_cleanup_context(nint apiNativeContext);
 		ValnenexBusDllResult get_logging_level(ref int logLevel);
 		ValnenexBusDllResult set_logging_level(ref int logLevel);
 		ValnenexBusDllResult get_log_output_path(StringBuilder logPath);

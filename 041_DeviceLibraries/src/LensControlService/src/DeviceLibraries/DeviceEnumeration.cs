@@ -1,6 +1,6 @@
 using LensControlService.DeviceLibraries.ValnenexBus.Dll;
 using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
-using LensControlService.Logging;
+using LensControlService.Utilities.Logging;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Options;
 using System.Collections.Concurrent;

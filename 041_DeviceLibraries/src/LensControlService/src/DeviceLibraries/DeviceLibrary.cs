@@ -1,7 +1,7 @@
 using LensControlService.DeviceLibraries.ValnenexBus;
-using LensControlService.DeviceLibraries.ValnenexBus.Dll.DataModel;
+using LensControlService.DeviceLibraries.PolyBus.Dll.DataModel;
 using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
-using LensControlService.Logging.Events;
+using LensControlService.Events;
 using LensControlService.BraroRa;
 using LensControlService.Utilities;
 using LensControlService.Utilities.DeviceStructures;

@@ -1,8 +1,8 @@
 using LensControlService.DeviceLibraries.ValnenexBus.Dll;
-using LensControlService.DeviceLibraries.ValnenexBus.Notifications;
-using LensControlService.DeviceLibraries.ValnenexBus.Requests;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
+using LensControlService.DeviceLibraries.PolyBus;
 using LensControlService.DeviceLibraries.ValnenexBus.Settings;
-using LensControlService.Logging;
+using LensControlService.Utilities.Logging;
 using LensControlService.BraroRa;
 using LensControlService.Utilities;
 

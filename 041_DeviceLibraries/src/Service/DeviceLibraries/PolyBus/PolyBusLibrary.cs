@@ -9,9 +9,12 @@ using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.DeviceStructures;
 using LensControlService.DeviceLibraries.PolyBus.Dll;
 using LensControlService.DeviceLibraries.PolyBus.Dll.DataModel;
-using LensControlService.DeviceLibraries.PolyBus.Dll.Notifications;
-using LensControlService.DeviceLibraries.PolyBus.Statistics;
-using LensControlService.DeviceLibraries.PolyBus.Settings;
+using LensControlService.DeviceLibraries.ValnenexBus;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
+using LensControlService.DeviceLibraries.ValnenexBus.Statistics;
+using LensControlService.DeviceLibraries.ValnenexBus.Settings;
+using PolyBusDllResult = LensControlService.DeviceLibraries.ValnenexBus.Dll.ValnenexBusDllResult;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
 
@@ -58,7 +61,7 @@ public sealed class PolyBusLibrary : IDeviceLibrary,
 
     public PolyBusLibrary(
         ILogger<PolyBusLibrary> logger,
-        IOptions<PolyBusOptions> busOptions,
+        IOptions<ValnenexBusOptions> busOptions,
         IClientContextProvider clientContextProvider,
         ILibraryNotificationDebouncerFactory notificationDebouncerFactory,
         ISettingsMetadataCache settingsMetadataCache,

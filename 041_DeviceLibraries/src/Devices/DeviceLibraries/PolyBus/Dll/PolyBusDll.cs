@@ -1,5 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll;
+using PolyBusDllResult = LensControlService.DeviceLibraries.ValnenexBus.Dll.ValnenexBusDllResult;
 
 namespace LensControlService.DeviceLibraries.PolyBus.Dll;
 

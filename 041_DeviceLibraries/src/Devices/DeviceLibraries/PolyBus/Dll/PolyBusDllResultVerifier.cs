@@ -1,3 +1,5 @@
+using PolyBusDllResult = LensControlService.DeviceLibraries.ValnenexBus.Dll.ValnenexBusDllResult;
+
 namespace LensControlService.DeviceLibraries.PolyBus.Dll;
 
 /// <summary>

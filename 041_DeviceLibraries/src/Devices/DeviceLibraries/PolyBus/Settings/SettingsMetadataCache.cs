@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using LensControlService.DeviceLibraries.ValnenexBus.Settings;
 using LensControlService.BraroRa;
 using LensControlService.Utilities.ConfigurationOptions;
 using System.Collections.Concurrent;

@@ -1,5 +1,6 @@
 using LensControlService.Utilities.ConfigurationOptions;
 using Microsoft.Extensions.Options;
+using LensControlService.DeviceLibraries.ValnenexBus.Settings;
 
 namespace LensControlService.DeviceLibraries.PolyBus.Settings;
 
