@@ -2,6 +2,8 @@ using LensControlService.DeviceLibraries;
 using LensControlService.Events;
 using LensControlService.Interfaces;
 using LensControlService.LensServiceApi.Messages;
+using DeviceAttached = LensControlService.Events.DeviceAttached;
+using DeviceDetached = LensControlService.Events.DeviceDetached;
 using LensControlService.BraroRa;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
@@ -147,32 +149,18 @@ namespace LensControlService.Devices
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(CallStateQueryTimeoutSeconds));
             foreach (var deviceEntry in deviceCallStatusSettings)
             {
-                var device = await deviceOperations.GetDevice(deviceEntry.Key);
-                if (device.Serial.Success)
+                if (deviceBusIds.TryGetValue(deviceEntry.Key, out var busDeviceId))
                 {
-                    IDeviceSettingValueTask? status = default;
-                    switch (deviceEntry.Value)
+                    try
                     {
-                        case "Call Status Check InCall":
-                            status = device.GetSetting("Call Status Check InCall");
-                            break;
-                        case "Headset Call Status":
-                            status = device.QuerySetting("Headset Call Status", new("UserSession_Headset"), cts.Token);
-                            break;
+                        var setting = await deviceOperations.GetSettingAsync(busDeviceId, deviceEntry.Value, cts.Token);
+                        result.AddOrUpdate(deviceEntry.Key, IsInCall(setting), (key, old) => IsInCall(setting));
                     }
-                    if (status != null)
+                    catch (Exception ex)
                     {
-                        var setting = await status;
-                        if (setting.Success)
+                        if (logger.IsEnabled(LogLevel.Warning))
                         {
-                            result.AddOrUpdate(deviceEntry.Key, IsInCall(setting.Response), (key, old) => IsInCall(setting.Response));
-                        }
-                        else
-                        {
-                            if (logger.IsEnabled(LogLevel.Warning))
-                            {
-                                logger.LogWarning("Unable to get call state for {deviceId}: {error}", deviceEntry.Key, setting.Failure);
-                            }
+                            logger.LogWarning("Unable to get call state for {deviceId}: {error}", deviceEntry.Key, ex.Message);
                         }
                     }
                 }
@@ -180,7 +168,7 @@ namespace LensControlService.Devices
                 {
                     if (logger.IsEnabled(LogLevel.Warning))
                     {
-                        logger.LogWarning("Unable to retrieve device handle for device {deviceId}: {error}", deviceEntry.Key, device.Failure);
+                        logger.LogWarning("Unable to retrieve device handle for device {deviceId}: {error}", deviceEntry.Key, "not attached");
                     }
                 }
             }
@@ -189,10 +177,10 @@ namespace LensControlService.Devices
 
         private void HandleDfuStatusChanged(DfuStatusChanged status)
         {
-            if (status.ScheduleStatus == DfuStatus.DeviceApplyRequired ||
-                status.ScheduleStatus == DfuStatus.DeviceApplyInProgress ||
-                status.InstallationStatus == DfuStatus.NotStarted ||
-                status.DfuFileDownloadStatus == DownloadStatus.DownloadInProgress)
+            if (status.ScheduleStatus == DfuStatus.Scheduled ||
+                status.ScheduleStatus == DfuStatus.Executing ||
+                status.ScheduleStatus == DfuStatus.PreparingDevice ||
+                status.DfuFileDownloadStatus == DownloadStatus.InProgress)
             {
                 if (!deviceBlockingState.IsDeviceDfuInProgress)
                 {
@@ -200,7 +188,7 @@ namespace LensControlService.Devices
                     logger.LogInformation("Device DFU started for device {DeviceId}, further DFU operations will be paused until the DFU is complete.", status.DeviceId);
                 }
             }
-            else if (status.ScheduleStatus == DfuStatus.RequestInvalid || status.ScheduleStatus == DfuStatus.DeviceApplySuccess || status.ScheduleStatus == DfuStatus.DeviceApplyFailed)
+            else if (status.ScheduleStatus == DfuStatus.NotNeeded || status.ScheduleStatus == DfuStatus.Succeeded || status.ScheduleStatus == DfuStatus.Failed)
             {
                 if (deviceBlockingState.IsDeviceDfuInProgress)
                 {

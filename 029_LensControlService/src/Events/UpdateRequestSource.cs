@@ -4,4 +4,5 @@ public enum UpdateRequestSource
 {
     Client,
     Policy,
+    BusRequest,
 }

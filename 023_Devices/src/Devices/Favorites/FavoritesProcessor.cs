@@ -7,7 +7,6 @@ using LensControlService.BraroRa;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using DatabaseTableName = LensControlService.Utilities.DatabaseTableName;
 
 namespace LensControlService.Devices.Favorites
 {

@@ -1,7 +1,6 @@
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.DataModel;
 using LensControlService.Utilities;
-using LensControlService.Utilities.Extensions;
 using Microsoft.Extensions.Logging;
 
 namespace LensControlService.Devices.Device;

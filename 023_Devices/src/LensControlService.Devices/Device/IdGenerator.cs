@@ -27,14 +27,14 @@ internal class IdGenerator
             return string.Empty;
         }
 
-        if (deviceInfo.ConnectionType == DeviceConnection.Network)
+        if (deviceInfo.ConnectionType == DeviceConnection.IP)
         {
             return GenerateForNetworkDevice(deviceInfo.SerialNumber);
         }
 
-        if (deviceInfo.ConnectionType == DeviceConnection.Usb)
+        if (deviceInfo.ConnectionType == DeviceConnection.USB)
         {
-            if (deviceInfo.DeviceType == DeviceType.Earbud && !string.IsNullOrWhiteSpace(chargeCaseSerial))
+            if (deviceInfo.DeviceType == DeviceType.Earbuds && !string.IsNullOrWhiteSpace(chargeCaseSerial))
             {
                 return GenerateForDongleEarbuds(deviceInfo.Vid, deviceInfo.Pid, chargeCaseSerial);
             }
@@ -44,7 +44,7 @@ internal class IdGenerator
 
         if (deviceInfo.ConnectionType == DeviceConnection.Bluetooth)
         {
-            if (deviceInfo.DeviceType == DeviceType.Earbud && !string.IsNullOrWhiteSpace(chargeCaseSerial))
+            if (deviceInfo.DeviceType == DeviceType.Earbuds && !string.IsNullOrWhiteSpace(chargeCaseSerial))
             {
                 return GenerateForEarbuds(deviceInfo.Vid, deviceInfo.Pid, chargeCaseSerial);
             }

@@ -82,11 +82,11 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
     {
         if (inCallUpdated.IsInCall)
         {
-            AddStatusToAllDevices(SettingStatus.InCall);
+            AddStatusToAllDevices(SettingStatus.UserIsInCall);
         }
         else
         {
-            RemoveStatusFromAllDevices(SettingStatus.InCall);
+            RemoveStatusFromAllDevices(SettingStatus.UserIsInCall);
         }
     }
 

@@ -8,7 +8,6 @@ using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
 using LensControlService.Devices.Settings;
 using LensControlService.Events;
-using LensControlService.Events.DeviceLibrary;
 using LensControlService.Events.Devices;
 using LensControlService.Events.Devices.Settings;
 using LensControlService.Interfaces;
@@ -70,7 +69,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
         this.subscription.RegisterBlocking<DeviceStuckInDfu>(this.HandleDeviceStuckInDfu);
         this.subscription.RegisterBlocking<SetPrimaryDeviceRequested>(this.HandleSetPrimaryDeviceRequested);
         this.subscription.RegisterBlocking<GetPrimaryDeviceRequested>(this.HandleGetPrimaryDeviceRequested);
-        this.subscription.RegisterBlocking<Events.CallControl.AERSSettingsReceived>(this.HandleSendAERSSettings);
+        this.subscription.RegisterBlocking<Events.Events.CallControl.AERSSettingsReceived>(this.HandleSendAERSSettings);
         this.subscription.RegisterNonBlocking<DeviceStatusUpdate>(this.HandleDeviceStatusUpdateAsync);
         this.subscription.RegisterNonBlocking<Events.DeviceSettingPossibleValuesUpdateRequested>(this.HandleDeviceSettingPossibleValuesUpdateRequestedAsync);
         this.subscription.RegisterBlocking<ClearLockedSettings>(this.HandleClearLockedSettings);
@@ -117,7 +116,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
     private void PublishCallControlEvent<T>(string notificationParams)
         where T : IEvent
     {
-        var primaryDeviceUpdatedEvent = JsonSerializer.Deserialize<T>(notificationParams, Utilities.DefaultJsonOptions.Deserialize);
+        var primaryDeviceUpdatedEvent = JsonSerializer.Deserialize<T>(notificationParams, DefaultJsonOptions.Deserialize);
         if (primaryDeviceUpdatedEvent != null)
         {
             this.subscription.Publish(primaryDeviceUpdatedEvent);
@@ -168,7 +167,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
         var callState = callStateUpdated.Name;
 
         if (callState is CallStateName.CONNECTED ||
-            callState is CallStateName.UNKNOWN ||
+            callState is CallStateName.Unknown ||
             callState is CallStateName.MEET_NOW_INITIATED
             or CallStateName.MEET_NOW_INITIATED_BY_SLOT_FULL)
         {
@@ -307,7 +306,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
         {
             var device = this.devicesRepository.GetAttachedDevice(dfuStatusChanged.DeviceId);
 
-            if (dfuStatusChanged.ScheduleStatus == DfuStatus.DfuRequested)
+            if (dfuStatusChanged.ScheduleStatus == DfuStatus.Scheduled)
             {
                 device.PrepareBeforeDfu();
                 this.PublishDeviceUpdated(device);
@@ -315,13 +314,13 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
 
             var finalized = this.ProcessDfuStatus(device, dfuStatusChanged);
 
-            if (dfuStatusChanged.ScheduleStatus == DfuStatus.DfuStarted && device.State == DeviceState.DfuMode)
+            if (dfuStatusChanged.ScheduleStatus == DfuStatus.Executing && device.State == DeviceState.DfuMode)
             {
                 device.StuckInDfuRecoveredToDfu();
                 this.PublishDeviceUpdated(device);
             }
 
-            if (dfuStatusChanged.ScheduleStatus != DfuStatus.DfuStarted)
+            if (dfuStatusChanged.ScheduleStatus != DfuStatus.Executing)
             {
                 this.PublishDeviceUpdatedIfNotBluetooth(device);
             }
@@ -335,7 +334,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
         {
             this.logger.LogError(ex, "[{DeviceId}] Not found during DFU status change", dfuStatusChanged.DeviceId);
 
-            if (dfuStatusChanged.ScheduleStatus == DfuStatus.DfuRequested)
+            if (dfuStatusChanged.ScheduleStatus == DfuStatus.Scheduled)
             {
                 this.HandlePreparingDeviceFailed(dfuStatusChanged.DfuRequestId, dfuStatusChanged.DeviceId, ex);
             }
@@ -352,17 +351,17 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
 
         switch (dfuStatusChanged.ScheduleStatus)
         {
-            case DfuStatus.DfuRequested:
+            case DfuStatus.Scheduled:
                 this.HandlePreparingDevice(device, dfuStatusChanged);
                 break;
-            case DfuStatus.DfuFinished:
-            case DfuStatus.DfuCancelled:
-            case DfuStatus.DfuFinishedMissingFile:
+            case DfuStatus.Succeeded:
+            case DfuStatus.Canceled:
+            case DfuStatus.Failed:
                 this.HandleReleasingDevice(device, dfuStatusChanged);
                 deviceDetachFinalized = true;
                 break;
-            case DfuStatus.DfuDoneNotStarted:
-                if (dfuStatusChanged.FailedToStartStatus != DfuFailedToStartEvents.None)
+            case DfuStatus.NotNeeded:
+                if (dfuStatusChanged.FailedToStartStatus != null)
                 {
                     this.HandleReleasingDevice(device, dfuStatusChanged);
                     deviceDetachFinalized = true;
@@ -873,7 +872,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
         {
             this.logger.LogError(ex, "[{DeviceId}] Failed to read {SettingName} setting", incomingEvent.DeviceId, incomingEvent.SettingName);
 
-            this.subscription.Publish(new ErrorOccurred { Source = ErrorSource.DeviceLibrary, Message = $"Failed to read \"{incomingEvent.SettingName}\" setting: {ex.Message}", Code = ErrorCode.DeviceLibraryFailedToReadSetting });
+            this.subscription.Publish(new ErrorOccurred { Source = ErrorSource.DeviceLibrary, Message = $"Failed to read \"{incomingEvent.SettingName}\" setting: {ex.Message}", Code = ErrorCode.SettingValueReadFailed });
         }
 
         this.multipleRequestsLimiter.RequestFinished(requestId);
@@ -1089,7 +1088,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
     /// This replaces the type-specific handlers and uses the unified AERSSettingsReceived event.
     /// </summary>
     /// <param name="settings">AERS settings from any call provider (Teams or Zoom).</param>
-    public void HandleSendAERSSettings(Events.CallControl.AERSSettingsReceived settings)
+    public void HandleSendAERSSettings(Events.Events.CallControl.AERSSettingsReceived settings)
     {
         this.deviceLibrary.SendAERSEventSettingAsync(
             new BusAERSEventSetting { DeviceId = settings.DevicePath, Settings = settings.Settings },

@@ -65,9 +65,9 @@ namespace LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications
 		{
 			return reader.GetString() switch
 			{
-				FirmwareUpdateAvailable => DeviceDFUState.FirmwareUpdateAvailable,
-				FirmwareUpdateStarted => DeviceDFUState.FirmwareUpdateStarted,
-				FirmwareUpdateCompleted => DeviceDFUState.FirmwareUpdateCompleted,
+				FirmwareUpdateAvailable => DeviceDFUState.Available,
+				FirmwareUpdateStarted => DeviceDFUState.Started,
+				FirmwareUpdateCompleted => DeviceDFUState.Completed,
 				_ => DeviceDFUState.Unknown
 			};
 		}
@@ -76,9 +76,9 @@ namespace LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications
 		{
 			string stringValue = value switch
 			{
-				DeviceDFUState.FirmwareUpdateAvailable => FirmwareUpdateAvailable,
-				DeviceDFUState.FirmwareUpdateStarted => FirmwareUpdateStarted,
-				DeviceDFUState.FirmwareUpdateCompleted => FirmwareUpdateCompleted,
+				DeviceDFUState.Available => FirmwareUpdateAvailable,
+				DeviceDFUState.Started => FirmwareUpdateStarted,
+				DeviceDFUState.Completed => FirmwareUpdateCompleted,
 				_ => "unknown",
 			};
 			writer.WriteStringValue(stringValue);

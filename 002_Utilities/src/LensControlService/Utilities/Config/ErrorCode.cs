@@ -26,6 +26,9 @@ namespace LensControlService.Utilities
         ReadingFromGraphQlTimeout = 4001,
         ReadingRulesJsonDocumentForFirmwareVersionFromGraphQlFailed = 4002,
         ExceptionThrownDuringGraphQlRequest = 4003,
-        SettingValueReadFailed = 4004
+        SettingValueReadFailed = 4004,
+        NoErrorCode = 0,
+        DeviceLanguagesGraphQlFirmwareNotFound = 4005,
+        FailedToDownload = 4006
     }
 }

@@ -7,6 +7,9 @@ namespace LensControlService.Utilities
         Dfu = 2,
         LanguageSelectionSetting = 3,
         DeviceSettings = 4,
-        CloudSpeedTest = 5
+        CloudSpeedTest = 5,
+        CloudConnector = 6,
+        DeviceLanguageService = 7,
+        DeviceLibrary = 8
     }
 }

@@ -17,6 +17,21 @@ namespace LensControlService.Utilities
         DFUFirmwareVersionError,
         DisabledByParent,
         DeviceSettingsPolicy,
-        UserIsInCall
+        UserIsInCall,
+        PTZAFSentry,
+        TransferSentry,
+        NeckDownloadSentry,
+        LiveStreamVLCLocked,
+        VideoSettingsMCULocked,
+        ConferenceMode,
+        ShowAndShareLocked,
+        RemoteInUse,
+        WaitingForCampOn,
+        CampOn,
+        WarmingUp,
+        Privacy,
+        DfuPending,
+        UnderSettingsManager,
+        NoFirmwareVersion
     }
 }

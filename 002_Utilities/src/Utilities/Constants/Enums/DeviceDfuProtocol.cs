@@ -6,5 +6,9 @@ public enum DeviceDfuProtocol
   DfuGeneric,
   UsbDfuNormal,
   UsbDfuActive,
-  DfuExclusiveMode
+  DfuExclusiveMode,
+  PolyBus,
+  Genesys,
+  Bladerunner,
+  Bluetooth
 }

@@ -11,5 +11,13 @@ public enum DeviceState
   StuckDfuMode,
   Bricked,
   DfuBricked,
-  PreparingForDFU
+  PreparingForDFU,
+  Unknown,
+  Stale,
+  Detached,
+  Updating,
+  Faulted,
+  Connected,
+  Disconnected,
+  Error
 }

@@ -128,5 +128,14 @@ public enum DeviceType
   /// <summary>
   /// The device is a Display.
   /// </summary>
-  Display
+  Display,
+  HuddleCamera,
+  HuddleSpace,
+  PolyCamera,
+  IPCamera,
+  DeskPhoneDtc,
+  DisplayManagerDtc,
+  DrataviaRealPresenceTrio,
+  Wifi,
+  dwca
 }

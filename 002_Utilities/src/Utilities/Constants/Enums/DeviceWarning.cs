@@ -24,5 +24,6 @@ public enum DFUWarning
   OperationCancelled,
   DeviceShouldBeConnectedOnlyViaUSBCable,
   MultipleDevicesError,
-  Error
+  Error,
+DfuPending
 }

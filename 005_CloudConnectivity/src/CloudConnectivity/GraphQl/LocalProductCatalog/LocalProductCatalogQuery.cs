@@ -1,10 +1,10 @@
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.DataModel;
-using LensControlService.CloudConnectivity.GraphQl.DataModel.ClientCredentialsFromTenantTokenModel;
-using LensControlService.CloudConnectivity.GraphQl.DataModel.ExchangePublicKeyModel;
-using LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredDeviceModel;
-using LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUserDeviceForTenantModel;
-using LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUserDeviceModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.ClientCredentialsFromTenantTokenModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.ExchangePublicKeyModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredDeviceModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUserDeviceForTenantModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUserDeviceModel;
 using LensControlService.Events;
 using LensControlService.Interfaces;
 using LensControlService.Utilities;

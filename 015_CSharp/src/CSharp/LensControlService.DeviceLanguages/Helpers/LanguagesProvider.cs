@@ -112,10 +112,10 @@ public sealed class LanguagesProvider(IBus eventBus) : ILanguagesProvider
                 CreateError(ErrorCode.DeviceLanguagesGraphQlFirmwareNotFound,
                     "Empty - Firmware info does not contain possible language ids.", state),
             DownloadableLanguagesTaskStatus.ExceptionThrownDuringGraphQlRequest =>
-                CreateError(ErrorCode.DeviceLanguagesGraphQlExceptionThrown,
+                CreateError(ErrorCode.ExceptionThrownDuringGraphQlRequest,
                     "Exception - GraphQl request interrupted due to thrown exception.", state),
             DownloadableLanguagesTaskStatus.TaskCancelled =>
-                CreateError(ErrorCode.DeviceLanguagesGraphQlTimeout,
+                CreateError(ErrorCode.ReadingFromGraphQlTimeout,
                     "Timeout - could not get firmware language data from the server.", state),
             DownloadableLanguagesTaskStatus.ExceptionThrownDuringReadOfTaskResult => CreateError(ErrorCode.NoErrorCode,
                 "Encountered unexpected errors. Exception was thrown while reading possible languages task result.",

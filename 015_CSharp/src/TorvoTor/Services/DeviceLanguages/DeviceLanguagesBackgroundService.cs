@@ -93,7 +93,7 @@ public sealed class DeviceLanguagesBackgroundService :
 
             if (existingState != null)
             {
-                subscription.Publish(new Events.Events.DeviceSettingPossibleValuesUpdateRequested
+                subscription.Publish(new Events.DeviceSettingPossibleValuesUpdateRequested
                 {
                     DeviceId            = attached.Properties.DeviceId,
                     PossibleValues      = GetLanguageSelectionOptions(existingState).ToList(),
@@ -543,7 +543,7 @@ public sealed class DeviceLanguagesBackgroundService :
             state.DeviceDetails.FirmwareVersion,
             string.Join(", ", GetLanguageSelectionOptions(state)));
 
-        subscription.Publish(new Events.Events.DeviceSettingPossibleValuesUpdateRequested
+        subscription.Publish(new Events.DeviceSettingPossibleValuesUpdateRequested
         {
             DeviceId            = deviceId,
             SettingName         = "Language Selection",

@@ -24,12 +24,12 @@ namespace LensControlService.Devices.Helpers
                 SettingStatus.CampOn,
                 SettingStatus.WarmingUp,
                 SettingStatus.Privacy,
-                SettingStatus.InCall
+                SettingStatus.UserIsInCall
             ],
-            ["Transparency Mode"] = [SettingStatus.DFU],
-            [string.Join(' ', "Transparency Mode", "Advanced")] = [SettingStatus.DFU],
-            [string.Join(' ', "Transparency Mode", "Bool")] = [SettingStatus.DFU],
-            ["Multiband Expander"] = [SettingStatus.DFU]
+            ["Transparency Mode"] = [SettingStatus.DFUInProgress],
+            [string.Join(' ', "Transparency Mode", "Advanced")] = [SettingStatus.DFUInProgress],
+            [string.Join(' ', "Transparency Mode", "Bool")] = [SettingStatus.DFUInProgress],
+            ["Multiband Expander"] = [SettingStatus.DFUInProgress]
         };
         public static void TryUpdateEnablementAndStatuses(List<Setting> settings, HashSet<SettingStatus> deviceStatuses)
         {

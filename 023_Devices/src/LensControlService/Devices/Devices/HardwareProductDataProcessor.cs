@@ -16,7 +16,7 @@ public static class HardwareProductDataProcessor
         
         if (!hardwareModel.LaunchDate.HasValue && !hardwareModel.EndOfLifeDate.HasValue && supportedClient == null)
         {
-            supportState = DeviceSupportState.Supported;
+            supportState = DeviceSupportState.Released;
         }
         else if (hardwareModel.EndOfLifeDate.HasValue && hardwareModel.EndOfLifeDate <= DateTime.UtcNow)
         {
@@ -26,7 +26,7 @@ public static class HardwareProductDataProcessor
                  hardwareModel.LaunchDate.Value.Date > DateTime.UtcNow.Date ||
                  supportedClient == null)
         {
-            supportState = DeviceSupportState.NotLaunched;
+            supportState = DeviceSupportState.Prerelease;
         }
         else
         {
@@ -34,11 +34,11 @@ public static class HardwareProductDataProcessor
             
             if (result == -1)
             {
-                supportState = DeviceSupportState.RequiresUpdate;
+                supportState = DeviceSupportState.ReleasedUpdateRequired;
             }
             else
             {
-                supportState = DeviceSupportState.Supported;
+                supportState = DeviceSupportState.Released;
             }
         }
 

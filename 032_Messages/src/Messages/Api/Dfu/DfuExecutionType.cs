@@ -22,6 +22,7 @@ namespace LensControlService.LensServiceApi.Messages
         /// For silent mode updates, files are enumerated through <see
         /// cref="IDfuHandler.GetPathToLatestContentAsync()"/>.
         /// </summary>
-        CustomFirmwareFile
+        CustomFirmwareFile,
+        Immediate
     }
 }

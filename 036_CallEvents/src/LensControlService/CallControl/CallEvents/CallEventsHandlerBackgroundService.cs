@@ -8,6 +8,9 @@ using LensControlService.Events.Data;
 using LensControlService.Events.Events.CallControl;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.LensServiceApi.Messages;
+using DeviceAttached = LensControlService.Events.DeviceAttached;
+using DeviceDetached = LensControlService.Events.DeviceDetached;
+using DeviceUpdated = LensControlService.Events.DeviceUpdated;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Logging;
 

@@ -18,5 +18,7 @@ public enum CallStateName
   Idle = 13,
   DTMFKey = 14,
   MakeCall = 15,
-  ZoomEndCallNotification = 16
+  ZoomEndCallNotification = 16,
+  MEET_NOW_INITIATED,
+  MEET_NOW_INITIATED_BY_SLOT_FULL
 }

@@ -38,5 +38,7 @@ public enum DeviceConnection
   /// <summary>
   /// The connection type is other.
   /// </summary>
-  Other
+  Other,
+  IP,
+  AUTHHost
 }

@@ -5,5 +5,9 @@ public enum DeviceDFUState
   Available,
   Started,
   Completed,
-  Unknown
+  Unknown,
+  Waiting,
+  DisplayManagerUpdateAvailable,
+  DisplayManagerInstalling,
+  DisplayManagerInstalled
 }

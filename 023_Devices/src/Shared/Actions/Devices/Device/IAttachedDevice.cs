@@ -1,4 +1,3 @@
-using CloudConnectivity.IntegrationDevice;
 using LensControlService.DeviceLibraries;
 using LensControlService.BraroRa;
 using LensControlService.Utilities;

@@ -14,6 +14,6 @@ namespace LensControlService.Devices.Settings
         void RegisterRelationship(string parentSetting, IEnumerable<string> childSettings,
             Func<string, bool>? visibilityPredicate = null,
             Func<string, bool>? enablementPredicate = null);
-        IReadOnlyList<(string Name, SettingConfigBase SettingConfig)> TransferOwnership();
+        IReadOnlyList<(string SettingName, SettingConfigBase Config)> TransferOwnership();
     }
 }

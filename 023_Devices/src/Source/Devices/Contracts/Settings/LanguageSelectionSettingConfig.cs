@@ -126,7 +126,7 @@ internal class LanguageSelectionSettingConfig : SettingConfigBase
 
         // Check if language setting can be set
         var newLanguage = (data.SettingValue.ToString() ?? string.Empty).ToLanguageCode();
-        if (newLanguage == LanguageCode.Undefined || !possibleLanguages.Contains(newLanguage))
+        if (newLanguage == LanguageCode.Unknown || !possibleLanguages.Contains(newLanguage))
         {
             return false;
         }
@@ -206,7 +206,7 @@ internal class LanguageSelectionSettingConfig : SettingConfigBase
             ..possibleLanguageValues
             .Where(v => !string.IsNullOrWhiteSpace(v))
             .Select(LanguageCodeExtensions.ToLanguageCode)
-            .Where(l => l != LanguageCode.Undefined)
+            .Where(l => l != LanguageCode.Unknown)
         ];
 
         // Set language setting value to current value

@@ -10,7 +10,7 @@ using LensControlService.Devices.Settings;
 using LensControlService.DeviceLibraries;
 using LensControlService.DeviceLibraries.PolyBus.Dll;
 using LensControlService.DeviceLibraries.PolyBus.Dll.DataModel;
-using LensControlService.DeviceLibraries.PolyBus.Dll.Notifications;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
 using LensControlService.Events;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.BraroRa;
@@ -282,7 +282,7 @@ namespace LensControlService.Devices.Device
                     return;
                 }
 
-                if (State == DeviceState.DFU)
+                if (State == DeviceState.DfuMode)
                 {
                     return;
                 }
@@ -434,7 +434,7 @@ namespace LensControlService.Devices.Device
                 subscription.Publish(new MtrServiceRestartRequested());
             }
 
-            if (!((State == DeviceState.Online || State == DeviceState.DFU)
+            if (!((State == DeviceState.Online || State == DeviceState.DfuMode)
                   || (includeAllDevices && State == DeviceState.Stale)))
             {
                 return;
@@ -623,7 +623,7 @@ namespace LensControlService.Devices.Device
                 return;
             }
 
-            if (data.State == DeviceState.DFU)
+            if (data.State == DeviceState.DfuMode)
             {
                 // Create a state as something's better than nothing.
                 MultiComponentState = new MultiComponentState
@@ -662,7 +662,7 @@ namespace LensControlService.Devices.Device
 
             if (DeviceType == DeviceType.Unidentified)
             {
-                if (deviceConnection != DeviceConnection.Usb || await GetSettingValueAsStringAsync("Earbud Peer Connection Status", cancellationTokenSource.Token) == string.Empty)
+                if (deviceConnection != DeviceConnection.USB || await GetSettingValueAsStringAsync("Earbud Peer Connection Status", cancellationTokenSource.Token) == string.Empty)
                 {
                     return;
                 }
@@ -800,7 +800,7 @@ namespace LensControlService.Devices.Device
                     {
                         return mainMacValue;
                     }
-                    else if (deviceConnection == DeviceConnection.BluetoothClassic)
+                    else if (deviceConnection == DeviceConnection.Bluetooth)
                     {
                         // If the "Main MAC address" setting is empty then try to read the "Bluetooth MAC Address" property as this will also be passed from PolyBus
                         var btMac = await GetSettingOrNullAsync(DevicePropertyNames.BluetoothMacAddressName, cancellationTokenSource.Token);
@@ -946,7 +946,7 @@ namespace LensControlService.Devices.Device
 
         private string GetConnectionProtocol(DeviceNotificationData data)
         {
-            return data.Connection == DeviceConnection.BluetoothClassic ? "Bluetooth"
+            return data.Connection == DeviceConnection.Bluetooth ? "Bluetooth"
                     : data.Connection == DeviceConnection.IP ? "IP"
                     : (data.BusDeviceId.StartsWith(AuthPathIdentifier) ? "auth" : "USB");
         }
@@ -1081,7 +1081,7 @@ namespace LensControlService.Devices.Device
         {
             DfuExecutorState = DfuRunningState.Running;
 
-            if (State == DeviceState.DFU)
+            if (State == DeviceState.DfuMode)
             {
                 logger.LogDebug("[{DeviceId}] Device already in DFU mode, no PrepareForDfu needed", DeviceId);
                 return;
@@ -1091,7 +1091,7 @@ namespace LensControlService.Devices.Device
             {
                 logger.LogInformation("[{DeviceId}] DFU protocol is {DfuProtocol}, directly transitioning to DFU mode without native library call",
                     DeviceId, DfuProtocol);
-                State = DeviceState.DFU;
+                State = DeviceState.DfuMode;
                 return;
             }
 
@@ -1120,13 +1120,13 @@ namespace LensControlService.Devices.Device
 
         public void PrepareBeforeDfu()
         {
-            State = DeviceState.Preparing;
+            State = DeviceState.PreparingForDFU;
         }
 
         public void ReleaseFromDfu()
         {
             DfuExecutorState = DfuRunningState.NotRunning;
-            if (State != DeviceState.DFU)
+            if (State != DeviceState.DfuMode)
             {
                 return;
             }
@@ -1451,7 +1451,7 @@ namespace LensControlService.Devices.Device
             if (DfuRunningState != DfuRunningState.Running)
             {
                 RemoveConnection(data);
-                if (State == DeviceState.DFU)
+                if (State == DeviceState.DfuMode)
                 {
                     // If detach is being suppressed due to entering DFU mode then 
                     // suppress this notification and do not do any device check logic...
@@ -1516,7 +1516,7 @@ namespace LensControlService.Devices.Device
             }
             if (data.DfuProtocol == DeviceDfuProtocol.Genesys)
             {
-                DfuProtocol = DeviceDfuProtocol.None;
+                DfuProtocol = DeviceDfuProtocol.Unknown;
             }
         }
 
@@ -1524,7 +1524,7 @@ namespace LensControlService.Devices.Device
         {
             // Check if the state still needs updating, maybe another notification
             // fixed it (most likely PnP notification).
-            if (State == DeviceState.DFU)
+            if (State == DeviceState.DfuMode)
             {
                 State = DeviceState.Updating;
             }
@@ -1536,7 +1536,7 @@ namespace LensControlService.Devices.Device
             // fixed it (most likely PnP notification).
             if (State == DeviceState.Updating)
             {
-                State = DeviceState.DFU;
+                State = DeviceState.DfuMode;
             }
         }
 

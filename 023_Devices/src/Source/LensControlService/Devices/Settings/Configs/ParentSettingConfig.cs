@@ -231,7 +231,7 @@ namespace LensControlService.Devices.Settings
                 {
                     setting.Meta.Enabled = false;
                     setting.Meta.Statuses = setting.Meta.Statuses.Union(
-                    new[] { SettingStatus.AccessDeniedDependencyFromSetting });
+                    new[] { SettingStatus.DisabledByParent });
                     appliedSettingValue = true;
                 }
 
@@ -290,7 +290,7 @@ namespace LensControlService.Devices.Settings
                         {
                             own.Meta.Enabled = false;
                             own.Meta.Statuses = own.Meta.Statuses.Union(
-                            new[] { SettingStatus.AccessDeniedDependencyFromSetting });
+                            new[] { SettingStatus.DisabledByParent });
                             appliedEnablement = true;
                         }
 
@@ -345,7 +345,7 @@ namespace LensControlService.Devices.Settings
                 childSetting.Meta.Enabled = enablementPredicate.Invoke(parentValue) && (parentSetting?.Meta.Enabled ?? true);
                 if (!childSetting.Meta.Enabled)
                 {
-                    childSetting.Meta.Statuses = childSetting.Meta.Statuses.Union(new[] { SettingStatus.AccessDeniedDependencyFromSetting });
+                    childSetting.Meta.Statuses = childSetting.Meta.Statuses.Union(new[] { SettingStatus.DisabledByParent });
                 }
             }
         }

@@ -38,7 +38,7 @@ class DeleteDeviceCertificateSettingConfig(string settingName, IDeviceOperations
 		string deviceCertTypeToDelete = certType switch
 		{
 			CertType.ProvisionClient => DeleteProvisionClientSetting,
-			CertType.ProvisionServerCA => DeleteProvisionServerCASetting,
+			CertType.ProvisionServerCa => DeleteProvisionServerCASetting,
 			CertType.WifiCaCert => DeleteWifiCaCertSetting,
 			CertType.WifiClientCert => DeleteWifiClientCertSetting,
 			_ => throw new ArgumentException("Unknown type of certificate")

@@ -1,0 +1,3 @@
+namespace LensControlService.Events;
+
+public record MachineHasResumedFromSleep : IEvent;
