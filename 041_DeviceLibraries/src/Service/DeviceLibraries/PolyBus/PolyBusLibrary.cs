@@ -53,7 +53,7 @@ public sealed class PolyBusLibrary : IDeviceLibrary,
     private static readonly string[] unsupportedSettingErrorMessages =
         ["Device cannot support this interface", "[NOT_SUPPORTED]"];
 
-    private readonly IReadOnlyList<DeviceType> deviceTypesRequiringSettingChangeVerification = [DeviceType.Headset, DeviceType.BaseStation];
+    private readonly IReadOnlyList<DeviceType> deviceTypesRequiringSettingChangeVerification = [DeviceType.Headset, DeviceType.Base];
     private readonly string[] polyBusLibrariesToExclude;
     private readonly DeviceTimingStatistics deviceTimingStats;
     private readonly bool isRoom;
