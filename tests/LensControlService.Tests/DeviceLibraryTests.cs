@@ -97,6 +97,18 @@ public sealed class DeviceLibraryTests : IDisposable
         Assert.Equal("attached Simulated USB Camera", Next(attachedAndDetached));
     }
 
+    [Fact]
+    public async Task TheLibraryLogsAtTheLevelAndToThePathItIsGiven()
+    {
+        var log = Path.Combine(Path.GetDirectoryName(stateFile)!, "PolyBus.log");
+
+        Library.SetLoggingConfiguration(log, 3);
+        await Operations.GetSettingAsync(BusDeviceId(DeviceType.Camera), "Pan", cancellation.Token);
+
+        Assert.Equal((3, log), (Library.GetLoggingConfiguration().LogLevel, Library.GetLoggingConfiguration().Path));
+        Assert.Contains("\"Pan\"", File.ReadAllText(log));
+    }
+
     public void Dispose()
     {
         cancellation.Cancel();

@@ -27,6 +27,11 @@ public sealed class ServiceProcess : IDisposable
             RedirectStandardError = true,
         };
         start.Environment["LCS_TEST_PROGRAMDATA_PATH"] = ProgramDataPath;
+        start.Environment["POLYBUS_STATE_FILE"] = Path.Combine(ProgramDataPath, "PolyBus.state.json");
+        if (!File.Exists(start.Environment["POLYBUS_STATE_FILE"]))
+        {
+            File.Copy(Path.Combine(RepositoryRoot, "stubs/PolyBus/PolyBus.state.json"), start.Environment["POLYBUS_STATE_FILE"]!);
+        }
         start.Environment["PATH"] = Path.Combine(RepositoryRoot, "stubs/MacOS/tools") + ":" + start.Environment["PATH"];
         start.Environment["LD_PRELOAD"] = string.Join(' ', Path.Combine(RepositoryRoot, "stubs/MacOS/bin/libCoreFoundation.so"), Path.Combine(RepositoryRoot, "stubs/MacOS/bin/libIOKit.so"));
         process = Process.Start(start)!;
