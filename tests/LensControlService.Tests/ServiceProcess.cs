@@ -15,10 +15,14 @@ public sealed class ServiceProcess : IDisposable
 {
     private readonly Process process;
     private readonly StringBuilder output = new();
+    private readonly bool ownsProgramData;
 
-    public ServiceProcess()
+    /// <param name="programDataPath">The program data folder of an earlier run, to start again with its data.</param>
+    /// <param name="settings">Settings given to the service as environment variables, e.g. "Proxy__ProxyServer".</param>
+    public ServiceProcess(string? programDataPath = null, Dictionary<string, string>? settings = null)
     {
-        ProgramDataPath = Directory.CreateTempSubdirectory("lcs-test-").FullName;
+        ownsProgramData = programDataPath == null;
+        ProgramDataPath = programDataPath ?? Directory.CreateTempSubdirectory("lcs-test-").FullName;
         var start = new ProcessStartInfo(Path.Combine(ServiceFolder, "LensControlService"), ["--environment", "Development"])
         {
             WorkingDirectory = ServiceFolder,
@@ -33,6 +37,10 @@ public sealed class ServiceProcess : IDisposable
             File.Copy(Path.Combine(RepositoryRoot, "stubs/PolyBus/PolyBus.state.json"), start.Environment["POLYBUS_STATE_FILE"]!);
         }
         start.Environment["PATH"] = Path.Combine(RepositoryRoot, "stubs/MacOS/tools") + ":" + start.Environment["PATH"];
+        foreach (var setting in settings ?? [])
+        {
+            start.Environment[setting.Key] = setting.Value;
+        }
         start.Environment["LD_PRELOAD"] = string.Join(' ', Path.Combine(RepositoryRoot, "stubs/MacOS/bin/libCoreFoundation.so"), Path.Combine(RepositoryRoot, "stubs/MacOS/bin/libIOKit.so"));
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, line) => { lock (output) { output.AppendLine(line.Data); } };
@@ -63,6 +71,9 @@ public sealed class ServiceProcess : IDisposable
     public int Port { get; }
 
     public string Output { get { lock (output) { return output.ToString(); } } }
+
+    /// <summary>Sends a signal to the service, e.g. USR1 or USR2 for the macOS power messages of the IOKit stand-in.</summary>
+    public void Signal(string name) => Process.Start("kill", ["-" + name, process.Id.ToString()])!.WaitForExit();
 
     public int Shutdown()
     {
@@ -116,7 +127,10 @@ public sealed class ServiceProcess : IDisposable
             process.WaitForExit();
         }
         process.Dispose();
-        Directory.Delete(ProgramDataPath, true);
+        if (ownsProgramData)
+        {
+            Directory.Delete(ProgramDataPath, true);
+        }
     }
 }
 

@@ -28,7 +28,7 @@ namespace LensControlService.Devices
             IDeviceOperations deviceOperations,
             IDeviceBlockingState deviceBlockingState,
             IBus eventBus)
-            : base(logger, eventBus: eventBus)
+            : base(logger, nameof(DeviceBlockingStateBackgroundService), eventBus: eventBus)
         {
             this.deviceOperations = deviceOperations;
             this.deviceBlockingState = deviceBlockingState;

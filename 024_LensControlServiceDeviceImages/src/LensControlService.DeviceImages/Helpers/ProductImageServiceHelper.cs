@@ -45,7 +45,7 @@ public static class ProductImageServiceHelper
             return matchedProductImages;
         }
 
-        var mappedColors = param.ColorCode.Value.GetMappedColors();
+        var mappedColors = ColorExtensions.GetMappedColors(param.ColorCode.Value);
         foreach (var color in mappedColors)
         {
             var filteredImages = matchedProductImages

@@ -137,5 +137,7 @@ public enum DeviceType
   DisplayManagerDtc,
   DrataviaRealPresenceTrio,
   Wifi,
-  dwca
+  dwca,
+  NoDeviceFound,
+  LegacyHeadset
 }

@@ -49,7 +49,7 @@ internal class AncTransparencySettingsConfigBase : SettingConfigBase
                     Name = string.Join(' ', [setting.Name, "Advanced"]),
                 };
 
-                advancedSetting.Meta = setting.Meta with { Enabled = setting.ValueEnum != "Off" && ancTransparencyStateSettingValue == settingValueWhenShouldBeEnabled, Visible = visible };
+                advancedSetting = advancedSetting with { Meta = setting.Meta with { Enabled = setting.ValueEnum != "Off" && ancTransparencyStateSettingValue == settingValueWhenShouldBeEnabled, Visible = visible } };
 
                 return advancedSetting;
             }

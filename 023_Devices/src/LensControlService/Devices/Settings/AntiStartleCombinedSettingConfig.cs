@@ -54,13 +54,13 @@ internal class AntiStartleCombinedSettingConfig : AntiStartleSettingsConfigBase
             var dataStandardSetting = data with
             {
                 SettingName = "Anti Startle",
-                SettingValue = realSettingsValues.antiStartleSettingValue
+                SettingValue = realSettingsValues.Standard
             };
 
             var dataEnhancedSetting = data with
             {
                 SettingName = "Anti-Startle",
-                SettingValue = realSettingsValues.asaSettingValue
+                SettingValue = realSettingsValues.Enhanced
             };
 
             await deviceOperations.SetSettingAsync(dataStandardSetting, cancellationToken);

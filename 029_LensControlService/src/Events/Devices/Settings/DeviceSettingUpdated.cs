@@ -7,5 +7,5 @@ public record DeviceSettingUpdated : IEvent
     public string SettingName { get; init; } = string.Empty;
     public bool Status { get; init; }
     public string ErrorDesc { get; init; } = string.Empty;
-    public bool LockSetting { get; init; }
+    public bool? LockSetting { get; init; }
 }

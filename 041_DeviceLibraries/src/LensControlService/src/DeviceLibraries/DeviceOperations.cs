@@ -11,7 +11,7 @@ namespace LensControlService.DeviceLibraries
 	public interface IDeviceOperations
 	{
 		Task<string> GetPropertyAsync(string path, DeviceProperty property, CancellationToken cancellationToken);
-		Task<Setting> GetSettingAsync(string deviceId, string settingName, CancellationToken cancellationToken);
+		Task<Setting> GetSettingAsync(string deviceId, string settingName, CancellationToken cancellationToken = default);
 		Task<string> CheckFirmwareUpdateAsync(string deviceId, CancellationToken cancellationToken);
 		Task<bool> SendFirmwareUpdateRequestAsync(string deviceId, CancellationToken cancellationToken);
 		Task<List<Setting>> GetSettingsAsync(string deviceId, bool includeCurrentSettingValues, CancellationToken cancellationToken);

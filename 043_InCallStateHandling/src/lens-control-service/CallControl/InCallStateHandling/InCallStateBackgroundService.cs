@@ -154,7 +154,7 @@ public sealed class InCallStateBackgroundService : EventHandlingBackgroundServic
 
     private void UpdateInCallStatus(bool isInCall)
     {
-        if (lastEventPublished.IsInCall == isInCall) return;
+        if (lastEventPublished?.IsInCall == isInCall) return;
 
         lastEventPublished = new InCallUpdated
         {

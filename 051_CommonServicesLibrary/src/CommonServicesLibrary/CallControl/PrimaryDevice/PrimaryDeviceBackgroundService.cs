@@ -21,6 +21,7 @@ public sealed class PrimaryDeviceBackgroundService(
     protected override async Task InitializeAsync(CancellationToken gracefulShutdownToken)
     {
         repository.PrimaryDeviceSet += OnPrimaryDeviceSet;
+        repository.SetPrimaryDevice += OnSetPrimaryDevice;
         repository.GetPrimaryDevice += OnGetPrimaryDevice;
         subscription.RegisterBlocking<DeviceAttached>(HandleDeviceAttached);
         subscription.RegisterBlocking<DeviceDetached>(HandleDeviceDetached);
@@ -33,6 +34,7 @@ public sealed class PrimaryDeviceBackgroundService(
     protected override void Shutdown(CancellationToken ungracefulShutdownToken)
     {
         repository.PrimaryDeviceSet -= OnPrimaryDeviceSet;
+        repository.SetPrimaryDevice -= OnSetPrimaryDevice;
         repository.GetPrimaryDevice -= OnGetPrimaryDevice;
     }
 
@@ -64,6 +66,14 @@ public sealed class PrimaryDeviceBackgroundService(
     private void OnPrimaryDeviceSet(CallControlPrimaryDevice primaryDevice)
     {
         subscription.Publish(new NewPrimaryDeviceSet
+        {
+            Data = primaryDevice
+        });
+    }
+
+    private void OnSetPrimaryDevice(CallControlPrimaryDevice primaryDevice)
+    {
+        subscription.Publish(new SetPrimaryDevice
         {
             Data = primaryDevice
         });

@@ -20,5 +20,6 @@ public enum CallStateName
   MakeCall = 15,
   ZoomEndCallNotification = 16,
   MEET_NOW_INITIATED,
-  MEET_NOW_INITIATED_BY_SLOT_FULL
+  MEET_NOW_INITIATED_BY_SLOT_FULL,
+  CONNECTED
 }

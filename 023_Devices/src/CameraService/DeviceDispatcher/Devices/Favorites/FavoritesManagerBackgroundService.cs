@@ -71,7 +71,7 @@ public sealed class FavoritesManagerBackgroundService : EventHandlingBackgroundS
 
             if (entry != null && !string.IsNullOrEmpty(entry.Value) && entry.Value != "None")
             {
-                await this.favoritesProcessor.UpdateFavoriteAsync(deviceAttached.Properties.DeviceId, entry.Value, this.gracefulShutdownToken, this.cameraDeviceIdToBusId, autoMode: true);
+                await this.favoritesProcessor.UpdateFavoriteAsync(deviceAttached.Properties.DeviceId, entry.Value, this.gracefulShutdownToken, this.cameraDeviceIdToBusId, forceApply: true);
             }
         }
     }
@@ -92,7 +92,7 @@ public sealed class FavoritesManagerBackgroundService : EventHandlingBackgroundS
         {
             "Edit" => await this.favoritesProcessor.EditFavoriteProfileAsync(deviceId, action.Value, this.gracefulShutdownToken),
             "Create" => await this.favoritesProcessor.CreateFavoriteProfileAsync(deviceId, action.Value, this.gracefulShutdownToken),
-            "Update" => await this.favoritesProcessor.UpdateFavoriteAsync(deviceId, action.Value, this.gracefulShutdownToken, this.cameraDeviceIdToBusId, autoMode: false),
+            "Update" => await this.favoritesProcessor.UpdateFavoriteAsync(deviceId, action.Value, this.gracefulShutdownToken, this.cameraDeviceIdToBusId, forceApply: false),
             "Reset" => await this.favoritesProcessor.ResetFavoriteAsync(deviceId, this.gracefulShutdownToken, this.cameraDeviceIdToBusId),
             "Remove" => await this.favoritesProcessor.RemoveFavoriteProfileAsync(deviceId, this.gracefulShutdownToken),
             _ => null

@@ -6,12 +6,25 @@ using LensControlService.DeviceLibraries.PolyBus;
 using LensControlService.DeviceLibraries.PolyBus.Settings;
 using LensControlService.DeviceLibraries.ValnenexBus;
 using LensControlService.DeviceLibraries.ValnenexBus.Settings;
+using LensControlService.CloudConnectivity.GraphQl;
+using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
+using LensControlService.DeviceLanguages;
+using LensControlService.DeviceLanguages.Helpers;
+using LensControlService.Devices;
+using LensControlService.Devices.Configuration;
+using LensControlService.Devices.Device;
+using LensControlService.Devices.Device.Certificates;
+using LensControlService.Devices.Favorites;
+using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
+using LensControlService.Interfaces.Database;
 using LensControlService.Interfaces.Version;
 using LensControlService.LensServiceApi.SocketServer;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
+using LensControlService.Utilities.LogFiles;
+using LensControlService.Utilities.Networking;
 using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -59,6 +72,41 @@ internal static class ServiceHostBuilderExtensions
             .AddSingleton<IDeviceEvents>(provider => provider.GetRequiredService<PolyBusLibrary>())
             .AddSingleton<IDeviceSettingsMetadataProvider>(provider => provider.GetRequiredService<PolyBusLibrary>());
 
+        // Devices (023, 015, 024, 025, 031, 043): the device repository and its hosted services, the blocking state, favorites,
+        // device languages, cloud device settings, the in-call state and, in the Lens Room flavor, the room settings monitor;
+        // the product catalog they read comes from the local GraphQL stand-in of 005.
+        services
+            .Configure<LensOptions>(configuration.GetSection("Lens"))
+            .Configure<LensDeviceIdOptions>(configuration.GetSection(LensDeviceIdOptions.OptionsSection))
+            .Configure<DeviceSettingsOptions>(configuration.GetSection(DeviceSettingsOptions.OptionsSection))
+            .AddSingleton<ILogFileCompressor, LogFileCompressor>()
+            .AddSingleton<ICertificatesUtilities, CertificatesUtilities>()
+            .AddSingleton<IWlanApi, WlanApi>()
+            .AddSingleton<IWifiScanner, WifiScanner>()
+            .AddSingleton<IHardwareProductDataProvider, HardwareProductDataProvider>()
+            .AddSingleton<IDevicesDatabase, DevicesDatabase>()
+            .AddSingleton<IDevicesRepository, DevicesRepository>()
+            .AddSingleton<IDeviceBlockingState, DeviceBlockingState>()
+            .AddSingleton<IFavoritesProcessor, FavoritesProcessor>()
+            .AddSingleton<ILanguagesProvider, LanguagesProvider>()
+            .AddHostedService<DevicesBackgroundService>()
+            .AddHostedService<DeviceBlockingStateBackgroundService>()
+            .AddHostedService<DeviceSettingsSlewingService>()
+            .AddHostedService<SettingsStatusesBackgroundService>()
+            .AddHostedService<FavoritesManagerBackgroundService>()
+            .AddHostedService<DeviceLanguagesBackgroundService>()
+            .UseCloudDeviceSettings()
+            .UseInCallStateEvents()
+            .UseDeviceSettingsMonitor(configuration);
+        if (configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
+        {
+            services
+                .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
+                .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>();
+        }
+
+        // 024's DeviceImageDownloaderBackgroundService is registered once IWebFileDownloader has an implementation (issue 4).
+
         if (OperatingSystem.IsWindows())
         {
             services
@@ -72,7 +120,11 @@ internal static class ServiceHostBuilderExtensions
                 .UseMacSystemDatabase()
                 .AddSingleton<IMacOSCoreFoundationInterop, MacOSCoreFoundationInterop>()
                 .AddSingleton<ILensControlServiceVersion, MacLensControlServiceVersion>()
-                .AddSingleton<IClientContextProvider, MacClientContextProvider>();
+                // no Room context on macOS but the one the Lens Room flavor sets (the room settings monitor follows it)
+                .AddSingleton<IClientContextProvider>(provider => new MacClientContextProvider(provider.GetRequiredService<ISystemDatabase>())
+                {
+                    IsRoom = configuration["Service:ConfigurationFlavor"] == ConfigurationFlavor.LensRoom
+                });
         }
     }
 }

@@ -464,7 +464,7 @@ namespace LensControlService.Devices.Device
             await SetColorCodeAsync();
 
             // Set primary and peer earbud sides.
-            if (DeviceType == DeviceType.Earbud)
+            if (DeviceType == DeviceType.Earbuds)
             {
                 await SetPrimaryAndPeerEarbudSideAsync();
             }
@@ -490,7 +490,7 @@ namespace LensControlService.Devices.Device
 
         private async Task SetColorCodeAsync()
         {
-            if (DeviceType != DeviceType.Unidentified && DeviceType != DeviceType.Headset && DeviceType != DeviceType.Earbud)
+            if (DeviceType != DeviceType.Unknown && DeviceType != DeviceType.Headset && DeviceType != DeviceType.Earbuds)
             {
                 return;
             }
@@ -595,7 +595,7 @@ namespace LensControlService.Devices.Device
 
         private async Task GetMulticomponentStateAsync(DeviceNotificationData data)
         {
-            if (data.DeviceType != DeviceType.Earbud)
+            if (data.DeviceType != DeviceType.Earbuds)
             {
                 return;
             }
@@ -655,12 +655,12 @@ namespace LensControlService.Devices.Device
 
         private async Task GetPeerDeviceDataAsync(DeviceConnection deviceConnection)
         {
-            if (DeviceType != DeviceType.Earbud && DeviceType != DeviceType.Unidentified)
+            if (DeviceType != DeviceType.Earbuds && DeviceType != DeviceType.Unknown)
             {
                 return;
             }
 
-            if (DeviceType == DeviceType.Unidentified)
+            if (DeviceType == DeviceType.Unknown)
             {
                 if (deviceConnection != DeviceConnection.USB || await GetSettingValueAsStringAsync("Earbud Peer Connection Status", cancellationTokenSource.Token) == string.Empty)
                 {
@@ -754,7 +754,7 @@ namespace LensControlService.Devices.Device
             }
 
             var taaPostfix = taaCompliant ?? false ? "-taa" : string.Empty;
-            var unencryptedPostfix = deviceEncryption == DeviceEncryption.None ? "-unencrypted" : string.Empty;
+            var unencryptedPostfix = deviceEncryption == DeviceEncryption.Unencrypted ? "-unencrypted" : string.Empty;
 
             if (SystemName.Equals("HP Thunderbolt 4 Ultra 280W G6 Dock") &&
                 Pid == 951)

@@ -4,7 +4,7 @@ using LensControlService.BraroRa;
 
 namespace LensControlService.Devices.Settings;
 
-class CameraTrackingModeSettingConfig : SettingConfigBase
+partial class CameraTrackingModeSettingConfig : SettingConfigBase
 {
     private readonly IDeviceOperations deviceOperations;
     private string state;
