@@ -68,9 +68,10 @@ public sealed class DeviceLibraryTests : IDisposable
     }
 
     [Fact]
-    public async Task AValueTheDeviceRefusesFailsTheSetAndLeavesTheSetting()
+    public async Task AValueTheDeviceRefusesFailsTheSetAndASettingItLacksIsNotSupported()
     {
         var camera = BusDeviceId(DeviceType.Camera);
+        await Assert.ThrowsAsync<SettingNotSupportedException>(() => Operations.GetSettingAsync(camera, "Language Selection", cancellation.Token));
 
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => Operations.SetSettingAsync(
             new DeviceSettingRequestData { DeviceType = DeviceType.Camera, Path = camera, SettingName = "Zoom", SettingValue = 900 }, cancellation.Token));

@@ -14,4 +14,14 @@ public class SettingNotSupportedException : InvalidOperationException
   /// The name of the setting that is not supported.
   /// </summary>
   public string SettingName { get; }
+
+  /// <summary>
+  /// Initializes a new instance of the <see cref="SettingNotSupportedException"/> class.
+  /// </summary>
+  public SettingNotSupportedException(string deviceId, string settingName, Exception? innerException = null)
+    : base($"Setting {settingName} is not supported by device {deviceId}", innerException)
+  {
+    DeviceId = deviceId;
+    SettingName = settingName;
+  }
 }

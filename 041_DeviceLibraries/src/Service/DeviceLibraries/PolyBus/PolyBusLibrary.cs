@@ -235,9 +235,16 @@ public sealed class PolyBusLibrary : IDeviceLibrary,
         using var logger = new PerformanceLogger(this.logger, "GetSetting for {DeviceId} and {SettingName}", LogLevel.Trace, deviceId, settingName);
 
         var request = polyBusRequestBuilder.BuildBusGetSettingRequest(deviceId, settingName);
-        var response = await this.SendBusRequestAndGetResponseAsync<BusGetSettingRequest, BusGetSettingResponse>(request, cancellationToken);
-        ValidateReceivedSettingValue(response.Reply);
-        return response.Reply;
+        try
+        {
+            var response = await this.SendBusRequestAndGetResponseAsync<BusGetSettingRequest, BusGetSettingResponse>(request, cancellationToken);
+            ValidateReceivedSettingValue(response.Reply);
+            return response.Reply;
+        }
+        catch (InvalidOperationException ex) when (unsupportedSettingErrorMessages.Any(ex.Message.Contains))
+        {
+            throw new SettingNotSupportedException(deviceId, settingName, ex);
+        }
     }
 
     public async Task<string> CheckFirmwareUpdateAsync(string deviceId, CancellationToken cancellationToken)
