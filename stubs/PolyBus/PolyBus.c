@@ -13,8 +13,12 @@
  *                                    "value" | "value_compound": [ { "name", "type", "value" } ] } ] } ] }
  * LIST, GET, SET and POST requests are answered from that state; SET writes the new value back to the file and
  * raises DEVICE_SETTING_CHANGED; POST restart (and reset, which first restores the default values) detaches the
- * device and attaches it again a second later; a device added to or removed from the file raises DEVICE_ATTACHED
- * or DEVICE_DETACHED, changed bus data DEVICE_UPDATED, and a changed setting value DEVICE_SETTING_CHANGED.
+ * device and attaches it again a second later; prepareForDfu and releaseFromDfu set the device's state (DEVICE_UPDATED);
+ * the call-control GetPrimaryDevice and SetPrimaryDevice answer with a CALL_CONTROL_EVENT of the primary device. A
+ * device added to or removed from the file raises DEVICE_ATTACHED or DEVICE_DETACHED, changed bus data DEVICE_UPDATED,
+ * and a changed setting value DEVICE_SETTING_CHANGED. At a logging level above 0 with a log output path set, the
+ * requests, responses and notifications are written to that file. Firmware updates and device system events are not
+ * simulated.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -31,7 +35,7 @@
 #include <unistd.h>
 
 /* PolyBusDllResult */
-enum { Success = 0, Failure = 1, BufferTooSmall = 2, IllegalArgument = 3, JsonSyntaxError = 38 };
+enum { Success = 0, Failure = 1, BufferTooSmall = 2, JsonSyntaxError = 38 };
 
 typedef void (*notification_callback)(const char *message);
 
@@ -315,9 +319,10 @@ static void apply_state(json_object *fresh)
 static void load_state(void)
 {
 	json_object *fresh = json_object_from_file(state_path);
-	if (!fresh)
+	if (!json_object_is_type(fresh, json_type_object))
 	{
-		log_line("state file %s not read: %s", state_path, json_util_get_last_err());
+		log_line("state file %s not read: %s", state_path, fresh ? "not a JSON object" : json_util_get_last_err());
+		json_object_put(fresh);
 		return;
 	}
 	remember_file();
@@ -480,6 +485,8 @@ static void restart(json_object *device)
 
 static void set_device_state(json_object *device, const char *device_state)
 {
+	if (!json_object_is_type(get(device, "data"), json_type_object))
+		json_object_object_add(device, "data", json_object_new_object());
 	json_object_object_add(get(device, "data"), "device_state", json_object_new_string(device_state));
 	save_state();
 	queue_device_event(device, "DEVICE_UPDATED");
@@ -537,18 +544,22 @@ static const char *handle(json_object *request, json_object **reply)
 
 	json_object *device = find_device(state, get_string(request, "device_id"));
 	struct device *known = device ? runtime(get_string(device, "device_id"), 1) : NULL;
-	if (!device || !known->attached || is_excluded(device))
+	if (!known || !known->attached || is_excluded(device))
 		return "device not connected";
 
 	if (!strcmp(method, "LIST") && !strcmp(resource, "/device/generic"))
 	{
 		json_object *list = json_object_new_array();
-		json_object_object_foreach(get(device, "generic"), name, value)
+		json_object *generic = get(device, "generic");
+		if (json_object_is_type(generic, json_type_object))
 		{
-			json_object *item = json_object_new_object();
-			json_object_object_add(item, "name", json_object_new_string(name));
-			json_object_object_add(item, "value", json_object_get(value));
-			json_object_array_add(list, item);
+			json_object_object_foreach(generic, name, value)
+			{
+				json_object *item = json_object_new_object();
+				json_object_object_add(item, "name", json_object_new_string(name));
+				json_object_object_add(item, "value", json_object_get(value));
+				json_object_array_add(list, item);
+			}
 		}
 		*reply = json_object_new_object();
 		json_object_object_add(*reply, "list", list);
