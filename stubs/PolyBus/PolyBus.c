@@ -48,7 +48,7 @@ typedef void (*notification_callback)(const char *message);
 /* what the bus knows of a device beside the state file: its handle and whether it is attached */
 struct device { char id[256]; int handle; int attached; double reattach_at; };
 
-static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER, delivery = PTHREAD_MUTEX_INITIALIZER;
 static json_object *state;
 static char state_path[4096];
 static struct timespec state_mtime;
@@ -180,6 +180,8 @@ static void queue(json_object *notification)
 
 static void notify(void)
 {
+	/* one delivery at a time, so that the callbacks see the notifications in the order they were queued */
+	pthread_mutex_lock(&delivery);
 	pthread_mutex_lock(&lock);
 	int count = pending_count;
 	char *messages[MAX_PENDING];
@@ -196,6 +198,7 @@ static void notify(void)
 				targets[j](messages[i]);
 		free(messages[i]);
 	}
+	pthread_mutex_unlock(&delivery);
 }
 
 static void queue_device_event(json_object *device, const char *event)
