@@ -35,6 +35,14 @@ public class SocketApiTests
         Assert.Equal("Zoom", softphonesLists.Next(service, softphonesLists.Count - 1).Softphones[0].DisplayName);
         Assert.True(client.IsConnected);
         Assert.Contains("UnknownTestMessage", service.Output);
+
+        // the device list answers once the device library (its stand-in) has enumerated the simulated devices
+        var deviceLists = new Received<DeviceList>(client);
+        service.WaitUntil(() =>
+        {
+            client.Send(new GetDeviceList());
+            return deviceLists.Count > 0 && deviceLists.Next(service, deviceLists.Count - 1).Devices.Count == 2;
+        });
     }
 
     [Fact]
