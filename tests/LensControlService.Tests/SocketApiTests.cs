@@ -55,7 +55,14 @@ public class SocketApiTests
         var register = new RegisterClient { Name = "Encrypted client", UseEncryption = true, PublicKey = Convert.ToBase64String(clientKey.ExportRSAPublicKey()) };
         Write(stream, JsonSerializer.Serialize(register, DefaultJsonOptions.Serialize));
 
-        var clientRegistered = JsonSerializer.Deserialize<ClientRegistered>(ReadMessage(stream), DefaultJsonOptions.Deserialize)!;
+        // device pushes the client subscribed to may come before the (plain) registration reply
+        string registered;
+        do
+        {
+            registered = ReadMessage(stream);
+        }
+        while (!registered.Contains("\"ClientRegistered\""));
+        var clientRegistered = JsonSerializer.Deserialize<ClientRegistered>(registered, DefaultJsonOptions.Deserialize)!;
         Assert.True(clientRegistered.UseEncryption);
         Assert.False(string.IsNullOrEmpty(clientRegistered.PublicKey));
 

@@ -8,6 +8,7 @@ using LensControlService.DeviceLibraries.ValnenexBus;
 using LensControlService.DeviceLibraries.ValnenexBus.Settings;
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
+using LensControlService.DeviceImages.Data;
 using LensControlService.DeviceLanguages;
 using LensControlService.DeviceLanguages.Helpers;
 using LensControlService.Devices;
@@ -105,7 +106,11 @@ internal static class ServiceHostBuilderExtensions
                 .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>();
         }
 
-        // 024's DeviceImageDownloaderBackgroundService is registered once IWebFileDownloader has an implementation (issue 4).
+        // Device images (024): its hosted service, .AddHostedService<DeviceImageDownloaderBackgroundService>(), joins once
+        // IWebFileDownloader has an implementation (WebFileDownloaderFactory / LocalProductCatalogFileDownloader, issue 4).
+        services
+            .Configure<ImageDownloaderOptions>(configuration.GetSection("ImageDownloader"))
+            .AddSingleton<IDeviceProductImageDataIO, DeviceProductImageDataIO>();
 
         if (OperatingSystem.IsWindows())
         {
