@@ -35,6 +35,14 @@ public class SocketApiTests
         Assert.Equal("Zoom", softphonesLists.Next(service, softphonesLists.Count - 1).Softphones[0].DisplayName);
         Assert.True(client.IsConnected);
         Assert.Contains("UnknownTestMessage", service.Output);
+
+        // the device list answers once the device library (its stand-in) has enumerated the simulated devices
+        var deviceLists = new Received<DeviceList>(client);
+        service.WaitUntil(() =>
+        {
+            client.Send(new GetDeviceList());
+            return deviceLists.Count > 0 && deviceLists.Next(service, deviceLists.Count - 1).Devices.Count == 2;
+        });
     }
 
     [Fact]
@@ -47,7 +55,14 @@ public class SocketApiTests
         var register = new RegisterClient { Name = "Encrypted client", UseEncryption = true, PublicKey = Convert.ToBase64String(clientKey.ExportRSAPublicKey()) };
         Write(stream, JsonSerializer.Serialize(register, DefaultJsonOptions.Serialize));
 
-        var clientRegistered = JsonSerializer.Deserialize<ClientRegistered>(ReadMessage(stream), DefaultJsonOptions.Deserialize)!;
+        // device pushes the client subscribed to may come before the (plain) registration reply
+        string registered;
+        do
+        {
+            registered = ReadMessage(stream);
+        }
+        while (!registered.Contains("\"ClientRegistered\""));
+        var clientRegistered = JsonSerializer.Deserialize<ClientRegistered>(registered, DefaultJsonOptions.Deserialize)!;
         Assert.True(clientRegistered.UseEncryption);
         Assert.False(string.IsNullOrEmpty(clientRegistered.PublicKey));
 

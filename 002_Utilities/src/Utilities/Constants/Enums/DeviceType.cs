@@ -128,5 +128,16 @@ public enum DeviceType
   /// <summary>
   /// The device is a Display.
   /// </summary>
-  Display
+  Display,
+  HuddleCamera,
+  HuddleSpace,
+  PolyCamera,
+  IPCamera,
+  DeskPhoneDtc,
+  DisplayManagerDtc,
+  DrataviaRealPresenceTrio,
+  Wifi,
+  dwca,
+  NoDeviceFound,
+  LegacyHeadset
 }

@@ -9,9 +9,12 @@ using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.DeviceStructures;
 using LensControlService.DeviceLibraries.PolyBus.Dll;
 using LensControlService.DeviceLibraries.PolyBus.Dll.DataModel;
-using LensControlService.DeviceLibraries.PolyBus.Dll.Notifications;
-using LensControlService.DeviceLibraries.PolyBus.Statistics;
-using LensControlService.DeviceLibraries.PolyBus.Settings;
+using LensControlService.DeviceLibraries.ValnenexBus;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
+using LensControlService.DeviceLibraries.ValnenexBus.Statistics;
+using LensControlService.DeviceLibraries.ValnenexBus.Settings;
+using PolyBusDllResult = LensControlService.DeviceLibraries.ValnenexBus.Dll.ValnenexBusDllResult;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
 
@@ -50,7 +53,7 @@ public sealed class PolyBusLibrary : IDeviceLibrary,
     private static readonly string[] unsupportedSettingErrorMessages =
         ["Device cannot support this interface", "[NOT_SUPPORTED]"];
 
-    private readonly IReadOnlyList<DeviceType> deviceTypesRequiringSettingChangeVerification = [DeviceType.Headset, DeviceType.BaseStation];
+    private readonly IReadOnlyList<DeviceType> deviceTypesRequiringSettingChangeVerification = [DeviceType.Headset, DeviceType.Base];
     private readonly string[] polyBusLibrariesToExclude;
     private readonly DeviceTimingStatistics deviceTimingStats;
     private readonly bool isRoom;
@@ -58,7 +61,7 @@ public sealed class PolyBusLibrary : IDeviceLibrary,
 
     public PolyBusLibrary(
         ILogger<PolyBusLibrary> logger,
-        IOptions<PolyBusOptions> busOptions,
+        IOptions<ValnenexBusOptions> busOptions,
         IClientContextProvider clientContextProvider,
         ILibraryNotificationDebouncerFactory notificationDebouncerFactory,
         ISettingsMetadataCache settingsMetadataCache,
@@ -232,9 +235,16 @@ public sealed class PolyBusLibrary : IDeviceLibrary,
         using var logger = new PerformanceLogger(this.logger, "GetSetting for {DeviceId} and {SettingName}", LogLevel.Trace, deviceId, settingName);
 
         var request = polyBusRequestBuilder.BuildBusGetSettingRequest(deviceId, settingName);
-        var response = await this.SendBusRequestAndGetResponseAsync<BusGetSettingRequest, BusGetSettingResponse>(request, cancellationToken);
-        ValidateReceivedSettingValue(response.Reply);
-        return response.Reply;
+        try
+        {
+            var response = await this.SendBusRequestAndGetResponseAsync<BusGetSettingRequest, BusGetSettingResponse>(request, cancellationToken);
+            ValidateReceivedSettingValue(response.Reply);
+            return response.Reply;
+        }
+        catch (InvalidOperationException ex) when (unsupportedSettingErrorMessages.Any(ex.Message.Contains))
+        {
+            throw new SettingNotSupportedException(deviceId, settingName, ex);
+        }
     }
 
     public async Task<string> CheckFirmwareUpdateAsync(string deviceId, CancellationToken cancellationToken)

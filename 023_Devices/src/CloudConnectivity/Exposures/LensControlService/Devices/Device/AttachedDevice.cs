@@ -10,7 +10,7 @@ using LensControlService.Devices.Settings;
 using LensControlService.DeviceLibraries;
 using LensControlService.DeviceLibraries.PolyBus.Dll;
 using LensControlService.DeviceLibraries.PolyBus.Dll.DataModel;
-using LensControlService.DeviceLibraries.PolyBus.Dll.Notifications;
+using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
 using LensControlService.Events;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.BraroRa;
@@ -282,7 +282,7 @@ namespace LensControlService.Devices.Device
                     return;
                 }
 
-                if (State == DeviceState.DFU)
+                if (State == DeviceState.DfuMode)
                 {
                     return;
                 }
@@ -434,7 +434,7 @@ namespace LensControlService.Devices.Device
                 subscription.Publish(new MtrServiceRestartRequested());
             }
 
-            if (!((State == DeviceState.Online || State == DeviceState.DFU)
+            if (!((State == DeviceState.Online || State == DeviceState.DfuMode)
                   || (includeAllDevices && State == DeviceState.Stale)))
             {
                 return;
@@ -464,7 +464,7 @@ namespace LensControlService.Devices.Device
             await SetColorCodeAsync();
 
             // Set primary and peer earbud sides.
-            if (DeviceType == DeviceType.Earbud)
+            if (DeviceType == DeviceType.Earbuds)
             {
                 await SetPrimaryAndPeerEarbudSideAsync();
             }
@@ -490,7 +490,7 @@ namespace LensControlService.Devices.Device
 
         private async Task SetColorCodeAsync()
         {
-            if (DeviceType != DeviceType.Unidentified && DeviceType != DeviceType.Headset && DeviceType != DeviceType.Earbud)
+            if (DeviceType != DeviceType.Unknown && DeviceType != DeviceType.Headset && DeviceType != DeviceType.Earbuds)
             {
                 return;
             }
@@ -595,7 +595,7 @@ namespace LensControlService.Devices.Device
 
         private async Task GetMulticomponentStateAsync(DeviceNotificationData data)
         {
-            if (data.DeviceType != DeviceType.Earbud)
+            if (data.DeviceType != DeviceType.Earbuds)
             {
                 return;
             }
@@ -623,7 +623,7 @@ namespace LensControlService.Devices.Device
                 return;
             }
 
-            if (data.State == DeviceState.DFU)
+            if (data.State == DeviceState.DfuMode)
             {
                 // Create a state as something's better than nothing.
                 MultiComponentState = new MultiComponentState
@@ -655,14 +655,14 @@ namespace LensControlService.Devices.Device
 
         private async Task GetPeerDeviceDataAsync(DeviceConnection deviceConnection)
         {
-            if (DeviceType != DeviceType.Earbud && DeviceType != DeviceType.Unidentified)
+            if (DeviceType != DeviceType.Earbuds && DeviceType != DeviceType.Unknown)
             {
                 return;
             }
 
-            if (DeviceType == DeviceType.Unidentified)
+            if (DeviceType == DeviceType.Unknown)
             {
-                if (deviceConnection != DeviceConnection.Usb || await GetSettingValueAsStringAsync("Earbud Peer Connection Status", cancellationTokenSource.Token) == string.Empty)
+                if (deviceConnection != DeviceConnection.USB || await GetSettingValueAsStringAsync("Earbud Peer Connection Status", cancellationTokenSource.Token) == string.Empty)
                 {
                     return;
                 }
@@ -754,7 +754,7 @@ namespace LensControlService.Devices.Device
             }
 
             var taaPostfix = taaCompliant ?? false ? "-taa" : string.Empty;
-            var unencryptedPostfix = deviceEncryption == DeviceEncryption.None ? "-unencrypted" : string.Empty;
+            var unencryptedPostfix = deviceEncryption == DeviceEncryption.Unencrypted ? "-unencrypted" : string.Empty;
 
             if (SystemName.Equals("HP Thunderbolt 4 Ultra 280W G6 Dock") &&
                 Pid == 951)
@@ -800,7 +800,7 @@ namespace LensControlService.Devices.Device
                     {
                         return mainMacValue;
                     }
-                    else if (deviceConnection == DeviceConnection.BluetoothClassic)
+                    else if (deviceConnection == DeviceConnection.Bluetooth)
                     {
                         // If the "Main MAC address" setting is empty then try to read the "Bluetooth MAC Address" property as this will also be passed from PolyBus
                         var btMac = await GetSettingOrNullAsync(DevicePropertyNames.BluetoothMacAddressName, cancellationTokenSource.Token);
@@ -946,7 +946,7 @@ namespace LensControlService.Devices.Device
 
         private string GetConnectionProtocol(DeviceNotificationData data)
         {
-            return data.Connection == DeviceConnection.BluetoothClassic ? "Bluetooth"
+            return data.Connection == DeviceConnection.Bluetooth ? "Bluetooth"
                     : data.Connection == DeviceConnection.IP ? "IP"
                     : (data.BusDeviceId.StartsWith(AuthPathIdentifier) ? "auth" : "USB");
         }
@@ -1081,7 +1081,7 @@ namespace LensControlService.Devices.Device
         {
             DfuExecutorState = DfuRunningState.Running;
 
-            if (State == DeviceState.DFU)
+            if (State == DeviceState.DfuMode)
             {
                 logger.LogDebug("[{DeviceId}] Device already in DFU mode, no PrepareForDfu needed", DeviceId);
                 return;
@@ -1091,7 +1091,7 @@ namespace LensControlService.Devices.Device
             {
                 logger.LogInformation("[{DeviceId}] DFU protocol is {DfuProtocol}, directly transitioning to DFU mode without native library call",
                     DeviceId, DfuProtocol);
-                State = DeviceState.DFU;
+                State = DeviceState.DfuMode;
                 return;
             }
 
@@ -1120,13 +1120,13 @@ namespace LensControlService.Devices.Device
 
         public void PrepareBeforeDfu()
         {
-            State = DeviceState.Preparing;
+            State = DeviceState.PreparingForDFU;
         }
 
         public void ReleaseFromDfu()
         {
             DfuExecutorState = DfuRunningState.NotRunning;
-            if (State != DeviceState.DFU)
+            if (State != DeviceState.DfuMode)
             {
                 return;
             }
@@ -1451,7 +1451,7 @@ namespace LensControlService.Devices.Device
             if (DfuRunningState != DfuRunningState.Running)
             {
                 RemoveConnection(data);
-                if (State == DeviceState.DFU)
+                if (State == DeviceState.DfuMode)
                 {
                     // If detach is being suppressed due to entering DFU mode then 
                     // suppress this notification and do not do any device check logic...
@@ -1516,7 +1516,7 @@ namespace LensControlService.Devices.Device
             }
             if (data.DfuProtocol == DeviceDfuProtocol.Genesys)
             {
-                DfuProtocol = DeviceDfuProtocol.None;
+                DfuProtocol = DeviceDfuProtocol.Unknown;
             }
         }
 
@@ -1524,7 +1524,7 @@ namespace LensControlService.Devices.Device
         {
             // Check if the state still needs updating, maybe another notification
             // fixed it (most likely PnP notification).
-            if (State == DeviceState.DFU)
+            if (State == DeviceState.DfuMode)
             {
                 State = DeviceState.Updating;
             }
@@ -1536,7 +1536,7 @@ namespace LensControlService.Devices.Device
             // fixed it (most likely PnP notification).
             if (State == DeviceState.Updating)
             {
-                State = DeviceState.DFU;
+                State = DeviceState.DfuMode;
             }
         }
 
