@@ -56,10 +56,11 @@ namespace LensControlService.SystemEventMonitor
             runLoopReady.Wait(TimeSpan.FromSeconds(5));
             runLoopReady.Dispose();
 
-            if (runLoop != IntPtr.Zero)
+            var loop = runLoop; // the run loop thread clears the field as soon as the loop stops
+            if (loop != IntPtr.Zero)
             {
-                MacOSCoreFoundationInterop.CFRunLoopStop(runLoop);
-                MacOSCoreFoundationInterop.CFRunLoopWakeUp(runLoop);
+                MacOSCoreFoundationInterop.CFRunLoopStop(loop);
+                MacOSCoreFoundationInterop.CFRunLoopWakeUp(loop);
             }
 
             if (!runLoopThread.Join(TimeSpan.FromSeconds(1)))
