@@ -96,8 +96,8 @@ public static partial class CallControl {
         return result_ptr != IntPtr.Zero ? Marshal.PtrToStringUTF8(result_ptr) : null;
     }
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte register_event_handler(EventHandlerDelegate eventHandler);
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte register_event_handler(EventHandlerDelegate eventHandler);
 
     public static bool RegisterEventHandler(EventHandlerDelegate eventHandler) {
         return register_event_handler(eventHandler) == 1;
@@ -107,20 +107,20 @@ public static partial class CallControl {
         return set_call_state(callState) == 1;
     }
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte set_mute_state([MarshalAs(UnmanagedType.Bool)] bool muteState);
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte set_mute_state([MarshalAs(UnmanagedType.Bool)] bool muteState);
 
     public static bool SetMuteState(bool muteState) {
         return set_mute_state(muteState) == 1;
     }
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial uint ccsdk_internal_create_softphone_handle(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern uint ccsdk_internal_create_softphone_handle(
         SoftphoneEventHandlerDelegate eventHandler
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte ccsdk_internal_set_mute_state(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte ccsdk_internal_set_mute_state(
         uint handle,
         [MarshalAs(UnmanagedType.Bool)] bool muteState
     );
@@ -174,82 +174,82 @@ public static partial class CallControl {
         return ccsdk_internal_send_command(handle, command) != 0;
     }
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte connect_headset(
-        string serialNumber
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte connect_headset(
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string serialNumber
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte connect_bt_headset(
-        string bleAddress
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte connect_bt_headset(
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string bleAddress
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte connect_bt_headset_by_name(
-        string deviceName
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte connect_bt_headset_by_name(
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string deviceName
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte disconnect_headset();
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte disconnect_headset();
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial IntPtr get_device_id();
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern IntPtr get_device_id();
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte set_call_state(CallState callState);
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte set_call_state(CallState callState);
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte ccsdk_internal_connect_softphone(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte ccsdk_internal_connect_softphone(
         uint handle,
-        string serialNumber,
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string serialNumber,
         InternalEventHandlerDelegate eventHandler
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte ccsdk_internal_connect_ble_softphone(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte ccsdk_internal_connect_ble_softphone(
         uint handle,
-        string bleAddress
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string bleAddress
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte ccsdk_internal_connect_ble_softphone_by_name(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte ccsdk_internal_connect_ble_softphone_by_name(
         uint handle,
-        string bleName
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string bleName
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte ccsdk_internal_disconnect_softphone(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte ccsdk_internal_disconnect_softphone(
         uint handle
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte ccsdk_internal_destroy_softphone_handle(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte ccsdk_internal_destroy_softphone_handle(
         uint handle
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte ccsdk_internal_set_call_state(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte ccsdk_internal_set_call_state(
         uint handle,
         CallState callState
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial InternalProtocol ccsdk_internal_get_current_protocol(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern InternalProtocol ccsdk_internal_get_current_protocol(
         uint handle
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial InternalProtocol ccsdk_internal_get_supported_protocols(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern InternalProtocol ccsdk_internal_get_supported_protocols(
         uint handle
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial IntPtr ccsdk_internal_get_device_id(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern IntPtr ccsdk_internal_get_device_id(
         uint handle
     );
 
-    [LibraryImport(LIB_NAME, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial byte ccsdk_internal_send_command(
+    [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
+    private static extern byte ccsdk_internal_send_command(
         uint handle,
         InternalCommand internalCommand
     );

@@ -223,20 +223,6 @@ namespace CallControl.Plugin.Zoom
     };
 
 
-    internal enum ZoomAggregateState
-    {
-        Undefined,
-        Ended,
-        Ringing,
-        Active,
-        ActiveAndRinging,
-        ActiveOthersHeld,
-        ActiveOthersHeldAndRinging,
-        Held,
-        HeldOthersHeld,
-        HeldOthersHeldAndRinging,
-    }
-
     internal enum ZoomAggregateEvent
     {
         Ignore,

@@ -29,7 +29,7 @@ public class GaldeviaOneXAgentLegacyHostPipeClient(ILogger<GaldeviaOneXAgentLega
   private const PipeDirection
     LegacyHostPipeDirection = PipeDirection.InOut;
 
-  private const PipeOptions
+  private static readonly PipeOptions
     LegacyHostPipeOptions = PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous;
 
   public void Start()

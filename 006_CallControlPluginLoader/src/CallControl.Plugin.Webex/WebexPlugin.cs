@@ -393,7 +393,7 @@ namespace CallControl.Plugin.Webex
             var webexMessage = new WebexMessage
             {
                 messageType = WebexMessageType.CallEvent,
-                callState = isMute ? WebexCallState.SetMute : WebexCallState.SetUnmute,
+                callState = isMute ? WebexCallState.MuteOn : WebexCallState.MuteOff,
                 deviceState = WebexDeviceState.DeviceAdded,
                 callId = activeCallId,
                 deviceSerialNumber = string.Empty,

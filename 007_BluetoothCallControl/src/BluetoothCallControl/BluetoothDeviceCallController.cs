@@ -74,7 +74,7 @@ namespace CallControlProvider.CallControllers
             lock (syncLock)
             {
                 VoipPhoneCall voipPhoneCall;
-                if (call.Type == CallType.Incoming)
+                if (call.Type == CallType.IncomingCall)
                 {       
                     voipPhoneCall = voipCallCoordinator.RequestNewIncomingCall(call.Id.ToString(), call.Id.ToString(), call.Id.ToString(), null, callServiceName, null,
                                                     "Incoming Call", null, VoipPhoneCallMedia.Audio, TimeSpan.FromSeconds(60));
@@ -96,7 +96,7 @@ namespace CallControlProvider.CallControllers
                     microphoneController.Open();
                 }
                 deviceControl = new DeviceControl(voipPhoneCall);
-                deviceControl.deviceState = call.Type == CallType.Incoming ? CallState.Ringing : CallState.Outgoing;
+                deviceControl.deviceState = call.Type == CallType.IncomingCall ? CallState.Ringing : CallState.Outgoing;
             }
         }
 
@@ -349,7 +349,7 @@ namespace CallControlProvider.CallControllers
                 logger.LogInformation("Held() - Current state: {0}.", deviceControl.deviceState);
                 if (deviceControl.deviceState != CallState.Held)
                 {
-                    MakeTransitionToState(ProviderCallState.Held);
+                    MakeTransitionToState(ProviderCallState.OnHold);
                 }
             }
         }
@@ -459,14 +459,13 @@ namespace CallControlProvider.CallControllers
                 logger.LogInformation("MakeTransitionToState() - Current device state: {0}.", deviceControl.deviceState);
                 switch (newState)
                 {
-                    case ProviderCallState.Idle:
-                    case ProviderCallState.Ringing:
+                    case ProviderCallState.Ended:
+                    case ProviderCallState.Incoming:
                         {
                             this.Idle();
                             break;
                         }
-                    case ProviderCallState.Answered:
-                    case ProviderCallState.Held:
+                    case ProviderCallState.OnHold:
                         {
                             deviceControl.NotifyCallHeld();
                             break;
@@ -474,7 +473,7 @@ namespace CallControlProvider.CallControllers
                     case ProviderCallState.Outgoing:
                     case ProviderCallState.Active:
                     case ProviderCallState.ActiveAndIncoming:
-                    case ProviderCallState.ActiveAndHeld:
+                    case ProviderCallState.ActiveOthersHeld:
                     case ProviderCallState.OnHoldOthersHeld:
                         {
                             // Nothing to do

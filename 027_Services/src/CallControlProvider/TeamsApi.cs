@@ -68,16 +68,16 @@ public class TeamsApi : ITeamsApi
                 command2 = InternalCommand.ExclusiveClear;
                 break;
             case TeamsCommand.HookOff:
-                command2 = InternalCommand.HookOff;
+                command2 = InternalCommand.MocHookOff;
                 break;
             case TeamsCommand.HookOn:
-                command2 = InternalCommand.HookOn;
+                command2 = InternalCommand.MocHookOn;
                 break;
             case TeamsCommand.Flash:
-                command2 = InternalCommand.Flash;
+                command2 = InternalCommand.MocFlash;
                 break;
             case TeamsCommand.Reject:
-                command2 = InternalCommand.Reject;
+                command2 = InternalCommand.Hid2Reject;
                 break;
         }
 
@@ -94,34 +94,34 @@ public class TeamsApi : ITeamsApi
         var teamsEvent2 = TeamsEvent.Unknown;
         switch (internalEvent)
         {
-            case InternalEvent.ExclusiveOn:
+            case InternalEvent.ExclusiveEnabled:
                 teamsEvent2 = TeamsEvent.ExclusiveOn;
                 break;
-            case InternalEvent.ExclusiveOff:
+            case InternalEvent.ExclusiveDisabled:
                 teamsEvent2 = TeamsEvent.ExclusiveOff;
                 break;
-            case InternalEvent.HookOff:
+            case InternalEvent.MirrorHookOff:
                 teamsEvent2 = TeamsEvent.HookOff;
                 break;
-            case InternalEvent.HookOn:
+            case InternalEvent.MirrorHookOn:
                 teamsEvent2 = TeamsEvent.HookOn;
                 break;
-            case InternalEvent.RingOn:
+            case InternalEvent.MirrorRingOn:
                 teamsEvent2 = TeamsEvent.RingOn;
                 break;
-            case InternalEvent.RingOff:
+            case InternalEvent.MirrorRingOff:
                 teamsEvent2 = TeamsEvent.RingOff;
                 break;
-            case InternalEvent.HoldOn:
+            case InternalEvent.MirrorHoldOn:
                 teamsEvent2 = TeamsEvent.HoldOn;
                 break;
-            case InternalEvent.HoldOff:
+            case InternalEvent.MirrorHoldOff:
                 teamsEvent2 = TeamsEvent.HoldOff;
                 break;
-            case InternalEvent.MuteOn:
+            case InternalEvent.MirrorMuteOn:
                 teamsEvent2 = TeamsEvent.MuteOn;
                 break;
-            case InternalEvent.MuteOff:
+            case InternalEvent.MirrorMuteOff:
                 teamsEvent2 = TeamsEvent.MuteOff;
                 break;
         }

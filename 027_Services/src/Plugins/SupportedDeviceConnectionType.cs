@@ -5,5 +5,9 @@ namespace CallControl.Plugins
         USB,
         Bluetooth,
         All,
+        Headset,
+        Standard,
+        SoftwareDevice,
+        UsbWithVid,
     }
 }

@@ -1,5 +1,4 @@
 using CallControl.CallControlProvider;
-using CallControl.Interfaces;
 using CallControl.Softphones;
 
 using LensControlService.LensServiceApi.Messages;

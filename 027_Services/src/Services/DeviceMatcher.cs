@@ -36,7 +36,7 @@ public sealed class DeviceMatcher(
 
 		var matchingDevice = connectionType switch
 		{
-			SupportedDeviceConnectionType.Usb => FindUsbDevice(lcsDevices, deviceName, deviceId),
+			SupportedDeviceConnectionType.USB => FindUsbDevice(lcsDevices, deviceName, deviceId),
 			SupportedDeviceConnectionType.Bluetooth => FindBluetoothDevice(lcsDevices, deviceName),
 			_ => FindAnyDevice(lcsDevices, deviceName)
 		};
@@ -67,7 +67,7 @@ public sealed class DeviceMatcher(
 
 		var matchingDevice = connectionType switch
 		{
-			SupportedDeviceConnectionType.Usb => FindFirstAvailableUsbDevice(lcsDevices),
+			SupportedDeviceConnectionType.USB => FindFirstAvailableUsbDevice(lcsDevices),
 			SupportedDeviceConnectionType.Bluetooth => FindFirstAvailableBluetoothDevice(lcsDevices),
 			_ => FindFirstAvailableAnyDevice(lcsDevices)
 		};
@@ -188,7 +188,7 @@ public sealed class DeviceMatcher(
 	private Device? FindBluetoothDevice(IEnumerable<Device> devices, string deviceName)
 	{
 		return devices.FirstOrDefault(lcsDevice =>
-			lcsDevice.State == LensControlService.Utilities.DeviceState.Connected &&
+			lcsDevice.State == LensControlService.Utilities.DeviceState.Online &&
 			lcsDevice.Attached &&
 			!lcsDevice.ConnectionDetails.Any(cd => cd.Type == LensControlService.Utilities.DeviceConnection.USB) &&
 			!string.IsNullOrEmpty(lcsDevice.BluetoothAddress) &&
@@ -199,7 +199,7 @@ public sealed class DeviceMatcher(
 	private Device? FindUsbDevice(IEnumerable<Device> devices, string deviceName, string deviceId)
 	{
 		return devices.FirstOrDefault(lcsDevice =>
-			lcsDevice.State == LensControlService.Utilities.DeviceState.Connected &&
+			lcsDevice.State == LensControlService.Utilities.DeviceState.Online &&
 			lcsDevice.Attached &&
 			lcsDevice.ConnectionDetails.Any(cd => cd.Type == LensControlService.Utilities.DeviceConnection.USB) &&
 			!string.IsNullOrEmpty(lcsDevice.SerialNumber) &&
@@ -211,7 +211,7 @@ public sealed class DeviceMatcher(
 	private Device? FindAnyDevice(IEnumerable<Device> devices, string deviceName)
 	{
 		return devices.FirstOrDefault(lcsDevice =>
-			lcsDevice.State == LensControlService.Utilities.DeviceState.Connected &&
+			lcsDevice.State == LensControlService.Utilities.DeviceState.Online &&
 			lcsDevice.Attached &&
 			!string.IsNullOrEmpty(lcsDevice.SystemName) &&
 			deviceName.Contains(lcsDevice.SystemName, StringComparison.OrdinalIgnoreCase));
@@ -220,7 +220,7 @@ public sealed class DeviceMatcher(
 	private Device? FindFirstAvailableBluetoothDevice(IEnumerable<Device> devices)
 	{
 		return devices.FirstOrDefault(lcsDevice =>
-			lcsDevice.State == LensControlService.Utilities.DeviceState.Connected &&
+			lcsDevice.State == LensControlService.Utilities.DeviceState.Online &&
 			lcsDevice.Attached &&
 			!lcsDevice.ConnectionDetails.Any(cd => cd.Type == LensControlService.Utilities.DeviceConnection.USB) &&
 			!string.IsNullOrEmpty(lcsDevice.BluetoothAddress));
@@ -229,7 +229,7 @@ public sealed class DeviceMatcher(
 	private Device? FindFirstAvailableUsbDevice(IEnumerable<Device> devices)
 	{
 		return devices.FirstOrDefault(lcsDevice =>
-			lcsDevice.State == LensControlService.Utilities.DeviceState.Connected &&
+			lcsDevice.State == LensControlService.Utilities.DeviceState.Online &&
 			lcsDevice.Attached &&
 			lcsDevice.ConnectionDetails.Any(cd => cd.Type == LensControlService.Utilities.DeviceConnection.USB) &&
 			!string.IsNullOrEmpty(lcsDevice.SerialNumber));
@@ -238,7 +238,7 @@ public sealed class DeviceMatcher(
 	private Device? FindFirstAvailableAnyDevice(IEnumerable<Device> devices)
 	{
 		return devices.FirstOrDefault(lcsDevice =>
-			lcsDevice.State == LensControlService.Utilities.DeviceState.Connected &&
+			lcsDevice.State == LensControlService.Utilities.DeviceState.Online &&
 			lcsDevice.Attached &&
 			!string.IsNullOrEmpty(lcsDevice.SystemName));
 	}

@@ -323,15 +323,15 @@ namespace CallControl.CallControlApp
         {
             if (!string.IsNullOrEmpty(deviceBluetoothAddress))
             {
-                return DeviceConnectionType.BLUETOOTH;
+                return DeviceConnectionType.Bluetooth;
             }
             else if (!string.IsNullOrEmpty(deviceSerialNumber))
             {
-                return DeviceConnectionType.USB;
+                return DeviceConnectionType.Usb;
             }
             else
             {
-                return DeviceConnectionType.NOT_SET;
+                return DeviceConnectionType.Unknown;
             }
         }
 

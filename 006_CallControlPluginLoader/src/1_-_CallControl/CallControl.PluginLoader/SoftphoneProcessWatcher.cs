@@ -21,16 +21,16 @@ public sealed class SoftphoneProcessWatcher : ISoftphoneProcessWatcher
 
     private readonly Dictionary<string, SoftphoneProcessType> processNameToType = new(StringComparer.OrdinalIgnoreCase)
     {
-        { "OneXAgentUI", SoftphoneProcessType.Galdevia },
+        { "OneXAgentUI", SoftphoneProcessType.GaldeviaOneXAgent },
         { "Zoom", SoftphoneProcessType.Zoom },
         { "zoom.us", SoftphoneProcessType.Zoom },
         { "ms-teams", SoftphoneProcessType.Teams },
         { "msteams", SoftphoneProcessType.Teams },
         { "Teams", SoftphoneProcessType.Teams },
-        { "Webex", SoftphoneProcessType.CiscoWebex },
-        { "CiscoCollabHost", SoftphoneProcessType.CiscoWebex },
-        { "CiscoJabber", SoftphoneProcessType.CiscoJabber},
-        { "Galdevia IX Workplace", SoftphoneProcessType.GaldeviaIxWorkplace }
+        { "Webex", SoftphoneProcessType.Webex },
+        { "CiscoCollabHost", SoftphoneProcessType.Webex },
+        { "CiscoJabber", SoftphoneProcessType.Jabber},
+        { "Galdevia IX Workplace", SoftphoneProcessType.GaldeviaWorkplace }
     };
 
     public SoftphoneProcessWatcher(
@@ -89,7 +89,7 @@ public sealed class SoftphoneProcessWatcher : ISoftphoneProcessWatcher
     {
         var processType = GetSoftphoneProcessType(processName);
 
-        if (processType == SoftphoneProcessType.None)
+        if (processType == SoftphoneProcessType.Unknown)
         {
             return; // Unknown process, ignore
         }
@@ -114,7 +114,7 @@ public sealed class SoftphoneProcessWatcher : ISoftphoneProcessWatcher
     {
         var processType = GetSoftphoneProcessType(processName);
 
-        if (processType == SoftphoneProcessType.None)
+        if (processType == SoftphoneProcessType.Unknown)
         {
             return; // Unknown process, ignore
         }
@@ -184,7 +184,7 @@ public sealed class SoftphoneProcessWatcher : ISoftphoneProcessWatcher
     {
         if (string.IsNullOrEmpty(softphoneProcessName))
         {
-            return SoftphoneProcessType.None;
+            return SoftphoneProcessType.Unknown;
         }
 
         // Direct lookup using the dictionary
@@ -193,7 +193,7 @@ public sealed class SoftphoneProcessWatcher : ISoftphoneProcessWatcher
             return type;
         }
 
-        return SoftphoneProcessType.None; // Default fallback
+        return SoftphoneProcessType.Unknown; // Default fallback
     }
 
     public void Dispose()

@@ -10,7 +10,7 @@ namespace CallControl.Plugin.GaldeviaWorkplace
     {
         private const string LegacyHostPipeName = "lens_cc_app_galdevia_workplace_pipe";
         private const PipeDirection ServerPipeDirection = PipeDirection.InOut;
-        private const PipeOptions ServerPipeOptions = PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous;
+        private static readonly PipeOptions ServerPipeOptions = PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous;
         private const int MaxServerInstances = 1;
 
         private NamedPipeServerStream? pipeServer;

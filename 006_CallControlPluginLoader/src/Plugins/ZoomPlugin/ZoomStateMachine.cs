@@ -517,7 +517,7 @@ namespace CallControl.Plugin.Zoom
                 if (isMuteEvent != muted)
                 {
                     muted = isMuteEvent;
-                    return muted ? ZoomAggregateEvent.Muted : ZoomAggregateEvent.Unmuted;
+                    return muted ? ZoomAggregateEvent.Muted : ZoomAggregateEvent.UnMuted;
                 }
                 else
                     return ZoomAggregateEvent.Ignore;

@@ -69,7 +69,7 @@ namespace CallControl.Softphones
                     {
                         foreach (var userSession in d.Sessions)
                         {
-                            if (userSession.State == AudioSessionState.AudioSessionStateActive)
+                            if (userSession.State == DeviceAudioSessionState.Active)
                             {
                                 var owningSoftphone = FindSoftphoneOwnerOfTheAudioSession(userSession);
                                 if (owningSoftphone != SoftphoneProcessType.Unknown)

@@ -2,7 +2,6 @@ using CallControl.LcsDevices;
 using CallControl.Services.LcsConnection;
 using CallControl.Services.PluginDeviceActivator;
 using CallControl.Softphones;
-using LensControlService.LensServiceApi.Devices;
 using LensControlService.LensServiceApi.Messages;
 using Microsoft.Extensions.Logging;
 using System;

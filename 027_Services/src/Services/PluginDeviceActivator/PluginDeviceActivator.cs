@@ -415,7 +415,7 @@ public sealed class PluginDeviceActivator : IPluginDeviceActivator, IDisposable
         if (pluginGuid == PluginGuid.WEBEX)
         {
             var webexDevice = lcsDevices.FirstOrDefault(d =>
-                d.State == DeviceState.Normal
+                d.State == DeviceState.Online
                 && d.Attached
                 && !string.IsNullOrEmpty(d.SerialNumber)
                 && string.Equals(d.SerialNumber, deviceInfo.DeviceId, StringComparison.OrdinalIgnoreCase));
@@ -427,7 +427,7 @@ public sealed class PluginDeviceActivator : IPluginDeviceActivator, IDisposable
         }
 
         return lcsDevices.FirstOrDefault(d =>
-            d.State == DeviceState.Normal
+            d.State == DeviceState.Online
             && d.Attached
             && !string.IsNullOrEmpty(d.SystemName)
             && deviceInfo.DeviceName.Contains(d.SystemName, StringComparison.OrdinalIgnoreCase));

@@ -17,11 +17,11 @@ public class UsbCallFactory : ICallFactory
 
     public ICall CreateIncomingCall(IDeviceCallController controller, Guid pluginId, Guid callId, string contactName, string contactNumber, Uri contactImage, string callDetails, Uri ringtone)
     {
-        return new VoipCall(controller, pluginId, callId, contactName, CallType.INBOUND, this.loggerFactory.CreateLogger<VoipCall>());
+        return new VoipCall(controller, pluginId, callId, contactName, CallType.IncomingCall, this.loggerFactory.CreateLogger<VoipCall>());
     }
 
     public ICall CreateOutgoingCall(IDeviceCallController controller, Guid pluginId, Guid callId, string contactName)
     {
-        return new VoipCall(controller, pluginId, callId, contactName, CallType.OUTBOUND, this.loggerFactory.CreateLogger<VoipCall>());
+        return new VoipCall(controller, pluginId, callId, contactName, CallType.OutgoingCall, this.loggerFactory.CreateLogger<VoipCall>());
     }
 }

@@ -61,7 +61,7 @@ internal class UsbDeviceCallController : IDeviceCallController
                 this.deviceLifecycleEvent.WaitOne(TimeSpan.FromSeconds(DEVICE_LIFECYCLE_EVENT_TIMEOUT_SECONDS));
 
                 this.exclusiveModeEvent.Reset();
-                CallControlSDK.CallControl.SendInternalCommand(this.softphoneHandle, InternalCommand.EnableExclusiveMode);
+                CallControlSDK.CallControl.SendInternalCommand(this.softphoneHandle, InternalCommand.ExclusiveInc);
                 this.exclusiveModeEvent.WaitOne(TimeSpan.FromSeconds(EXCLUSIVE_MODE_EVENT_TIMEOUT_SECONDS));
             }
         }
@@ -78,7 +78,7 @@ internal class UsbDeviceCallController : IDeviceCallController
 
             CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.Idle);
             this.exclusiveModeEvent.Reset();
-            CallControlSDK.CallControl.SendInternalCommand(this.softphoneHandle, InternalCommand.DisableExclusiveMode);
+            CallControlSDK.CallControl.SendInternalCommand(this.softphoneHandle, InternalCommand.ExclusiveDec);
             this.exclusiveModeEvent.WaitOne(TimeSpan.FromSeconds(EXCLUSIVE_MODE_EVENT_TIMEOUT_SECONDS));
             this.connected = !CallControlSDK.CallControl.DisconnectSoftphone(this.softphoneHandle);
 
@@ -91,22 +91,22 @@ internal class UsbDeviceCallController : IDeviceCallController
 
     public void Active()
     {
-        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.Connected);
+        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.Active);
     }
 
     public void ActiveAndHeld()
     {
-        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.DoubleCallAlerting);
+        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.ActiveAndHeld);
     }
 
     public void ActiveAndIncoming()
     {
-        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.DoubleCallWaiting);
+        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.ActiveAndIncoming);
     }
 
     public void Held()
     {
-        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.Hold);
+        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.Held);
     }
 
     public void Idle()
@@ -116,12 +116,12 @@ internal class UsbDeviceCallController : IDeviceCallController
 
     public void Incoming()
     {
-        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.IncomingCall);
+        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.Incoming);
     }
 
     public void Outgoing()
     {
-        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.OnCalling);
+        CallControlSDK.CallControl.SetCallState(this.softphoneHandle, CallControlSDK.CallState.Outgoing);
     }
 
     public void Muted()
@@ -145,42 +145,42 @@ internal class UsbDeviceCallController : IDeviceCallController
 
         switch (sdkEvent)
         {
-            case SdkEvent.SOFTPHONE_CONNECTED:
+            case SdkEvent.ConnectSuccess:
                 this.deviceLifecycleEvent.Set();
                 this.ControllerConnectionSucceeded?.Invoke();
                 break;
-            case SdkEvent.SOFTPHONE_CONNECTION_FAILED:
+            case SdkEvent.ConnectFailed:
                 this.deviceLifecycleEvent.Set();
                 this.ControllerConnectionFailed?.Invoke();
                 break;
-            case SdkEvent.DISCONNECT:
+            case SdkEvent.Disconnect:
                 this.Disconnect?.Invoke();
                 break;
-            case SdkEvent.ANSWER:
+            case SdkEvent.Answer:
                 this.Answer?.Invoke();
                 break;
-            case SdkEvent.REJECT:
+            case SdkEvent.Reject:
                 this.Reject?.Invoke();
                 break;
-            case SdkEvent.HOLD:
+            case SdkEvent.Hold:
                 this.Hold?.Invoke();
                 break;
-            case SdkEvent.RESUME:
+            case SdkEvent.Resume:
                 this.Resume?.Invoke();
                 break;
-            case SdkEvent.REDIAL:
+            case SdkEvent.Redial:
                 this.Redial?.Invoke();
                 break;
-            case SdkEvent.FLASH:
+            case SdkEvent.Flash:
                 this.Flash?.Invoke();
                 break;
-            case SdkEvent.MUTE:
+            case SdkEvent.Mute:
                 this.Mute?.Invoke();
                 break;
-            case SdkEvent.UNMUTE:
+            case SdkEvent.Unmute:
                 this.Unmute?.Invoke();
                 break;
-            case SdkEvent.TERMINATE:
+            case SdkEvent.Terminate:
                 this.Terminate?.Invoke();
                 break;
         }
@@ -190,14 +190,14 @@ internal class UsbDeviceCallController : IDeviceCallController
     {
         switch (internalEvent)
         {
-            case InternalEvent.EXCLUSIVE_MODE_ENABLED:
-            case InternalEvent.EXCLUSIVE_MODE_DISABLED:
+            case InternalEvent.ExclusiveEnabled:
+            case InternalEvent.ExclusiveDisabled:
                 this.exclusiveModeEvent.Set();
                 break;
-            case InternalEvent.INTERNAL_HID_DEVICE_VOLUME_UP:
+            case InternalEvent.HID2VolumeUp:
                 this.currentDevice?.VolumeUp();
                 break;
-            case InternalEvent.INTERNAL_HID_DEVICE_VOLUME_DOWN:
+            case InternalEvent.HID2VolumeDown:
                 this.currentDevice?.VolumeDown();
                 break;
             default:
@@ -211,27 +211,27 @@ internal class UsbDeviceCallController : IDeviceCallController
         this.Active();
         switch (state)
         {
-            case Types.CallState.NONE:
-            case Types.CallState.IDLE:
+            case Types.CallState.Unknown:
+            case Types.CallState.Ended:
                 this.Idle();
                 break;
-            case Types.CallState.ONHOLD:
-            case Types.CallState.DISCONNECTED:
+            case Types.CallState.OnHold:
+            case Types.CallState.OnHoldOthersHeld:
                 this.Held();
                 break;
-            case Types.CallState.ACTIVE:
+            case Types.CallState.Active:
                 this.Active();
                 break;
-            case Types.CallState.INBOUND:
+            case Types.CallState.Incoming:
                 this.Incoming();
                 break;
-            case Types.CallState.ACTIVEINBOUND:
+            case Types.CallState.ActiveAndIncoming:
                 this.ActiveAndIncoming();
                 break;
-            case Types.CallState.ACTIVEONHOLD:
+            case Types.CallState.ActiveOthersHeld:
                 this.ActiveAndHeld();
                 break;
-            case Types.CallState.OUTBOUND:
+            case Types.CallState.Outgoing:
                 this.Active();
                 break;
             default:

@@ -33,9 +33,9 @@ using CallControl.Plugin.Zoom;
 using CallControl.Softphones;
 using CallControl.PluginLoader;
 using CallControl.Utilities;
-using CallControl.CallControlAppWin;
 using CallControl.CallControlProvider;
 using System.Runtime.CompilerServices;
+using Environment = System.Environment;
 
 namespace CallControl.CallControlApp.Win;
 static class Program
@@ -147,7 +147,7 @@ static class Program
         services.AddSingleton<IProcessProvider, ProcessProvider>();
         services.AddSingleton<IFileSystem, FileSystem>();
         services.AddSingleton<IPluginLoader, SoftphonePluginLoader>();
-        services.AddSingleton<CallControl.CallManager.ICallManager, CallControl.CallManager.CallManager>();
+        services.AddSingleton<CallControl.CallManager.ICallManager, CallControl.CallControlApp.CallManager>();
         services.AddSingleton<IDeviceConnectionService, DeviceConnectionService>();
         services.AddSingleton<IDeviceConnectionRegistry, DeviceConnectionRegistry>();
         services.AddKeyedSingleton<ICallFactory, BluetoothCallFactory>(ICallFactory.FactoryType.Bluetooth);

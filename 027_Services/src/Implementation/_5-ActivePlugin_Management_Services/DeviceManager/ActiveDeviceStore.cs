@@ -232,7 +232,7 @@ namespace CallControl.Services.ActiveDeviceStore
 		/// Gets all plugins and their active device information.
 		/// Returns a snapshot of the current state.
 		/// </summary>
-		public IReadOnlyList<(Guid PluginGuid, ActiveAudioDeviceInfo Device)> GetAllActiveDevices()
+		public IReadOnlyList<(Guid PluginId, ActiveAudioDeviceInfo Device)> GetAllActiveDevices()
 		{
 			lock (storeLock)
 			{

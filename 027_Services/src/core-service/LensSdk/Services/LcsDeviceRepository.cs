@@ -123,7 +123,7 @@ namespace CallControl.LcsDevices
                         logger.LogInformation("Name: \"{@devName}\" SystemName: \"{@devSystemName}\" DeviceId: \"{@devItemDeviceId}\" State: \"{@devState}\" Is Attached: \"{@devAttached}\" btMacAddress: \"{@btMacAddress}\" serialNumber: \"{@devSerialNumber}\"",
                             productName, systemName, svcDevice.DeviceId, deviceState, attached, bluetoothAddress, serialNumber);
                     }
-                    if (attached && (deviceState == DeviceState.Ready) && IsSupportedDevice(svcDevice))
+                    if (attached && (deviceState == DeviceState.Online) && IsSupportedDevice(svcDevice))
                     {
                         serviceDeviceList.Add(svcDevice);
                         if (logger.IsEnabled(LogLevel.Information))
@@ -174,7 +174,7 @@ namespace CallControl.LcsDevices
                     }
                 }
 
-                if (deviceState == DeviceState.Ready)
+                if (deviceState == DeviceState.Online)
                 {
                     if (IsSupportedDevice(svcDevice))
                     {
@@ -234,7 +234,7 @@ namespace CallControl.LcsDevices
                     }
                 }
 
-                if (deviceState == DeviceState.Ready)
+                if (deviceState == DeviceState.Online)
                 {
                     if (IsSupportedDevice(svcDevice))
                     {

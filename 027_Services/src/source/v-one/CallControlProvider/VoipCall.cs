@@ -521,9 +521,9 @@ namespace CallControl.CallControlProvider
 				Direction = Type == CallType.IncomingCall ? LensControlService.Utilities.CallDirection.Incoming
 						: LensControlService.Utilities.CallDirection.Outgoing,
 				DurationMilliseconds = (int)(DateTime.UtcNow - StartTime).TotalMilliseconds,
-				LineType = CallLineType.Landline,
+				LineType = CallLineType.PSTN,
 				Type = "Call",
-				UserAction = eventSource == EventSource.VoipSubsystem ? CallUserAction.Accepted : CallUserAction.DeclinedByDriver
+				UserAction = eventSource == EventSource.VoipSubsystem ? CallUserAction.DeviceEvent : CallUserAction.SoftphoneUI
 			};
 		}
 

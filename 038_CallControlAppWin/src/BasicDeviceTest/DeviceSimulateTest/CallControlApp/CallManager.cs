@@ -218,8 +218,8 @@ namespace CallControl.CallControlApp
                 }
 
                 if (callList.Last().State != CallState.Active &&
-                    callList.Last().State != CallState.Held &&
-                    callList.Last().State != CallState.Ringing)
+                    callList.Last().State != CallState.OnHold &&
+                    callList.Last().State != CallState.Incoming)
                 {
                     this.logger.LogWarning("OnEndCallAndCreateOutgoingCall() Unexpected call state for ending a meeting: {@callPairCurrentCallState}", callList.Last().State);
                 }

@@ -114,7 +114,7 @@ public class TeamsPlugin(ILogger<TeamsPlugin> logger,
         {
             if (callState.Ringing)
             {
-                SendTeamsCommand(TeamsCommand.E_TEAMS_CONTROL_FLASH);
+                SendTeamsCommand(TeamsCommand.HookOff);
             }
         }
         catch (Exception ex)
@@ -132,7 +132,7 @@ public class TeamsPlugin(ILogger<TeamsPlugin> logger,
         {
             if (callState.InCall && !callState.OnHold)
             {
-                SendTeamsCommand(TeamsCommand.E_TEAMS_CONTROL_FLASH_HOLD);
+                SendTeamsCommand(TeamsCommand.HookOn);
             }
         }
         catch (Exception ex)
@@ -150,7 +150,7 @@ public class TeamsPlugin(ILogger<TeamsPlugin> logger,
         {
             if (callState.InCall)
             {
-                SendTeamsCommand(TeamsCommand.E_TEAMS_CONTROL_HOLD);
+                SendTeamsCommand(TeamsCommand.Flash);
             }
         }
         catch (Exception ex)
@@ -168,7 +168,7 @@ public class TeamsPlugin(ILogger<TeamsPlugin> logger,
         {
             if (callState.InCall && !callState.OnHold)
             {
-                SendTeamsCommand(TeamsCommand.E_TEAMS_CONTROL_HOLD);
+                SendTeamsCommand(TeamsCommand.Flash);
             }
         }
         catch (Exception ex)
@@ -186,7 +186,7 @@ public class TeamsPlugin(ILogger<TeamsPlugin> logger,
         {
             if (callState.Ringing)
             {
-                SendTeamsCommand(TeamsCommand.E_TEAMS_CONTROL_FLASH_HOLD_VOLUMEUP);
+                SendTeamsCommand(TeamsCommand.Reject);
             }
         }
         catch (Exception ex)
@@ -204,7 +204,7 @@ public class TeamsPlugin(ILogger<TeamsPlugin> logger,
         {
             if (callState.InCall && callState.OnHold)
             {
-                SendTeamsCommand(TeamsCommand.E_TEAMS_CONTROL_HOLD);
+                SendTeamsCommand(TeamsCommand.Flash);
             }
         }
         catch (Exception ex)
@@ -327,28 +327,28 @@ public class TeamsPlugin(ILogger<TeamsPlugin> logger,
 
             switch (teamsEvent)
             {
-                case TeamsEvent.E_TEAMS_EVENT_HOOK_OFF:
+                case TeamsEvent.HookOff:
                     OnTeamsHookOff();
                     break;
-                case TeamsEvent.E_TEAMS_EVENT_HOOK_ON:
+                case TeamsEvent.HookOn:
                     OnTeamsHookOn();
                     break;
-                case TeamsEvent.E_TEAMS_EVENT_RING_ON:
+                case TeamsEvent.RingOn:
                     OnTeamsRingOn();
                     break;
-                case TeamsEvent.E_TEAMS_EVENT_RING_OFF:
+                case TeamsEvent.RingOff:
                     OnTeamsRingOff();
                     break;
-                case TeamsEvent.E_TEAMS_EVENT_HOLD_ON:
+                case TeamsEvent.HoldOn:
                     OnTeamsHoldOn();
                     break;
-                case TeamsEvent.E_TEAMS_EVENT_HOLD_OFF:
+                case TeamsEvent.HoldOff:
                     OnTeamsHoldOff();
                     break;
-                case TeamsEvent.E_TEAMS_EVENT_MUTE_ON:
+                case TeamsEvent.MuteOn:
                     OnTeamsMuteOn();
                     break;
-                case TeamsEvent.E_TEAMS_EVENT_MUTE_OFF:
+                case TeamsEvent.MuteOff:
                     OnTeamsMuteOff();
                     break;
                 default:

@@ -555,7 +555,7 @@ public class SoftphoneAppManager : ISoftphonePluginManager, IDisposable, ISoftph
     public void OnPluginIncomingCall(Guid pluginId, Guid callId)
     {
         deviceMuteManager.AddActiveCall(pluginId, callId);
-        callManager?.OnIncomingCall(pluginId, callId, "", "");
+        callManager?.OnIncomingCall(pluginId, callId, "", "", null, "", null);
     }
 
     public void OnPluginOutgoingCall(Guid pluginId, Guid callId)

@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace CallControl.Plugin.Zoom
+{
+    [StructLayout(LayoutKind.Sequential)]
+    public struct ZoomClientVersion
+    {
+        public uint dwVerMajor;
+        public uint dwVerMinor;
+        public uint dwPatchLevel;
+        public uint dwVerBuild;
+    }
+}
