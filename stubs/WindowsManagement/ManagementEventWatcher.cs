@@ -1,0 +1,83 @@
+// Stand-in for System.Management's WMI event watcher, for the two event classes CallControlApp's WmiProcessEventWatcher
+// queries: Win32_ProcessStartTrace and Win32_ProcessStopTrace. It compares this machine's process list every 250 ms and
+// raises EventArrived with the ProcessName (with ".exe", as WMI reports it) of each process that started or stopped.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+
+namespace System.Management
+{
+    public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
+
+    public class WqlEventQuery(string queryOrEventClassName)
+    {
+        public string QueryString { get; } = queryOrEventClassName;
+    }
+
+    public class ManagementBaseObject(IDictionary<string, object> properties)
+    {
+        public object this[string propertyName] => properties[propertyName];
+    }
+
+    public class EventArrivedEventArgs(ManagementBaseObject newEvent) : EventArgs
+    {
+        public ManagementBaseObject NewEvent { get; } = newEvent;
+    }
+
+    public class ManagementEventWatcher(WqlEventQuery query) : IDisposable
+    {
+        private readonly bool watchStarts = !query.QueryString.Contains("Win32_ProcessStopTrace");
+        private Timer? timer;
+        private Dictionary<int, string> known = new();
+
+        public event EventArrivedEventHandler? EventArrived;
+
+        public void Start()
+        {
+            known = Snapshot();
+            timer = new Timer(_ => Poll(), null, 250, 250);
+        }
+
+        public void Stop()
+        {
+            timer?.Dispose();
+            timer = null;
+        }
+
+        private void Poll()
+        {
+            var current = Snapshot();
+            var changed = watchStarts ? current.Where(p => !known.ContainsKey(p.Key)) : known.Where(p => !current.ContainsKey(p.Key));
+            foreach (var process in changed.ToList())
+            {
+                EventArrived?.Invoke(this, new EventArrivedEventArgs(new ManagementBaseObject(new Dictionary<string, object>
+                {
+                    ["ProcessName"] = process.Value + ".exe",
+                    ["ProcessID"] = (uint)process.Key,
+                })));
+            }
+            known = current;
+        }
+
+        private static Dictionary<int, string> Snapshot()
+        {
+            var snapshot = new Dictionary<int, string>();
+            foreach (var process in Process.GetProcesses())
+            {
+                try
+                {
+                    snapshot[process.Id] = process.ProcessName;
+                }
+                catch (InvalidOperationException)
+                {
+                }
+                process.Dispose();
+            }
+            return snapshot;
+        }
+
+        public void Dispose() => Stop();
+    }
+}
