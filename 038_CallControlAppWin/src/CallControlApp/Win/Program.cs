@@ -168,7 +168,7 @@ static class Program
     private static void InjectConstantsConfiguration(IConfigurationBuilder configurationBuilder)
     {
         string programFilesValnenexPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Valnenex");
-        string programDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valnenex");
+        string programDataPath = Environment.GetEnvironmentVariable("LCS_TEST_PROGRAMDATA_PATH") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valnenex");
         string localDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valnenex");
         string serviceProgramDataPath = Path.Combine(programDataPath, "Lens Control Service");
         string programFilesValnenexLcsPath = Path.Combine(programFilesValnenexPath, "Lens Control Service");
