@@ -1,0 +1,120 @@
+/*
+ * Stand-in for ZoomClientSdk.dll, the part of the Zoom client that the Zoom plugin (006 ZoomSdkDll) talks to: it offers
+ * the audio feature, registers, and reports Zoom's audio call events to the callback the plugin sets. Events are given
+ * by appending lines to the trigger file $ZOOM_SDK_TRIGGER (default /tmp/zoom-sdk-trigger), read every 100 ms:
+ *   hook_on | hook_off | mute | unmute | ring_on | ring_off | hold | unhold | hook_on_failed | flash
+ * Every command the plugin sends (SetAudioCmd, SetAudioDevice) is appended to $ZOOM_SDK_TRIGGER.log.
+ */
+#include <pthread.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <unistd.h>
+
+typedef struct {
+    int32_t result;            /* bool bResult */
+    int32_t error_code;
+    int32_t audio_status;      /* ZoomAudioCmdData */
+    uint16_t device_name[100];
+    uint16_t device_guid[100];
+    uint16_t error_info[200];
+    uint16_t usb_vid[100];
+    uint16_t usb_pid[100];
+} audio_response_data;
+
+typedef struct { uint32_t major, minor, patch, build; } zoom_client_version;
+typedef void (*audio_callback)(audio_response_data *data);
+
+static const char *commands[] = { "unknown", "hook_on", "hook_off", "mute", "unmute", "ring_on", "ring_off", "hold",
+                                  "unhold", "hook_on_failed", "flash" };
+#define AUDIO_FEATURE (1 << 1)
+
+static audio_callback callback;
+static pthread_t poller;
+static int poller_started;
+
+static const char *trigger_path(void) {
+    const char *path = getenv("ZOOM_SDK_TRIGGER");
+    return path ? path : "/tmp/zoom-sdk-trigger";
+}
+
+static void record(const char *line, const uint16_t *text) {
+    char path[512];
+    snprintf(path, sizeof path, "%s.log", trigger_path());
+    FILE *log = fopen(path, "a");
+    if (!log) return;
+    fputs(line, log);
+    for (; text && *text; text++) fputc(*text < 128 ? *text : '?', log);
+    fputc('\n', log);
+    fclose(log);
+}
+
+static void *poll_trigger(void *unused) {
+    (void)unused;
+    for (;;) {
+        usleep(100000);
+        FILE *trigger = fopen(trigger_path(), "r");
+        if (!trigger) continue;
+        char line[64];
+        while (fgets(line, sizeof line, trigger)) {
+            line[strcspn(line, "\r\n")] = 0;
+            for (int status = 1; status < (int)(sizeof commands / sizeof *commands); status++) {
+                if (strcmp(line, commands[status]) != 0 || !callback) continue;
+                audio_response_data data;
+                memset(&data, 0, sizeof data);
+                data.result = 1;
+                data.audio_status = status;
+                callback(&data);
+            }
+        }
+        fclose(trigger);
+        remove(trigger_path());
+    }
+    return NULL;
+}
+
+int64_t GetSDKAvailableFeatures(void) { return AUDIO_FEATURE; }
+
+int GetZoomClientVersion(zoom_client_version *version) {
+    version->major = 6;
+    version->minor = 0;
+    version->patch = 0;
+    version->build = 1;
+    return 0;
+}
+
+int RegisterMsg(int64_t features) { return (features & AUDIO_FEATURE) != 0; }
+
+int SetAudioCallBack(audio_callback audio_function) {
+    callback = audio_function;
+    if (!poller_started) {
+        poller_started = 1;
+        pthread_create(&poller, NULL, poll_trigger, NULL);
+    }
+    return 0;
+}
+
+int SetAudioCmd(int command) {
+    char line[64];
+    snprintf(line, sizeof line, "command %s", command >= 0 && command < (int)(sizeof commands / sizeof *commands) ? commands[command] : "other");
+    record(line, NULL);
+    return 0;
+}
+
+int SetAudioDevice(const uint16_t *name, const uint16_t *vid, const uint16_t *pid) {
+    (void)vid; (void)pid;
+    record("device ", name);
+    return 1;
+}
+
+int SetAudioDeviceV2(const uint16_t *name, const uint16_t *guid, const uint16_t *vid, const uint16_t *pid) {
+    (void)guid;
+    return SetAudioDevice(name, vid, pid);
+}
+
+int DestroySdkChannel(void) {
+    callback = NULL;
+    record("destroyed", NULL);
+    return 0;
+}
