@@ -88,6 +88,7 @@ namespace CallControl.Utilities.Pipe.Server
             try
             {
                 _cts.Cancel();
+                _pipeServer?.Dispose(); // ends a pending wait for a client where the runtime ignores the cancellation (Mono)
                 _serverTask?.Wait();
                 _serverTask = null;
 
