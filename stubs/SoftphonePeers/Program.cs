@@ -4,6 +4,8 @@
 //   onex       the one-X Agent legacy host: server of "lens_cc_app_galdevia_one_x_agent_pipe" (8-byte event / command)
 //   workplace  the Galdevia IX Workplace service: server of "GaldeviaCSDK-<user>" (NUL-terminated JSON)
 // Lines on stdin are the softphone's actions; every message the app sends is printed as "<peer> received: ...".
+// Like the softphone, the peer carries out what the app asks for (accept, end, reject, mute, hold, resume) and reports
+// the new call state back.
 //   device <serial> <name>   the softphone selects its audio device (webex, jabber)
 //   incoming <callId> [name] a call rings           answered   the call was answered in the softphone
 //   mute | unmute            mute changed in the softphone     hold | resume
@@ -31,8 +33,10 @@ var callIdText = "1";
 
 _ = Task.Run(peer switch
 {
-    "webex" => ReadStructs<WebexMessage>(m => $"{m.messageType} {m.callState} {m.deviceState} call {m.callId}"),
-    "jabber" => ReadStructs<JabberMessage>(m => $"{m.msgId} {m.state} {m.device} call {m.id}"),
+    "webex" => ReadStructs<WebexMessage>(m => $"{m.messageType} {m.callState} {m.deviceState} call {m.callId}",
+        m => m.messageType == WebexMessageType.CallEvent ? m.callState.ToString() : ""),
+    "jabber" => ReadStructs<JabberMessage>(m => $"{m.msgId} {m.state} {m.device} call {m.id}",
+        m => m.msgId == MessageType.CallEvent ? m.state.ToString() : ""),
     "onex" => ReadOneX,
     _ => ReadWorkplace,
 });
@@ -40,9 +44,13 @@ _ = Task.Run(peer switch
 string? line;
 while ((line = Console.ReadLine()) != null)
 {
-    var words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+    Act(line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries));
+}
+
+void Act(string[] words)
+{
     if (words.Length == 0)
-        continue;
+        return;
     if (words[0] == "incoming" && words.Length > 1)
     {
         callIdText = words[1];
@@ -99,6 +107,19 @@ while ((line = Console.ReadLine()) != null)
     }
 }
 
+// The action the softphone takes on the app's request, as named in the stdin commands
+void Carry(string request)
+{
+    var action = request switch
+    {
+        "AcceptCall" or "AcceptRequest" => "answered", "TerminateCall" or "TerminateRequest" or "RejectCall" => "end",
+        "MuteOn" or "MuteOnCall" => "mute", "MuteOff" or "MuteOffCall" => "unmute", "HoldCall" => "hold", "ResumeCall" => "resume",
+        _ => null,
+    };
+    if (action != null)
+        Act([action, callIdText]);
+}
+
 Stream Connect(string name)
 {
     var client = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
@@ -127,11 +148,15 @@ void WriteStruct<T>(T message) where T : struct => Write(MessageBinarySerializer
 
 void WriteJson(JsonNode message) => Write(Encoding.UTF8.GetBytes(message.ToJsonString() + "\0"));
 
-Func<Task> ReadStructs<T>(Func<T, string> describe) where T : struct => async () =>
+Func<Task> ReadStructs<T>(Func<T, string> describe, Func<T, string> request) where T : struct => async () =>
 {
     var frame = new byte[System.Runtime.InteropServices.Marshal.SizeOf<T>()];
     while (await Read(frame))
-        Console.WriteLine($"{peer} received: {describe(MessageBinarySerializer<T>.Deserialize(frame))}");
+    {
+        var message = MessageBinarySerializer<T>.Deserialize(frame);
+        Console.WriteLine($"{peer} received: {describe(message)}");
+        Carry(request(message));
+    }
 };
 
 async Task ReadOneX()
@@ -147,6 +172,7 @@ async Task ReadOneX()
             13 => "DeviceConnected", 14 => "DeviceDisconnected", var other => other.ToString(),
         };
         Console.WriteLine($"{peer} received: {state} call {BitConverter.ToUInt32(frame, 4)}");
+        Carry(state);
     }
 }
 
@@ -163,8 +189,19 @@ async Task ReadWorkplace()
         foreach (var message in messages[..^1].Where(m => m.Length > 0))
         {
             Console.WriteLine($"{peer} received: {message}");
-            if (JsonNode.Parse(message) is JsonObject request && request.ContainsKey("vnd.galdevia.clientresources.RegisterRequest.v1"))
+            if (JsonNode.Parse(message) is not JsonObject request)
+                continue;
+            if (request.ContainsKey("vnd.galdevia.clientresources.RegisterRequest.v1"))
                 WriteJson(new JsonObject { ["vnd.galdevia.clientresources.RegisterResponse.v1"] = new JsonObject() });
+            foreach (var (key, data) in request)
+            {
+                var name = key.Split('.')[^2];
+                if (name == "MuteRequest")
+                    name = (string?)data?["muted"] == "true" ? "MuteOn" : "MuteOff";
+                if (name == "HoldRequest")
+                    name = (string?)data?["held"] == "true" ? "HoldCall" : "ResumeCall";
+                Carry(name);
+            }
         }
     }
 }
