@@ -68,4 +68,49 @@ public class CallControlAppTests
         Assert.Equal(0, app.CloseHiddenWindow());
         Assert.Contains("Goodbye!", app.Output);
     }
+
+    [Fact(Skip = "needs the service's simulated devices (device library stand-in) with a headset whose PID the app supports")]
+    public void AnIncomingCallRingsTheHeadsetWhichAnswersMutesAndEndsItInTheSoftphone()
+    {
+        using var service = new ServiceProcess();
+        File.WriteAllText(Path.Combine(AppProcess.Folder, "audio-endpoints.txt"), "headset-capture\tSimulated USB Headset\tcapture\n");
+        using var app = new AppProcess(service);
+        var headset = Path.Combine(AppProcess.Folder, "headset");
+        service.WaitUntil(() => service.Output.Contains("Simulated USB Headset"));
+        app.WaitFor("Device added Name: \"Simulated USB Headset\"");
+        app.StartSoftphone("Webex");
+        app.WaitFor("Plugin Webex successfully loaded");
+        using var webex = new SoftphonePeer("webex");
+
+        webex.Do("device SIMHS0001 Simulated USB Headset");
+        app.WaitFor("ActivateDeviceForPlugin(Webex) Device activated");
+        webex.Do("incoming 5 Alice");
+        WaitFor(() => HeadsetLog().Contains("ringing"));
+        File.AppendAllText(headset, "answer\n");
+        WaitFor(() => webex.Output.Contains("AcceptCall") && HeadsetLog().Contains("active"));
+        service.WaitUntil(() => service.Output.Contains("System call status changed to in call"));
+        webex.Do("mute");
+        WaitFor(() => HeadsetLog().Contains("mute 1 1"));
+        File.AppendAllText(headset, "unmute\n");
+        WaitFor(() => webex.Output.Contains("MuteOff"));
+        File.AppendAllText(headset, "terminate\n");
+        WaitFor(() => webex.Output.Contains("TerminateCall"));
+        service.WaitUntil(() => service.Output.Contains("System call status changed to not in call"));
+    }
+
+    private static string HeadsetLog()
+    {
+        var log = Path.Combine(AppProcess.Folder, "headset.log");
+        return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
+    }
+
+    private static void WaitFor(Func<bool> condition)
+    {
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), "timed out");
+            Thread.Sleep(100);
+        }
+    }
 }
