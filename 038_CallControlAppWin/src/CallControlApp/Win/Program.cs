@@ -33,9 +33,9 @@ using CallControl.Plugin.Zoom;
 using CallControl.Softphones;
 using CallControl.PluginLoader;
 using CallControl.Utilities;
-using CallControl.CallControlAppWin;
 using CallControl.CallControlProvider;
 using System.Runtime.CompilerServices;
+using Environment = System.Environment;
 
 namespace CallControl.CallControlApp.Win;
 static class Program
@@ -147,7 +147,7 @@ static class Program
         services.AddSingleton<IProcessProvider, ProcessProvider>();
         services.AddSingleton<IFileSystem, FileSystem>();
         services.AddSingleton<IPluginLoader, SoftphonePluginLoader>();
-        services.AddSingleton<CallControl.CallManager.ICallManager, CallControl.CallManager.CallManager>();
+        services.AddSingleton<CallControl.CallManager.ICallManager, CallControl.CallControlApp.CallManager>();
         services.AddSingleton<IDeviceConnectionService, DeviceConnectionService>();
         services.AddSingleton<IDeviceConnectionRegistry, DeviceConnectionRegistry>();
         services.AddKeyedSingleton<ICallFactory, BluetoothCallFactory>(ICallFactory.FactoryType.Bluetooth);
@@ -168,7 +168,7 @@ static class Program
     private static void InjectConstantsConfiguration(IConfigurationBuilder configurationBuilder)
     {
         string programFilesValnenexPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Valnenex");
-        string programDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valnenex");
+        string programDataPath = Environment.GetEnvironmentVariable("LCS_TEST_PROGRAMDATA_PATH") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valnenex");
         string localDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valnenex");
         string serviceProgramDataPath = Path.Combine(programDataPath, "Lens Control Service");
         string programFilesValnenexLcsPath = Path.Combine(programFilesValnenexPath, "Lens Control Service");
