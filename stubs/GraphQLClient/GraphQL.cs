@@ -55,6 +55,9 @@ namespace GraphQL.Client.Abstractions
 
 namespace GraphQL.Client.Abstractions.Websocket
 {
+    public interface IGraphQLWebsocketJsonSerializer : IGraphQLJsonSerializer
+    {
+    }
 }
 
 namespace GraphQL.Client.Serializer.SystemTextJson

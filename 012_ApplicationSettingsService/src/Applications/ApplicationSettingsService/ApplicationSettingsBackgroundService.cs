@@ -2,6 +2,7 @@ using System.Text.Json;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
 using LensControlService.DeviceSettingsPolicies.DataModel;
 using LensControlService.Events;
+using LensControlService.Utilities;
 using Microsoft.Extensions.Logging;
 
 namespace LensControlService.ApplicationSettings;

@@ -22,6 +22,6 @@ public record TenantAccessorPendingInvitationReceived
     public DateTime? AcceptedAt { get; init; }
 }
 
-public record InvitationResult(string InvitationId, string ErrorMessage);
+public record InvitationResult(string InvitationId, string? ErrorMessage = null);
 
 public record TenantAccessorPendingInvitationsRequested() : IEvent;

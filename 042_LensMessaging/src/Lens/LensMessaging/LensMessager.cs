@@ -153,7 +153,7 @@ public class LensMessager : ILensMessager
     {
         try
         {
-            registrant.Failed += (reason) => this.FailedToConnect?.Invoke(reason, ErrorCode.RegistrationFailed);
+            registrant.Failed += (reason) => this.FailedToConnect?.Invoke(reason, ErrorCode.RegisteringApplicationDeviceFailed);
             registrant.SetSystemInformation(systemInformation);
             var tenantId = await registrant.RegisterApplicationDeviceAsync(retryOnError, cancellationToken);
 
@@ -231,7 +231,7 @@ public class LensMessager : ILensMessager
             this.database,
             retryInterval);
 
-        deviceClientInitializer.Failed += (reason) => this.FailedToConnect?.Invoke(reason, ErrorCode.ConnectionToIotFailed);
+        deviceClientInitializer.Failed += (reason) => this.FailedToConnect?.Invoke(reason, ErrorCode.InitializingDeviceClientFailed);
         await deviceClientInitializer.InitializeDeviceClientAsync(idScope, deviceId, deviceKey, this.OnConnectionStatusChange, cancellationToken);
     }
 

@@ -471,7 +471,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
 
                 var softwareVersion = GetSoftwareVersion(args.ClientVersion);
 
-                ChangeIotConnectionStatus(IotConnectionState.Connecting);
+                ChangeIotConnectionStatus(IotConnectionState.Trying);
                 if (args.ForceLensRegister || !lensMessager.IsLensRegistered)
                 {
                     await RegisterWithLensAsync(args);
@@ -512,7 +512,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
                 if (!lensCommunicationTasksCancellationToken.IsCancellationRequested)
                 {
                     logger.LogError(ex, "Lens Cloud registration failed");
-                    PublishErrorOccurred(ex.Message, ErrorCode.RegistrationError);
+                    PublishErrorOccurred(ex.Message, ErrorCode.RegisteringApplicationDeviceFailed);
                     CancelLensCommunicationTasks(true);
                 }
             }
@@ -629,7 +629,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
             mtrOnboarding = mtrOnboarding with
             {
                 TenantId = tenantId,
-                Status = MtrOnboarding.OnboardedToTargetLens,
+                Status = MtrOnboarding.OnboardedWithPinCode,
                 UserSubject = userSubject
             };
             database.Save("TenantId", tenantId);
@@ -860,7 +860,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
     {
         if (!Onboarded())
         {
-            PublishErrorOccurred(ex.Message, ErrorCode.MessageSendingFailedBeforeOnboarding);
+            PublishErrorOccurred(ex.Message, ErrorCode.SendingLensMessageFailed);
         }
     }
 
@@ -877,7 +877,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         {
             ConnectionStatus.Connected => IotConnectionState.Connected,
             ConnectionStatus.Disconnected => IotConnectionState.Disconnected,
-            _ => IotConnectionState.Connecting
+            _ => IotConnectionState.Trying
         };
         ChangeIotConnectionStatus(state);
         if (state == IotConnectionState.Connected)
@@ -889,7 +889,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         else if (status == ConnectionStatus.Disconnected)
         {
             var reason = "Connection has been lost";
-            var errorCode = ErrorCode.ConnectionHasBeenLost;
+            var errorCode = ErrorCode.DisconnectedFromLensCloud;
             logger.LogDebug(
                 "Disconnected from Lens Cloud, reason: {Reason}, errorCode: {ErrorCode} retryCount: {RetryCount} args: {Args} windowHours: {WindowHours} cumulativeDelay: {CumulativeDelay}s",
                 reason, errorCode, iotRetryManager.AttemptCount,
@@ -1004,7 +1004,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         }
     }
 
-    private bool IsDeviceSupportedByCloud(DeviceData device)
+    private bool IsDeviceSupportedByCloud(Utilities.DeviceData device)
     {
         if (!string.IsNullOrWhiteSpace(device.LensDeviceId) &&
             (!string.IsNullOrWhiteSpace(device.SerialNumber) || device.State != DeviceState.Online) &&
@@ -1056,7 +1056,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         }
         catch (Exception ex)
         {
-            PublishErrorOccurred(ex.Message, ErrorCode.UnableToSendInitRequest);
+            PublishErrorOccurred(ex.Message, ErrorCode.SendingInitMessageFailed);
         }
     }
 
@@ -1246,7 +1246,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
 
     private void HandlePinCodeOnboarding(UniversalLensMessage message)
     {
-        if (mtrOnboarding.Status != MtrOnboarding.OnboardingPageDisplayed)
+        if (mtrOnboarding.Status != MtrOnboarding.PinCodeSelected)
         {
             database.Delete("TenantId");
             if (mtrDeviceOnboarded.IsSet)
@@ -1262,10 +1262,10 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
                 PinExpiration = DateTimeOffset.MinValue.ToUnixTimeMilliseconds(),
                 PinExpiresAt = DateTimeOffset.MinValue.UtcDateTime
             };
-            ChangeOnboardingStatus(MtrOnboarding.OnboardingPageDisplayed, false);
+            ChangeOnboardingStatus(MtrOnboarding.PinCodeSelected, false);
         }
 
-        if (mtrOnboarding.Status == MtrOnboarding.OnboardingPageDisplayed)
+        if (mtrOnboarding.Status == MtrOnboarding.PinCodeSelected)
         {
             var expiresAt = DateTimeOffset.Now.AddSeconds(message.Payload.OnboardingCodeExpiration);
             var expirationTimeInUnix = expiresAt.ToUnixTimeMilliseconds();
@@ -1277,7 +1277,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
                 PinExpiration = expirationTimeInUnix,
                 PinExpiresAt = expiresAt.UtcDateTime
             };
-            ChangeOnboardingStatus(MtrOnboarding.NewPinGenerated, true);
+            ChangeOnboardingStatus(MtrOnboarding.PinCodeReceived, true);
         }
     }
 
@@ -1297,7 +1297,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         catch (Exception ex)
         {
             logger.LogError(ex, "HandleOnboardedMessage failed");
-            PublishErrorOccurred(ex.Message, ErrorCode.HandleOnboardedMessagedFailed);
+            PublishErrorOccurred(ex.Message, ErrorCode.MtrOnboardedMessageHandlerFailed);
         }
     }
 
@@ -1559,7 +1559,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
                 DeviceId = deviceId,
                 StartTime = windowStart.ToString("o"),
                 EndTime = snapshotConsentWindowExpiry.Value.ToString("o"),
-                SnapshotEvent = SnapshotEvent.Requested,
+                SnapshotEvent = SnapshotEvent.ConsentRequested,
                 RequestFrameId = message.FrameId
             });
 
@@ -1628,7 +1628,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
                 DeviceId = "",
                 StartTime = "",
                 EndTime = DateTimeOffset.UtcNow.ToString("o"),
-                SnapshotEvent = SnapshotEvent.EndConsentWindow,
+                SnapshotEvent = SnapshotEvent.ConsentWindowClosed,
                 RequestFrameId = consentResult.FrameId
             });
             snapshotConsentWindowExpiry = null;
@@ -1853,7 +1853,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         }
     }
 
-    private void HandlePeerDevices(DeviceData device, DeviceInfoStateEntityData deviceInfoStateEntityData, string updateType)
+    private void HandlePeerDevices(Utilities.DeviceData device, DeviceInfoStateEntityData deviceInfoStateEntityData, string updateType)
     {
         if (device.PeerDevices?.Earbud == null)
         {
@@ -1879,7 +1879,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         devicesData.UpdateDevice(earbudInfo, updateType);
     }
     
-    private static void AddChargeCaseConnectionIfPresent(DeviceData device,
+    private static void AddChargeCaseConnectionIfPresent(Utilities.DeviceData device,
         DeviceInfoStateEntityData deviceInfoStateEntityData, List<Connection> connections)
     {
         if (device.PeerDevices?.ChargeCase == null)
@@ -1898,7 +1898,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         }
     }
 
-    private DeviceState DetermineEarbudState(DeviceData device)
+    private DeviceState DetermineEarbudState(Utilities.DeviceData device)
     {
         if (device.MultiComponentState == null || device.PeerDevices?.Earbud == null)
         {
@@ -1913,7 +1913,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         };
     }
 
-    private static DeviceInfoStateEntityData CreatePeerEarbudDeviceInfo(DeviceData device,
+    private static DeviceInfoStateEntityData CreatePeerEarbudDeviceInfo(Utilities.DeviceData device,
         DeviceInfoStateEntityData deviceInfoStateEntityData, List<Connection> connections,
         DeviceState earbudState)
     {
@@ -1931,7 +1931,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         };
     }
 
-    private static string GetPeerEarbudFormFactor(DeviceData device)
+    private static string GetPeerEarbudFormFactor(Utilities.DeviceData device)
     {
         var formFactor = device.PeerDevices?.EarbudSide.ToString() ?? string.Empty;
         if (!string.IsNullOrEmpty(formFactor))
@@ -2007,7 +2007,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         }
     }
 
-    private void UpdateParentDevice(DeviceData childProperties)
+    private void UpdateParentDevice(Utilities.DeviceData childProperties)
     {
         string childDeviceId = childProperties.LensDeviceId.ToLower();
         var parentDeviceId = MapDeviceIdToLensDeviceId(childProperties.ParentDeviceId);
@@ -2079,7 +2079,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         catch (Exception ex)
         {
             logger.LogError(ex, "Handle onboarding method selected failed");
-            PublishErrorOccurred(ex.Message, ErrorCode.HandleOnboardingMethodSelectedFailed);
+            PublishErrorOccurred(ex.Message, ErrorCode.MtrOnboardedMethodSelectedHandlerFailed);
         }
     }
 
@@ -2104,7 +2104,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         }
 
         if (!isRoomSystem ||
-            mtrOnboarding.Status != MtrOnboarding.OnboardedToTargetLens)
+            mtrOnboarding.Status != MtrOnboarding.OnboardedWithPinCode)
         {
             ResetOnboardingStatus();
         }
@@ -2192,7 +2192,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
             catch (Exception ex)
             {
                 logger.LogError(ex, "Lens messaging reset failed");
-                PublishErrorOccurred("Lens messaging reset failed: " + ex.Message, ErrorCode.OnboardingResetFailed);
+                PublishErrorOccurred("Lens messaging reset failed: " + ex.Message, ErrorCode.MtrOnboardingResetFailed);
             }
         }));
     }
@@ -2217,7 +2217,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
                     mtrDeviceOnboarded.Reset();
                     initResponseReceived.Reset();
                     mtrOnboarding = new MtrOnboardingStatusChanged();
-                    ChangeOnboardingStatus(MtrOnboarding.NotStarted, false);
+                    ChangeOnboardingStatus(MtrOnboarding.Unselected, false);
                     if (isRoomSystem)
                     {
                         RoomSystemLensRegisterAndConnect();
@@ -2226,7 +2226,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
                 catch (Exception ex)
                 {
                     logger.LogError(ex, "Onboarding reset failed");
-                    PublishErrorOccurred("Onboarding reset failed: " + ex.Message, ErrorCode.OnboardingResetFailed);
+                    PublishErrorOccurred("Onboarding reset failed: " + ex.Message, ErrorCode.MtrOnboardingResetFailed);
                 }
                 finally
                 {
@@ -2236,7 +2236,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         }));
     }
 
-    private bool DeviceStateIsOnline(DeviceData deviceProperties)
+    private bool DeviceStateIsOnline(Utilities.DeviceData deviceProperties)
     {
         return !deviceProperties.DfuMode && deviceProperties.State == DeviceState.Online ||
                clientContextProvider.IncludeAllDevices && deviceProperties.State == DeviceState.Disabled;
@@ -2358,7 +2358,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
             var status = database.Read<MtrOnboarding>("OnboardingStatus");
             mtrOnboarding = mtrOnboarding with
             {
-                Status = status == MtrOnboarding.NotStarted ? MtrOnboarding.OnboardingPageDisplayed : status,
+                Status = status == MtrOnboarding.Unselected ? MtrOnboarding.PinCodeSelected : status,
                 TenantId = database.Read("TenantId")
             };
         }
@@ -2366,17 +2366,17 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         {
             try
             {
-                mtrOnboarding = mtrOnboarding with {Status = MtrOnboarding.NotStarted};
-                database.Save("OnboardingStatus", MtrOnboarding.NotStarted);
+                mtrOnboarding = mtrOnboarding with {Status = MtrOnboarding.Unselected};
+                database.Save("OnboardingStatus", MtrOnboarding.Unselected);
             }
             catch (Exception ex)
             {
                 logger.LogError(ex, "Change Onboarding Status failed");
-                PublishErrorOccurred(ex.Message, ErrorCode.ReadOnboardingStatus);
+                PublishErrorOccurred(ex.Message, ErrorCode.MtrOnboardingStatusReadingFailed);
             }
         }
 
-        if (mtrOnboarding.Status != MtrOnboarding.NotStarted)
+        if (mtrOnboarding.Status != MtrOnboarding.Unselected)
         {
             onboardingMethodSelected.Set();
         }
@@ -2395,7 +2395,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
             logger.LogError(ex, "Change Onboarding Status failed");
             if (publishErrorOccurredOnError)
             {
-                PublishErrorOccurred(ex.Message, ErrorCode.ChangeOnboardingStatus);
+                PublishErrorOccurred(ex.Message, ErrorCode.MtrOnboardingStatusChangingFailed);
             }
             else
             {
@@ -2431,10 +2431,10 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
     {
         return lastStatus switch
         {
-            MtrOnboarding.OnboardingPageDisplayed => MtrOnboarding.OnboardedToTargetLens,
-            MtrOnboarding.NewPinGenerated => MtrOnboarding.OnboardedToTargetLens,
-            MtrOnboarding.OnboardedToTargetLens => MtrOnboarding.OnboardedToTargetLens,
-            _ => MtrOnboarding.NotStarted
+            MtrOnboarding.PinCodeSelected => MtrOnboarding.OnboardedWithPinCode,
+            MtrOnboarding.PinCodeReceived => MtrOnboarding.OnboardedWithPinCode,
+            MtrOnboarding.OnboardedWithPinCode => MtrOnboarding.OnboardedWithPinCode,
+            _ => MtrOnboarding.Unselected
         };
     }
 
@@ -2714,7 +2714,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
 
     private bool Onboarded()
     {
-        return mtrOnboarding.Status == MtrOnboarding.OnboardedToTargetLens;
+        return mtrOnboarding.Status == MtrOnboarding.OnboardedWithPinCode;
     }
 
     public void PublishDfuScheduleWhenNoPolicyInPlace(string lensDeviceId)
@@ -2938,7 +2938,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         {
             logger.LogTrace("[{DeviceId:l}] Updating peripheral device {PeripheralDeviceId} with status: {Status}",
                 devicePeripherals.DeviceId, newPeripheral.DeviceInfo.MacAddress, newPeripheral.Status);
-            devicesData.UpdatePeripheral(newPeripheral, devicePeripherals.DeviceId);
+            devicesData.UpdatePeripheral(newPeripheral, devicePeripherals.DeviceId, false);
         }
 
         foreach (var oldPeripheral in devicePeripherals.OldDevices.FindAll(oldDevice =>

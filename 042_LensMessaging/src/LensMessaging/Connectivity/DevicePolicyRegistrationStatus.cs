@@ -8,6 +8,7 @@ namespace LensControlService.LensMessaging
         Pending = 0,
         WaitingForResponse = 1,
         Failed = 2,
-        Registered = 3
+        Registered = 3,
+        ServiceError = 4
     }
 }

@@ -7,6 +7,8 @@ namespace LensControlService.Utilities
         Dfu = 2,
         LanguageSelectionSetting = 3,
         DeviceSettings = 4,
-        CloudSpeedTest = 5
+        CloudSpeedTest = 5,
+        // cloud (issue 6)
+        LensMessaging = 9
     }
 }

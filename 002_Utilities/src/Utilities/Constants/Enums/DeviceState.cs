@@ -11,5 +11,10 @@ public enum DeviceState
   StuckDfuMode,
   Bricked,
   DfuBricked,
-  PreparingForDFU
+  PreparingForDFU,
+  // cloud (issue 6): the device states Lens Cloud reports
+  Detached,
+  Disabled,
+  CONNECTED,
+  DISCONNECTED
 }

@@ -24,5 +24,9 @@ public enum DFUWarning
   OperationCancelled,
   DeviceShouldBeConnectedOnlyViaUSBCable,
   MultipleDevicesError,
-  Error
+  Error,
+  // cloud (issue 6): the DFU statuses Lens Cloud reads for a newer firmware
+  NewestConcurrent,
+  VersionTooOld,
+  VersionNotAvailable
 }

@@ -6,7 +6,7 @@ namespace LensControlService.CloudConnectivity.LensMessaging.DataModel;
 public record LinkedAutoModeProperty
 {
     [JsonPropertyName("_data")]
-    public PropertyData<bool?> Data { get; init; }
+    public PropertyData<bool?> Data { get; set; }
 }
 
 public record BaseDataProperty
@@ -47,6 +47,10 @@ public record Auto
     [JsonPropertyName("timeframe")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public TimeFrame TimeFrame { get; init; }
+
+    [JsonPropertyName("interval")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public BaseDataProperty CheckInterval { get; init; }
 }
 
 public record TimeFrame
@@ -58,10 +62,6 @@ public record TimeFrame
     [JsonPropertyName("end_time")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public BaseDataProperty EndTime { get; init; }
-
-    [JsonPropertyName("interval")]
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public BaseDataProperty CheckInterval { get; init; }
 }
 
 public record DeviceSchema

@@ -1,7 +1,5 @@
 #nullable enable
 using System.Text.Json.Serialization;
-using LensControlService.Common.Constants;
-using LensControlService.Common.LensMessaging.Converters;
 using Microsoft.Extensions.Logging;
 
 // ReSharper disable InconsistentNaming, UnusedType.Global, NullableWarningSuppressionIsUsed

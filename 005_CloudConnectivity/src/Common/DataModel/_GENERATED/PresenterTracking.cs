@@ -1,8 +1,6 @@
 #nullable enable
 using System;
 using System.Text.Json.Serialization;
-using LensControlService.Common.Constants;
-using LensControlService.Common.LensMessaging.Converters;
 using Microsoft.Extensions.Logging;
 
 // ReSharper disable InconsistentNaming

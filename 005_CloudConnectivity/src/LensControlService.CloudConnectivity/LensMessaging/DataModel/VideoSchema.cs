@@ -120,7 +120,7 @@ public record VideoSchema
     [JsonPropertyName("valnenex_perimeter")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     [SettingName(Name = "Valnenex Perimeter")]
-    public ValnenexPerimeter? ValnenexPerimeter { get; init; }
+    public PolyPerimeter? ValnenexPerimeter { get; init; }
 
     [JsonPropertyName("presenter_tracking")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

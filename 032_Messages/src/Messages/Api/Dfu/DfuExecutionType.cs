@@ -22,6 +22,9 @@ namespace LensControlService.LensServiceApi.Messages
         /// For silent mode updates, files are enumerated through <see
         /// cref="IDfuHandler.GetPathToLatestContentAsync()"/>.
         /// </summary>
-        CustomFirmwareFile
+        CustomFirmwareFile,
+
+        // cloud (issue 6): a DFU that a Lens Cloud software update policy asks for
+        SoftwareUpdate
     }
 }

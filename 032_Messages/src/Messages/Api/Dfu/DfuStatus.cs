@@ -49,6 +49,9 @@ namespace LensControlService.LensServiceApi.Messages
         /// <summary>
         /// DFU was canceled.
         /// </summary>
-        Canceled
+        Canceled,
+
+        // cloud (issue 6): the final state that Lens Cloud reports
+        Executed
     }
 }

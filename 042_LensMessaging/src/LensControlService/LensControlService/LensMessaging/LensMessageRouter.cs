@@ -1,8 +1,6 @@
 using Microsoft.Azure.Devices.Client;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
-using LensControlService.CloudConnectivity.LensMessaging.DataModel.Settings;
-using LensControlService.CloudConnectivity.Utilities;
 using Microsoft.Extensions.Logging;
 using System.Text;
 using System.Text.Json;

@@ -2,19 +2,12 @@ using Azure;
 using Microsoft.Azure.Devices.Client.Exceptions;
 using LensControlService.CloudConnectivity.LensMessaging;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel;
-using LensControlService.CloudConnectivity.LensMessaging.DataModel.ConversationAnalytics;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel.Outgoing;
-using LensControlService.CloudConnectivity.LensMessaging.DataModel.Settings;
-using LensControlService.CloudConnectivity.Utilities;
 using LensControlService.Events;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.LensMessaging.TelemetryForwarder;
-using LensControlService.ValnenexDeviceApi.AcousticIncidentTable.DataModel;
-using LensControlService.ValnenexDeviceApi.LensDeviceSettings.DataModel;
-using LensControlService.ValnenexDeviceApi.LensDeviceSettings.Generated;
-using LensControlService.ValnenexDeviceApi.LensSupportRemoteSnapshot.DataModel;
 using Microsoft.Azure.Devices.Shared;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
@@ -352,7 +345,7 @@ public class LensMessageSender : IDisposable
 
                 await lensDeviceClient.SendMessageAsync(message, cancellationToken);
 
-                _ = telemetryForwarder.BeginForwardTelemetryAsync(message, cancellationToken); //Forwarding in background to prevent issues in sending when it fails or takes too long
+                telemetryForwarder.BeginForwardTelemetryAsync(message, cancellationToken); //Forwarding in background to prevent issues in sending when it fails or takes too long
 
                 messages.TryDequeue(out _);
 

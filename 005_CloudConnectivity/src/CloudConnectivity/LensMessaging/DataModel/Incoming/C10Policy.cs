@@ -64,7 +64,7 @@ public record C10Policy
             /// Gets an object that contains all the Poly properties and their corresponding values.
             /// </summary>
             [JsonPropertyName("poly")]
-            public PolySchema Poly { get; init; } = new PolySchema();
+            public ValnenexSchema Valnenex { get; init; } = new ValnenexSchema();
 
             /// <summary>
             /// The device Id the C10 policy will be updated for.

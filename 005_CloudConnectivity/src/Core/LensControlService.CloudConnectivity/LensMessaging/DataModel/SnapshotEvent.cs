@@ -2,6 +2,7 @@ namespace LensControlService.CloudConnectivity.LensMessaging.DataModel;
 
 public enum SnapshotEvent
 {
+    Undefined,
     ConsentRequested,
     ConsentGranted,
     ConsentDenied,

@@ -15,11 +15,11 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Polly;
 using Polly.Retry;
-using CloudConnectivity.GraphQl.DataModel.RegisteredDeviceModel;
-using CloudConnectivity.GraphQl.DataModel.RegisteredEndUserDeviceForTenantModel;
-using CloudConnectivity.GraphQl.DataModel.RegisteredEndUserDeviceModel;
-using CloudConnectivity.GraphQl.DataModel.ClientCredentialsFromTenantTokenModel;
-using CloudConnectivity.GraphQl.DataModel.ExchangePublicKeyModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredDeviceModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUserDeviceForTenantModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredEndUserDeviceModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.ClientCredentialsFromTenantTokenModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.ExchangePublicKeyModel;
 using LensControlService.Utilities;
 using Utilities.Json;
 using Utilities.Logging;
@@ -783,7 +783,7 @@ public class GraphQlQuery : IGraphQlQuery, IDisposable
 
             if (result is not null)
             {
-                _ = this.cache.Set(request.Query, cacheKey, result);
+                this.cache.Set(request.Query, cacheKey, result);
             }
 
             this.logger.LogDebug("[{QueryId}] Query executed successfully with response[{PrintableResponse}]", id, PrintableResponse(response));

@@ -2,7 +2,7 @@
 namespace LensControlService.DeviceSettingsPoliciesService
 #pragma warning restore IDE0130
 {
-    using LensControlService.ValnenexDeviceApi;
+    using LensControlService.BraroRa;
     using System.Collections.Concurrent;
     using System.Reflection;
     using System.Text.Json;
@@ -17,7 +17,7 @@ namespace LensControlService.DeviceSettingsPoliciesService
     using DisplayPolicyUpdates = CloudConnectivity.LensMessaging.DataModel.Incoming.DisplayPolicyUpdates;
     using GeneralUpdateSchema = CloudConnectivity.LensMessaging.DataModel.Incoming.GeneralUpdateSchema;
     using ManagementSchema = CloudConnectivity.LensMessaging.DataModel.Incoming.ManagementSchema;
-    using ValnenexPerimeterUpdate = CloudConnectivity.LensMessaging.DataModel.Incoming.ValnenexPerimeterUpdate;
+    using ValnenexPerimeterUpdate = CloudConnectivity.LensMessaging.DataModel.Incoming.PolyPerimeterUpdate;
     using PresenterTrackingUpdate = CloudConnectivity.LensMessaging.DataModel.Incoming.PresenterTrackingUpdate;
     using VideoPolicyUpdates = CloudConnectivity.LensMessaging.DataModel.Incoming.VideoPolicyUpdates;
     using WirelessSettingsSchema = CloudConnectivity.LensMessaging.DataModel.Incoming.WirelessSettingsSchema;
@@ -140,7 +140,7 @@ namespace LensControlService.DeviceSettingsPoliciesService
             List<object?> policies = new()
             {
                 valnenexInput.VideoPolicyUpdates,
-                valnenexInput.VideoPolicyUpdates?.ValnenexPerimeter,
+                valnenexInput.VideoPolicyUpdates?.PolyPerimeter,
                 valnenexInput.CustomPolicyUpdates,
                 valnenexInput.GeneralSettingsPolicyUpdate,
                 valnenexInput.DiagnosticsPolicyUpdate,

@@ -13,7 +13,6 @@ using LensControlService.Utilities.Device;
 using Microsoft.Extensions.Logging;
 using BusListSettingsMetadataCompound = LensControlService.BraroRa.BusListSettingsMetadataCompound;
 using BusListSettingsValueCompound = LensControlService.BraroRa.BusListSettingsValueCompound;
-using Constraints = LensControlService.Events.Constraints;
 using Setting = LensControlService.BraroRa.Setting;
 
 namespace LensControlService.LensMessaging.DeviceSettings;
@@ -105,7 +104,7 @@ internal class DeviceSettingsProcessor
 	{
 		DeviceZooEntityUpdateData zooEntityUpdateData = GetZooEntityUpdateData(settingsList with { Settings = ExpandCompoundSettings(settingsList) }, deviceInfo, includeNullValues);
 
-		if (!SchemaNotEmptyOrNull(zooEntityUpdateData.Data.Com.Poly))
+		if (!SchemaNotEmptyOrNull(zooEntityUpdateData.Data.Com.Valnenex))
 		{
 			logger.LogTrace(
 				"Skipping empty zoo entity update for device with lens device ID: {DeviceId}, EntityUpdateData: {EntityUpdateData} ",
@@ -145,7 +144,7 @@ internal class DeviceSettingsProcessor
     {
         DeviceZooEntityUpdateData zooEntityUpdateData = GetZooEntityForApplicationSettings(applicationDeviceId, uncachedAppSettings);
 
-		if (!SchemaNotEmptyOrNull(zooEntityUpdateData.Data.Com.Poly))
+		if (!SchemaNotEmptyOrNull(zooEntityUpdateData.Data.Com.Valnenex))
 		{
 			logger.LogTrace(
 				"Skipping empty zoo entity update for device with lens device ID: {DeviceId}, EntityUpdateData: {EntityUpdateData} ",
@@ -357,7 +356,7 @@ internal class DeviceSettingsProcessor
 
 	public DeviceZooEntityUpdateData GetZooEntityUpdateData(DeviceSettingsRead settingList, DeviceInfoStateEntityData deviceInfo, bool includeNullValues)
 	{
-		var poly = GetSchemaProperties<Poly>(settingList, includeNullValues) ?? new Poly();
+		var poly = GetSchemaProperties<Valnenex>(settingList, includeNullValues) ?? new Valnenex();
 		var audio = GetAudioSchemaProperties(settingList, includeNullValues);
 
 		return new DeviceZooEntityUpdateData
@@ -367,7 +366,7 @@ internal class DeviceSettingsProcessor
 			{
 				Com = new Com
 				{
-					Poly = poly with
+					Valnenex = poly with
 					{
 						Audio = audio!,
 						Device = ValidateSchema(GetDeviceProperties(settingList, deviceInfo.ProductId, SchemaNotEmptyOrNull(poly)))
@@ -386,7 +385,7 @@ internal class DeviceSettingsProcessor
 			{
 				Com = new Com
 				{
-					Poly = new Poly
+					Valnenex = new Valnenex
 					{
 						ApplicationManagementSchema = GetApplicationSchemaProperties<ApplicationManagementSchema>(uncachedApplicationSettings),
 						ApplicationSettingsSchema = GetApplicationSchemaProperties<ApplicationSettingsSchema>(uncachedApplicationSettings)
@@ -405,7 +404,7 @@ internal class DeviceSettingsProcessor
 			{
 				Com = new Com
 				{
-					Poly = new Poly
+					Valnenex = new Valnenex
 					{
 						Audio = GetApplicationAudioProperties(cachedApplicationSettings),
 						SoftwareUpdate = GetApplicationSoftwareUpdateProperties(cachedApplicationSettings),
@@ -425,7 +424,7 @@ internal class DeviceSettingsProcessor
 			{
 				Com = new Com
 				{
-					Poly = new Poly
+					Valnenex = new Valnenex
 					{
 						SoftwareUpdate = GetSoftwareProperties(deviceSoftwareSettings)
 					}
@@ -443,7 +442,7 @@ internal class DeviceSettingsProcessor
 			{
 				Com = new Com
 				{
-					Poly = new Poly
+					Valnenex = new Valnenex
 					{
 						Mtr = GetMtrSchema(mtrSettingsRead, includeNullValues)
 					}
@@ -470,7 +469,7 @@ internal class DeviceSettingsProcessor
 			return false;
 
 		//Poly settings has special case because it can contain all custom settings we don't know about in advance
-		var isPolySchema = typeof(T) == typeof(Poly);
+		var isPolySchema = typeof(T) == typeof(Valnenex);
 		if (isPolySchema)
 			return true;
 
@@ -622,8 +621,8 @@ internal class DeviceSettingsProcessor
 			{
 				var earCushionMode = GetValueBasedOnType<string>(earCushionSetting)!.ToEarCushionType() switch
 				{
-					EarCushionType.OnTheEar => EarCupModeOnEar,
-					EarCushionType.OverTheEar => EarCupModeOverEar,
+					EarCushionType.OnEar => EarCupModeOnEar,
+					EarCushionType.OverEar => EarCupModeOverEar,
 					_ => null
 				};
 

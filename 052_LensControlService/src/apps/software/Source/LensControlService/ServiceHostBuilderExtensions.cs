@@ -1,7 +1,9 @@
 namespace LensControlService.Interfaces.ServiceConfiguration;
 
 using LensControlService.CallControl.Softphone.Registry;
+using GraphQL.Client.Abstractions;
 using LensControlService.CloudConnectivity.GraphQl;
+using LensControlService.CloudConnectivity.GraphQl.MemoryCache;
 using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
@@ -73,6 +75,10 @@ internal static class ServiceHostBuilderExtensions
                 .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
                 .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>();
         }
+        else
+        {
+            AddCloudParts(services, configuration);
+        }
 
         if (OperatingSystem.IsWindows())
         {
@@ -87,6 +93,33 @@ internal static class ServiceHostBuilderExtensions
                 .UseMacSystemEvents()
                 .UseMacSystemInformation();
         }
+    }
+
+    /// <summary>
+    /// The cloud (005, 042, 048, 013, 044, 050, 012, 035, 040): GraphQL queries and their cache, cloud availability, registration,
+    /// provisioning and IoT hub messaging, tenant invitations, Google Analytics, call statistics, the auth cache, and the policies.
+    /// </summary>
+    private static void AddCloudParts(IServiceCollection services, IConfiguration configuration)
+    {
+        services
+            .UseLensOptions(configuration)
+            .Configure<MemoryCacheConfiguration>(configuration.GetSection("MemoryCache"))
+            .AddMemoryCache()
+            .AddSingleton<ICacheConfigurationProvider, CacheConfigurationProvider>()
+            .AddSingleton<ITrackableMemoryCache, TrackableMemoryCache>()
+            .AddSingleton<IGraphQLClient, GraphQlClientProxy>()
+            .AddSingleton<IGraphQlQuery, GraphQlQuery>()
+            .UseCloudNetworkAvailability(configuration)
+            .UseLensMessaging()
+            .UseTenantAccessorInvitation()
+            .UseGoogleAnalytics()
+            .UseCallStatistics()
+            .UseAuthCache()
+            .UseApplicationSettings()
+            .UseDevicePolicies()
+            .UseDeviceSettingsPolicies();
+        services.TryAddSingleton<IChannelProvider, ReleaseChannelProvider>();
+        services.TryAddSingleton<IHttpClient, LensControlService.Utilities.Wrappers.HttpClient>();
     }
 
     /// <summary>The Windows-only background parts: Poly update services, session events, Bluetooth pairing, Teams Rooms.</summary>

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using CloudConnectivity.LensMessaging.Serialization;
 
 namespace LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
 

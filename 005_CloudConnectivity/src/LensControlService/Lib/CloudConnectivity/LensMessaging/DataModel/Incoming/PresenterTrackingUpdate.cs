@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using SettingName = LensControlService.CloudConnectivity.Global.Settings.SettingNameAttribute;
 
 namespace LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
 [SettingName(Name = "Presenter Tracking")]
