@@ -34,7 +34,7 @@ public class SocketApiTests
         service.WaitUntil(() => softphonesLists.Count > 0 && softphonesLists.Next(service, softphonesLists.Count - 1).Softphones.Count == 1);
         Assert.Equal("Zoom", softphonesLists.Next(service, softphonesLists.Count - 1).Softphones[0].DisplayName);
         Assert.True(client.IsConnected);
-        Assert.Contains("UnknownTestMessage", service.Output);
+        service.WaitUntil(() => service.Output.Contains("UnknownTestMessage"));
     }
 
     [Fact]

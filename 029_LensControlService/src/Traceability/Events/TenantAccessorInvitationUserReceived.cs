@@ -9,3 +9,10 @@ public record TenantAccessorInvitationUserReceived : IEvent
     public TenantAccessorInvitationUserResponseType ResponseType { get; init; }
     public string Error { get; init; } = string.Empty;
 }
+
+/// <summary>The user's answer to a tenant accessor invitation, to be sent to Lens Cloud; its result is <see cref="TenantAccessorInvitationUserReceived"/>.</summary>
+public record TenantAccessorInvitationUserResponded : IEvent
+{
+    public string Id { get; init; } = string.Empty;
+    public TenantAccessorInvitationUserResponseType ResponseType { get; init; }
+}

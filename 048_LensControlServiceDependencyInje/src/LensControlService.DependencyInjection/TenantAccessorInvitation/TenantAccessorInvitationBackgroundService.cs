@@ -44,7 +44,7 @@ namespace LensControlService.TenantAccessorInvitation
             subscription.RegisterNonBlocking<CurrentUserCredentialsUpdated>(HandleCurrentUserCredentialsUpdated);
             subscription.RegisterNonBlocking<TenantAccessorPendingInvitationsRequested>(
                 TenantAccessorPendingInvitationsRequestedHandler);
-            subscription.RegisterNonBlocking<TenantAccessorInvitationUserReceived>(
+            subscription.RegisterNonBlocking<TenantAccessorInvitationUserResponded>(
                 TenantAccessorInvitationResponseHandler);
         }
 
@@ -71,7 +71,7 @@ namespace LensControlService.TenantAccessorInvitation
         }
 
         private async Task TenantAccessorInvitationResponseHandler(
-            TenantAccessorInvitationUserReceived response)
+            TenantAccessorInvitationUserResponded response)
         {
             await invitationHandler.HandleInvitationResponseAndFetchPendingAsync(
                 response, 

@@ -66,13 +66,13 @@ namespace LensControlService.TenantAccessorInvitation
         }
 
         internal async Task HandleInvitationResponseAndFetchPendingAsync(
-            TenantAccessorInvitationUserReceived response,
+            TenantAccessorInvitationUserResponded response,
             CancellationToken cancellationToken)
         {
             string? invitationId = await HandleInvitationResponseAsync(
                 response.Id,
                 cancellationToken,
-                graphQlQuery.AcceptTenantAccesorInvitationAsync,
+                response.ResponseType == TenantAccessorInvitationUserResponseType.Declined ? graphQlQuery.DeclineTenantAccesorInvitationAsync : graphQlQuery.AcceptTenantAccesorInvitationAsync,
                 response.ResponseType);
 
             await FetchAndPublishTenantAccessorPendingInvitationsAsync(

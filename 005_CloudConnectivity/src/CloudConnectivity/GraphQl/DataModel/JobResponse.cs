@@ -11,7 +11,7 @@ public record FirmwareResponse
 
 public record MatchedFirmwareResponse
 {
-    [JsonPropertyName("getSyraRixMatchedVersion")]
+    [JsonPropertyName("getSoftServeMatchedVersion")]
     public string? MatchedVersion { get; init; } = string.Empty;
     public HardwareProduct? HardwareProduct { get; init; }
 }

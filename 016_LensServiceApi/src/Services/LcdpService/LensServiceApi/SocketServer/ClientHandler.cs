@@ -785,12 +785,12 @@ internal class ClientHandler : IDisposable, IMessageSender
 
     private void HandleTenantAccesorUserAcceptInvitation(TenantAccesorUserAcceptInvitation request)
     {
-        subscription.Publish(new TenantAccessorInvitationUserReceived() { Id = request.Id, ResponseType = TenantAccessorInvitationUserResponseType.Accepted });
+        subscription.Publish(new TenantAccessorInvitationUserResponded() { Id = request.Id, ResponseType = TenantAccessorInvitationUserResponseType.Accepted });
     }
 
     private void HandleTenantAccesorUserDeclineInvitation(TenantAccesorUserDeclineInvitation request)
     {
-        subscription.Publish(new TenantAccessorInvitationUserReceived() { Id = request.Id, ResponseType = TenantAccessorInvitationUserResponseType.Declined });
+        subscription.Publish(new TenantAccessorInvitationUserResponded() { Id = request.Id, ResponseType = TenantAccessorInvitationUserResponseType.Declined });
     }
 
     private void HandleCloudDiagnosticStart(CloudDiagnosticStart request)
