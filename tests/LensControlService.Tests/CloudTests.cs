@@ -99,6 +99,46 @@ public class CloudTests
     }
 
     [Fact]
+    public void ACloudDiagnosticProbesTheCloudEndpointsAndEnds()
+    {
+        using var cloud = new LensCloudProcess();
+        using var service = new ServiceProcess(settings: cloud.Settings());
+        using var client = Connect(service);
+        var ended = new Received<CloudDiagnosticEnd>(client);
+
+        client.Send(new CloudDiagnosticStart());
+
+        ended.Next(service);
+        // the probe is over HTTPS, which the stand-in does not speak: the device endpoint is reported with its failure
+        Assert.Contains($"Diagnostic result for https://127.0.0.1:{cloud.Port}/ (host: 127.0.0.1)", service.Output);
+        Assert.Contains($"Error probing endpoint https://127.0.0.1:{cloud.Port}/", service.Output);
+    }
+
+    [Fact]
+    public void AnInjectedUploadDiagnosticsUploadsTheClientsLogsToTheCloud()
+    {
+        using var cloud = new LensCloudProcess();
+        using var service = new ServiceProcess(settings: cloud.Settings());
+        using var client = Connect(service);
+        client.RegisterMessageHandler<PrepareLogs>(request =>
+        {
+            var logs = Path.Combine(request.DirectoryPath, "client-logs.zip");
+            File.WriteAllText(logs, "the client's logs");
+            client.Send(new LogsPrepared { RequestId = request.RequestId, FilePath = logs });
+        });
+        client.Send(new RegisterEndUserApplication { JWT = cloud.UserJwt(), TenantId = "tenant-1" });
+        service.WaitUntil(() => Telemetry(cloud).Contains("DeviceInfo.primaryDeviceInfo"));
+
+        cloud.Inject("""{ "type": "request", "name": "UPLOAD_DIAGNOSTICS", "frameId": "frame-3", "payload": {} }""");
+
+        service.WaitUntil(() => cloud.Received("file-notification").Any(), 60);
+        var blob = (string)cloud.Received("blob").Single()["target"]!;
+        Assert.Equal("the client's logs", File.ReadAllText(Path.Combine(cloud.StorePath, "uploads", blob)));
+        Assert.Contains("\"isSuccess\":true", (string)cloud.Received("file-notification").Single()["body"]!);
+        service.WaitUntil(() => cloud.DeviceToCloud().Any(message => (string?)message["frameId"] == "frame-3" && (string?)message["type"] == "response"));
+    }
+
+    [Fact]
     public void PendingInvitationsAreListedAndAnAcceptAndADeclineReachTheCloud()
     {
         using var cloud = new LensCloudProcess();
