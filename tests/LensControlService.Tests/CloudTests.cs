@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Text.Json.Nodes;
 using LensControlService.JsonMessageClient;
 using LensControlService.LensServiceApi.Messages;
@@ -136,6 +137,24 @@ public class CloudTests
         Assert.Equal("the client's logs", File.ReadAllText(Path.Combine(cloud.StorePath, "uploads", blob)));
         Assert.Contains("\"isSuccess\":true", (string)cloud.Received("file-notification").Single()["body"]!);
         service.WaitUntil(() => cloud.DeviceToCloud().Any(message => (string?)message["frameId"] == "frame-3" && (string?)message["type"] == "response"));
+    }
+
+    [Fact]
+    public void AGoogleAnalyticsEventWhosePostFailsLeavesTheServiceRunning()
+    {
+        using var cloud = new LensCloudProcess();
+        using var service = new ServiceProcess(settings: cloud.Settings(new() { ["GAnalytics__Enabled"] = "true", ["GAnalytics__MeasurementId"] = "G-STANDIN" }));
+        using var client = Connect(service);
+        var sent = new Received<GAnalyticsSent>(client);
+        var parameters = ImmutableDictionary<string, object>.Empty.Add("client_id", "client-1").Add("events", new[] { new { name = "app_open" } });
+
+        client.Send(new GAnalyticsSent { Name = "app_open", Parameters = parameters });
+
+        Assert.Equal("app_open", sent.Next(service).Name);
+        Assert.Contains(cloud.Received("graphql"), request => ((string)request["body"]!).Contains("ANALYTICS_KEY"));
+        Assert.Contains("error sending Google Analytics event: app_open", service.Output);
+        client.Send(new GetSoftphonesList());
+        Assert.True(client.IsConnected);
     }
 
     [Fact]
