@@ -10,11 +10,15 @@ namespace LensControlService.Tests;
 public class CloudTests
 {
     [Fact]
-    public void AnEndUserApplicationRegistersProvisionsConnectsAndSendsItsInformation()
+    public void TheCloudGivesThePublicIpAndAnEndUserApplicationRegistersProvisionsConnectsAndSendsItsInformation()
     {
         using var cloud = new LensCloudProcess();
         using var service = new ServiceProcess(settings: cloud.Settings());
-        using var client = Connect(service);
+        using var client = service.Connect();
+        var systemInformation = new Received<LensServiceApi.Messages.SystemInformation>(client);
+        service.WaitUntil(() => client.IsConnected);
+        client.Send(new RegisterClient { Name = "Test client" });
+        service.WaitUntil(() => systemInformation.Count > 0 && systemInformation.Next(service, systemInformation.Count - 1).PublicIp == "203.0.113.7");
 
         client.Send(new RegisterEndUserApplication { JWT = cloud.UserJwt(), TenantId = "tenant-1", ApplicationId = "lens-desktop" });
 
