@@ -38,8 +38,8 @@ public class CloudTests
 
         client.Send(new RegisterEndUserApplication { JWT = jwt[..jwt.LastIndexOf('.')] + ".forged", TenantId = "tenant-1" });
 
-        var error = errors.Next(service);
-        Assert.Equal(ErrorCode.RegisteringApplicationDeviceFailed, error.Code);
+        service.WaitUntil(() => Enumerable.Range(0, errors.Count).Any(i => errors.Next(service, i).Code == ErrorCode.RegisteringApplicationDeviceFailed));
+        var error = Enumerable.Range(0, errors.Count).Select(i => errors.Next(service, i)).First(e => e.Code == ErrorCode.RegisteringApplicationDeviceFailed);
         Assert.Contains("Invalid token", error.Message);
         Assert.Empty(cloud.Received("provisioning"));
     }

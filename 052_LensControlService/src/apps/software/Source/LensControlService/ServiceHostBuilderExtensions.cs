@@ -16,6 +16,7 @@ using LensControlService.Utilities;
 using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Impersonation;
+using LensControlService.Utilities.Web;
 using LensControlService.Utilities.Wrappers;
 using LensControlService.Utilities.Wrappers.EventWatcher;
 using LensControlService.Utilities.Wrappers.ObjectSearcher;
@@ -120,6 +121,10 @@ internal static class ServiceHostBuilderExtensions
             .UseDeviceSettingsPolicies();
         services.TryAddSingleton<IChannelProvider, ReleaseChannelProvider>();
         services.TryAddSingleton<IHttpClient, LensControlService.Utilities.Wrappers.HttpClient>();
+        // the archives the cloud's catalog hands out are downloaded over HTTP
+        services
+            .AddTransient<IWebFileDownloader, WebFileDownloader>()
+            .TryAddSingleton<IWebFileDownloaderFactory, WebFileDownloaderFactory>();
     }
 
     /// <summary>The Windows-only background parts: Poly update services, session events, Bluetooth pairing, Teams Rooms.</summary>
