@@ -10,6 +10,8 @@ namespace LensControlService.Utilities
         CloudSpeedTest = 5,
         CloudConnector = 6,
         DeviceLanguageService = 7,
-        DeviceLibrary = 8
+        DeviceLibrary = 8,
+        // cloud (issue 6)
+        LensMessaging = 9
     }
 }

@@ -19,5 +19,9 @@ public enum DeviceState
   Faulted,
   Connected,
   Disconnected,
-  Error
+  Error,
+  // cloud (issue 6): the device states Lens Cloud reports
+  Disabled,
+  CONNECTED,
+  DISCONNECTED
 }

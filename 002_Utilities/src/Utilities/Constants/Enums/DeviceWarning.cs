@@ -25,5 +25,9 @@ public enum DFUWarning
   DeviceShouldBeConnectedOnlyViaUSBCable,
   MultipleDevicesError,
   Error,
-DfuPending
+DfuPending,
+  // cloud (issue 6): the DFU statuses Lens Cloud reads for a newer firmware
+  NewestConcurrent,
+  VersionTooOld,
+  VersionNotAvailable
 }

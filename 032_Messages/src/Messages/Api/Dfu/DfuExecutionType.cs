@@ -23,6 +23,9 @@ namespace LensControlService.LensServiceApi.Messages
         /// cref="IDfuHandler.GetPathToLatestContentAsync()"/>.
         /// </summary>
         CustomFirmwareFile,
-        Immediate
+        Immediate,
+
+        // cloud (issue 6): a DFU that a Lens Cloud software update policy asks for
+        SoftwareUpdate
     }
 }

@@ -21,5 +21,15 @@ public enum CallStateName
   ZoomEndCallNotification = 16,
   MEET_NOW_INITIATED,
   MEET_NOW_INITIATED_BY_SLOT_FULL,
-  CONNECTED
+  CONNECTED,
+  // the call states of the call analytics records (036)
+  Started,
+  Stopped,
+  ConnectedCallRouter,
+  ConnectedDevice,
+  StoppedConversationAnalytics,
+  AnswerSoftphonePluginSent,
+  OutgoingCallSoftphonePluginSent,
+  EndSoftphonePluginSent,
+  DroppedIncomingSoftphonePlugin
 }

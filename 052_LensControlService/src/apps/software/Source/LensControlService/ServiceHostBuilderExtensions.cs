@@ -1,7 +1,10 @@
 namespace LensControlService.Interfaces.ServiceConfiguration;
 
+using LensControlService.CallControl.CallEvents;
 using LensControlService.CallControl.Softphone.Registry;
+using GraphQL.Client.Abstractions;
 using LensControlService.CloudConnectivity.GraphQl;
+using LensControlService.CloudConnectivity.GraphQl.MemoryCache;
 using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
 using LensControlService.DeviceImages.Data;
 using LensControlService.DeviceLanguages;
@@ -30,6 +33,7 @@ using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Impersonation;
 using LensControlService.Utilities.LogFiles;
 using LensControlService.Utilities.Networking;
+using LensControlService.Utilities.Web;
 using LensControlService.Utilities.Wrappers;
 using LensControlService.Utilities.Wrappers.EventWatcher;
 using LensControlService.Utilities.Wrappers.ObjectSearcher;
@@ -82,7 +86,7 @@ internal static class ServiceHostBuilderExtensions
             .AddSingleton<IDeviceEvents>(provider => provider.GetRequiredService<PolyBusLibrary>())
             .AddSingleton<IDeviceSettingsMetadataProvider>(provider => provider.GetRequiredService<PolyBusLibrary>());
 
-        // Devices (023, 015, 024, 025, 031, 043): the device repository and its hosted services, the blocking state, favorites,
+        // Devices (023, 015, 024, 025, 031, 036, 043): the device repository and its hosted services, the blocking state, favorites,
         // device languages, cloud device settings, the in-call state and, in the Lens Room flavor, the room settings monitor;
         // the product catalog they read comes from the local product catalog of 005 when the cloud is off (below).
         services
@@ -107,6 +111,7 @@ internal static class ServiceHostBuilderExtensions
             .AddHostedService<DeviceLanguagesBackgroundService>()
             .UseCloudDeviceSettings()
             .UseInCallStateEvents()
+            .AddHostedService<CallEventsHandlerBackgroundService>()
             .UseDeviceSettingsMonitor(configuration);
 
         // Device images (024): its hosted service, .AddHostedService<DeviceImageDownloaderBackgroundService>(), joins once
@@ -145,6 +150,10 @@ internal static class ServiceHostBuilderExtensions
                 .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
                 .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>();
         }
+        else
+        {
+            AddCloudParts(services, configuration);
+        }
 
         if (OperatingSystem.IsWindows())
         {
@@ -159,6 +168,37 @@ internal static class ServiceHostBuilderExtensions
                 .UseMacSystemEvents()
                 .UseMacSystemInformation();
         }
+    }
+
+    /// <summary>
+    /// The cloud (005, 042, 048, 013, 044, 050, 012, 035, 040): GraphQL queries and their cache, cloud availability, registration,
+    /// provisioning and IoT hub messaging, tenant invitations, Google Analytics, call statistics, the auth cache, and the policies.
+    /// </summary>
+    private static void AddCloudParts(IServiceCollection services, IConfiguration configuration)
+    {
+        services
+            .UseLensOptions(configuration)
+            .Configure<MemoryCacheConfiguration>(configuration.GetSection("MemoryCache"))
+            .AddMemoryCache()
+            .AddSingleton<ICacheConfigurationProvider, CacheConfigurationProvider>()
+            .AddSingleton<ITrackableMemoryCache, TrackableMemoryCache>()
+            .AddSingleton<IGraphQLClient, GraphQlClientProxy>()
+            .AddSingleton<IGraphQlQuery, GraphQlQuery>()
+            .UseCloudNetworkAvailability(configuration)
+            .UseLensMessaging()
+            .UseTenantAccessorInvitation()
+            .UseGoogleAnalytics()
+            .UseCallStatistics()
+            .UseAuthCache()
+            .UseApplicationSettings()
+            .UseDevicePolicies()
+            .UseDeviceSettingsPolicies();
+        services.TryAddSingleton<IChannelProvider, ReleaseChannelProvider>();
+        services.TryAddSingleton<IHttpClient, LensControlService.Utilities.Wrappers.HttpClient>();
+        // the archives the cloud's catalog hands out are downloaded over HTTP
+        services
+            .AddTransient<IWebFileDownloader, WebFileDownloader>()
+            .TryAddSingleton<IWebFileDownloaderFactory, WebFileDownloaderFactory>();
     }
 
     /// <summary>The Windows-only background parts: Poly update services, session events, Bluetooth pairing, Teams Rooms.</summary>
