@@ -230,7 +230,7 @@ namespace LensControlService.Utilities {
             return string.IsNullOrWhiteSpace(version) || Compare(version, "0") == 0;
         }
 
-        public static string TrimPrecedingLetterVFromVersionString(string? version) {
+        public static string TrimPrecedingLetterVFromVersionString(this string? version) {
 
             if(!string.IsNullOrWhiteSpace(version)) {
                 return version.TrimStart(['v', 'V']);

@@ -11,6 +11,10 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
+using ClientRegistered = LensControlService.Events.ClientRegistered;
+using DeviceAttached = LensControlService.Events.DeviceAttached;
+using DeviceDetached = LensControlService.Events.DeviceDetached;
+using DeviceUpdated = LensControlService.Events.DeviceUpdated;
 
 namespace LensControlService.DfuValidation;
 
@@ -523,18 +527,18 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
     {
         logger.LogDebug("[{DeviceId}] DfuStatusChanged received: ScheduleStatus={ScheduleStatus}", changed.DeviceId, changed.ScheduleStatus);
 
-        if (changed.ScheduleStatus == DfuStatus.Success)
+        if (changed.ScheduleStatus == DfuStatus.Succeeded)
         {
             logger.LogInformation("[{DeviceId}] DFU succeeded - clearing postpone status", changed.DeviceId);
             postponeManager.HandleDfuSucceeded(changed.DeviceId);
             TryClearPostponeStatusForDevice(changed.DeviceId);
         }
-        else if (changed.ScheduleStatus == DfuStatus.Fail || changed.ScheduleStatus == DfuStatus.Canceled)
+        else if (changed.ScheduleStatus == DfuStatus.Failed || changed.ScheduleStatus == DfuStatus.Canceled)
         {
             postponeManager.HandleDfuFailed(changed.DeviceId);
             logger.LogWarning("[{DeviceId}] DFU failed (ScheduleStatus={ScheduleStatus}) - postpone state restored", changed.DeviceId, changed.ScheduleStatus);
         }
-        else if (changed.ScheduleStatus != DfuStatus.Pending && changed.ScheduleStatus != DfuStatus.Rejected && changed.ScheduleStatus != DfuStatus.Running)
+        else if (changed.ScheduleStatus != DfuStatus.Scheduled && changed.ScheduleStatus != DfuStatus.NotNeeded && changed.ScheduleStatus != DfuStatus.Executing)
         {
             logger.LogWarning("[{DeviceId}] DFU failed (ScheduleStatus={ScheduleStatus})", changed.DeviceId, changed.ScheduleStatus);
         }
@@ -736,15 +740,15 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
             var statuses = new List<DFUWarning>();
             if (versionComparison > 0)
             {
-                statuses.Add(DFUWarning.AutomaticNewerVersionAvailable);
+                statuses.Add(DFUWarning.AvailableFirmwareVersionHigher);
             }
             else if (versionComparison == 0)
             {
-                statuses.Add(DFUWarning.NoNewerVersionAvailable);
+                statuses.Add(DFUWarning.AvailableFirmwareVersionEqual);
             }
             else
             {
-                statuses.Add(DFUWarning.FwVersionCheckDisabled);
+                statuses.Add(DFUWarning.AvailableFirmwareVersionLower);
             }
 
             subscription.Publish(new DeviceDFUStatusResponse() { DeviceId = deviceData.DeviceId, Version = newestFirmwareVersion, Statuses = statuses.ToImmutableList() });
@@ -758,7 +762,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
 
     private async Task<bool> CheckDfuRequirements(DeviceData currentDeviceData, List<DFUWarning> statuses)
     {
-        if (currentDeviceData.DeviceType != DeviceType.Monitor
+        if (currentDeviceData.DeviceType != DeviceType.DisplayManagerDtc
             && !dfuAvailabilityWarningsProcessor.CheckDeviceSupportedByAnyExecutor(currentDeviceData, statuses))
         {
             RemoveDeviceFromNewerDFUCheck(currentDeviceData.DeviceId);
@@ -777,7 +781,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
         var inCall = await deviceBlockingState.IsInCallAsync();
         dfuAvailabilityWarningsProcessor.CheckDeviceInCall(currentDeviceData, statuses, deviceInCalls, inCall);
 
-        if (currentDeviceData.State == DeviceState.Off)
+        if (currentDeviceData.State == DeviceState.Offline)
         {
             var currentFirmwareVersion = string.IsNullOrWhiteSpace(currentDeviceData.FirmwareVersion)
                 ? "Unknown"
@@ -842,7 +846,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
     {
         if (!dfuAvailabilityWarningsProcessor.CheckDeviceSupportedByAnyExecutor(currentDeviceData, statuses))
         {
-            statuses.Add(DFUWarning.DfuNotSupportedForDevice);
+            statuses.Add(DFUWarning.DeviceNotSupportedByAnyExecutor);
             subscription.Publish(new DeviceDFUStatusResponse()
             {
                 DeviceId = currentDeviceData.DeviceId,
@@ -884,8 +888,8 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
                     if (string.IsNullOrWhiteSpace(latestFirmwareVersion))
                     {
                         logger.LogDebug($"[{deviceData.DeviceId}] Device has FW version: {deviceData.FirmwareVersion}, it's equal to newest version");
-                        statuses.Add(DFUWarning.NoNewerVersionAvailable);
-                        statuses.Remove(DFUWarning.PostponeAvailable);
+                        statuses.Add(DFUWarning.AvailableFirmwareVersionEqual);
+                        statuses.Remove(DFUWarning.CanPostpone);
                     }
                     else
                     {
@@ -896,8 +900,8 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
                         }
                         else if (comparison == 0)
                         {
-                            statuses.Add(DFUWarning.NoNewerVersionAvailable);
-                            statuses.Remove(DFUWarning.PostponeAvailable);
+                            statuses.Add(DFUWarning.AvailableFirmwareVersionEqual);
+                            statuses.Remove(DFUWarning.CanPostpone);
                         }
                         else
                         {
@@ -909,7 +913,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
                                 SteppedVersionsList = newestFirmware?.SteppedVersionList ?? new List<string>()
                             });
 
-                            statuses.Add(DFUWarning.AutomaticNewerVersionAvailable);
+                            statuses.Add(DFUWarning.AvailableFirmwareVersionHigher);
                         }
                     }
                 }
@@ -952,10 +956,10 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
 
             if (DeviceIdDfuPostponesDataPairs.TryGetValue(deviceData.DeviceId, out var data) && data.AllowedNumberOfPostpones == 0)
             {
-                statuses.Remove(DFUWarning.PostponeAvailable);
+                statuses.Remove(DFUWarning.CanPostpone);
             }
 
-            statuses.Add(DFUWarning.PoliciesValidation);
+            statuses.Add(DFUWarning.PolicyFirmwareRequirement);
 
             if (!ld2ConnectedIot)
             {
@@ -1003,7 +1007,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
         }
         finally
         {
-            if (deviceData.DeviceType == DeviceType.Monitor)
+            if (deviceData.DeviceType == DeviceType.DisplayManagerDtc)
             {
                 logger.LogInformation("[{DeviceId}] Device is MONITOR. Checking update with display manager.", deviceData.DeviceId);
                 subscription.Publish(new DisplayFirmwareUpdateCheckRequested() { DeviceId = deviceData.DeviceId });
@@ -1081,12 +1085,12 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
             else if (VersionsHelper.Compare(newestFirmware, currentFirmwareVersion) == 0)
             {
                 dfuAvailabilityWarningsProcessor.HandleFirmwareVersionEqual(deviceData, newestFirmware, statuses);
-                statuses.Remove(DFUWarning.PostponeAvailable);
+                statuses.Remove(DFUWarning.CanPostpone);
                 TryClearPostponeStatusForDevice(deviceData.DeviceId);
             }
             else
             {
-                statuses.Add(DFUWarning.AutomaticNewerVersionAvailable);
+                statuses.Add(DFUWarning.AvailableFirmwareVersionHigher);
             }
         }
     }
@@ -1123,7 +1127,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
             subscription.Publish(new ScheduleDfuRequested()
             {
                 Id = Guid.NewGuid(),
-                DfuType = DfuExecutionType.Latest,
+                DfuType = DfuExecutionType.NewestAvailableFirmware,
                 DeviceId = deviceId,
                 PolicyRequested = policyRequested,
                 RecheckEveryDay = true,
@@ -1136,7 +1140,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
             subscription.Publish(new ScheduleDfuRequested()
             {
                 Id = Guid.NewGuid(),
-                DfuType = DfuExecutionType.Archive,
+                DfuType = DfuExecutionType.SelectedFirmware,
                 DeviceId = deviceId,
                 FirmwareVersion = version,
                 FirmwareUrl = archiveUrl,

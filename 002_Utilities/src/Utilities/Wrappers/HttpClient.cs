@@ -18,7 +18,7 @@ public class HttpClient : IHttpClient
         return this.client.DefaultRequestHeaders.UserAgent.ToList();
     }
 
-    public HttpClient(IClientContextProvider clientContextProvider, ILensControlServiceVersion lcsVersionGetter, IKeyValueDatabase keyDatabase, System.Net.Http.HttpClientHandler? clientHandler)
+    public HttpClient(IClientContextProvider clientContextProvider, ILensControlServiceVersion lcsVersionGetter, IKeyValueDatabase keyDatabase, System.Net.Http.HttpClientHandler? clientHandler = null)
     {
         // clientHandler is used so that HttpClient could be mocked
         this.client = clientHandler != null ? new System.Net.Http.HttpClient(clientHandler) : new System.Net.Http.HttpClient();

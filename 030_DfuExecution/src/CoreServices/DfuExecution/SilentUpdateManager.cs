@@ -309,7 +309,7 @@ namespace LensControlService.DfuExecution
         public void HandleDfuCompletion(string deviceId, DfuStatus status, string firmwareVersion, DfuFailedToStartEvents? failedStatus)
         {
             // If DFU completed successfully, update our tracking
-            if (status == DfuStatus.Completed)
+            if (status == DfuStatus.Succeeded)
             {
                 foreach (var (key, info) in deviceSilentUpdatePolicies)
                 {
@@ -326,7 +326,7 @@ namespace LensControlService.DfuExecution
                     }
                 }
             }
-            else if (status == DfuStatus.Failed && failedStatus == DfuFailedToStartEvents.AlreadyUpToDate)
+            else if (status == DfuStatus.Failed && failedStatus == DfuFailedToStartEvents.DfuUptoDate)
             {
                 // Device is already up to date - no need to retry, this is not really a failure
                 foreach (var (key, info) in deviceSilentUpdatePolicies.ToList())
@@ -343,7 +343,7 @@ namespace LensControlService.DfuExecution
                     }
                 }
             }
-            else if (status == DfuStatus.Failed || status == DfuStatus.Download_Canceled)
+            else if (status == DfuStatus.Failed || status == DfuStatus.Canceled)
             {
                 // If a DFU failed, mark as needing retry if under max attempts
                 foreach (var (key, info) in deviceSilentUpdatePolicies)

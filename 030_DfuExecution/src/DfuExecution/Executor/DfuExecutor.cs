@@ -43,7 +43,7 @@ internal class DfuExecutor : IExecutor
 
         dfuData.FirmwarePath = dfuData.FirmwarePath.Trim('\"');
 
-        if (dfuData.Request.DfuType == DfuExecutionType.UserSelected)
+        if (dfuData.Request.DfuType == DfuExecutionType.CustomFirmwareFile)
         {
             if (!fileSystem.FileExistsUserSelected(dfuData.FirmwarePath))
             {

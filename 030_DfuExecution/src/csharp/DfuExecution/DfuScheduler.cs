@@ -98,8 +98,8 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
                 statusChange with
                 {
                     ScheduleStatus = DfuStatus.Failed,
-                    FailedToStartStatus = DfuFailedToStartEvents.HardwareNotFound,
-                    DfuFileDownloadStatus = DownloadStatus.Error,
+                    FailedToStartStatus = DfuFailedToStartEvents.DfuNoSuchDevice,
+                    DfuFileDownloadStatus = DownloadStatus.Failed,
                     SteppedVersionsList = dfuRequest.SteppedVersionsList
                 });
             return;
@@ -128,7 +128,7 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
                 statusChange with
                 {
                     ScheduleStatus = DfuStatus.Failed,
-                    FailedToStartStatus = DfuFailedToStartEvents.MultipleDfuRequests,
+                    FailedToStartStatus = DfuFailedToStartEvents.DfuInProgress,
                     LensProductId = device.LensProductId,
                     LensDeviceId = device.LensDeviceId,
                     SteppedVersionsList = dfuRequest.SteppedVersionsList
@@ -151,8 +151,8 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
             PublishDfuStatusChanged(
                 statusChange with
                 {
-                    ScheduleStatus = DfuStatus.NoStatus,
-                    FailedToStartStatus = DfuFailedToStartEvents.DfuPoliciesPostponed,
+                    ScheduleStatus = DfuStatus.NotNeeded,
+                    FailedToStartStatus = DfuFailedToStartEvents.DfuPending,
                     LensProductId = device.LensProductId,
                     LensDeviceId = device.LensDeviceId,
                     SteppedVersionsList = dfuRequest.SteppedVersionsList
@@ -168,7 +168,7 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
         };
         dfuRequestIdToDfuData[dfuRequest.Id] = dfuData;
 
-        if(device.State!= DeviceState.Dfu && device.State!= DeviceState.DfuIdle)
+        if(device.State!= DeviceState.DfuMode && device.State!= DeviceState.Updating)
         {
             // Currently the main DFU can not be started. Dfu can be started when the device is in Dfu mode. 
             // The main bootloader establishes DFU mode.
@@ -202,7 +202,7 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
             existingDfuData.StatusChange with
             {
                 ScheduleStatus = DfuStatus.Failed,
-                FailedToStartStatus = DfuFailedToStartEvents.FrameworkTimeOut
+                FailedToStartStatus = DfuFailedToStartEvents.DfuFailedToStart
             };
         PublishDfuStatusChanged(existingDfuData.StatusChange);
 
@@ -231,7 +231,7 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
             ExecuteDfu(deviceData.DeviceId);
         }
 
-        if (deviceData.State == DeviceState.Dfu && deviceData.DfuProtocol == DeviceDfuProtocol.A39Bootloader &&
+        if (deviceData.State == DeviceState.DfuMode && deviceData.DfuProtocol == DeviceDfuProtocol.A39Bootloader &&
             !dfuRequestIdToDfuData.Values.Any(dfu => dfu.Request.DeviceId == deviceData.DeviceId))
         {
             subscription?.Publish(new DeviceStuckInDfu { DeviceId = deviceData.DeviceId });
@@ -282,11 +282,11 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
         dfuData.StatusChange =
             dfuData.StatusChange with
             {
-                ScheduleStatus = DfuStatus.Started,
+                ScheduleStatus = DfuStatus.Executing,
                 LensProductId = device.LensProductId,
                 LensDeviceId = device.LensDeviceId
             };
-        if (string.IsNullOrEmpty(dfuData.Request.FirmwareUrl) && !skipStep && DeviceIdToFirmwareUpdateDataPairs.TryGetValue(device.DeviceId, out var data) && dfuType != DfuExecutionType.SilentLicense)
+        if (string.IsNullOrEmpty(dfuData.Request.FirmwareUrl) && !skipStep && DeviceIdToFirmwareUpdateDataPairs.TryGetValue(device.DeviceId, out var data) && dfuType != DfuExecutionType.CustomFirmwareFile)
         {
             dfuData.Request = dfuData.Request with { FirmwareUrl = data.ArchiveUrl, FirmwareVersion = data.Version };
         }
@@ -326,8 +326,8 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
     
     private bool DeviceEnteredDfuMode(DeviceState? previousState, DeviceState currentState)
     {
-        return previousState is DeviceState.Normal or DeviceState.PreparingForDfu
-               && currentState == DeviceState.Dfu;
+        return previousState is DeviceState.Online or DeviceState.PreparingForDFU
+               && currentState == DeviceState.DfuMode;
     }
     
     private void PublishDfuStatusChanged(DfuStatusChanged currentStatus)
@@ -350,7 +350,7 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
             return;
         }
 
-        if (!targetInfo.IsLanguageUpdate && targetInfo.DFUStatus.ScheduleStatus == DfuStatus.Complete && targetInfo.DfuType != DfuExecutionType.SilentLicense)
+        if (!targetInfo.IsLanguageUpdate && targetInfo.DFUStatus.ScheduleStatus == DfuStatus.Succeeded && targetInfo.DfuType != DfuExecutionType.CustomFirmwareFile)
         {
             subscription.Publish(new DfuStepSucceeded
             {
@@ -381,7 +381,7 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
 
     public void UpdateSteppedUpgradeObjects(string deviceId, DfuStatusChanged dfuStatus, DfuExecutionType dfuType, bool isLanguageUpdate)
     {
-        if (dfuType == DfuExecutionType.SilentLicense)
+        if (dfuType == DfuExecutionType.CustomFirmwareFile)
         {
             // Silent license does not do stepped upgrades
             return;

@@ -17,7 +17,7 @@ internal record DfuExecutorDeviceData
 
   public DfuExecutorDeviceData(Utilities.DeviceData deviceData)
   {
-    DeviceConnectionTypeToHostPc = !string.IsNullOrWhiteSpace(deviceData.UsbConnectionBusDeviceId) ? DeviceConnectionType.USB : deviceData.DeviceConnectionTypeToHostPc;
+    DeviceConnectionTypeToHostPc = !string.IsNullOrWhiteSpace(deviceData.UsbConnectionBusDeviceId) ? Utilities.Protocol.Usb : deviceData.DeviceConnectionTypeToHostPc;
     Pid = Int.FromHexString(deviceData.Pid);
     Vid = Int.FromHexString(deviceData.Vid);
     LensProductId = deviceData.LensProductId;

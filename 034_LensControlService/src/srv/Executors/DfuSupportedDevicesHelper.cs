@@ -208,13 +208,13 @@ public sealed class DfuSupportedDevicesHelper : IDfuSupportedDevicesHelper
 
     if (supportedDevice.UsbId != null)
     {
-      deviceIdentifiers.Add("UsbId.Pid", Int.ToHexString(supportedDevice.UsbId.Pid, components: 4));
-      deviceIdentifiers.Add("UsbId.Vid", Int.ToHexString(supportedDevice.UsbId.Vid, components: 4));
+      deviceIdentifiers.Add("UsbId.Pid", Int.ToHexString(supportedDevice.UsbId.Pid, padding: 4));
+      deviceIdentifiers.Add("UsbId.Vid", Int.ToHexString(supportedDevice.UsbId.Vid, padding: 4));
     }
 
     if (supportedDevice.BluetoothId != null)
     {
-      deviceIdentifiers.Add("BluetoothId.Pid", Int.ToHexString(supportedDevice.BluetoothId.Pid, components: 4));
+      deviceIdentifiers.Add("BluetoothId.Pid", Int.ToHexString(supportedDevice.BluetoothId.Pid, padding: 4));
     }
 
     if (supportedDevice.PipeId?.Id != null)

@@ -3,6 +3,7 @@ namespace LensControlService.Utilities;
 public enum DeviceDfuProtocol
 {
   Unknown,
+  TwoAbortWithoutReset, A39Bootloader,
   DfuGeneric,
   UsbDfuNormal,
   UsbDfuActive,

@@ -3,6 +3,7 @@ namespace LensControlService.Utilities;
 public enum DeviceState
 {
   Offline,
+  Unknown, Updating, Detached,
   Online,
   Initializing,
   Restricted,

@@ -9,6 +9,7 @@ public enum DeviceType
   /// The device is a headset.
   /// </summary>
   Headset,
+  DisplayManagerDtc,
 
   /// <summary>
   /// The device is a dongle.

@@ -59,7 +59,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
             logger.LogWarning("Update for {Component} to version {Version} has been disabled after {MaxAttempts} failed attempts",
                 component, version, maxFailedAttempts);
 
-            PublishErrorStatus(SoftwareUpdateErrorReason.UpdateDisabledDueToRepeatedFailures);
+            PublishErrorStatus(SoftwareUpdateErrorReason.MaxFailedAttemptsExceeded);
             return;
         }
 
@@ -177,7 +177,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
         if (firmwareInfo == null)
         {
             logger.LogError("Error getting download url for {Version} version of {Component} service.", version, component);
-            PublishErrorStatus(SoftwareUpdateErrorReason.GetDownloadUrlFailed);
+            PublishErrorStatus(SoftwareUpdateErrorReason.CouldNotGetDownloadUrl);
             RecordFailedAttempt(updateKey);
             return;
         }
@@ -210,7 +210,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
     {
         logger.LogWarning("Update for {Component} to version {Version} has been disabled after {MaxAttempts} failed attempts",
             component, version, maxFailedAttempts);
-        PublishErrorStatus(SoftwareUpdateErrorReason.UpdateDisabledDueToRepeatedFailures);
+        PublishErrorStatus(SoftwareUpdateErrorReason.MaxFailedAttemptsExceeded);
     }
 
     private async Task<bool> TryDownloadAndInstallAsync(SteppedFirmwareInfo firmwareInfo, CancellationToken cancellationToken, string updateKey)
@@ -289,7 +289,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
         catch (Exception ex)
         {
             logger.LogError(ex, "Failed to install update: {UpdateKey}", updateKey);
-            PublishErrorStatus(SoftwareUpdateErrorReason.InstallFailed);
+            PublishErrorStatus(SoftwareUpdateErrorReason.FailedTryingToRunInstaller);
             RecordFailedAttempt(updateKey);
             return false;
         }
@@ -331,7 +331,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
             {
                 logger.LogError("Installation failed for {UpdateKey}", updateKey);
                 RecordFailedAttempt(updateKey);
-                PublishErrorStatus(SoftwareUpdateErrorReason.InstallFailed);
+                PublishErrorStatus(SoftwareUpdateErrorReason.FailedTryingToRunInstaller);
                 return false;
             }
 
@@ -350,14 +350,14 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
             }
             logger.LogError("Installation cancelled unexpectedly for {UpdateKey}", updateKey);
             RecordFailedAttempt(updateKey);
-            PublishErrorStatus(SoftwareUpdateErrorReason.InstallFailed);
+            PublishErrorStatus(SoftwareUpdateErrorReason.FailedTryingToRunInstaller);
             return false;
         }
         catch (Exception ex)
         {
             logger.LogError(ex, "Exception during installation for update {UpdateKey}", updateKey);
             RecordFailedAttempt(updateKey);
-            PublishErrorStatus(SoftwareUpdateErrorReason.InstallFailed);
+            PublishErrorStatus(SoftwareUpdateErrorReason.FailedTryingToRunInstaller);
             return false;
         }
     }
@@ -396,7 +396,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
         catch (Exception ex)
         {
             logger.LogError(ex, "Failed to download software installer for {UpdateKey}", updateKey);
-            PublishErrorStatus(SoftwareUpdateErrorReason.DownloadFailed);
+            PublishErrorStatus(SoftwareUpdateErrorReason.UnableToDownloadInstaller);
             RecordFailedAttempt(updateKey);
             return false;
         }
@@ -439,14 +439,14 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
     private void DownloadCancelHandler(string updateKey)
     {
         logger.LogWarning("Download canceled or timed out for {UpdateKey}", updateKey);
-        PublishErrorStatus(SoftwareUpdateErrorReason.DownloadCanceledOrTimedOut);
+        PublishErrorStatus(SoftwareUpdateErrorReason.Timeout);
         RecordFailedAttempt(updateKey);
     }
 
     private void DownloadFailHandler(string errorMessage, string updateKey)
     {
         logger.LogError("Download failed for {UpdateKey}: {ErrorMessage}", updateKey, errorMessage);
-        PublishErrorStatus(SoftwareUpdateErrorReason.DownloadFailed);
+        PublishErrorStatus(SoftwareUpdateErrorReason.UnableToDownloadInstaller);
         RecordFailedAttempt(updateKey);
     }
 
@@ -468,7 +468,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
         logger.LogError("Update failed with reason: {ErrorReason}", errorReason);
         UpdateAndPublishStatus(status with
         {
-            Status = SoftwareUpdateStatus.Failed,
+            Status = SoftwareUpdateStatus.Error,
             SoftwareUpdateErrorReason = errorReason
         });
     }

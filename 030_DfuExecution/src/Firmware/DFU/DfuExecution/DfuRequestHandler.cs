@@ -82,7 +82,7 @@ class DfuRequestHandler
             dfuRequest.DeviceId);
 
         // publish scheduled event for the request
-        UpdateAndPublishStatus(status with { ScheduleStatus = DfuStatus.Downloading });
+        UpdateAndPublishStatus(status with { ScheduleStatus = DfuStatus.Executing });
 
         var executorPath = GetExecutorPath(deviceData);
         var recoveryMode = false;
@@ -99,7 +99,7 @@ class DfuRequestHandler
             {
                 ScheduleStatus = DfuStatus.Failed, // Do not repeat DFU
                 FailedToStartStatus =
-                    DfuFailedToStartEvents.faliedToFindExecute, // we have not tried to start the executor
+                    DfuFailedToStartEvents.DfuNotSupported, // we have not tried to start the executor
                 DfuFileDownloadStatus = DownloadStatus.Canceled, // we havent tried to download
             });
 
@@ -152,7 +152,7 @@ class DfuRequestHandler
             // Treat 402 (same version already installed) as NotNeeded rather than Failed.
             DfuStatus finalStatus = exitCode switch
             {
-                0 => DfuStatus.Finished,
+                0 => DfuStatus.Succeeded,
                 ExitCodeSameVersion => DfuStatus.NotNeeded,
                 _ => DfuStatus.Failed
             };
@@ -213,7 +213,7 @@ class DfuRequestHandler
 
                 UpdateAndPublishStatus(status with
                 {
-                    ScheduleStatus = DfuStatus.Failed, DfuFileDownloadStatus = DownloadStatus.Skipped
+                    ScheduleStatus = DfuStatus.Failed, DfuFileDownloadStatus = DownloadStatus.NotAvailable
                 });
                 return;
             }
@@ -232,7 +232,7 @@ class DfuRequestHandler
 
                 UpdateAndPublishStatus(status with
                 {
-                    ScheduleStatus = DfuStatus.NotNeeded, DfuFileDownloadStatus = DownloadStatus.Newest
+                    ScheduleStatus = DfuStatus.NotNeeded, DfuFileDownloadStatus = DownloadStatus.NotNeeded
                 });
                 return;
             }
@@ -244,7 +244,7 @@ class DfuRequestHandler
             dfuFile = dfuRequest.FirmwareFile.Trim('"');
             UpdateAndPublishStatus(status with
             {
-                DfuFileDownloadStatus = DownloadStatus.Newest,
+                DfuFileDownloadStatus = DownloadStatus.NotNeeded,
                 ArchiveFile = dfuFile
             });
         }
@@ -329,7 +329,7 @@ class DfuRequestHandler
         dfuFile = path;
         UpdateAndPublishStatus(status with
         {
-            DfuFileDownloadStatus = DownloadStatus.Finished, ArchiveFile = path, DfuFileDownloadProgressTotal = null
+            DfuFileDownloadStatus = DownloadStatus.Succeeded, ArchiveFile = path, DfuFileDownloadProgressTotal = null
         });
     }
 
@@ -339,7 +339,7 @@ class DfuRequestHandler
         {
             ScheduleStatus = DfuStatus.Failed,
             DfuFileDownloadStatus = DownloadStatus.Failed,
-            FailedToStartStatus = DfuFailedToStartEvents.faliedToDownload
+            FailedToStartStatus = DfuFailedToStartEvents.DfuIncompleteFirmwareArchive
         });
     }
 
@@ -350,7 +350,7 @@ class DfuRequestHandler
         if (fileSystem.FileExists(dfuFilePath) && urlFolderName != "dfu.zip")
         {
             UpdateAndPublishStatus(
-                status with { DfuFileDownloadStatus = DownloadStatus.Newest });
+                status with { DfuFileDownloadStatus = DownloadStatus.NotNeeded });
             dfuFile = dfuFilePath;
             return true;
         }
@@ -358,7 +358,7 @@ class DfuRequestHandler
         try
         {
             UpdateAndPublishStatus(
-                status with { DfuFileDownloadStatus = DownloadStatus.Downloading });
+                status with { DfuFileDownloadStatus = DownloadStatus.InProgress });
 
             webFileDownloader.Started += ReportStarted;
             webFileDownloader.ProgressChanged += ReportProgress;
@@ -377,7 +377,7 @@ class DfuRequestHandler
             {
                 ScheduleStatus = DfuStatus.Failed,
                 DfuFileDownloadStatus = DownloadStatus.Failed,
-                FailedToStartStatus = DfuFailedToStartEvents.faliedToDownload
+                FailedToStartStatus = DfuFailedToStartEvents.DfuIncompleteFirmwareArchive
             });
             return false;
         }

@@ -43,7 +43,7 @@ namespace LensControlService.DfuExecution
             }
         }
 
-        public async Task<(List<FirmwareInfo> ListOfFirmware, string LatestVersion)> GetAvailableFirmwareVersions(string lensProductId)
+        public async Task<(List<FirmwareInfo>? firmwareVersionList, string targetVersion)> GetAvailableFirmwareVersions(string lensProductId)
         {
             logger.LogDebug("GetAvailableFirmwareVersions() lensProductId: {LensProductId}", lensProductId);
 

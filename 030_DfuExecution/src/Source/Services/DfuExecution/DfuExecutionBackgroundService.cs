@@ -13,6 +13,9 @@ using LensControlService.Utilities.Device;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using DeviceAttached = LensControlService.Events.DeviceAttached;
+using DeviceDetached = LensControlService.Events.DeviceDetached;
+using DeviceUpdated = LensControlService.Events.DeviceUpdated;
 
 namespace LensControlService.DfuExecution;
 
@@ -193,8 +196,8 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
                         {
                             DfuRequestId = dfuStatus.Id,
                             DeviceId = dfuStatus.DeviceId,
-                            ScheduleStatus = DfuStatus.Downloading,
-                            DfuFileDownloadStatus = DownloadStatus.Started,
+                            ScheduleStatus = DfuStatus.Executing,
+                            DfuFileDownloadStatus = DownloadStatus.Pending,
                         });
                     break;
 
@@ -208,8 +211,8 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
                         {
                             DfuRequestId = dfuStatus.Id,
                             DeviceId = dfuStatus.DeviceId,
-                            ScheduleStatus = dfuStatus.Success ? DfuStatus.Completed : DfuStatus.Failed,
-                            DfuFileDownloadStatus = DownloadStatus.Started,
+                            ScheduleStatus = dfuStatus.Success ? DfuStatus.Succeeded : DfuStatus.Failed,
+                            DfuFileDownloadStatus = DownloadStatus.Pending,
                             FirmwareVersion = dfuStatus.FirmwareVersion,
                         });
                     break;
@@ -582,7 +585,7 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
 
         if (dfuRequest.IsTimeToExecuteDfu)
         {
-            var blockReason = await this.deviceBlockingState.GetBlockingReasonAsync(considerScheduling: true);
+            var blockReason = await this.deviceBlockingState.GetBlockingReasonAsync(excludeBattery: false);
             if (blockReason != null)
             {
                 this.logger.LogInformation(
@@ -631,8 +634,8 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
                     DfuRequestId = dfuRequest.Id,
                     DeviceId = dfuRequest.DeviceId,
                     ScheduleStatus = DfuStatus.Failed,
-                    FailedToStartStatus = DfuFailedToStartEvents.BatteryInsufficient,
-                    DfuFileDownloadStatus = DownloadStatus.ConditionsNotMet,
+                    FailedToStartStatus = DfuFailedToStartEvents.DfuHslowBattery,
+                    DfuFileDownloadStatus = DownloadStatus.NotAvailable,
                 });
             return false;
         }
@@ -650,8 +653,8 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
                     DfuRequestId = dfuRequest.Id,
                     DeviceId = dfuRequest.DeviceId,
                     ScheduleStatus = DfuStatus.Failed,
-                    FailedToStartStatus = DfuFailedToStartEvents.DeviceNotFound,
-                    DfuFileDownloadStatus = DownloadStatus.ConditionsNotMet,
+                    FailedToStartStatus = DfuFailedToStartEvents.DfuNoSuchDevice,
+                    DfuFileDownloadStatus = DownloadStatus.NotAvailable,
                 });
             return false;
         }
@@ -662,7 +665,7 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
     {
         if (deviceData != null)
         {
-            return deviceData.DeviceType == DeviceType.Monitor;
+            return deviceData.DeviceType == DeviceType.DisplayManagerDtc;
         }
         this.logger.LogWarning("[Device Update] Device data is null, cannot determine if it is a monitor");
         return false;

@@ -55,7 +55,12 @@ namespace LensControlService.LensServiceApi.Messages
         /// <summary>
         /// DFU failed because CSR version check failed.
         /// </summary>
-        DfuCSRVersionCheck
+        DfuCSRVersionCheck,
+
+        /// <summary>
+        /// DFU failed for a reason the executor does not name (its exit code tells).
+        /// </summary>
+        Other
     }
 
 

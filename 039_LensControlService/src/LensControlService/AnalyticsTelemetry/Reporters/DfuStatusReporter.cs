@@ -55,11 +55,11 @@ namespace LensControlService.AnalyticsTelemetry.Reporters
             // DFU workflow
             switch (dfuStatusChanged.ScheduleStatus)
             {
-                case DfuStatus.DfuStatusScheduled:
+                case DfuStatus.Scheduled:
                     logger.LogInformation("Reporting DFU scheduled to cloud for lens device {deviceID}", DeviceId);
                     shouldReport = true;
                     break;
-                case DfuStatus.DfuStatusExecuting:
+                case DfuStatus.Executing:
                     if (!ExecutingReported && !string.IsNullOrWhiteSpace(DfuBody.ArchiveFile))
                     {
                         ExecutingReported = true;
@@ -68,15 +68,15 @@ namespace LensControlService.AnalyticsTelemetry.Reporters
                         shouldReport = true;
                     }
                     break;
-                case DfuStatus.DfuStatusCompleted:
-                case DfuStatus.DfuStatusFailed:
+                case DfuStatus.Succeeded:
+                case DfuStatus.Failed:
                     logger.LogInformation("Reporting DFU execution completed to cloud for lens device {deviceID} with final status {status}", 
                         DeviceId, dfuStatusChanged.ScheduleStatus.ToString());
                     ExecutingReported = false;
                     shouldReport = true;
                     break;
-                case DfuStatus.DfuStatusUnknown:
-                case DfuStatus.DfuStatusCancelled:
+                case DfuStatus.NotNeeded:
+                case DfuStatus.Canceled:
                     // don't report
                     ExecutingReported = false;
                     shouldReport = false;
@@ -89,7 +89,7 @@ namespace LensControlService.AnalyticsTelemetry.Reporters
         private DfuStatusBody UpdateStatus(DfuStatusChanged dfuStatusChanged)
         {
             DfuStatusBody body;
-            if (dfuStatusChanged.ScheduleStatus == DfuStatus.DfuStatusScheduled)
+            if (dfuStatusChanged.ScheduleStatus == DfuStatus.Scheduled)
             {
                 body = InitialDfuStatus(dfuStatusChanged);
             } 
@@ -123,8 +123,8 @@ namespace LensControlService.AnalyticsTelemetry.Reporters
             return new DfuStatusBody
             {
                 DeviceID = DeviceId,
-                DfuStatus = DfuStatus.DfuStatusUnknown,
-                DownloadStatus = DownloadStatus.DownloadStatusScheduled,
+                DfuStatus = DfuStatus.NotNeeded,
+                DownloadStatus = DownloadStatus.Pending,
                 Pid = Pid,
                 LastVersion = DeviceVersion
             };
@@ -155,12 +155,12 @@ namespace LensControlService.AnalyticsTelemetry.Reporters
 
         private string? GetDfuPercentComplete(DfuStatusChanged dfuStatusChanged)
         {
-            if (dfuStatusChanged.Progress == "100" && dfuStatusChanged.ScheduleStatus == DfuStatus.DfuStatusFailed)
+            if (dfuStatusChanged.Progress == "100" && dfuStatusChanged.ScheduleStatus == DfuStatus.Failed)
             {
                 // only value that can be 100% and failed is install
                 return DfuBody.DfuPercentComplete;
             }
-            else if (dfuStatusChanged.ScheduleStatus == DfuStatus.DfuStatusCompleted)
+            else if (dfuStatusChanged.ScheduleStatus == DfuStatus.Succeeded)
             {
                 return "100";
             }
@@ -179,7 +179,7 @@ namespace LensControlService.AnalyticsTelemetry.Reporters
             }
 
             double percent = total != 0 ? Math.Round(received * 100.0 / total) : 0;
-            if (percent == 100 && dfuStatusChanged.DfuFileDownloadStatus == DownloadStatus.DownloadStatusFailed)
+            if (percent == 100 && dfuStatusChanged.DfuFileDownloadStatus == DownloadStatus.Failed)
             {
                 return DfuBody.DownloadPercentComplete;
             }
@@ -191,8 +191,8 @@ namespace LensControlService.AnalyticsTelemetry.Reporters
 
         private static string GetDfuFailureReason(DfuStatusChanged dfuStatusChanged)
         {
-            if (dfuStatusChanged.ScheduleStatus == DfuStatus.DfuStatusFailed || 
-                dfuStatusChanged.DfuFileDownloadStatus == DownloadStatus.DownloadStatusFailed)
+            if (dfuStatusChanged.ScheduleStatus == DfuStatus.Failed || 
+                dfuStatusChanged.DfuFileDownloadStatus == DownloadStatus.Failed)
             {
                 if (dfuStatusChanged.FailedToStartStatus != null)
                 {

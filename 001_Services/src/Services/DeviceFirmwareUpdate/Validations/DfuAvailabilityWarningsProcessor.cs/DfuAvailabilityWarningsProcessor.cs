@@ -63,7 +63,7 @@ namespace LensControlService.DfuValidation
         {
             if (currentDeviceData.Pid == FocusUcHeadphonesPid && !currentDeviceData.IsConnectedDirectlyViaUsb)
             {
-                statuses.Add(DFUWarning.DfuIs3vPowerRequired);
+                statuses.Add(DFUWarning.DeviceShouldBeConnectedOnlyViaUSBCable);
             }
         }
         private void AddWarningsForMultipleDevices(DeviceData currentDeviceData, List<DFUWarning> statuses)
@@ -73,7 +73,7 @@ namespace LensControlService.DfuValidation
             {
                 if (multipleDevicesIds.Any())
                 {
-                    statuses.Add(DFUWarning.MoreThanOneDevice);
+                    statuses.Add(DFUWarning.MultipleDevicesError);
                     UpdateDeviceCacheToMultiDevice(currentDeviceData.DeviceId, true);
                 }
                 _ = duplicateDevicesToCheckDfuAfterAttachEvent.Remove(currentDeviceData.DeviceId);
@@ -81,7 +81,7 @@ namespace LensControlService.DfuValidation
             }
             if (multipleDevicesIds.Any())
             {
-                statuses.Add(DFUWarning.MoreThanOneDevice);
+                statuses.Add(DFUWarning.MultipleDevicesError);
                 UpdateDeviceCacheToMultiDevice(currentDeviceData.DeviceId, true);
                 IEnumerable<string> toAdd = multipleDevicesIds.Where(deviceId => !IsMultiDevice(deviceId)).Except(duplicateDevicesToCheckDfuAfterAttachEvent);
                 duplicateDevicesToCheckDfuAfterAttachEvent.AddRange(toAdd);
@@ -112,29 +112,29 @@ namespace LensControlService.DfuValidation
         }
         private static bool IsDeviceInInactiveState(DeviceData currentDeviceData)
         {
-            return currentDeviceData.State == DeviceState.DEVICE_DETACHED
+            return currentDeviceData.State == DeviceState.Detached
                 || !currentDeviceData.Attached
-                || currentDeviceData.State == DeviceState.DFU_DEVICE_ATTACHED
-                || currentDeviceData.State == DeviceState.DEVICE_ENUMERATED_MASS_STORAGE;
+                || currentDeviceData.State == DeviceState.DfuMode
+                || currentDeviceData.State == DeviceState.Restricted;
         }
         public void CheckDeviceInCall(DeviceData currentDeviceData, List<DFUWarning> statuses, ConcurrentDictionary<string, bool> deviceInCallStatus, bool currentlyInCall)
         {
             try
             {
                 bool? isDeviceInCall = false;
-                if (currentDeviceData.DeviceType == DeviceType.BlueTooth)
+                if (currentDeviceData.DeviceType == DeviceType.ValnenexBthDevice)
                 {
                     isDeviceInCall = IsDeviceInCall(currentDeviceData.DeviceId, deviceInCallStatus);
                 }
                 if (isDeviceInCall == true || currentlyInCall)
                 {
                     logger.LogWarning("[{DeviceId}] Device is in call currently", currentDeviceData.DeviceId);
-                    statuses.Add(DFUWarning.DeviceIsInCall);
+                    statuses.Add(DFUWarning.CallInProgressError);
                 }
                 else if (isDeviceInCall == null)
                 {
                     logger.LogWarning("[{DeviceId}] Device call status is unknown", currentDeviceData.DeviceId);
-                    statuses.Add(DFUWarning.DeviceCallStatusUnknown);
+                    statuses.Add(DFUWarning.CallStatusUnknown);
                 }
             }
             catch (TaskCanceledException)
@@ -144,7 +144,7 @@ namespace LensControlService.DfuValidation
             catch (Exception e)
             {
                 logger.LogError(e, "[{DeviceId}] Error checking if device is in call", currentDeviceData.DeviceId);
-                statuses.Add(DFUWarning.MultiDeviceValidationError);
+                statuses.Add(DFUWarning.Error);
             }
         }
         private static bool? IsDeviceInCall(string deviceId, ConcurrentDictionary<string, bool> deviceInCallStatus)
@@ -160,7 +160,7 @@ namespace LensControlService.DfuValidation
         {
             if (!dfuSupportedDevicesHelper.IsDeviceSupportedByExecutors(deviceData))
             {
-                statuses.Add(DFUWarning.DeviceNotSupportedByExecutor);
+                statuses.Add(DFUWarning.DeviceNotSupportedByAnyExecutor);
                 return false;
             }
             return true;
@@ -171,19 +171,19 @@ namespace LensControlService.DfuValidation
             {
                 if (IsPostponed(value))
                 {
-                    statuses.Add(DFUWarning.DfuIsPostponed);
+                    statuses.Add(DFUWarning.Postponed);
                 }
                 else
                 {
                     if (CanPostpone(value))
                     {
-                        statuses.Add(DFUWarning.DfuPostponeAvailable);
+                        statuses.Add(DFUWarning.CanPostpone);
                     }
                 }
             }
             else
             {
-                statuses.Add(DFUWarning.DfuPostponeAvailable);
+                statuses.Add(DFUWarning.CanPostpone);
             }
         }
         private static bool CanPostpone(PostponeUpdateData value)
@@ -196,36 +196,36 @@ namespace LensControlService.DfuValidation
         }
         public bool CheckStatuses(DeviceData currentDeviceData, List<DFUWarning> statuses)
         {
-            if (currentDeviceData.State == DeviceState.DEVICE_DETACHED)
+            if (currentDeviceData.State == DeviceState.Detached)
             {
                 logger.LogDebug("[{DeviceId}] Device is not attached anymore, ignoring", currentDeviceData.DeviceId);
-                statuses.Add(DFUWarning.DeviceIsNotAttached);
+                statuses.Add(DFUWarning.DeviceOffline);
                 return true;
             }
-            if (currentDeviceData.DeviceType == DeviceType.MultiComponent && currentDeviceData.MultiComponentState != null)
+            if (currentDeviceData.DeviceType == DeviceType.Earbuds && currentDeviceData.MultiComponentState != null)
             {
-                if (currentDeviceData.MultiComponentState.LeftEarbud != DeviceState.DEVICE_ENUMERATED_NORMAL ||
-                    currentDeviceData.MultiComponentState.RightEarbud != DeviceState.DEVICE_ENUMERATED_NORMAL)
+                if (currentDeviceData.MultiComponentState.LeftEarbud != DeviceState.Online ||
+                    currentDeviceData.MultiComponentState.RightEarbud != DeviceState.Online)
                 {
                     logger.LogDebug("[{DeviceId}] One of the earbuds is not online, left: {MultiComponentStateLeftEarbud}, right: {MultiComponentStateRightEarbud}, cannot perform DFU",
                         currentDeviceData.DeviceId,
                         currentDeviceData.MultiComponentState.LeftEarbud,
                         currentDeviceData.MultiComponentState.RightEarbud);
-                    statuses.Add(DFUWarning.MultiComponentMemberIsNotOnline);
+                    statuses.Add(DFUWarning.SingleEarbudError);
                 }
             }
             else
             {
-                if (currentDeviceData.State is DeviceState.DFU_DEVICE_ATTACHED or DeviceState.AUDIO_DFU_DEVICE_ATTACHED)
+                if (currentDeviceData.State is DeviceState.DfuMode or DeviceState.DfuMode)
                 {
                     logger.LogDebug("[{DeviceId}] Device is {DataState}, DFU is in progress", currentDeviceData.DeviceId,
                         currentDeviceData.State);
-                    statuses.Add(DFUWarning.DfuIsInProgress);
+                    statuses.Add(DFUWarning.DFUInProgress);
                 }
-                else if (currentDeviceData.State != DeviceState.DEVICE_ENUMERATED_NORMAL)
+                else if (currentDeviceData.State != DeviceState.Online)
                 {
                     logger.LogDebug("[{DeviceId}] Device is {DataState}, cannot perform DFU", currentDeviceData.DeviceId, currentDeviceData.State);
-                    statuses.Add(DFUWarning.IncorrectDeviceState);
+                    statuses.Add(DFUWarning.DeviceIncorrectState);
                 }
             }
             return false;
@@ -235,7 +235,7 @@ namespace LensControlService.DfuValidation
             if (cloudConnectivityDisabled)
             {
                 logger.LogInformation("[{DeviceId}] Fetching data from local product catalog", deviceData.DeviceId);
-                statuses.Add(DFUWarning.CloudIsDisabled);
+                statuses.Add(DFUWarning.LocalProductCatalogSource);
             }
         }
         public bool CheckBattery(ConcurrentDictionary<string, bool> deviceIdDfuBatterySufficiencyPairs, string deviceId,
@@ -243,7 +243,7 @@ namespace LensControlService.DfuValidation
         {
             if (!deviceIdDfuBatterySufficiencyPairs[deviceId])
             {
-                statuses.Add(DFUWarning.DfuIsCriticalBattery);
+                statuses.Add(DFUWarning.BatteryLowError);
                 return false;
             }
             return true;
@@ -252,18 +252,18 @@ namespace LensControlService.DfuValidation
         {
             logger.LogDebug("[{DeviceId}] Device has FW version: {FirmwareVersion}, it's equal to {TargetVersion}",
                 deviceData.DeviceId, deviceData.FirmwareVersion, targetVersion);
-            statuses.Add(DFUWarning.AlreadyUpToDate);
+            statuses.Add(DFUWarning.AvailableFirmwareVersionEqual);
         }
         public void HandleTargetedFirmwareLower(DeviceData deviceData, string targetVersion, List<DFUWarning> statuses)
         {
             logger.LogDebug("[{DeviceId}] Device has FW version: {FirmwareVersion}, is higher than {TargetVersion}",
                 deviceData.DeviceId, deviceData.FirmwareVersion, targetVersion);
-            statuses.Add(DFUWarning.VersionLowerThanInstalled);
+            statuses.Add(DFUWarning.AvailableFirmwareVersionLower);
         }
         public void HandleFirmwareNotAvailable(string deviceId, List<DFUWarning> statuses)
         {
             logger.LogDebug("[{DeviceId}] Firmware not available", deviceId);
-            statuses.Add(DFUWarning.FirmwareNotAvailable);
+            statuses.Add(DFUWarning.FirmwareArchiveNotFoundError);
         }
     }
 }

@@ -16,6 +16,7 @@ using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using ClientRegistered = LensControlService.Events.ClientRegistered;
 
 namespace LensControlService.DfuExecution.SoftwareUpdate;
 
@@ -289,7 +290,7 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
             subscription.Publish(new ScheduleDfuRequested
             {
                 Id = Guid.NewGuid(),
-                DfuType = DfuExecutionType.ByUpdatePoliciesOnline,
+                DfuType = DfuExecutionType.NewestAvailableFirmware,
                 DeviceId = componentId,
                 PolicyRequested = true,
                 RecheckEveryDay = true,
@@ -305,7 +306,7 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
             subscription.Publish(new ScheduleDfuRequested
             {
                 Id = Guid.NewGuid(),
-                DfuType = DfuExecutionType.ByUpdatePoliciesOffline,
+                DfuType = DfuExecutionType.SelectedFirmware,
                 DeviceId = componentId,
                 FirmwareVersion = version,
                 FirmwareUrl = changed.ArchiveUrl,
@@ -571,18 +572,18 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
             {
                 if (IsPostponed(value))
                 {
-                    statuses.Add(DFUWarning.UpdatePostponed);
+                    statuses.Add(DFUWarning.Postponed);
                 }
                 else if (CanBePostponed(value))
                 {
-                    statuses.Add(DFUWarning.UpdatePostponable);
+                    statuses.Add(DFUWarning.CanPostpone);
                 }
 
                 await TryGetFirmwareVersionAsync(request, currentVersion, statuses, value);
             }
             else
             {
-                statuses.Add(DFUWarning.UpdatePostponable);
+                statuses.Add(DFUWarning.CanPostpone);
                 await TryGetFirmwareVersionAsync(request, currentVersion, statuses);
             }
         }
@@ -650,7 +651,7 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
             return;
         }
         
-        statuses.Add(DFUWarning.UpdatePolicyResied);
+        statuses.Add(DFUWarning.PolicyFirmwareRequirement);
         if (postponeUpdateDataValue.UseLatest is true)
         {
             // Try to get newest firmware version available, but do it safely - with try catch
@@ -694,7 +695,7 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
     {
         if (VersionsHelper.Compare(availableVersion, currentVersion) == 1 && !string.IsNullOrEmpty(availableVersion))
         {
-            statuses.Add(DFUWarning.NewVersionAvailable);
+            statuses.Add(DFUWarning.AvailableFirmwareVersionHigher);
         }
         subscription.Publish(new NewestSoftwareVersionRetrieved
         {

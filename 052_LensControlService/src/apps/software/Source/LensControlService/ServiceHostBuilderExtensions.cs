@@ -14,6 +14,7 @@ using LensControlService.Utilities;
 using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Impersonation;
+using LensControlService.Utilities.Web;
 using LensControlService.Utilities.Wrappers;
 using LensControlService.Utilities.Wrappers.EventWatcher;
 using LensControlService.Utilities.Wrappers.ObjectSearcher;
@@ -86,6 +87,52 @@ internal static class ServiceHostBuilderExtensions
             services
                 .UseMacSystemEvents()
                 .UseMacSystemInformation();
+        }
+
+        AddFirmwareUpdateParts(services, configuration);
+    }
+
+    /// <summary>
+    /// Firmware update (001, 030, 034, 039; 018 in the Standalone DFU flavor on Windows): DFU availability and warnings,
+    /// postpones, battery sufficiency, scheduling and execution through the executors in eDfu, software updates, DFU analytics.
+    /// </summary>
+    private static void AddFirmwareUpdateParts(IServiceCollection services, IConfiguration configuration)
+    {
+        services
+            .UseDfuOptions(configuration)
+            .UseServiceOptions(configuration)
+            .UseSilentAudioOptions(configuration)
+            .UseServiceUpdateOptions(configuration)
+            .Configure<LensOptions>(configuration.GetSection("Lens"))
+            .AddSingleton<IChannelProvider, ReleaseChannelProvider>()
+            .UseAnalyticsTelemetry();
+        if (configuration.GetValue<bool>("Lens:DisableCloudConnectivity"))
+        {
+            // the local product catalog's firmware "URLs" are files in the catalog folder
+            services
+                .AddTransient<IWebFileDownloader, LocalProductCatalogFileDownloader>()
+                .AddSingleton<IWebFileDownloaderFactory, WebFileDownloaderFactory>();
+        }
+
+        // the DFU services wait on the device blocking state that the devices (023) register
+        if (services.Any(service => service.ServiceType == typeof(IDeviceBlockingState)))
+        {
+            services
+                .UseDfuValidation()
+                .UseDfuExecution();
+            if (OperatingSystem.IsWindows())
+            {
+                services.UseWindowsDesktopInstaller();
+            }
+            else
+            {
+                services.UseMacDesktopInstaller();
+            }
+        }
+
+        if (OperatingSystem.IsWindows() && configuration["Service:ConfigurationFlavor"] == ConfigurationFlavor.StandaloneDFU)
+        {
+            services.UseWUSDfuExecution();
         }
     }
 
