@@ -34,7 +34,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
     private bool ldRunning = false;
     private bool ld2ConnectedIot = false;
 
-    private readonly LDRegistrationLock ldRegistrationActions;
+    private readonly LDRegistrationLock ldRegistrationActions = new();
 
     private readonly ConcurrentDictionary<string, bool> deviceIdCurrentlyRunningCheckForVersion = new ConcurrentDictionary<string, bool>();
     private readonly ConcurrentDictionary<string, ManualResetEventSlim> deviceIdPolicyReceived = new ConcurrentDictionary<string, ManualResetEventSlim>();

@@ -304,6 +304,7 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
 
     private void HandleCancelDfu(DfuCancellationRequested obj)
     {
+        this.dfuScheduler.Cancel(obj.DfuRequestId);
         if (requestIdFirmwareDownloadCancellationTokenPairs.TryGetValue(obj.DfuRequestId, out var cancellationTokenSource))
         {
             cancellationTokenSource.Cancel();
