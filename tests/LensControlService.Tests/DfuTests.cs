@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using LensControlService.AnalyticsTelemetry;
+using LensControlService.CloudConnectivity.GraphQl;
+using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
 using LensControlService.AnalyticsTelemetry.Reporters;
 using LensControlService.Database;
 using LensControlService.Database.System;
@@ -12,9 +14,11 @@ using LensControlService.Events.Implementation;
 using LensControlService.Executors;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.Configuration;
+using LensControlService.Interfaces.Database;
 using LensControlService.LensServiceApi.Messages;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
+using LensControlService.Utilities.Web;
 using LensControlService.Utilities.Wrappers;
 using LensControlService.Utilities.Wrappers.Process;
 using Microsoft.Extensions.Configuration;
@@ -110,6 +114,60 @@ public sealed class DfuTests : IDisposable
         File.WriteAllText(broken, "not a firmware archive");
         Assert.NotEqual(0, await executor.ProcessAsync(Request(Headset, broken, executorPath)));
         Assert.Equal(1001, await executor.ProcessAsync(Request(Headset, broken, Path.Combine(folder, "missing"))));
+    }
+
+    [Fact]
+    public async Task ARequestFetchesTheCatalogsFirmwareAndRunsTheExecutorUnlessCanceled()
+    {
+        InstallExecutors();
+        var catalog = Directory.CreateDirectory(Path.Combine(folder, "ProductCatalog/c056")).FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(ServiceProcess.ServiceFolder, "ProductCatalog/c056")))
+        {
+            File.Copy(file, Path.Combine(catalog, Path.GetFileName(file)));
+        }
+        var statePath = WriteDeviceState("1.2.3");
+        var constants = new ConstantsOptions { NugetRootPath = folder, DfuProgramDataPath = Path.Combine(folder, "DFU"), ServiceProgramDataPath = folder };
+        var services = new ServiceCollection()
+            .AddLogging()
+            .AddSingleton(Options.Create(constants))
+            .AddSingleton(Options.Create(new LensOptions { ProductCatalogPath = Path.Combine(folder, "ProductCatalog") }))
+            .AddSingleton<IConfiguration>(new ConfigurationBuilder().Build())
+            .AddSingleton<IFileSystem, FileSystem>()
+            .AddSingleton<ISystemDatabase, MacSystemDatabase>()
+            .AddSingleton<IObjectDatabase, JsonObjectDatabase>()
+            .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
+            .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>()
+            .AddTransient<IWebFileDownloader, LocalProductCatalogFileDownloader>()
+            .UseDfuExecution()
+            .AddTransient<IProcess>(_ =>
+            {
+                IProcess process = new Process();
+                process.StartInfo.Environment["POLYBUS_STATE_FILE"] = statePath;
+                process.StartInfo.Environment["DFU_EXECUTOR_STEP_SECONDS"] = "0";
+                return process;
+            })
+            .BuildServiceProvider();
+        using var subscription = new ConcurrentBus(NullLogger<ConcurrentBus>.Instance).Subscribe("scheduler");
+        DfuData Scheduled()
+        {
+            var id = Guid.NewGuid();
+            return new DfuData
+            {
+                Request = new ScheduleDfuRequested { Id = id, DeviceId = Headset.DeviceId },
+                DeviceData = Headset,
+                StatusChange = new DfuStatusChanged { DfuRequestId = id, DeviceId = Headset.DeviceId },
+            };
+        }
+        string FirmwareVersion() => (string)JsonNode.Parse(File.ReadAllText(statePath))!["devices"]![0]!["generic"]!["Firmware Version"]!;
+
+        using var canceled = new CancellationTokenSource();
+        canceled.Cancel();
+        Assert.Equal(DfuStatus.Canceled, await new DfuRequestHandler(services, subscription, Scheduled(), canceled, constants).ExecuteDfuRequest());
+        Assert.Equal("1.2.3", FirmwareVersion());
+
+        Assert.Equal(DfuStatus.Succeeded, await new DfuRequestHandler(services, subscription, Scheduled(), new CancellationTokenSource(), constants).ExecuteDfuRequest());
+        Assert.Equal("1.3.0", FirmwareVersion());
+        Assert.Empty(Directory.GetFiles(constants.DfuProgramDataPath));
     }
 
     [Fact]
