@@ -253,6 +253,35 @@ public sealed class DfuTests : IDisposable
     }
 
     [Fact]
+    public void ARoomKeepsScheduledUpdatesForItsWindowUntilTheDeviceHasTheVersionOrItsUpdatesAreDisabled()
+    {
+        var constants = new ConstantsOptions { DfuProgramDataPath = folder };
+        var database = new JsonObjectDatabase(NullLogger<JsonObjectDatabase>.Instance, Options.Create(constants), new FileSystem());
+        AutomaticFirmwareUpdater NewUpdater() => new(NullLogger<AutomaticFirmwareUpdater>.Instance, null!, null!, null!, null!, null!, database,
+            new ConfigurationBuilder().Build(), null!, constants, null);
+        var camera = Headset with { DeviceId = "USB-095D-9217-SIMCAM0001" };
+
+        using var updater = NewUpdater();
+        updater.StartTime = TimeSpan.FromHours(22);
+        updater.EndTime = TimeSpan.FromHours(2);
+        Assert.Equal([true, true, false, false], new[] { 23, 1, 2, 12 }.Select(hour => updater.IsInUpdateWindow(TimeSpan.FromHours(hour))));
+        updater.TryScheduleDeviceForFirmwareUpdate(new ScheduleDfuRequested { DeviceId = Headset.DeviceId, FirmwareVersion = "1.3.0" }, Headset);
+        updater.TryScheduleDeviceForFirmwareUpdate(new ScheduleDfuRequested { DeviceId = camera.DeviceId, FirmwareVersion = "2.1.0" }, camera);
+        updater.AddOrUpdateDeviceFirmwareVersion(Headset.DeviceId, Headset);
+
+        ConcurrentDictionary<string, ScheduleDfuRequested> Kept() => database.Read<ConcurrentDictionary<string, ScheduleDfuRequested>>("automaticFirmwareUpdates", folder);
+        Assert.Equal([Headset.DeviceId, camera.DeviceId], Kept().Keys.Order());
+        Assert.True(Kept()[Headset.DeviceId].IsTimeToExecuteDfu);
+
+        using var restarted = NewUpdater();
+        restarted.AddOrUpdateDeviceFirmwareVersion(Headset.DeviceId, Headset with { FirmwareVersion = "1.3.0" });
+        restarted.AddOrUpdateDfuDisabledStatusForDevice(new RemoveAllDfuScheduleRequested { DeviceId = camera.DeviceId }, camera);
+        restarted.TryScheduleDeviceForFirmwareUpdate(new ScheduleDfuRequested { DeviceId = camera.DeviceId, FirmwareVersion = "2.1.0" }, camera);
+
+        Assert.Empty(Kept());
+    }
+
+    [Fact]
     public async Task ADfuStatusChangeOfAnAttachedDeviceIsReportedToAnalytics()
     {
         var bus = new ConcurrentBus(NullLogger<ConcurrentBus>.Instance);
