@@ -332,6 +332,15 @@ static void load_state(void)
 	apply_state(fresh);
 }
 
+/* reads the state file again if it was changed since it was last read or written */
+static void reload_if_changed(void)
+{
+	struct stat info;
+	if (stat(state_path, &info) == 0 && (info.st_size != state_size ||
+		info.st_mtim.tv_sec != state_mtime.tv_sec || info.st_mtim.tv_nsec != state_mtime.tv_nsec))
+		load_state();
+}
+
 static void *watch(void *unused)
 {
 	(void)unused;
@@ -352,10 +361,7 @@ static void *watch(void *unused)
 				}
 			}
 		}
-		struct stat info;
-		if (stat(state_path, &info) == 0 && (info.st_size != state_size ||
-			info.st_mtim.tv_sec != state_mtime.tv_sec || info.st_mtim.tv_nsec != state_mtime.tv_nsec))
-			load_state();
+		reload_if_changed();
 		pthread_mutex_unlock(&lock);
 		notify();
 	}
@@ -613,6 +619,9 @@ int poly_bus_request(const char *request, char **response)
 	log_line("request: %s", request);
 
 	pthread_mutex_lock(&lock);
+	/* a change made to the file is taken in before a request writes the state back */
+	if (state)
+		reload_if_changed();
 	json_object *reply = NULL;
 	const char *error = state ? handle(parsed, &reply) : "bus not initialized";
 	json_object *answer = json_object_new_object();
