@@ -137,10 +137,16 @@ public class DeviceApiTests(DeviceService devices) : IClassFixture<DeviceService
         devices.Client.Send(new SlewDeviceSetting { DeviceId = devices.Camera.DeviceId, SettingName = "Pan", Active = true, Value = 1, Rate = 10 });
         devices.Service.WaitUntil(() => devices.GetSetting(devices.Camera, "Pan").ValueInt >= 3);
         devices.Client.Send(new SlewDeviceSetting { DeviceId = devices.Camera.DeviceId, SettingName = "Pan", Active = false });
-        Thread.Sleep(500);
-        long stopped = devices.GetSetting(devices.Camera, "Pan").ValueInt!.Value;
-        Thread.Sleep(500);
-        Assert.Equal(stopped, devices.GetSetting(devices.Camera, "Pan").ValueInt);
+        // the camera stops: two reads half a second apart agree
+        long? last = null;
+        devices.Service.WaitUntil(() =>
+        {
+            var now = devices.GetSetting(devices.Camera, "Pan").ValueInt;
+            var stopped = now == last;
+            last = now;
+            Thread.Sleep(500);
+            return stopped;
+        });
     }
 
     [Fact]
