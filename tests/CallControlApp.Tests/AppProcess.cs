@@ -31,6 +31,7 @@ public sealed class AppProcess : IDisposable
         start.Environment["XDG_DATA_HOME"] = Folder;
         start.Environment["CCSDK_HEADSET_TRIGGER"] = Path.Combine(Folder, "headset");
         start.Environment["ZOOM_SDK_TRIGGER"] = Path.Combine(Folder, "zoom");
+        start.Environment["BT_HEADSET_TRIGGER"] = Path.Combine(Folder, "bt-headset");
         start.Environment["CALLCONTROL_AUDIO_ENDPOINTS"] = Path.Combine(Folder, "audio-endpoints.txt");
         app = Process.Start(start)!;
         app.OutputDataReceived += (_, line) => { lock (output) { output.AppendLine(line.Data); } };

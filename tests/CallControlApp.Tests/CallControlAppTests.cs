@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Text.Json.Nodes;
 using LensControlService.LensServiceApi.Messages;
 using LensControlService.Tests;
 
@@ -69,21 +70,28 @@ public class CallControlAppTests
         Assert.Contains("Goodbye!", app.Output);
     }
 
-    [Fact(Skip = "needs the service's simulated devices (device library stand-in) with a headset whose PID the app supports")]
+    [Fact]
     public void AnIncomingCallRingsTheHeadsetWhichAnswersMutesAndEndsItInTheSoftphone()
     {
-        using var service = new ServiceProcess();
-        File.WriteAllText(Path.Combine(AppProcess.Folder, "audio-endpoints.txt"), "headset-capture\tSimulated USB Headset\tcapture\n");
+        using var service = new ServiceProcess(settings: new() { ["POLYBUS_STATE_FILE"] = StateWithBluetoothHeadset() });
+        File.WriteAllText(Path.Combine(AppProcess.Folder, "audio-endpoints.txt"), "headset-capture\tSimulated USB Headset\tcapture\n" +
+            "bt-capture\tSimulated Bluetooth Headset\tcapture\tBTHENUM\\{0000111e-0000-1000-8000-00805f9b34fb}_LOCALMFG&0002\\7&0&0017F0A1B2C3\n");
         using var app = new AppProcess(service);
         var headset = Path.Combine(AppProcess.Folder, "headset");
-        service.WaitUntil(() => service.Output.Contains("Simulated USB Headset"));
         app.WaitFor("Device added Name: \"Simulated USB Headset\"");
+        app.WaitFor("Device added Name: \"Simulated Bluetooth Headset\"");
         app.StartSoftphone("Webex");
+        app.StartSoftphone("CiscoJabber");
         app.WaitFor("Plugin Webex successfully loaded");
+        app.WaitFor("Plugin Cisco Jabber successfully loaded");
         using var webex = new SoftphonePeer("webex");
+        using var jabber = new SoftphonePeer("jabber");
 
+        // each softphone on its own headset: one call controller over the headset SDK (USB), one over the VoIP call coordinator (Bluetooth)
         webex.Do("device SIMHS0001 Simulated USB Headset");
-        app.WaitFor("ActivateDeviceForPlugin(Webex) Device activated");
+        jabber.Do("device SIMBT0001 Simulated Bluetooth Headset");
+        app.WaitFor("Connect() USB device headset-capture connected successfully");
+        app.WaitFor("Connect() Bluetooth device bt-capture connected successfully");
         webex.Do("incoming 5 Alice");
         WaitFor(() => HeadsetLog().Contains("ringing"));
         File.AppendAllText(headset, "answer\n");
@@ -96,11 +104,34 @@ public class CallControlAppTests
         File.AppendAllText(headset, "terminate\n");
         WaitFor(() => webex.Output.Contains("TerminateCall"));
         service.WaitUntil(() => service.Output.Contains("System call status changed to not in call"));
+
+        // on the Bluetooth headset the call rings through the VoIP call coordinator, whose answer button reaches the softphone
+        jabber.Do("incoming 7 Bob");
+        WaitFor(() => HeadsetLog("bt-headset.log").Contains(" incoming"));
+        File.AppendAllText(Path.Combine(AppProcess.Folder, "bt-headset"), "answer\n");
+        WaitFor(() => jabber.Output.Contains("AcceptCall") && HeadsetLog("bt-headset.log").Contains(" active"));
     }
 
-    private static string HeadsetLog()
+    /// <summary>The device stand-in's state file with a Bluetooth headset (Bluetooth address 0017F0A1B2C3) added.</summary>
+    private static string StateWithBluetoothHeadset()
     {
-        var log = Path.Combine(AppProcess.Folder, "headset.log");
+        var state = JsonNode.Parse(File.ReadAllText(Path.Combine(ServiceProcess.RepositoryRoot, "stubs/PolyBus/PolyBus.state.json")))!;
+        var headset = state["devices"]![0]!.DeepClone();
+        headset["device_id"] = "BT-047F-C054-0017F0A1B2C3";
+        headset["data"]!["device_name"] = "Simulated Bluetooth Headset";
+        headset["generic"]!["product_name"] = "Simulated Bluetooth Headset";
+        headset["data"]!["Enumerator"] = "Bluetooth";
+        headset["data"]!["device_address"] = "0017F0A1B2C3";
+        headset["data"]!["serial_number"] = "SIMBT0001";
+        state["devices"]!.AsArray().Add(headset);
+        var path = Path.Combine(AppProcess.Folder, "PolyBus.state.json");
+        File.WriteAllText(path, state.ToJsonString());
+        return path;
+    }
+
+    private static string HeadsetLog(string name = "headset.log")
+    {
+        var log = Path.Combine(AppProcess.Folder, name);
         return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
     }
 

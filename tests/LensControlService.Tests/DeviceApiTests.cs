@@ -178,7 +178,7 @@ public class DeviceApiTests(DeviceService devices) : IClassFixture<DeviceService
         var setRequests = new Received<SetPrimaryDevice>(devices.Client);
         var set = devices.Request<NewPrimaryDeviceSet>(new SetPrimaryDeviceRequest { DeviceId = devices.Camera.DeviceId }, p => p.DeviceId == devices.Camera.DeviceId);
         Assert.Equal(devices.Camera.DeviceId, set.DeviceId);
-        Assert.Equal("USB-095D-9217-SIMCAM0001", setRequests.Next(devices.Service).DevicePath);
+        Assert.Equal("USB-095D-9218-SIMCAM0001", setRequests.Next(devices.Service).DevicePath);
         Assert.Equal(devices.Camera.DeviceId, devices.Request<NewPrimaryDeviceSet>(new GetPrimaryDeviceRequest(), _ => true).DeviceId);
     }
 
@@ -246,7 +246,7 @@ public class DeviceAttachmentTests
             new() { ["Service__ConfigurationFlavor"] = "Lens Room", ["Serilog__MinimumLevel__Override__LensControlService.DeviceLibraries"] = "Verbose" });
         devices.Request<DeviceSettingsMetadata>(new GetDeviceSettingsMetadata { DeviceId = devices.Camera.DeviceId }, m => m.DeviceId == devices.Camera.DeviceId && m.Settings.Any());
 
-        devices.Service.WaitUntil(() => devices.Service.Output.Contains("GetSetting for USB-095D-9217-SIMCAM0001 and Participant Count"));
+        devices.Service.WaitUntil(() => devices.Service.Output.Contains("GetSetting for USB-095D-9218-SIMCAM0001 and Participant Count"));
         Assert.Contains("Registering intermittent settings monitor for setting: Participant Count", devices.Service.Output);
     }
 }

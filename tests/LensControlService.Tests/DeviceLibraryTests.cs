@@ -55,7 +55,7 @@ public sealed class DeviceLibraryTests : IDisposable
     {
         Assert.Equal(["Simulated USB Headset", "Simulated USB Camera"], enumerated.Select(device => device.Name));
         var headset = BusDeviceId(DeviceType.Headset);
-        Assert.Equal(0xC056, enumerated[0].Pid);
+        Assert.Equal(0xC054, enumerated[0].Pid);
         Assert.Equal("1.2.3", await Operations.GetPropertyAsync(headset, DeviceProperty.FirmwareVersion, cancellation.Token));
         Assert.Equal(80, (await Operations.GetSettingAsync(headset, "Singular Battery Info", cancellation.Token)).ValueCompound.Single(value => value.Name == "Level").ValueInt);
 
