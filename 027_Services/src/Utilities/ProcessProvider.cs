@@ -7,13 +7,22 @@ namespace CallControl.Utilities
     {
         public IEnumerable<string> GetProcessesNames()
         {
-            return System.Diagnostics.Process.GetProcesses().Select(process =>
+            var names = new List<string>();
+            foreach (var process in System.Diagnostics.Process.GetProcesses())
             {
                 using (process)
                 {
-                    return process.ProcessName;
+                    try
+                    {
+                        names.Add(process.ProcessName);
+                    }
+                    catch (System.InvalidOperationException)
+                    {
+                        // the process exited while the list was read
+                    }
                 }
-            }).ToList();
+            }
+            return names;
         }
 
         public IEnumerable<IProcess> GetProcessesByName(string processName)
