@@ -1,6 +1,7 @@
 // Stand-in for System.Management's WMI event watcher, for the two event classes CallControlApp's WmiProcessEventWatcher
 // queries: Win32_ProcessStartTrace and Win32_ProcessStopTrace. It compares this machine's process list every 250 ms and
-// raises EventArrived with the ProcessName (with ".exe", as WMI reports it) of each process that started or stopped.
+// raises EventArrived with the ProcessName (with ".exe", as WMI reports it) of each process that started or stopped, on a
+// thread of its own as WMI does (not on the thread pool, which the app's blocking pipe waits can hold up for long under Mono).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -29,7 +30,7 @@ namespace System.Management
     public class ManagementEventWatcher(WqlEventQuery query) : IDisposable
     {
         private readonly bool watchStarts = !query.QueryString.Contains("Win32_ProcessStopTrace");
-        private Timer? timer;
+        private ManualResetEvent? stopped;
         private Dictionary<int, string> known = new();
 
         public event EventArrivedEventHandler? EventArrived;
@@ -37,13 +38,20 @@ namespace System.Management
         public void Start()
         {
             known = Snapshot();
-            timer = new Timer(_ => Poll(), null, 250, 250);
+            var stop = stopped = new ManualResetEvent(false);
+            new Thread(() =>
+            {
+                while (!stop.WaitOne(250))
+                {
+                    Poll();
+                }
+            }) { IsBackground = true, Name = "WMI " + query.QueryString }.Start();
         }
 
         public void Stop()
         {
-            timer?.Dispose();
-            timer = null;
+            stopped?.Set();
+            stopped = null;
         }
 
         private void Poll()
