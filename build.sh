@@ -14,7 +14,8 @@ dotnet build LensControlService.sln
 if [ "${1:-}" = "test" ]; then
     results=$(mktemp -d)
     status=0
-    dotnet test LensControlService.sln --no-build --logger "trx" --results-directory "$results" || status=$?
+    # one test project at a time: the service, Mono and Xvfb tests start real processes whose timing suffers under a shared load
+    dotnet test LensControlService.sln --no-build -m:1 --logger "trx" --results-directory "$results" || status=$?
     python3 - "$results" <<'PYTHON'
 import glob, sys, xml.etree.ElementTree as tree
 passed = failed = 0

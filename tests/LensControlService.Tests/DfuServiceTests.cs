@@ -11,7 +11,7 @@ namespace LensControlService.Tests;
 /// </summary>
 public class DfuServiceTests
 {
-    private const string HeadsetBusId = "USB-047F-C056-SIMHS0001";
+    private const string HeadsetBusId = "USB-047F-C054-SIMHS0001";
 
     /// <summary>Starts the service on a copy of the device stand-in's state file, changed for the test.</summary>
     private static ServiceProcess StartService(Action<JsonNode>? changeHeadset = null, string? programDataPath = null)

@@ -34,8 +34,8 @@ public sealed class DfuTests : IDisposable
 {
     private static readonly DeviceData Headset = new()
     {
-        DeviceId = "USB-047F-C056-SIMHS0001", Vid = "047F", Pid = "C056", SerialNumber = "SIMHS0001",
-        DeviceConnectionTypeToHostPc = "USB", FirmwareVersion = "1.2.3", LensProductId = "c056", LensDeviceId = "lens-headset",
+        DeviceId = "USB-047F-C054-SIMHS0001", Vid = "047F", Pid = "C054", SerialNumber = "SIMHS0001",
+        DeviceConnectionTypeToHostPc = "USB", FirmwareVersion = "1.2.3", LensProductId = "c054", LensDeviceId = "lens-headset",
         State = DeviceState.Online, Attached = true,
     };
 
@@ -57,7 +57,7 @@ public sealed class DfuTests : IDisposable
         var path = Path.Combine(folder, "PolyBus.state.json");
         File.WriteAllText(path, $$"""
             { "devices": [ { "device_id": "{{Headset.DeviceId}}",
-                             "data": { "device_vendorId": "047F", "device_productId": "C056", "serial_number": "SIMHS0001", "device_state": "DfuMode" },
+                             "data": { "device_vendorId": "047F", "device_productId": "C054", "serial_number": "SIMHS0001", "device_state": "DfuMode" },
                              "generic": { "Firmware Version": "{{firmwareVersion}}" },
                              "settings": [ { "name": "Firmware Version", "value": "{{firmwareVersion}}" } ] } ] }
             """);
@@ -100,7 +100,7 @@ public sealed class DfuTests : IDisposable
         executor.ProgressChanged += (_, serial, value) => { lock (progress) { progress.Add(int.Parse(value)); } };
 
         var firmware = Path.Combine(folder, "dfu.zip");
-        File.Copy(Path.Combine(ServiceProcess.ServiceFolder, "ProductCatalog/c056/dfu.zip"), firmware);
+        File.Copy(Path.Combine(ServiceProcess.ServiceFolder, "ProductCatalog/c054/dfu.zip"), firmware);
 
         var exitCode = await executor.ProcessAsync(Request(Headset, firmware, executorPath));
 
@@ -120,8 +120,8 @@ public sealed class DfuTests : IDisposable
     public async Task ARequestFetchesTheCatalogsFirmwareAndRunsTheExecutorUnlessCanceled()
     {
         InstallExecutors();
-        var catalog = Directory.CreateDirectory(Path.Combine(folder, "ProductCatalog/c056")).FullName;
-        foreach (var file in Directory.GetFiles(Path.Combine(ServiceProcess.ServiceFolder, "ProductCatalog/c056")))
+        var catalog = Directory.CreateDirectory(Path.Combine(folder, "ProductCatalog/c054")).FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(ServiceProcess.ServiceFolder, "ProductCatalog/c054")))
         {
             File.Copy(file, Path.Combine(catalog, Path.GetFileName(file)));
         }
@@ -180,10 +180,10 @@ public sealed class DfuTests : IDisposable
         Assert.Null(helper.QueryDfuExecutorFileNameForDevice(Headset with { DeviceConnectionTypeToHostPc = "Bluetooth" }));
 
         var executor = new DfuExecutor(NullLogger<DfuExecutor>.Instance, new FileSystem(), new ServiceCollection().BuildServiceProvider());
-        Assert.Equal("-v 1151 -p 49238 -f \"/fw/dfu.zip\" --serial SIMHS0001 --ignore_crc --ignore_version_check",
-            executor.BuildExecutorArguments(1151, 49238, Request(Headset, "/fw/dfu.zip", "polyDfu")));
+        Assert.Equal("-v 1151 -p 49236 -f \"/fw/dfu.zip\" --serial SIMHS0001 --ignore_crc --ignore_version_check",
+            executor.BuildExecutorArguments(1151, 49236, Request(Headset, "/fw/dfu.zip", "polyDfu")));
         var bluetooth = Headset with { DeviceConnectionTypeToHostPc = "Bluetooth", BluetoothAddress = "00:11:22:33:44:55" };
-        Assert.Contains("--address 00:11:22:33:44:55 ", executor.BuildExecutorArguments(1151, 49238, Request(bluetooth, "/fw/dfu.zip", "polyDfu")));
+        Assert.Contains("--address 00:11:22:33:44:55 ", executor.BuildExecutorArguments(1151, 49236, Request(bluetooth, "/fw/dfu.zip", "polyDfu")));
         var bootloader = Headset with { DfuProtocol = DeviceDfuProtocol.TwoAbortWithoutReset };
         Assert.Equal("-v 1151 -f \"/fw/dfu.zip\" --serial SIMHS0001 --force --ignore_crc --ignore_version_check",
             executor.BuildExecutorArguments(1151, -1, Request(bootloader, "/fw/dfu.zip", "polyDfu")));
@@ -193,7 +193,7 @@ public sealed class DfuTests : IDisposable
     public void TheWarningsNameWhatKeepsADeviceFromUpdating()
     {
         var processor = new DfuAvailabilityWarningsProcessor(NullLogger<DfuAvailabilityWarningsProcessor>.Instance, SupportedDevices());
-        var second = Headset with { DeviceId = "USB-047F-C056-SIMHS0002", SerialNumber = "SIMHS0002" };
+        var second = Headset with { DeviceId = "USB-047F-C054-SIMHS0002", SerialNumber = "SIMHS0002" };
         processor.AddDeviceToCache(Headset);
         processor.AddDeviceToCache(second);
         var warnings = new List<DFUWarning>();
@@ -259,7 +259,7 @@ public sealed class DfuTests : IDisposable
         var database = new JsonObjectDatabase(NullLogger<JsonObjectDatabase>.Instance, Options.Create(constants), new FileSystem());
         AutomaticFirmwareUpdater NewUpdater() => new(NullLogger<AutomaticFirmwareUpdater>.Instance, null!, null!, null!, null!, null!, database,
             new ConfigurationBuilder().Build(), null!, constants, null);
-        var camera = Headset with { DeviceId = "USB-095D-9217-SIMCAM0001" };
+        var camera = Headset with { DeviceId = "USB-095D-9218-SIMCAM0001" };
 
         using var updater = NewUpdater();
         updater.StartTime = TimeSpan.FromHours(22);
