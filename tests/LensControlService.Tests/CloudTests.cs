@@ -214,6 +214,17 @@ public class CloudTests
         Assert.NotEmpty(systemInformation.Next(service).SystemName);
     }
 
+    [Fact]
+    public void TheProductImagesTheCloudNamesForTheHeadsetAreDownloadedAndListed()
+    {
+        using var cloud = new LensCloudProcess();
+        using var service = new ServiceProcess(settings: cloud.Settings());
+        var image = Path.Combine(service.ProgramDataPath, "device-images", "c054.svg");
+
+        service.WaitUntil(() => File.Exists(image) && service.Database.Read("DeviceProductImages") is string list && list.Contains(image));
+        Assert.Equal(File.ReadAllText(Path.Combine(ServiceProcess.RepositoryRoot, "stubs/LensCloud/data/files/c054.svg")), File.ReadAllText(image));
+    }
+
     private static JsonSocketClient Connect(ServiceProcess service)
     {
         var client = service.Connect();

@@ -6,6 +6,7 @@ using GraphQL.Client.Abstractions;
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.MemoryCache;
 using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
+using LensControlService.DeviceImages;
 using LensControlService.DeviceImages.Data;
 using LensControlService.DeviceLanguages;
 using LensControlService.DeviceLanguages.Helpers;
@@ -114,11 +115,11 @@ internal static class ServiceHostBuilderExtensions
             .AddHostedService<CallEventsHandlerBackgroundService>()
             .UseDeviceSettingsMonitor(configuration);
 
-        // Device images (024): its hosted service, .AddHostedService<DeviceImageDownloaderBackgroundService>(), joins once
-        // IWebFileDownloader has an implementation (WebFileDownloaderFactory / LocalProductCatalogFileDownloader, issue 4).
+        // Device images (024): the product images the catalog names are downloaded with the IWebFileDownloader registered below
         services
             .Configure<ImageDownloaderOptions>(configuration.GetSection("ImageDownloader"))
-            .AddSingleton<IDeviceProductImageDataIO, DeviceProductImageDataIO>();
+            .AddSingleton<IDeviceProductImageDataIO, DeviceProductImageDataIO>()
+            .AddHostedService<DeviceImageDownloaderBackgroundService>();
 
         if (OperatingSystem.IsWindows())
         {
