@@ -198,6 +198,14 @@ public class DeviceApiTests(DeviceService devices) : IClassFixture<DeviceService
         devices.Client.Send(new InCall { IsInCall = false });
         devices.Service.WaitUntil(() => devices.GetSetting(devices.Headset, "Language Selection").Meta.Enabled != false);
     }
+
+    [Fact]
+    public void TheLanguageSelectionOffersTheLanguagesOfTheCatalogsFirmware()
+    {
+        // the local catalog's rules.json for the headset (c054) names English US, German, French and Japanese; the device itself only the first three
+        devices.Service.WaitUntil(() => devices.GetSetting(devices.Headset, "Language Selection").Meta.PossibleValues?.Contains("Japanese") == true);
+        Assert.Equal(["English US", "German", "French", "Japanese"], devices.GetSetting(devices.Headset, "Language Selection").Meta.PossibleValues);
+    }
 }
 
 /// <summary>Device jobs that attach, detach and forget devices; each over its own service process.</summary>

@@ -22,8 +22,6 @@ public class DfuServiceTests
         {
             var state = JsonNode.Parse(File.ReadAllText(Path.Combine(ServiceProcess.RepositoryRoot, "stubs/PolyBus/PolyBus.state.json")))!;
             var headset = state["devices"]!.AsArray().First(device => (string?)device!["device_id"] == HeadsetBusId)!;
-            // an encrypted headset: the local catalog has no "-unencrypted" products
-            headset["data"]!["Device Encryption"] = "Encrypted";
             changeHeadset?.Invoke(headset);
             File.WriteAllText(statePath, state.ToJsonString());
         }
