@@ -27,9 +27,28 @@ public class CloudDeviceTests
         Assert.Equal("Simulated USB Camera", (string?)DeviceInfoUpdates(cloud, "simcam0001").Last()["productName"]);
     }
 
-    private static DeviceService Registered(LensCloudProcess cloud, Dictionary<string, string>? settings = null)
+    [Fact]
+    public void InjectedCommandsRenameADeviceAndRebootItWithAnAnswer()
     {
-        var devices = new DeviceService(settings: cloud.Settings(settings));
+        using var cloud = new LensCloudProcess();
+        using var devices = Registered(cloud, state => state["devices"]![0]!["settings"]!.AsArray().Add(JsonNode.Parse("""{ "name": "Custom Name", "meta": { "type": "string" }, "value": "" }""")));
+        var detached = new Received<DeviceDetached>(devices.Client);
+        var attached = new Received<DeviceAttached>(devices.Client);
+
+        cloud.Inject("""{ "type": "request", "name": "UPDATE_DEVICE_NAME", "frameId": "frame-4", "payload": { "deviceId": "simhs0001", "deviceName": "Desk headset" } }""");
+        devices.Service.WaitUntil(() => (string?)devices.ReadState()["devices"]![0]!["settings"]!.AsArray().Single(setting => (string?)setting!["name"] == "Custom Name")!["value"] == "Desk headset");
+
+        cloud.Inject("""{ "type": "request", "name": "DO_REBOOT", "frameId": "frame-5", "payload": { "linkedDeviceId": "simhs0001" } }""");
+        Assert.Equal(devices.Headset.DeviceId, detached.Next(devices.Service).DeviceId);
+        Assert.Equal(devices.Headset.DeviceId, attached.Next(devices.Service).Device.DeviceId);
+        var response = cloud.DeviceToCloud().Single(message => (string?)message["frameId"] == "frame-5");
+        Assert.Equal("response", (string?)response["type"]);
+        Assert.True((bool)response["payload"]!["success"]!);
+    }
+
+    private static DeviceService Registered(LensCloudProcess cloud, Action<JsonNode>? changeState = null)
+    {
+        var devices = new DeviceService(changeState, cloud.Settings());
         devices.Client.Send(new RegisterEndUserApplication { JWT = cloud.UserJwt(), TenantId = "tenant-1", ApplicationId = "lens-desktop" });
         devices.Service.WaitUntil(() => Telemetry(cloud).Any(message => (string?)message["payload"]?["value"]?["eventType"] == "DeviceInfo.deviceInfoState"));
         return devices;
