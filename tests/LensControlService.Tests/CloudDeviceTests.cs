@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using LensControlService.LensServiceApi.Messages;
+using LensControlService.Utilities;
 
 namespace LensControlService.Tests;
 
@@ -44,6 +45,22 @@ public class CloudDeviceTests
         var response = cloud.DeviceToCloud().Single(message => (string?)message["frameId"] == "frame-5");
         Assert.Equal("response", (string?)response["type"]);
         Assert.True((bool)response["payload"]!["success"]!);
+    }
+
+    [Fact]
+    public void ASettingLockedByACloudPolicyIsSetAndShownLockedToTheClient()
+    {
+        using var cloud = new LensCloudProcess();
+        using var devices = Registered(cloud);
+        var video = """{ "video": { "brightness": "200" } }""";
+        var policy = $$"""{ "deviceIds": ["simcam0001"], "input": { "com": { "poly": {{video}} } }, "lockedCapabilities": { "com": { "poly": {{video}} } } }""";
+
+        cloud.Inject(new JsonObject { ["type"] = "request", ["name"] = "com.valnenex.lens.command.c10", ["frameId"] = "frame-6", ["payload"] = policy }.ToJsonString());
+
+        devices.Service.WaitUntil(() => devices.GetSetting(devices.Camera, "Brightness").Meta.Enabled == false);
+        var brightness = devices.GetSetting(devices.Camera, "Brightness");
+        Assert.Contains(SettingStatus.DeviceSettingsPolicy, brightness.Meta.Statuses!);
+        Assert.Equal(200, (int?)devices.ReadState()["devices"]![1]!["settings"]!.AsArray().Single(setting => (string?)setting!["name"] == "Brightness")!["value"]);
     }
 
     private static DeviceService Registered(LensCloudProcess cloud, Action<JsonNode>? changeState = null)
