@@ -16,7 +16,8 @@
  * device and attaches it again a second later; prepareForDfu and releaseFromDfu set the device's state (DEVICE_UPDATED);
  * the call-control GetPrimaryDevice and SetPrimaryDevice answer with a CALL_CONTROL_EVENT of the primary device. A
  * device added to or removed from the file raises DEVICE_ATTACHED or DEVICE_DETACHED, changed bus data DEVICE_UPDATED,
- * and a changed setting value DEVICE_SETTING_CHANGED. At a logging level above 0 with a log output path set, the
+ * and a changed setting value DEVICE_SETTING_CHANGED. Setting a device's "System Log" to a path makes the device write
+ * its log (here: its state) to that file. At a logging level above 0 with a log output path set, the
  * requests, responses and notifications are written to that file. Firmware updates and device system events are not
  * simulated.
  */
@@ -466,6 +467,19 @@ static const char *set_setting(json_object *device, json_object *params)
 		json_object_object_add(setting, "value", value);
 	}
 	json_object_object_add(setting, "auto_mode", json_object_new_boolean(json_object_get_boolean(auto_mode)));
+	if (!strcmp(get_string(setting, "name"), "System Log") && json_object_is_type(get(setting, "value"), json_type_string))
+	{
+		/* the device writes its system log (here: its state) to the path it is given; complete once it has the name */
+		char part[1024];
+		snprintf(part, sizeof part, "%s.part", json_object_get_string(get(setting, "value")));
+		FILE *file = fopen(part, "w");
+		if (file)
+		{
+			fputs(json_object_to_json_string_ext(device, JSON_C_TO_STRING_PRETTY), file);
+			fclose(file);
+			rename(part, json_object_get_string(get(setting, "value")));
+		}
+	}
 	save_state();
 	queue_setting_changed(device, setting);
 	return NULL;

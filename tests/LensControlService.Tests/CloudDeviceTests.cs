@@ -63,6 +63,20 @@ public class CloudDeviceTests
         Assert.Equal(200, (int?)devices.ReadState()["devices"]![1]!["settings"]!.AsArray().Single(setting => (string?)setting!["name"] == "Brightness")!["value"]);
     }
 
+    [Fact]
+    public void AnInjectedUploadFileUploadsTheDevicesLogToTheCloud()
+    {
+        using var cloud = new LensCloudProcess();
+        using var devices = Registered(cloud, state => state["devices"]![0]!["settings"]!.AsArray().Add(JsonNode.Parse("""{ "name": "System Log", "meta": { "type": "string" }, "value": "" }""")));
+
+        cloud.Inject("""{ "type": "request", "name": "UPLOAD_FILE", "frameId": "frame-7", "payload": { "deviceId": "simhs0001" } }""");
+
+        devices.Service.WaitUntil(() => cloud.Received("file-notification").Any());
+        var blob = (string)cloud.Received("blob").Single()["target"]!;
+        Assert.Contains("SIMHS0001", File.ReadAllText(Path.Combine(cloud.StorePath, "uploads", blob)));
+        devices.Service.WaitUntil(() => cloud.DeviceToCloud().Any(message => (string?)message["frameId"] == "frame-7" && (string?)message["type"] == "response"));
+    }
+
     private static DeviceService Registered(LensCloudProcess cloud, Action<JsonNode>? changeState = null)
     {
         var devices = new DeviceService(changeState, cloud.Settings());
