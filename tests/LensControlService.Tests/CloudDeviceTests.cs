@@ -77,6 +77,31 @@ public class CloudDeviceTests
         devices.Service.WaitUntil(() => cloud.DeviceToCloud().Any(message => (string?)message["frameId"] == "frame-7" && (string?)message["type"] == "response"));
     }
 
+    [Fact]
+    public void ANewerLensDesktopIsListedDownloadedAndHandedToTheMacInstaller()
+    {
+        using var cloud = new LensCloudProcess();
+        var installs = Path.Combine(cloud.StorePath, "installs.log");
+        using var service = new ServiceProcess(settings: cloud.Settings(new() { ["Dfu__SilentUpdateInitialDelayInSeconds"] = "1", ["MACOS_OPEN_LOG"] = installs }));
+        using var client = service.Connect();
+        var available = new Received<AvailableSoftwareUpdate>(client);
+        var statuses = new Received<SoftwareUpdateExecutionStatus>(client);
+        service.WaitUntil(() => client.IsConnected);
+        client.Send(new RegisterClient { Name = "Test client" });
+        client.Send(new RegisterEndUserApplication { JWT = cloud.UserJwt(), TenantId = "tenant-1", ApplicationId = "lens-desktop" });
+        var component = service.Database.Read("DeviceId");
+
+        client.Send(new GetAvailableSoftwareUpdate { Component = component });
+        var update = available.Next(service);
+        Assert.Equal("99.0.0", update.AvailableVersion);
+        Assert.Contains(DFUWarning.AvailableFirmwareVersionHigher, update.Statuses);
+
+        client.Send(new ExecuteSoftwareUpdate { Component = component, TargetVersion = "99.0.0" });
+        service.WaitUntil(() => service.Output.Contains("Installation completed successfully"));
+        Assert.Equal("Installer /Volumes/Lens Desktop 99.0.0/Lens Desktop.pkg", File.ReadAllText(installs).Trim());
+        Assert.False(Directory.Exists("/Volumes/Lens Desktop 99.0.0"));
+    }
+
     private static DeviceService Registered(LensCloudProcess cloud, Action<JsonNode>? changeState = null)
     {
         var devices = new DeviceService(changeState, cloud.Settings());

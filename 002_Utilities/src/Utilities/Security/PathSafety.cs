@@ -7,7 +7,8 @@ public static class PathSafety
 {
     /// <summary>
     /// The folders the service reads and writes when no <c>FileSystemSecurityOptions:AllowedBasePaths</c> are configured:
-    /// its program data (or <c>LCS_TEST_PROGRAMDATA_PATH</c>), program files, local data and temp folders, and its own folder.
+    /// its program data (or <c>LCS_TEST_PROGRAMDATA_PATH</c>), program files, local data and temp folders, its own folder, and
+    /// on macOS the mounted volumes (the Lens Desktop installer's disk image).
     /// </summary>
     public static IReadOnlyCollection<string> DefaultAllowedBasePaths =>
     [
@@ -17,7 +18,8 @@ public static class PathSafety
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valnenex"),
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support"),
         Path.GetTempPath(),
-        AppContext.BaseDirectory
+        AppContext.BaseDirectory,
+        "/Volumes"
     ];
 
     /// <summary>Returns the full, normalized form of each usable base path, without duplicates.</summary>
