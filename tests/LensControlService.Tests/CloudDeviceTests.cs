@@ -85,7 +85,6 @@ public class CloudDeviceTests
         using var service = new ServiceProcess(settings: cloud.Settings(new() { ["Dfu__SilentUpdateInitialDelayInSeconds"] = "1", ["MACOS_OPEN_LOG"] = installs }));
         using var client = service.Connect();
         var available = new Received<AvailableSoftwareUpdate>(client);
-        var statuses = new Received<SoftwareUpdateExecutionStatus>(client);
         service.WaitUntil(() => client.IsConnected);
         client.Send(new RegisterClient { Name = "Test client" });
         client.Send(new RegisterEndUserApplication { JWT = cloud.UserJwt(), TenantId = "tenant-1", ApplicationId = "lens-desktop" });
