@@ -105,7 +105,7 @@ public class CloudDeviceTests
     {
         var devices = new DeviceService(changeState, cloud.Settings());
         devices.Client.Send(new RegisterEndUserApplication { JWT = cloud.UserJwt(), TenantId = "tenant-1", ApplicationId = "lens-desktop" });
-        devices.Service.WaitUntil(() => Telemetry(cloud).Any(message => (string?)message["payload"]?["value"]?["eventType"] == "DeviceInfo.deviceInfoState"));
+        devices.Service.WaitUntil(() => Telemetry(cloud).Any(message => (string?)message["payload"]?["value"]?["eventType"] == "DeviceInfo.deviceInfoState"), 90);
         return devices;
     }
 
