@@ -13,7 +13,8 @@
  *                                    "value" | "value_compound": [ { "name", "type", "value" } ] } ] } ] }
  * LIST, GET, SET and POST requests are answered from that state; SET writes the new value back to the file and
  * raises DEVICE_SETTING_CHANGED; POST restart (and reset, which first restores the default values) detaches the
- * device and attaches it again a second later; prepareForDfu and releaseFromDfu set the device's state (DEVICE_UPDATED);
+ * device and attaches it again a second later; prepareForDfu makes the device enter its bootloader a second later and
+ * releaseFromDfu takes it back out, both setting the device's state (DEVICE_UPDATED);
  * the call-control GetPrimaryDevice and SetPrimaryDevice answer with a CALL_CONTROL_EVENT of the primary device. A
  * device added to or removed from the file raises DEVICE_ATTACHED or DEVICE_DETACHED, changed bus data DEVICE_UPDATED,
  * and a changed setting value DEVICE_SETTING_CHANGED. Setting a device's "System Log" to a path makes the device write
@@ -47,7 +48,7 @@ typedef void (*notification_callback)(const char *message);
 #define WIRE_FLAGS (JSON_C_TO_STRING_PLAIN | JSON_C_TO_STRING_NOSLASHESCAPE)
 
 /* what the bus knows of a device beside the state file: its handle and whether it is attached */
-struct device { char id[256]; int handle; int attached; double reattach_at; };
+struct device { char id[256]; int handle; int attached; double reattach_at, dfu_mode_at; };
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER, delivery = PTHREAD_MUTEX_INITIALIZER;
 static json_object *state;
@@ -140,6 +141,7 @@ static struct device *runtime(const char *id, int create)
 	device->handle = next_handle++;
 	device->attached = 1;
 	device->reattach_at = 0;
+	device->dfu_mode_at = 0;
 	return device;
 }
 
@@ -342,6 +344,15 @@ static void reload_if_changed(void)
 		load_state();
 }
 
+static void set_device_state(json_object *device, const char *device_state)
+{
+	if (!json_object_is_type(get(device, "data"), json_type_object))
+		json_object_object_add(device, "data", json_object_new_object());
+	json_object_object_add(get(device, "data"), "device_state", json_object_new_string(device_state));
+	save_state();
+	queue_device_event(device, "DEVICE_UPDATED");
+}
+
 static void *watch(void *unused)
 {
 	(void)unused;
@@ -360,6 +371,12 @@ static void *watch(void *unused)
 					devices[i].attached = 1;
 					queue_device_event(device, "DEVICE_ATTACHED");
 				}
+			}
+			if (devices[i].dfu_mode_at && now() >= devices[i].dfu_mode_at)
+			{
+				devices[i].dfu_mode_at = 0;
+				if (device)
+					set_device_state(device, "DfuMode");
 			}
 		}
 		reload_if_changed();
@@ -506,15 +523,6 @@ static void restart(json_object *device)
 	queue_device_event(device, "DEVICE_DETACHED");
 }
 
-static void set_device_state(json_object *device, const char *device_state)
-{
-	if (!json_object_is_type(get(device, "data"), json_type_object))
-		json_object_object_add(device, "data", json_object_new_object());
-	json_object_object_add(get(device, "data"), "device_state", json_object_new_string(device_state));
-	save_state();
-	queue_device_event(device, "DEVICE_UPDATED");
-}
-
 static void queue_primary_device(void)
 {
 	json_object *notification = json_object_new_object();
@@ -617,9 +625,12 @@ static const char *handle(json_object *request, json_object **reply)
 		restart(device);
 	}
 	else if (!strcmp(method, "POST") && !strcmp(resource, "/device/control/prepareForDfu"))
-		set_device_state(device, "DfuMode");
+		runtime(get_string(device, "device_id"), 1)->dfu_mode_at = now() + 1.0;
 	else if (!strcmp(method, "POST") && !strcmp(resource, "/device/control/releaseFromDfu"))
+	{
+		runtime(get_string(device, "device_id"), 1)->dfu_mode_at = 0;
 		set_device_state(device, "Online");
+	}
 	else
 		return "[NOT_SUPPORTED] Device cannot support this interface";
 	return NULL;

@@ -67,6 +67,24 @@ public class DfuServiceTests
     }
 
     [Fact]
+    public void ACancelWhileTheDeviceEntersItsBootloaderEndsTheUpdateAsCanceled()
+    {
+        using var service = StartService();
+        var (session, deviceId) = Connect(service);
+        using var client = session.Client;
+
+        var requestId = Guid.NewGuid();
+        client.Send(new ScheduleDfuExecution { Id = requestId, DeviceId = deviceId });
+        session.Executions.Wait(service, execution => execution.DfuRequestId == requestId && execution.Status == DfuStatus.Scheduled);
+        client.Send(new CancelDfu { DfuRequestId = requestId });
+
+        var canceled = session.Executions.Wait(service, execution => execution.DfuRequestId == requestId && execution.Status == DfuStatus.Canceled, seconds: 60);
+        Assert.Equal(DownloadStatus.Canceled, canceled.FirmwareDownloadStatus);
+        session.DeviceLists.Wait(service, list => list.Devices.Any(device => device.DeviceId == deviceId && device.FirmwareVersion == "1.2.3" && device.State == DeviceState.Online),
+            ask: () => client.Send(new GetDeviceList()));
+    }
+
+    [Fact]
     public void AnUpdateIsRefusedWhileTheBatteryIsUnderTheLimit()
     {
         using var service = StartService(headset =>
