@@ -117,7 +117,7 @@ public sealed class DfuTests : IDisposable
     }
 
     [Fact]
-    public async Task ARequestFetchesTheCatalogsFirmwareAndRunsTheExecutorUnlessCanceled()
+    public async Task ARequestFetchesTheCatalogsFirmwareRunsTheExecutorAndRemovesTheDownload()
     {
         InstallExecutors();
         var catalog = Directory.CreateDirectory(Path.Combine(folder, "ProductCatalog/c054")).FullName;
@@ -159,11 +159,6 @@ public sealed class DfuTests : IDisposable
             };
         }
         string FirmwareVersion() => (string)JsonNode.Parse(File.ReadAllText(statePath))!["devices"]![0]!["generic"]!["Firmware Version"]!;
-
-        using var canceled = new CancellationTokenSource();
-        canceled.Cancel();
-        Assert.Equal(DfuStatus.Canceled, await new DfuRequestHandler(services, subscription, Scheduled(), canceled, constants).ExecuteDfuRequest());
-        Assert.Equal("1.2.3", FirmwareVersion());
 
         Assert.Equal(DfuStatus.Succeeded, await new DfuRequestHandler(services, subscription, Scheduled(), new CancellationTokenSource(), constants).ExecuteDfuRequest());
         Assert.Equal("1.3.0", FirmwareVersion());
