@@ -13,9 +13,14 @@ public class WebFileDownloader : IWebFileDownloader
 
     private static readonly HttpClient HttpClient = new();
 
-    private readonly ILogger<WebFileDownloader> logger;
+    private readonly ILogger logger;
 
     public WebFileDownloader(ILogger<WebFileDownloader> logger)
+        : this((ILogger)logger)
+    {
+    }
+
+    protected WebFileDownloader(ILogger logger)
     {
         this.logger = logger;
     }
@@ -28,15 +33,14 @@ public class WebFileDownloader : IWebFileDownloader
 
     public async Task DownloadAsync(string url, string directory, CancellationToken cancellation)
     {
-        var target = Path.Combine(directory, Path.GetFileName(new Uri(url).LocalPath));
+        var target = Path.Combine(directory, FileName(url));
         try
         {
             Directory.CreateDirectory(directory);
-            using var response = await HttpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellation);
-            response.EnsureSuccessStatusCode();
-            await using var input = await response.Content.ReadAsStreamAsync(cancellation);
+            var (content, length) = await OpenAsync(url, cancellation);
+            await using var input = content;
             await using var output = File.Create(target);
-            Started?.Invoke(response.Content.Headers.ContentLength ?? 0);
+            Started?.Invoke(length);
             var buffer = new byte[ChunkSize];
             long copied = 0;
             int read;
@@ -63,5 +67,16 @@ public class WebFileDownloader : IWebFileDownloader
         }
 
         Succeeded?.Invoke(target);
+    }
+
+    /// <summary>The name the file is saved under: the last segment of its URL.</summary>
+    protected virtual string FileName(string url) => Path.GetFileName(new Uri(url).LocalPath);
+
+    /// <summary>Opens the file to download, with its length (0 where unknown).</summary>
+    protected virtual async Task<(Stream Content, long Length)> OpenAsync(string url, CancellationToken cancellation)
+    {
+        var response = await HttpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellation);
+        response.EnsureSuccessStatusCode();
+        return (await response.Content.ReadAsStreamAsync(cancellation), response.Content.Headers.ContentLength ?? 0);
     }
 }
