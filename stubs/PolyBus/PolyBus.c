@@ -14,12 +14,13 @@
  * LIST, GET, SET and POST requests are answered from that state; SET writes the new value back to the file and
  * raises DEVICE_SETTING_CHANGED; POST restart (and reset, which first restores the default values) detaches the
  * device and attaches it again a second later; prepareForDfu makes the device enter its bootloader a second later and
- * releaseFromDfu takes it back out, both setting the device's state (DEVICE_UPDATED);
+ * releaseFromDfu takes it back out, both setting the device's state (DEVICE_UPDATED); leaving its bootloader, the
+ * device leaves the bus and enumerates again, as on restart;
  * the call-control GetPrimaryDevice and SetPrimaryDevice answer with a CALL_CONTROL_EVENT of the primary device. A
  * device added to or removed from the file raises DEVICE_ATTACHED or DEVICE_DETACHED, changed bus data DEVICE_UPDATED,
  * and a changed setting value DEVICE_SETTING_CHANGED. Setting a device's "System Log" to a path makes the device write
- * its log (here: its state) to that file. At a logging level above 0 with a log output path set, the
- * requests, responses and notifications are written to that file. Firmware updates and device system events are not
+ * its log (here: its state) to that file. At a logging level above 0 with a log output path set (its folders are
+ * created), the requests, responses and notifications are written to that file. Firmware updates and device system events are not
  * simulated.
  */
 #define _GNU_SOURCE
@@ -548,7 +549,7 @@ static const char *handle(json_object *request, json_object **reply)
 		Dl_info info = { 0 };
 		dladdr((void *)handle, &info);
 		json_object *library = json_object_new_object();
-		json_object_object_add(library, "lib_name", json_object_new_string("PolyBus"));
+		json_object_object_add(library, "lib_name", json_object_new_string("ValnenexBus"));
 		json_object_object_add(library, "lib_path", json_object_new_string(info.dli_fname ? info.dli_fname : ""));
 		json_object_object_add(library, "lib_version", json_object_new_string("1.0.0-standin"));
 		*reply = json_object_new_array();
@@ -630,6 +631,7 @@ static const char *handle(json_object *request, json_object **reply)
 	{
 		runtime(get_string(device, "device_id"), 1)->dfu_mode_at = 0;
 		set_device_state(device, "Online");
+		restart(device);
 	}
 	else
 		return "[NOT_SUPPORTED] Device cannot support this interface";
@@ -805,5 +807,14 @@ int get_log_output_path(char *path)
 int set_log_output_path(const char *path)
 {
 	snprintf(log_path, sizeof log_path, "%s", path ? path : "");
+	/* the folders of the path are created if they do not exist */
+	char folder[sizeof log_path];
+	snprintf(folder, sizeof folder, "%s", log_path);
+	for (char *slash = folder[0] ? strchr(folder + 1, '/') : NULL; slash; slash = strchr(slash + 1, '/'))
+	{
+		*slash = 0;
+		mkdir(folder, 0755);
+		*slash = '/';
+	}
 	return Success;
 }

@@ -78,6 +78,24 @@ public class CloudDeviceTests
     }
 
     [Fact]
+    public void TheHeadsetsSteppedUpgradeRunsItsSecondStepOnceTheFirstIsFlashed()
+    {
+        using var cloud = new LensCloudProcess();
+        using var devices = Registered(cloud);
+        var statuses = new ReceivedAll<DeviceDFUStatus>(devices.Client);
+        var executions = new ReceivedAll<DfuExecutionStatus>(devices.Client);
+        statuses.Wait(devices.Service, status => status.DeviceId == devices.Headset.DeviceId && status.Statuses.Contains(DFUWarning.AvailableFirmwareVersionHigher),
+            ask: () => devices.Client.Send(new GetDeviceDFUStatus { DeviceId = devices.Headset.DeviceId }));
+
+        devices.Client.Send(new ScheduleDfuExecution { Id = Guid.NewGuid(), DeviceId = devices.Headset.DeviceId });
+
+        devices.Service.WaitUntil(() => executions.All.Count(execution => execution.Status == DfuStatus.Succeeded) == 2, 120);
+        Assert.Equal(["1.3.0", "1.4.0"], executions.All.Where(execution => execution.Status == DfuStatus.Executing && execution.FirmwareVersion != "Unavailable")
+            .Select(execution => execution.FirmwareVersion).Distinct());
+        devices.Service.WaitUntil(() => devices.WaitForDevice("Simulated USB Headset").FirmwareVersion == "1.4.0");
+    }
+
+    [Fact]
     public void ANewerLensDesktopIsListedDownloadedAndHandedToTheMacInstaller()
     {
         using var cloud = new LensCloudProcess();

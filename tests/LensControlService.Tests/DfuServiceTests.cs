@@ -80,8 +80,11 @@ public class DfuServiceTests
 
         var canceled = session.Executions.Wait(service, execution => execution.DfuRequestId == requestId && execution.Status == DfuStatus.Canceled, seconds: 60);
         Assert.Equal(DownloadStatus.Canceled, canceled.FirmwareDownloadStatus);
-        session.DeviceLists.Wait(service, list => list.Devices.Any(device => device.DeviceId == deviceId && device.FirmwareVersion == "1.2.3" && device.State == DeviceState.Online),
-            ask: () => client.Send(new GetDeviceList()));
+        // released from its bootloader, the headset enumerates again: the newest list shows it back on its old firmware within seconds
+        int listed = session.DeviceLists.All.Count;
+        using var asking = new Timer(_ => client.Send(new GetDeviceList()), null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+        service.WaitUntil(() => session.DeviceLists.All.Skip(listed).LastOrDefault()?.Devices
+            .Any(device => device.DeviceId == deviceId && device.FirmwareVersion == "1.2.3" && device.State == DeviceState.Online) == true, 5);
     }
 
     [Fact]

@@ -108,7 +108,7 @@ public sealed class DfuTests : IDisposable
         Assert.Equal(Enumerable.Range(0, 11).Select(step => step * 10), progress);
         var device = JsonNode.Parse(File.ReadAllText(statePath))!["devices"]![0]!;
         Assert.Equal("1.3.0", (string?)device["generic"]!["Firmware Version"]);
-        Assert.Equal("Online", (string?)device["data"]!["device_state"]);
+        Assert.Equal("DfuMode", (string?)device["data"]!["device_state"]); // in its bootloader until the service releases it
 
         var broken = Path.Combine(folder, "broken.zip");
         File.WriteAllText(broken, "not a firmware archive");
@@ -253,7 +253,7 @@ public sealed class DfuTests : IDisposable
         var constants = new ConstantsOptions { DfuProgramDataPath = folder };
         var database = new JsonObjectDatabase(NullLogger<JsonObjectDatabase>.Instance, Options.Create(constants), new FileSystem());
         AutomaticFirmwareUpdater NewUpdater() => new(NullLogger<AutomaticFirmwareUpdater>.Instance, null!, null!, null!, null!, null!, database,
-            new ConfigurationBuilder().Build(), null!, constants, null);
+            new ConfigurationBuilder().Build(), null!, constants, _ => true, null);
         var camera = Headset with { DeviceId = "USB-095D-9218-SIMCAM0001" };
 
         using var updater = NewUpdater();

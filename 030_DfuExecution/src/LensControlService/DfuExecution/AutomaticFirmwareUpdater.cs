@@ -11,9 +11,9 @@ using Microsoft.Extensions.Logging;
 namespace LensControlService.DfuExecution;
 
 /// <summary>
-/// The maintenance window of a Room system: device DFUs scheduled for later, the software components and the
-/// service itself are updated once per check interval while the window is open, updates are enabled, nothing
-/// blocks them and the system is not on battery.
+/// The maintenance window of a Room system: device DFUs scheduled for later (each once its device is listed), the
+/// software components and the service itself are updated once per check interval while the window is open, updates
+/// are enabled, nothing blocks them and the system is not on battery.
 /// </summary>
 internal sealed class AutomaticFirmwareUpdater : IDisposable
 {
@@ -26,6 +26,7 @@ internal sealed class AutomaticFirmwareUpdater : IDisposable
     private readonly IDeviceBlockingState deviceBlockingState;
     private readonly TimeProvider timeProvider;
     private readonly string databasePath;
+    private readonly Func<string, bool> isDeviceListed;
     private readonly ConcurrentDictionary<string, ScheduleDfuRequested> scheduledDfus;
     private readonly ConcurrentDictionary<string, bool> dfuDisabledDevices = new();
     private readonly SemaphoreSlim updateLock = new(1, 1);
@@ -44,6 +45,7 @@ internal sealed class AutomaticFirmwareUpdater : IDisposable
         IConfiguration configuration,
         IDeviceBlockingState deviceBlockingState,
         ConstantsOptions constantsOptions,
+        Func<string, bool> isDeviceListed,
         TimeProvider? timeProvider)
     {
         this.logger = logger;
@@ -53,6 +55,7 @@ internal sealed class AutomaticFirmwareUpdater : IDisposable
         this.deviceBlockingState = deviceBlockingState;
         this.timeProvider = timeProvider ?? TimeProvider.System;
         databasePath = constantsOptions.DfuProgramDataPath;
+        this.isDeviceListed = isDeviceListed;
         scheduledDfus = database.Read<ConcurrentDictionary<string, ScheduleDfuRequested>>(ScheduledDfusKey, databasePath) ?? new();
     }
 
@@ -109,6 +112,11 @@ internal sealed class AutomaticFirmwareUpdater : IDisposable
         {
             logger.LogInformation("[{DeviceId}] Device already has firmware {FirmwareVersion}, scheduled DFU removed", deviceId, request.FirmwareVersion);
             Save();
+        }
+        else if (scheduledDfus.ContainsKey(deviceId))
+        {
+            // a scheduled DFU waits for its device to be listed
+            TryFirmwareUpdateNow();
         }
     }
 
@@ -184,7 +192,7 @@ internal sealed class AutomaticFirmwareUpdater : IDisposable
 
             foreach (var deviceId in scheduledDfus.Keys)
             {
-                if (scheduledDfus.TryRemove(deviceId, out var request))
+                if (isDeviceListed(deviceId) && scheduledDfus.TryRemove(deviceId, out var request))
                 {
                     Save();
                     logger.LogInformation("[{DeviceId}] Update window open, executing scheduled DFU", deviceId);

@@ -107,6 +107,7 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
             configuration,
             deviceBlockingState,
             this.constantsOptions,
+            deviceId => this.dfuScheduler.GetDevice(deviceId) != null,
             null);
         this.automaticFirmwareUpdater.ExecuteDfuRequestedNow += OnExecuteScheduledDfuRequest;
 
