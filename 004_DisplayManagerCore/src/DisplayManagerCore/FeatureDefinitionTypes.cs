@@ -55,11 +55,12 @@ namespace DisplayManagerCore
         }
 
         /// <summary>
-        /// Replaces the possible values; the value falls back to the first one when it is no longer possible.
+        /// Replaces the possible values; the value falls back to the first one (none when the list is empty) when it is
+        /// no longer possible. Returns whether there is a possible value.
         /// </summary>
         public bool UpdatePossibleValues(List<string> possibleValues)
         {
-            if (possibleValues == null || possibleValues.Count == 0)
+            if (possibleValues == null)
             {
                 return false;
             }
@@ -67,9 +68,9 @@ namespace DisplayManagerCore
             PossibleValues = possibleValues.Distinct().ToList();
             if (!IsValidValue(Value))
             {
-                Value = PossibleValues[0];
+                Value = PossibleValues.FirstOrDefault();
             }
-            return true;
+            return PossibleValues.Count > 0;
         }
 
         /// <summary>

@@ -131,7 +131,7 @@ public sealed class MtrAppManager : IMtrAppManager
     {
         try
         {
-            using var service = serviceController.GetServices().FirstOrDefault(s => s.ServiceName == MtrAudioServiceWatcher.AudioServiceName);
+            var service = serviceController.GetServices().FirstOrDefault(s => s.ServiceName == MtrAudioServiceWatcher.AudioServiceName);
             if (service == null)
             {
                 logger.LogInformation("{Service} is not installed", MtrAudioServiceWatcher.AudioServiceName);

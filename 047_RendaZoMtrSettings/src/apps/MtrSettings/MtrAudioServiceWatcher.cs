@@ -51,7 +51,7 @@ public sealed class MtrAudioServiceWatcher : IMtrAudioServiceWatcher
     {
         try
         {
-            using var service = serviceController.GetServices().FirstOrDefault(s => s.ServiceName == AudioServiceName);
+            var service = serviceController.GetServices().FirstOrDefault(s => s.ServiceName == AudioServiceName);
             var osServiceEnabled = service != null && service.StartType != ServiceStartMode.Disabled;
             var serviceRunning = service?.Status == ServiceControllerStatus.Running;
             logger.LogInformation("E70 audio service enabled: {Enabled}, running: {Running}", osServiceEnabled, serviceRunning);
