@@ -20,8 +20,8 @@
  * device added to or removed from the file raises DEVICE_ATTACHED or DEVICE_DETACHED, changed bus data DEVICE_UPDATED,
  * and a changed setting value DEVICE_SETTING_CHANGED. Setting a device's "System Log" to a path makes the device write
  * its log (here: its state) to that file. At a logging level above 0 with a log output path set (its folders are
- * created), the requests, responses and notifications are written to that file. Firmware updates and device system events are not
- * simulated.
+ * created), the requests, responses and notifications are written to that file. Firmware updates and device system
+ * events are not simulated.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
