@@ -5,14 +5,16 @@
  * appending lines to the trigger file $CCSDK_HEADSET_TRIGGER (default /tmp/ccsdk-headset-trigger):
  *   answer | terminate | reject | hold | resume | redial | flash | mute | unmute   -> SdkEvent to every connected softphone
  *   internal <number>                                                                -> InternalEvent of that number
- * The file is read and removed every 100 ms. On connect the headset answers ConnectSuccess; exclusive mode commands are
- * answered with ExclusiveEnabled / ExclusiveDisabled, as the app waits for them.
+ * New lines are read every 100 ms; the file is kept, and lines already in it when polling starts are skipped. On connect
+ * the headset answers ConnectSuccess; exclusive mode commands are answered with ExclusiveEnabled / ExclusiveDisabled, as
+ * the app waits for them.
  */
 #include <pthread.h>
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
 typedef void (*event_handler)(int sdk_event);
@@ -39,6 +41,7 @@ static char global_device_id[128];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_t poller;
 static int poller_started;
+static long trigger_offset; /* bytes of the trigger file already read */
 
 /* events queued by commands and delivered from the poller thread, as the device answers asynchronously */
 #define MAX_QUEUE 64
@@ -101,9 +104,17 @@ static void *poll_trigger(void *unused) {
         for (int i = 0; i < count; i++) deliver(pending[i].internal, pending[i].event, pending[i].handle);
 
         FILE *trigger = fopen(trigger_path(), "r");
-        if (!trigger) continue;
+        if (!trigger) {
+            trigger_offset = 0;
+            continue;
+        }
+        fseek(trigger, 0, SEEK_END);
+        if (ftell(trigger) < trigger_offset) trigger_offset = 0; /* the file was emptied */
+        fseek(trigger, trigger_offset, SEEK_SET);
         char line[128];
-        while (fgets(line, sizeof line, trigger)) {
+        /* a last line not yet ended by its newline is left for the next poll */
+        while (fgets(line, sizeof line, trigger) && !feof(trigger)) {
+            trigger_offset = ftell(trigger);
             line[strcspn(line, "\r\n")] = 0;
             int number;
             if (sscanf(line, "internal %d", &number) == 1) {
@@ -114,7 +125,6 @@ static void *poll_trigger(void *unused) {
                 if (strcmp(line, sdk_events[e]) == 0) press(0, e);
         }
         fclose(trigger);
-        remove(trigger_path());
     }
     return NULL;
 }
@@ -122,6 +132,8 @@ static void *poll_trigger(void *unused) {
 static void start_poller(void) {
     if (!poller_started) {
         poller_started = 1;
+        struct stat trigger;
+        trigger_offset = stat(trigger_path(), &trigger) == 0 ? trigger.st_size : 0;
         pthread_create(&poller, NULL, poll_trigger, NULL);
     }
 }

@@ -1,10 +1,12 @@
 // Stand-in for Windows.ApplicationModel.Calls (the Windows VoIP call coordinator that hands calls to the Bluetooth
 // hands-free profile): the members BluetoothDeviceCallController calls. The headset's hands-free buttons are simulated:
-// each line written to the file $BT_HEADSET_TRIGGER (default /tmp/bt-headset-trigger) -- answer, reject, end, hold or
-// resume -- is raised on the latest call; the call states the app sets are printed to $BT_HEADSET_TRIGGER.log.
+// each line appended to the file $BT_HEADSET_TRIGGER (default /tmp/bt-headset-trigger) -- answer, reject, end, hold or
+// resume -- is raised on the latest call (the file is kept, and lines already in it when polling starts are skipped); the
+// call states the app sets are printed to $BT_HEADSET_TRIGGER.log.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Windows.Foundation;
 
@@ -86,6 +88,7 @@ namespace Windows.ApplicationModel.Calls
         private static readonly string TriggerPath = Environment.GetEnvironmentVariable("BT_HEADSET_TRIGGER") ?? "/tmp/bt-headset-trigger";
         private readonly Timer triggerTimer;
         private VoipPhoneCall? latestCall;
+        private long triggerOffset = File.Exists(TriggerPath) ? new FileInfo(TriggerPath).Length : 0;
 
         private VoipCallCoordinator()
         {
@@ -121,12 +124,22 @@ namespace Windows.ApplicationModel.Calls
         {
             try
             {
-                if (!File.Exists(TriggerPath))
-                    return;
-                var buttons = File.ReadAllLines(TriggerPath);
-                File.Delete(TriggerPath);
-                foreach (var button in buttons)
-                    latestCall?.Press(button.Trim());
+                lock (triggerTimer)
+                {
+                    if (!File.Exists(TriggerPath))
+                    {
+                        triggerOffset = 0;
+                        return;
+                    }
+                    using var trigger = new FileStream(TriggerPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                    triggerOffset = trigger.Length < triggerOffset ? 0 : triggerOffset;
+                    trigger.Position = triggerOffset;
+                    var text = new StreamReader(trigger).ReadToEnd();
+                    var lines = text.Substring(0, text.LastIndexOf('\n') + 1); // a last line not yet ended is read next time
+                    triggerOffset += Encoding.UTF8.GetByteCount(lines);
+                    foreach (var button in lines.Split('\n'))
+                        latestCall?.Press(button.Trim());
+                }
             }
             catch (IOException)
             {

@@ -1,7 +1,8 @@
 /*
  * Stand-in for ZoomClientSdk.dll, the part of the Zoom client that the Zoom plugin (006 ZoomSdkDll) talks to: it offers
  * the audio feature, registers, and reports Zoom's audio call events to the callback the plugin sets. Events are given
- * by appending lines to the trigger file $ZOOM_SDK_TRIGGER (default /tmp/zoom-sdk-trigger), read every 100 ms:
+ * by appending lines to the trigger file $ZOOM_SDK_TRIGGER (default /tmp/zoom-sdk-trigger), whose new lines are read every
+ * 100 ms (the file is kept, and lines already in it when polling starts are skipped):
  *   hook_on | hook_off | mute | unmute | ring_on | ring_off | hold | unhold | hook_on_failed | flash
  * Every command the plugin sends (SetAudioCmd, SetAudioDevice) is appended to $ZOOM_SDK_TRIGGER.log.
  */
@@ -10,6 +11,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
 typedef struct {
@@ -33,6 +35,7 @@ static const char *commands[] = { "unknown", "hook_on", "hook_off", "mute", "unm
 static audio_callback callback;
 static pthread_t poller;
 static int poller_started;
+static long trigger_offset; /* bytes of the trigger file already read */
 
 static const char *trigger_path(void) {
     const char *path = getenv("ZOOM_SDK_TRIGGER");
@@ -55,9 +58,17 @@ static void *poll_trigger(void *unused) {
     for (;;) {
         usleep(100000);
         FILE *trigger = fopen(trigger_path(), "r");
-        if (!trigger) continue;
+        if (!trigger) {
+            trigger_offset = 0;
+            continue;
+        }
+        fseek(trigger, 0, SEEK_END);
+        if (ftell(trigger) < trigger_offset) trigger_offset = 0; /* the file was emptied */
+        fseek(trigger, trigger_offset, SEEK_SET);
         char line[64];
-        while (fgets(line, sizeof line, trigger)) {
+        /* a last line not yet ended by its newline is left for the next poll */
+        while (fgets(line, sizeof line, trigger) && !feof(trigger)) {
+            trigger_offset = ftell(trigger);
             line[strcspn(line, "\r\n")] = 0;
             for (int status = 1; status < (int)(sizeof commands / sizeof *commands); status++) {
                 if (strcmp(line, commands[status]) != 0 || !callback) continue;
@@ -69,7 +80,6 @@ static void *poll_trigger(void *unused) {
             }
         }
         fclose(trigger);
-        remove(trigger_path());
     }
     return NULL;
 }
@@ -90,6 +100,8 @@ int SetAudioCallBack(audio_callback audio_function) {
     callback = audio_function;
     if (!poller_started) {
         poller_started = 1;
+        struct stat trigger;
+        trigger_offset = stat(trigger_path(), &trigger) == 0 ? trigger.st_size : 0;
         pthread_create(&poller, NULL, poll_trigger, NULL);
     }
     return 0;
