@@ -3,4 +3,5 @@
 set -e
 cd "$(dirname "$0")"
 mkdir -p bin
-gcc -shared -fPIC -O2 -Wall -o bin/libcall_control_internal_sdk.so call_control_internal_sdk.c -lpthread
+# nodelete: its polling thread runs until the process ends, so the library stays mapped when Mono unloads it on exit
+gcc -shared -fPIC -O2 -Wall -Wl,-z,nodelete -o bin/libcall_control_internal_sdk.so call_control_internal_sdk.c -lpthread

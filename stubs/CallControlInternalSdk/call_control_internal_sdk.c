@@ -91,40 +91,51 @@ static void press(int internal, int event) {
     if (!internal && global_device_id[0]) deliver(0, event, 0);
 }
 
+static void *poll_once(void *unused) {
+    (void)unused;
+    pthread_mutex_lock(&lock);
+    int count = queued;
+    typeof(queue[0]) pending[MAX_QUEUE];
+    memcpy(pending, queue, sizeof queue[0] * count);
+    queued = 0;
+    pthread_mutex_unlock(&lock);
+    for (int i = 0; i < count; i++) deliver(pending[i].internal, pending[i].event, pending[i].handle);
+
+    FILE *trigger = fopen(trigger_path(), "r");
+    if (!trigger) {
+        trigger_offset = 0;
+        return NULL;
+    }
+    fseek(trigger, 0, SEEK_END);
+    if (ftell(trigger) < trigger_offset) trigger_offset = 0; /* the file was emptied */
+    fseek(trigger, trigger_offset, SEEK_SET);
+    char line[128];
+    /* a last line not yet ended by its newline is left for the next poll */
+    while (fgets(line, sizeof line, trigger) && !feof(trigger)) {
+        trigger_offset = ftell(trigger);
+        line[strcspn(line, "\r\n")] = 0;
+        int number;
+        if (sscanf(line, "internal %d", &number) == 1) {
+            press(1, number);
+            continue;
+        }
+        for (int e = 0; e < (int)(sizeof sdk_events / sizeof *sdk_events); e++)
+            if (strcmp(line, sdk_events[e]) == 0) press(0, e);
+    }
+    fclose(trigger);
+    return NULL;
+}
+
+/* Each poll runs on a thread of its own that ends after it: a native thread that has called into the app stays one of
+ * Mono's managed threads, which Mono aborts and waits for when Main returns, so a poller that called the app itself
+ * would keep the app from ending. */
 static void *poll_trigger(void *unused) {
     (void)unused;
     for (;;) {
         usleep(100000);
-        pthread_mutex_lock(&lock);
-        int count = queued;
-        typeof(queue[0]) pending[MAX_QUEUE];
-        memcpy(pending, queue, sizeof queue[0] * count);
-        queued = 0;
-        pthread_mutex_unlock(&lock);
-        for (int i = 0; i < count; i++) deliver(pending[i].internal, pending[i].event, pending[i].handle);
-
-        FILE *trigger = fopen(trigger_path(), "r");
-        if (!trigger) {
-            trigger_offset = 0;
-            continue;
-        }
-        fseek(trigger, 0, SEEK_END);
-        if (ftell(trigger) < trigger_offset) trigger_offset = 0; /* the file was emptied */
-        fseek(trigger, trigger_offset, SEEK_SET);
-        char line[128];
-        /* a last line not yet ended by its newline is left for the next poll */
-        while (fgets(line, sizeof line, trigger) && !feof(trigger)) {
-            trigger_offset = ftell(trigger);
-            line[strcspn(line, "\r\n")] = 0;
-            int number;
-            if (sscanf(line, "internal %d", &number) == 1) {
-                press(1, number);
-                continue;
-            }
-            for (int e = 0; e < (int)(sizeof sdk_events / sizeof *sdk_events); e++)
-                if (strcmp(line, sdk_events[e]) == 0) press(0, e);
-        }
-        fclose(trigger);
+        pthread_t poll;
+        pthread_create(&poll, NULL, poll_once, NULL);
+        pthread_join(poll, NULL);
     }
     return NULL;
 }

@@ -3,4 +3,5 @@
 set -e
 cd "$(dirname "$0")"
 mkdir -p bin
-gcc -shared -fPIC -O2 -Wall -o bin/libZoomClientSdk.so zoom_client_sdk.c -lpthread
+# nodelete: its polling thread runs until the process ends, so the library stays mapped when Mono unloads it on exit
+gcc -shared -fPIC -O2 -Wall -Wl,-z,nodelete -o bin/libZoomClientSdk.so zoom_client_sdk.c -lpthread

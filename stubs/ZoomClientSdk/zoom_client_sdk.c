@@ -53,33 +53,44 @@ static void record(const char *line, const uint16_t *text) {
     fclose(log);
 }
 
+static void *poll_once(void *unused) {
+    (void)unused;
+    FILE *trigger = fopen(trigger_path(), "r");
+    if (!trigger) {
+        trigger_offset = 0;
+        return NULL;
+    }
+    fseek(trigger, 0, SEEK_END);
+    if (ftell(trigger) < trigger_offset) trigger_offset = 0; /* the file was emptied */
+    fseek(trigger, trigger_offset, SEEK_SET);
+    char line[64];
+    /* a last line not yet ended by its newline is left for the next poll */
+    while (fgets(line, sizeof line, trigger) && !feof(trigger)) {
+        trigger_offset = ftell(trigger);
+        line[strcspn(line, "\r\n")] = 0;
+        for (int status = 1; status < (int)(sizeof commands / sizeof *commands); status++) {
+            if (strcmp(line, commands[status]) != 0 || !callback) continue;
+            audio_response_data data;
+            memset(&data, 0, sizeof data);
+            data.result = 1;
+            data.audio_status = status;
+            callback(&data);
+        }
+    }
+    fclose(trigger);
+    return NULL;
+}
+
+/* Each poll runs on a thread of its own that ends after it: a native thread that has called into the app stays one of
+ * Mono's managed threads, which Mono aborts and waits for when Main returns, so a poller that called the app itself
+ * would keep the app from ending. */
 static void *poll_trigger(void *unused) {
     (void)unused;
     for (;;) {
         usleep(100000);
-        FILE *trigger = fopen(trigger_path(), "r");
-        if (!trigger) {
-            trigger_offset = 0;
-            continue;
-        }
-        fseek(trigger, 0, SEEK_END);
-        if (ftell(trigger) < trigger_offset) trigger_offset = 0; /* the file was emptied */
-        fseek(trigger, trigger_offset, SEEK_SET);
-        char line[64];
-        /* a last line not yet ended by its newline is left for the next poll */
-        while (fgets(line, sizeof line, trigger) && !feof(trigger)) {
-            trigger_offset = ftell(trigger);
-            line[strcspn(line, "\r\n")] = 0;
-            for (int status = 1; status < (int)(sizeof commands / sizeof *commands); status++) {
-                if (strcmp(line, commands[status]) != 0 || !callback) continue;
-                audio_response_data data;
-                memset(&data, 0, sizeof data);
-                data.result = 1;
-                data.audio_status = status;
-                callback(&data);
-            }
-        }
-        fclose(trigger);
+        pthread_t poll;
+        pthread_create(&poll, NULL, poll_once, NULL);
+        pthread_join(poll, NULL);
     }
     return NULL;
 }
