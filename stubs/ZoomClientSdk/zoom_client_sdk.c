@@ -4,6 +4,8 @@
  * by appending lines to the trigger file $ZOOM_SDK_TRIGGER (default /tmp/zoom-sdk-trigger), whose new lines are read every
  * 100 ms (the file is kept, and lines already in it when polling starts are skipped):
  *   hook_on | hook_off | mute | unmute | ring_on | ring_off | hold | unhold | hook_on_failed | flash
+ * The plugin's request for the selected audio device (ZoomAudio_GETDEVNAME) is answered with $ZOOM_SDK_DEVICE (default
+ * "Simulated USB Headset"), the device selected in the Zoom client.
  * Every command the plugin sends (SetAudioCmd, SetAudioDevice) is appended to $ZOOM_SDK_TRIGGER.log.
  */
 #include <pthread.h>
@@ -31,10 +33,12 @@ typedef void (*audio_callback)(audio_response_data *data);
 static const char *commands[] = { "unknown", "hook_on", "hook_off", "mute", "unmute", "ring_on", "ring_off", "hold",
                                   "unhold", "hook_on_failed", "flash" };
 #define AUDIO_FEATURE (1 << 1)
+#define GET_DEVICE_NAME 100
 
 static audio_callback callback;
 static pthread_t poller;
 static int poller_started;
+static volatile int device_requested;
 static long trigger_offset; /* bytes of the trigger file already read */
 
 static const char *trigger_path(void) {
@@ -55,6 +59,16 @@ static void record(const char *line, const uint16_t *text) {
 
 static void *poll_once(void *unused) {
     (void)unused;
+    if (device_requested && callback) {
+        const char *device = getenv("ZOOM_SDK_DEVICE") ? getenv("ZOOM_SDK_DEVICE") : "Simulated USB Headset";
+        audio_response_data data;
+        memset(&data, 0, sizeof data);
+        data.result = 1;
+        data.audio_status = GET_DEVICE_NAME;
+        for (int i = 0; device[i] && i < 99; i++) data.device_name[i] = (unsigned char)device[i];
+        device_requested = 0;
+        callback(&data);
+    }
     FILE *trigger = fopen(trigger_path(), "r");
     if (!trigger) {
         trigger_offset = 0;
@@ -120,7 +134,8 @@ int SetAudioCallBack(audio_callback audio_function) {
 
 int SetAudioCmd(int command) {
     char line[64];
-    snprintf(line, sizeof line, "command %s", command >= 0 && command < (int)(sizeof commands / sizeof *commands) ? commands[command] : "other");
+    device_requested |= command == GET_DEVICE_NAME;
+    snprintf(line, sizeof line, "command %s", command == GET_DEVICE_NAME ? "get_device_name" : command >= 0 && command < (int)(sizeof commands / sizeof *commands) ? commands[command] : "other");
     record(line, NULL);
     return 0;
 }

@@ -110,6 +110,20 @@ public class CallControlAppTests
         WaitFor(() => HeadsetLog("bt-headset.log").Contains(" incoming"));
         File.AppendAllText(Path.Combine(AppProcess.Folder, "bt-headset"), "answer\n");
         WaitFor(() => jabber.Output.Contains("AcceptCall") && HeadsetLog("bt-headset.log").Contains(" active"));
+
+        // Zoom started after the app takes the device selected in the Zoom client; its call rings the USB headset, whose answer reaches Zoom
+        app.StartSoftphone("Zoom");
+        app.WaitFor("ActivateDeviceForPlugin(Zoom) Device activated");
+        var zoom = Path.Combine(AppProcess.Folder, "zoom");
+        var seen = HeadsetLog().Length;
+        File.AppendAllText(zoom, "ring_on\n");
+        WaitFor(() => HeadsetLog().Substring(seen).Contains("ringing"));
+        File.AppendAllText(headset, "answer\n");
+        WaitFor(() => HeadsetLog("zoom.log").Contains("command hook_off"));
+        File.AppendAllText(zoom, "hook_off\n");
+        WaitFor(() => HeadsetLog().Substring(seen).Contains("active"));
+        File.AppendAllText(zoom, "hook_on\n");
+        WaitFor(() => HeadsetLog().Substring(seen).Contains("idle"));
     }
 
     /// <summary>The device stand-in's state file with a Bluetooth headset (Bluetooth address 0017F0A1B2C3) added.</summary>
