@@ -89,7 +89,7 @@ public class CallControlAppTests
 
         // each softphone on its own headset: one call controller over the headset SDK (USB), one over the VoIP call coordinator (Bluetooth)
         webex.Do("device SIMHS0001 Simulated USB Headset");
-        jabber.Do("device SIMBT0001 Simulated Bluetooth Headset");
+        jabber.Do("device BT-047F-C054-0017F0A1B2C3 Simulated Bluetooth Headset");
         app.WaitFor("Connect() USB device headset-capture connected successfully");
         app.WaitFor("Connect() Bluetooth device bt-capture connected successfully");
         webex.Do("incoming 5 Alice");
