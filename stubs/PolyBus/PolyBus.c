@@ -273,9 +273,12 @@ static void remember_file(void)
 	}
 }
 
+/* writes a copy beside the state file and renames it over, so a reader never sees a half-written file */
 static void save_state(void)
 {
-	if (json_object_to_file_ext(state_path, state, FILE_FLAGS) == 0)
+	char part[sizeof state_path + 8];
+	snprintf(part, sizeof part, "%s.part", state_path);
+	if (json_object_to_file_ext(part, state, FILE_FLAGS) == 0 && rename(part, state_path) == 0)
 		remember_file();
 }
 
