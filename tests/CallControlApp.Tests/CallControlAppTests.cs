@@ -124,6 +124,20 @@ public class CallControlAppTests
         WaitFor(() => HeadsetLog().Substring(seen).Contains("active"));
         File.AppendAllText(zoom, "hook_on\n");
         WaitFor(() => HeadsetLog().Substring(seen).Contains("idle"));
+
+        // with softphones loaded, the app still ends when its hidden window is closed
+        Assert.Equal(0, app.CloseHiddenWindow());
+    }
+
+    [Fact]
+    public void IXWorkplaceStartedTakesTheFirstDeviceTheServiceLists()
+    {
+        using var service = new ServiceProcess();
+        File.WriteAllText(Path.Combine(AppProcess.Folder, "audio-endpoints.txt"), "headset-capture\tSimulated USB Headset\tcapture\n");
+        using var app = new AppProcess(service);
+        app.WaitFor("Device added Name: \"Simulated USB Headset\"");
+        app.StartSoftphone("Galdevia IX Workplace");
+        app.WaitFor("ActivateDefaultDeviceForPlugin(Galdevia IX Workplace) Device activated: Simulated USB Headset");
     }
 
     /// <summary>The device stand-in's state file with a Bluetooth headset (Bluetooth address 0017F0A1B2C3) added.</summary>

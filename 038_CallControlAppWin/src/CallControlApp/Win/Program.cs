@@ -61,7 +61,7 @@ static class Program
         {
 
             // Initialize DI container
-            var host = Host.CreateDefaultBuilder()
+            using var host = Host.CreateDefaultBuilder()
             .UseSerilog()
             .ConfigureAppConfiguration((context, configurationBuilder) => InjectConstantsConfiguration(configurationBuilder))
             .ConfigureServices((context, services) => ConfigureServices(context.Configuration, services))

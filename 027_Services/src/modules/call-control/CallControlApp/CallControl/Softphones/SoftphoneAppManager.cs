@@ -407,6 +407,7 @@ public class SoftphoneAppManager : ISoftphonePluginManager, IDisposable, ISoftph
         }
 
         RegisterPluginListener(plugin);
+        AddPlugin(plugin); // listed before Initialize, which requests the plugin's device from the bus's thread
 
         if (!plugin.Initialize())
         {
@@ -415,12 +416,12 @@ public class SoftphoneAppManager : ISoftphonePluginManager, IDisposable, ISoftph
                 logger.LogError("Plugin " + pluginInfo.Name + " failed to initialize");
             }
 
+            RemovePlugin(plugin);
             UnregisterPluginListeners(plugin);
 
             return false;
         }
 
-        AddPlugin(plugin);
         UpdatePluginConnectedToSoftphoneProcessState(pluginInfo.Guid, true);
 
         if (logger.IsEnabled(LogLevel.Information))
