@@ -76,12 +76,16 @@ static void enqueue(int internal, int event, unsigned int handle) {
 }
 
 static void deliver(int internal, int event, unsigned int handle) {
+    /* handlers read once: destroying the handle may clear them while this poll runs */
     softphone *phone = handle ? &softphones[handle] : NULL;
+    softphone_event_handler on_event = phone ? phone->on_event : NULL;
+    internal_event_handler on_internal = phone ? phone->on_internal : NULL;
+    event_handler on_global = global_handler;
     if (phone && phone->used) {
-        if (internal && phone->on_internal) phone->on_internal(event, handle);
-        if (!internal && phone->on_event) phone->on_event(event, handle);
-    } else if (!handle && !internal && global_handler) {
-        global_handler(event);
+        if (internal && on_internal) on_internal(event, handle);
+        if (!internal && on_event) on_event(event, handle);
+    } else if (!handle && !internal && on_global) {
+        on_global(event);
     }
 }
 

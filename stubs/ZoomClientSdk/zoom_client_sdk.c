@@ -59,7 +59,8 @@ static void record(const char *line, const uint16_t *text) {
 
 static void *poll_once(void *unused) {
     (void)unused;
-    if (device_requested && callback) {
+    audio_callback call = callback; /* read once: DestroySdkChannel may clear it while this poll runs */
+    if (device_requested && call) {
         const char *device = getenv("ZOOM_SDK_DEVICE") ? getenv("ZOOM_SDK_DEVICE") : "Simulated USB Headset";
         audio_response_data data;
         memset(&data, 0, sizeof data);
@@ -67,7 +68,7 @@ static void *poll_once(void *unused) {
         data.audio_status = GET_DEVICE_NAME;
         for (int i = 0; device[i] && i < 99; i++) data.device_name[i] = (unsigned char)device[i];
         device_requested = 0;
-        callback(&data);
+        call(&data);
     }
     FILE *trigger = fopen(trigger_path(), "r");
     if (!trigger) {
@@ -83,12 +84,12 @@ static void *poll_once(void *unused) {
         trigger_offset = ftell(trigger);
         line[strcspn(line, "\r\n")] = 0;
         for (int status = 1; status < (int)(sizeof commands / sizeof *commands); status++) {
-            if (strcmp(line, commands[status]) != 0 || !callback) continue;
+            if (strcmp(line, commands[status]) != 0 || !call) continue;
             audio_response_data data;
             memset(&data, 0, sizeof data);
             data.result = 1;
             data.audio_status = status;
-            callback(&data);
+            call(&data);
         }
     }
     fclose(trigger);
