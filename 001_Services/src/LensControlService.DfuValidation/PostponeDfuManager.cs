@@ -336,6 +336,7 @@ internal sealed class PostponeDfuManager : IPostponeDfuManager
         var now = DateTime.UtcNow;
         var devicesPostponeDataForDfu = PostponeDataPairs
             .Where(x => x.Value.AllowedNumberOfPostpones != UnlimitedPostpones
+                && x.Value.AllowedNumberOfPostpones != 0
                 && x.Value.AllowedNumberOfPostpones <= x.Value.NumberOfPostpones
                 && x.Value.DateWhenPostponeFinishes.HasValue && x.Value.DateWhenPostponeFinishes.Value <= now)
             .ToList();
