@@ -116,7 +116,7 @@ namespace LensControlService.DfuValidation
             var isSufficient = isCharging || TemporaryBatteryHelper.IsSufficientLevel(batteryLevel);
             if (batteryDataCollection.TryGetValue(deviceId, out var previousIsSufficient))
             {
-                if (!TemporaryBatteryHelper.HasBatteryReadinessChanged(batteryLevel, previousIsSufficient, deviceId))
+                if (isCharging ? previousIsSufficient : !TemporaryBatteryHelper.HasBatteryReadinessChanged(batteryLevel, previousIsSufficient, deviceId))
                 {
                     return;
                 }
