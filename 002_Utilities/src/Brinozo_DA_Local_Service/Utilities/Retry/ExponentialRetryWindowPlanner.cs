@@ -69,6 +69,8 @@ namespace LensControlService.Utilities.Retry
 		/// <summary>Counts retry attempts within the configured window.</summary>
 		public int ComputeRetryCountWithinWindow()
 		{
+			if (window is null)
+				return int.MaxValue;
 			int count = 0;
 			foreach (var _ in GetPlan())
 				count++;
