@@ -22,7 +22,9 @@ public class JsonPropertyMaskingConverter : JsonConverter<object>
 
     public override object Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
-        return JsonSerializer.Deserialize<object>(ref reader, options)!;
+        var innerOptions = new JsonSerializerOptions(options);
+        innerOptions.Converters.Remove(this);
+        return JsonSerializer.Deserialize<object>(ref reader, innerOptions)!;
     }
 
     public override void Write(Utf8JsonWriter writer, object value, JsonSerializerOptions options)
