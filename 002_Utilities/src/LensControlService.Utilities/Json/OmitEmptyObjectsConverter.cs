@@ -40,7 +40,8 @@ public class OmitEmptyObjectsConverter<T> : JsonConverter<T> where T : class, ne
     /// <param name="obj">The object to check</param>
     /// <returns>True if all properties values are considered empty</returns>
     private bool IsObjectEmpty(object obj) =>
-        obj.GetType().GetProperties().All(p =>
+        !obj.GetType().IsPrimitive && !obj.GetType().IsEnum &&
+        obj.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0).All(p =>
             p.GetValue(obj) is var propValue &&
             (propValue == null || Equals(propValue, p.PropertyType.IsValueType ? Activator.CreateInstance(p.PropertyType) : null)));
 }
