@@ -17,7 +17,7 @@ namespace LensControlService.Utilities {
         }
 
         public void RunLongRunning(Func<Task> function) {
-            Add(Task.Factory.StartNew(function, TaskCreationOptions.LongRunning));
+            Add(Task.Factory.StartNew(function, TaskCreationOptions.LongRunning).Unwrap());
         }
 
         public Task Add(Task task) {
