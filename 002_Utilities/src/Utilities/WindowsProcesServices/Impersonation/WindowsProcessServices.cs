@@ -59,7 +59,7 @@ namespace LensControlService.Utilities.Impersonation
                     try
                     {
                         envBlock = GetEnvironmentBlock(primaryToken);
-                        var cmdLine = args.Parameters?.Length > 0 ? args.ProcessCommandLine + " " + string.Join(" ", args.Parameters) : args.ProcessCommandLine;
+                        var cmdLine = args.Parameters?.Length > 0 ? "\"" + args.ProcessCommandLine + "\" " + string.Join(" ", args.Parameters) : "\"" + args.ProcessCommandLine + "\"";
                         launched = LaunchProcess(
                             cmdLine,
                             args.ProcessWorkingDirectory,
