@@ -59,7 +59,6 @@ public class ServiceControllerWrapper : IServiceControllerWrapper
         {
             if (disposing)
             {
-                this.baseServiceController?.Stop();
                 this.baseServiceController?.Dispose();
             }
 
