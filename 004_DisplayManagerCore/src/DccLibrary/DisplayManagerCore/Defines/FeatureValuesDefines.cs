@@ -18,30 +18,30 @@ namespace DisplayManagerCore.Defines
             switch (feature)
             {
                 case FeatureName.BlackStretch:
-                    BlackStrechValues.StringToVCPSubFunction.TryGetValue(value, out temp);
+                    if (!BlackStrechValues.StringToVCPSubFunction.TryGetValue(value, out temp)) temp = (VCPSubFunction)(-1);
                     break;
 
                 case FeatureName.PowerMode:
-                    PowerModeValues.StringToVCPSubFunction.TryGetValue(value, out temp);
+                    if (!PowerModeValues.StringToVCPSubFunction.TryGetValue(value, out temp)) temp = (VCPSubFunction)(-1);
                     break;
 
                 case FeatureName.ResponseTime:
-                    ResponseTimeValues.StringToVCPSubFunction.TryGetValue(value, out temp);
+                    if (!ResponseTimeValues.StringToVCPSubFunction.TryGetValue(value, out temp)) temp = (VCPSubFunction)(-1);
                     break;
 
                 case FeatureName.HDR:
-                    HDRValues.StringToVCPSubFunction.TryGetValue(value, out temp);
+                    if (!HDRValues.StringToVCPSubFunction.TryGetValue(value, out temp)) temp = (VCPSubFunction)(-1);
                     break;
 
                 case FeatureName.PortMode:
-                    PortModeValues.StringToVCPSubFunction.TryGetValue(value, out temp);
+                    if (!PortModeValues.StringToVCPSubFunction.TryGetValue(value, out temp)) temp = (VCPSubFunction)(-1);
                     break;
 
                 case FeatureName.ConferencingMode:
-                    ConferencingModeValues.StringToVCPSubFunction.TryGetValue(value, out temp);
+                    if (!ConferencingModeValues.StringToVCPSubFunction.TryGetValue(value, out temp)) temp = (VCPSubFunction)(-1);
                     break;
                 case FeatureName.AudioPreset:
-                    AudioPresetValues.StringToVCPSubFunction.TryGetValue(value, out temp);
+                    if (!AudioPresetValues.StringToVCPSubFunction.TryGetValue(value, out temp)) temp = (VCPSubFunction)(-1);
                     break;
 
                 default:
