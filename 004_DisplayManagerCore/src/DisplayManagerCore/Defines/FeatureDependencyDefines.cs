@@ -23,10 +23,16 @@ namespace DisplayManagerCore.Defines
 
         public static bool WaitAndCheckPendingRequest(FeatureName feature, int waitTime)
         {
-            _pendingFeatureRequests.Add(feature);
+            lock (_pendingFeatureRequests)
+            {
+                _pendingFeatureRequests.Add(feature);
+            }
             System.Threading.Thread.Sleep(waitTime);
-            _pendingFeatureRequests.Remove(feature);
-            return _pendingFeatureRequests.Contains(feature); // Check if theres a new request for this feature
+            lock (_pendingFeatureRequests)
+            {
+                _pendingFeatureRequests.Remove(feature);
+                return _pendingFeatureRequests.Contains(feature); // Check if theres a new request for this feature
+            }
         }
 
         public static void CollectDependentFeatures(Dictionary<FeatureName, List<FeatureName>> dependencyMap, FeatureName feature, HashSet<FeatureName> collected)
