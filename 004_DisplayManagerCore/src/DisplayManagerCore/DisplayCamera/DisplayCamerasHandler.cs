@@ -160,7 +160,10 @@ namespace DisplayManagerCore.DisplayCamera
             {
                 return null;
             }
-            return displayCameras.Where(c => c._deviceId == deviceId).ToList();
+            lock (displayCameras)
+            {
+                return displayCameras.Where(c => c._deviceId == deviceId).ToList();
+            }
         }
 
         /// <summary>
