@@ -131,6 +131,11 @@ namespace DisplayManagerCore.Features
             if (!_possibleRefreshRatesAndResolutions[resolution as string].Contains(refreshRate as string))
             {
                 refreshRate = _possibleRefreshRatesAndResolutions[resolution as string].FirstOrDefault();
+                DisplaySetting requestedRefreshRate = (value as List<DisplaySetting>).FirstOrDefault(s => s.Name == FeatureNameDefines.GetFeatureLabel(FeatureName.RefreshRate));
+                if (requestedRefreshRate != null)
+                {
+                    requestedRefreshRate.Value = refreshRate;
+                }
             }
 
             if (!int.TryParse(refreshRate as string, out int newFrequency))
