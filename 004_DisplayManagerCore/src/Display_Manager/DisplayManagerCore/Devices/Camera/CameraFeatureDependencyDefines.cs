@@ -17,10 +17,16 @@ namespace DisplayManagerCore.DisplayCamera
         private static List<CameraFeatureName> _pendingFeatureRequests = new List<CameraFeatureName>();
         private static bool WaitAndCheckPendingRequest(CameraFeatureName feature)
         {
-            _pendingFeatureRequests.Add(feature);
+            lock (_pendingFeatureRequests)
+            {
+                _pendingFeatureRequests.Add(feature);
+            }
             Thread.Sleep(_requestProcessingWaitTime);
-            _pendingFeatureRequests.Remove(feature);
-            return _pendingFeatureRequests.Contains(feature);
+            lock (_pendingFeatureRequests)
+            {
+                _pendingFeatureRequests.Remove(feature);
+                return _pendingFeatureRequests.Contains(feature);
+            }
         }
 
         // This dictionary defines the dependency handlers for camera features.
