@@ -784,7 +784,10 @@ namespace DisplayManagerCore
                     }
                     
                     // Detach all displays, since we are not sure about the affected monitor during the disconnect.
-                    DetachAllDisplays();
+                    using (new ReaderWriterLockScope(_lock, ReaderWriterLockScope.LockType.Read))
+                    {
+                        DetachAllDisplays();
+                    }
                     break;
                 case DeviceType.Camera:
                     currentConnectionStatus = ConnectionStatus.Connected;
@@ -855,9 +858,12 @@ namespace DisplayManagerCore
             if (shouldWaitForGetSettings)
             {
                 // Wait for all displays to complete their GetSettings request
-                foreach (var display in _displays.Values)
+                using (new ReaderWriterLockScope(_lock, ReaderWriterLockScope.LockType.Read))
                 {
-                    display.WaitForGetSettingsRequest(_stateEventProcessingDelay);
+                    foreach (var display in _displays.Values)
+                    {
+                        display.WaitForGetSettingsRequest(_stateEventProcessingDelay);
+                    }
                 }
 
                 // Wait for side display tag/label retrieval.
