@@ -279,7 +279,14 @@ namespace DisplayManagerCore
                     return 0;
                 }
 
-                CheckAndUpdateSetting(feature);
+                try
+                {
+                    CheckAndUpdateSetting(feature);
+                }
+                catch (Exception ex) when (!(ex is ThreadInterruptedException))
+                {
+                    // Already logged in CheckAndUpdateSetting; continue with the next feature.
+                }
 
                 Thread.Yield(); // Allow other threads to run
             }
