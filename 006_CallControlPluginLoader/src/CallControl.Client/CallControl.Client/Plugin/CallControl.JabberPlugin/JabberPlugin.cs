@@ -139,7 +139,9 @@ public class JabberPlugin(ILogger<JabberPlugin> logger,
             logger.LogInformation("ListenCallControlEvents() Listening for Jabber events...");
         }
 
-        while (true)
+        var token = cts.Token;
+
+        while (!token.IsCancellationRequested)
         {
             bool isMessage = jabberApi.getCallControlEvent(out message);
             if (isMessage)
