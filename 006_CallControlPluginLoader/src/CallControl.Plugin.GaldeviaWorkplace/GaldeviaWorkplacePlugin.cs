@@ -477,7 +477,7 @@ public class GaldeviaWorkplacePlugin : BasePlugin, IDisposable
                 };
                 logger.LogInformation("Replying LH with registration response.");
 
-                galdeviaLegacyHostServer.SendMessage(JsonSerializer.Serialize(registrationResponse));
+                galdeviaLegacyHostServer.SendMessage(JsonSerializer.Serialize(registrationResponse) + "\0");
             }
             else
             {
