@@ -165,22 +165,30 @@ namespace CallControl.Plugin.GaldeviaWorkplace
                     }
 
                     // Append received data
-                    string data = Encoding.UTF8.GetString(buffer, 0, bytesRead).TrimEnd('\0');
+                    string data = Encoding.UTF8.GetString(buffer, 0, bytesRead).Replace("\0", string.Empty);
                     messageBuilder.Append(data);
 
                     // Process complete JSON messages
                     string accumulatedMessage = messageBuilder.ToString();
 
-                    if (IsCompleteJsonMessage(accumulatedMessage))
+                    int messageLength;
+                    while ((messageLength = GetFirstJsonMessageLength(accumulatedMessage)) > 0)
                     {
-                        logger.LogDebug("Received message from LegacyHost: {Message}", accumulatedMessage);
+                        string message = accumulatedMessage.Substring(0, messageLength);
+                        accumulatedMessage = accumulatedMessage.Substring(messageLength);
 
-                        // Handle the message
-                        OnMessageReceived?.Invoke(accumulatedMessage);
+                        if (IsCompleteJsonMessage(message))
+                        {
+                            logger.LogDebug("Received message from LegacyHost: {Message}", message);
 
-                        // Clear the builder for the next message
-                        messageBuilder.Clear();
+                            // Handle the message
+                            OnMessageReceived?.Invoke(message);
+                        }
                     }
+
+                    // Keep any incomplete remainder for the next read
+                    messageBuilder.Clear();
+                    messageBuilder.Append(accumulatedMessage);
                 }
                 catch (OperationCanceledException)
                 {
@@ -193,6 +201,23 @@ namespace CallControl.Plugin.GaldeviaWorkplace
                     break;
                 }
             }
+        }
+
+        private static int GetFirstJsonMessageLength(string message)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(message);
+            var reader = new System.Text.Json.Utf8JsonReader(bytes, false, default);
+            try
+            {
+                if (reader.Read() && reader.TrySkip())
+                {
+                    return Encoding.UTF8.GetCharCount(bytes, 0, (int)reader.BytesConsumed);
+                }
+            }
+            catch (System.Text.Json.JsonException)
+            {
+            }
+            return -1;
         }
 
         private static bool IsCompleteJsonMessage(string message)
