@@ -34,6 +34,7 @@ public class ZoomPlugin : BasePlugin, IDisposable
     private readonly List<(ZoomAudioCmdData cmd, long ts)> backOffQueue = new();
     private System.Threading.Tasks.Task? backOffProcessingTask;
     private bool backOffProcessingActive;
+    private bool backOffHeadCanceled;
 	private const int HookOnBackOff = 2000;
 	private const int HoldBackOff = 1000;
 	private const int UnHoldBackOff = 1000;
@@ -341,7 +342,7 @@ public class ZoomPlugin : BasePlugin, IDisposable
         {
             while (!token.IsCancellationRequested)
             {
-                // pick first item (FIFO) without removing; remove only after processing
+                // pick first item (FIFO) without removing; remove only after waiting, before processing
                 (ZoomAudioCmdData cmd, long ts) next;
                 lock (backOffLock)
                 {
@@ -351,6 +352,7 @@ public class ZoomPlugin : BasePlugin, IDisposable
                         return;
                     }
                     next = backOffQueue[0];
+                    backOffHeadCanceled = false;
                 }
 
                 // ensure non-negative delay
@@ -373,16 +375,21 @@ public class ZoomPlugin : BasePlugin, IDisposable
                     break;
                 }
 
-                ProcessBackoffEvent(next.cmd, token);
-
-                // remove the processed item if it is still first
+                // remove the item unless it was canceled while waiting, then process it
                 lock (backOffLock)
                 {
-                    if (backOffQueue.Count > 0 && backOffQueue[0].cmd.Equals(next.cmd) && backOffQueue[0].ts == next.ts)
+                    if (backOffHeadCanceled)
+                    {
+                        backOffHeadCanceled = false;
+                        continue;
+                    }
+                    if (backOffQueue.Count > 0)
                     {
                         backOffQueue.RemoveAt(0);
                     }
                 }
+
+                ProcessBackoffEvent(next.cmd, token);
             }
         }
         catch (Exception e)
@@ -431,11 +438,15 @@ public class ZoomPlugin : BasePlugin, IDisposable
             logger.LogInformation("Canceling last occurrence of backoff event: {cmd}.", cmd);
             lock (backOffLock)
             {
-                var last = backOffQueue.FindLast(x => x.cmd == cmd);
-                if (last != default((ZoomAudioCmdData, long)))
+                var lastIndex = backOffQueue.FindLastIndex(x => x.cmd == cmd);
+                if (lastIndex >= 0)
                 {
                     logger.LogInformation("Canceled backoff event: {cmd}.", cmd);
-                    backOffQueue.Remove(last);
+                    if (lastIndex == 0)
+                    {
+                        backOffHeadCanceled = true;
+                    }
+                    backOffQueue.RemoveAt(lastIndex);
                 }
                 else
                 {
