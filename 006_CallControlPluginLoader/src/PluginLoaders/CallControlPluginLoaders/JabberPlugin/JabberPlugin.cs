@@ -689,6 +689,7 @@ namespace CallControl.Plugin.Jabber
                 {
                     logger.LogInformation("HandleTerminateCall() Ignored unexpected terminate call event for the call accepted using headset button." +
                         "AnsweredCall event was expected instead. This is bug in Jabber app.");
+                    lastAcceptedCallId = 0;
                     return;
                 }
             }
