@@ -147,19 +147,23 @@ public abstract class GaldeviaWorkplacePipeClientBase : IGaldeviaWorkplacePipeCl
                     break;
                 }
 
-                var chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead).TrimEnd('\0');
+                var chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead).Replace("\0", string.Empty);
                 messageBuilder.Append(chunk);
 
                 var accumulatedMessage = messageBuilder.ToString();
                 
-                // Try to detect complete message (simple heuristic: try parsing JSON)
-                if (IsCompleteJsonMessage(accumulatedMessage))
+                // Try to detect complete messages (read each complete JSON value in turn)
+                int messageLength;
+                while ((messageLength = GetCompleteJsonLength(accumulatedMessage)) > 0)
                 {
-                    logger.LogInformation("GALDEVIA_Workplace Galdevia --> Lens: {Message}", accumulatedMessage);
-                    OnMessageReceived?.Invoke(accumulatedMessage);
-                    
-                    messageBuilder.Clear();
+                    var message = accumulatedMessage.Substring(0, messageLength).Trim();
+                    accumulatedMessage = accumulatedMessage.Substring(messageLength);
+
+                    logger.LogInformation("GALDEVIA_Workplace Galdevia --> Lens: {Message}", message);
+                    OnMessageReceived?.Invoke(message);
                 }
+                
+                messageBuilder.Clear().Append(accumulatedMessage);
             }
             catch (OperationCanceledException)
             {
@@ -171,6 +175,24 @@ public abstract class GaldeviaWorkplacePipeClientBase : IGaldeviaWorkplacePipeCl
                 logger.LogError(ex, "Error reading from pipe.");
                 break;
             }
+        }
+    }
+
+    private static int GetCompleteJsonLength(string message)
+    {
+        try
+        {
+            var bytes = Encoding.UTF8.GetBytes(message);
+            var reader = new Utf8JsonReader(bytes, isFinalBlock: false, state: default);
+            if (reader.Read() && reader.TrySkip())
+            {
+                return Encoding.UTF8.GetCharCount(bytes, 0, (int)reader.BytesConsumed);
+            }
+            return -1;
+        }
+        catch
+        {
+            return -1;
         }
     }
 
