@@ -282,7 +282,7 @@ namespace CallControl.Plugin.Zoom
                     numberOfCalls++;
                     eventToReturn = ZoomAggregateEvent.CallAccepted;
                 }
-                else if (currentState == ZoomAggregateState.ActiveAndRinging || currentState == ZoomAggregateState.ActiveOthersHeldAndRinging)
+                else if (currentState == ZoomAggregateState.ActiveAndRinging || currentState == ZoomAggregateState.ActiveOthersHeldAndRinging || currentState == ZoomAggregateState.HeldOthersHeldAndRinging)
                 {
                     // Second call coming in while another call is active or on hold, but ZoomAudioCmdData.ZoomAudio_RING_ON is received first, therefore current state is wrong.
                     if (commands.Count() > 0 && commands.Last().Item1 == ZoomAudioCmdData.ZoomAudio_HOOK_OFF && DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - commands.Last().Item2 <= DuplicatedHookOffThreshold)
@@ -398,10 +398,10 @@ namespace CallControl.Plugin.Zoom
                     currentState = ZoomAggregateState.Active;
                     returnEvent = ZoomAggregateEvent.CallEnded;
                 }
-                else if (currentState == ZoomAggregateState.ActiveOthersHeldAndRinging && commands.Count() > 0 && commands.Last().Item1 == ZoomAudioCmdData.ZoomAudio_HOOK_ON)
+                else if ((currentState == ZoomAggregateState.ActiveOthersHeldAndRinging || currentState == ZoomAggregateState.HeldOthersHeldAndRinging) && commands.Count() > 0 && commands.Last().Item1 == ZoomAudioCmdData.ZoomAudio_HOOK_ON)
                 {
                     logger.LogInformation("HandleHookOn() - {0} declined.", currentState);
-                    currentState = ZoomAggregateState.ActiveOthersHeld;
+                    currentState = currentState == ZoomAggregateState.HeldOthersHeldAndRinging ? ZoomAggregateState.HeldOthersHeld : ZoomAggregateState.ActiveOthersHeld;
                     returnEvent = ZoomAggregateEvent.CallEnded;
                 }
                 else
