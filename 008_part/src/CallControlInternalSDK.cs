@@ -99,7 +99,10 @@ public static partial class CallControl {
     [DllImport(LIB_NAME, CallingConvention = CallingConvention.Cdecl)]
     private static extern byte register_event_handler(EventHandlerDelegate eventHandler);
 
+    private static EventHandlerDelegate registeredEventHandler;
+
     public static bool RegisterEventHandler(EventHandlerDelegate eventHandler) {
+        registeredEventHandler = eventHandler;
         return register_event_handler(eventHandler) == 1;
     }
 
