@@ -8,6 +8,9 @@ namespace LensControlService.SystemEventMonitor
     [SupportedOSPlatform("macos")]
     public class MacPowerEventWatcher : IPowerEventWatcher, IDisposable
     {
+        // IOKit iokit_common_msg(0x270): system asks whether idle sleep may proceed.
+        private const uint KIOMessageCanSystemSleep = 0xE0000270;
+
         private readonly ILogger<MacPowerEventWatcher> logger;
         private readonly MacOSIOKitInterop.IOServiceInterestCallback powerCallback;
         private readonly ManualResetEventSlim runLoopReady = new(initialState: false);
@@ -178,6 +181,10 @@ namespace LensControlService.SystemEventMonitor
 
                 case MacOSIOKitInterop.kIOMessageSystemHasPoweredOn:
                     SystemResuming?.Invoke(this, EventArgs.Empty);
+                    break;
+
+                case KIOMessageCanSystemSleep:
+                    MacOSIOKitInterop.IOAllowPowerChange(rootPort, messageArgument);
                     break;
 
                 default:
