@@ -145,7 +145,7 @@ namespace LensDisplayManager
 
         protected virtual void UninitializeDisplayManager()
         {
-            ((IDisposable)_displayManager).Dispose();
+            ((IDisposable)_displayManager)?.Dispose();
             RequestHandler.SetDisplayManager(null);
         }
 
