@@ -50,7 +50,8 @@ public class MacDeviceIdResolver : IDeviceIdResolver
             }
 
             // Remove possible quotes if migrating the deviceid from the winform app
-            database.Save("DeviceId", deviceId.Trim('"'));
+            deviceId = deviceId.Trim('"');
+            database.Save("DeviceId", deviceId);
 
             return deviceId;
         }
