@@ -66,7 +66,23 @@ public class WindowsInfoHelper : IInfoHelper
 
     public string GetInstalledRamGb()
     {
-        double physicalMemoryCapacityBytes = Convert.ToDouble(GetMoStringValue(PhysicalMemoryClass, Capacity) ?? ZERO);
+        double physicalMemoryCapacityBytes = 0;
+        try
+        {
+            using var searcher = new ManagementObjectSearcher($"select {Capacity} from {PhysicalMemoryClass}");
+            foreach (var mo in searcher.Get())
+            {
+                if (mo[Capacity] != null)
+                {
+                    physicalMemoryCapacityBytes += Convert.ToDouble(mo[Capacity]);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            logger.LogWarning(ex, "Failed to get {Value} from {Moclass}", Capacity, PhysicalMemoryClass);
+        }
+
         return Units.BytesToHumanReadableGibibytes(physicalMemoryCapacityBytes);
     }
 
