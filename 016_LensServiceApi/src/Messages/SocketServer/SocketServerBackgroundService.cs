@@ -280,7 +280,7 @@ public sealed class SocketServerBackgroundService :
                 kvp => new AppSetting
                 {
                     Value = kvp.Value.Value,
-                    Enabled = this.applicationId != null && !lockedSettings.CheckIfSettingIsLocked(this.applicationId, kvp.Key),
+                    Enabled = this.applicationId == null || !lockedSettings.CheckIfSettingIsLocked(this.applicationId, kvp.Key),
                     Statuses = this.applicationId != null && lockedSettings.CheckIfSettingIsLocked(this.applicationId, kvp.Key)
                         ? (kvp.Value.Statuses ?? Array.Empty<LensControlService.Utilities.SettingStatus>()).Append(LensControlService.Utilities.SettingStatus.DeviceSettingsPolicy).ToList()
                         : (kvp.Value.Statuses ?? Array.Empty<LensControlService.Utilities.SettingStatus>()).ToList()
