@@ -66,7 +66,7 @@ public sealed class DfuMetadataWUSFilesWatcherBackgroundService : EventHandlingB
             return;
         }
 
-        fileSystemWatcher.NotifyFilter = NotifyFilters.LastAccess | NotifyFilters.CreationTime;
+        fileSystemWatcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.CreationTime;
         fileSystemWatcher.Path = observedPath;
         fileSystemWatcher.Created += OnDfuMetadataFileCreated;
         fileSystemWatcher.Changed += OnDfuMetadataFileChanged;
@@ -318,7 +318,7 @@ public sealed class DfuMetadataWUSFilesWatcherBackgroundService : EventHandlingB
     private bool ShouldMetadataFileBeHandled(string fullPath)
     {
         var metadataFileLastWriteTimeAdjustedConsideringTimeTravel =
-            dateTimeDictionary.TryGetValue(fullPath, out var metadataFileLastWriteTimeFromDictionary) && metadataFileLastWriteTimeFromDictionary < DateTime.Now + TimeSpan.FromSeconds(5);
+            dateTimeDictionary.TryGetValue(fullPath, out var metadataFileLastWriteTimeFromDictionary) && fileSystem.GetLastWriteTime(fullPath) < metadataFileLastWriteTimeFromDictionary + TimeSpan.FromSeconds(5);
 
         if (metadataFileLastWriteTimeAdjustedConsideringTimeTravel)
         {
