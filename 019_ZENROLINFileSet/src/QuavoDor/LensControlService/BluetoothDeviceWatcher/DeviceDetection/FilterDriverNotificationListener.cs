@@ -129,6 +129,7 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
         public void StopFilterDriverListener(CancellationToken cancellationToken)
         {
             this.logger.LogInformation("Stopping filter driver notification listener...");
+            IntPtr notificationsContext;
             lock (this.startedMutex)
             {
                 if (!this.started)
@@ -137,20 +138,30 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
                     return;
                 }
 
-                try
+                notificationsContext = this.interfaceNotificationsContext;
+                this.interfaceNotificationsContext = IntPtr.Zero;
+            }
+
+            try
+            {
+                if (notificationsContext != IntPtr.Zero)
                 {
-                    if (this.interfaceNotificationsContext != IntPtr.Zero)
-                    {
-                        this.interop.CallCmUnregisterNotification(this.interfaceNotificationsContext);
-                        this.interfaceNotificationsContext = IntPtr.Zero;
-                    }
+                    this.interop.CallCmUnregisterNotification(notificationsContext);
+                }
 
-                    if (this.devHandleNotificationsContext != IntPtr.Zero)
-                    {
-                        this.interop.CallCmUnregisterNotification(this.devHandleNotificationsContext);
-                        this.devHandleNotificationsContext = IntPtr.Zero;
-                    }
+                lock (this.startedMutex)
+                {
+                    notificationsContext = this.devHandleNotificationsContext;
+                    this.devHandleNotificationsContext = IntPtr.Zero;
+                }
 
+                if (notificationsContext != IntPtr.Zero)
+                {
+                    this.interop.CallCmUnregisterNotification(notificationsContext);
+                }
+
+                lock (this.startedMutex)
+                {
                     StopListeningQuavoDorNotifications();
                     CloseHandle(this.completionPortHandle);
                     this.completionPortHandle = new IntPtr(-1);
@@ -159,14 +170,18 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
                     this.deviceName = string.Empty;
 
                     this.lowerFiltersSettingWatchdog.Stop();
-                    this.tasksTracker.WaitForAllTasksToComplete(cancellationToken);
+                }
 
+                this.tasksTracker.WaitForAllTasksToComplete(cancellationToken);
+
+                lock (this.startedMutex)
+                {
                     this.started = false;
                 }
-                finally
-                {
-                    this.etlLogger.Stop();
-                }
+            }
+            finally
+            {
+                this.etlLogger.Stop();
             }
 
             this.logger.LogInformation("Filter driver notification listener stopped.");
@@ -190,15 +205,17 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
             if (!GetDeviceInterfaceList(quavoDorControlInterface, out string[] deviceInterfaces))
             {
                 this.logger.LogError("GetDeviceInterfaceList failed. Can't proceed. Stopping listener.");
+                IntPtr notificationsContext;
                 lock (this.startedMutex)
                 {
-                    if (this.interfaceNotificationsContext != IntPtr.Zero)
-                    {
-                        this.interop.CallCmUnregisterNotification(this.interfaceNotificationsContext);
-                        this.interfaceNotificationsContext = IntPtr.Zero;
-                    }
-
+                    notificationsContext = this.interfaceNotificationsContext;
+                    this.interfaceNotificationsContext = IntPtr.Zero;
                     started = false;
+                }
+
+                if (notificationsContext != IntPtr.Zero)
+                {
+                    this.interop.CallCmUnregisterNotification(notificationsContext);
                 }
 
                 return false;
@@ -287,14 +304,14 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
 
         private void OnDeviceRemoveRequested(bool unregisterNotifications)
         {
+            IntPtr notificationsContext = IntPtr.Zero;
             lock (this.startedMutex)
             {
                 this.logger.LogDebug("Remove device requested.");
 
                 if (this.devHandleNotificationsContext != IntPtr.Zero && unregisterNotifications)
                 {
-                    this.logger.LogDebug("Unregister notifications for device handle.");
-                    this.interop.CallCmUnregisterNotification(this.devHandleNotificationsContext);
+                    notificationsContext = this.devHandleNotificationsContext;
                     this.devHandleNotificationsContext = IntPtr.Zero;
                     this.deviceName = string.Empty;
                 }
@@ -304,6 +321,12 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
                 this.completionPortHandle = new IntPtr(-1);
                 CloseHandle(this.driverHandle);
                 this.driverHandle = new IntPtr(-1);
+            }
+
+            if (notificationsContext != IntPtr.Zero)
+            {
+                this.logger.LogDebug("Unregister notifications for device handle.");
+                this.interop.CallCmUnregisterNotification(notificationsContext);
             }
         }
 
@@ -571,11 +594,11 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
             IntPtr nativeOverlappedPtr = (IntPtr)nativeOverlapped;
 
             int bytesReturned = 0;
-            this.interop.CallDeviceIoControl(this.driverHandle, Interop.IOCTL_POLY_DEVICE_PAIR_REQUESTED_NOTIFICATION, IntPtr.Zero, 0, pollingBuffer,
+            bool ioctlResult = this.interop.CallDeviceIoControl(this.driverHandle, Interop.IOCTL_POLY_DEVICE_PAIR_REQUESTED_NOTIFICATION, IntPtr.Zero, 0, pollingBuffer,
                 9, ref bytesReturned, nativeOverlappedPtr);
 
             int error = this.interop.CallGetLastPInvokeError();
-            if (error != 997)
+            if (!ioctlResult && error != 997)
             {
                 Win32Exception exception = new Win32Exception(error);
 
@@ -622,7 +645,14 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
 
                         bool unregisterNotifications = action != Interop.CmNotifyAction.CM_NOTIFY_ACTION_DEVICEQUERYREMOVE;
 
-                        this.tasksTracker.Add(Task.Run(() => OnDeviceRemoveRequested(unregisterNotifications)));
+                        if (unregisterNotifications)
+                        {
+                            this.tasksTracker.Add(Task.Run(() => OnDeviceRemoveRequested(unregisterNotifications)));
+                        }
+                        else
+                        {
+                            OnDeviceRemoveRequested(unregisterNotifications);
+                        }
 
                         break;
                     }
