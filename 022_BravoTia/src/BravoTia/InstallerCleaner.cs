@@ -122,7 +122,7 @@ namespace Valnenex.Lens.Cleaner.Installer
                     dwIndex++;
                     continue;
                 }
-                if (productVersion.Major >= 2)
+                if (productVersion == null || productVersion.Major >= 2)
                 {
                     Logger.Info($"Found Valnenex Lens version {productVersion}, skipping...");
                 }
@@ -190,7 +190,7 @@ namespace Valnenex.Lens.Cleaner.Installer
         static System.Version GetProductCodeVersion(System.Guid productCode, string sid = null, uint installContext = 0)
         {
             GetPropertyForProductCode(productCode, "VersionString", out var value, sid, installContext);
-            return new System.Version(value);
+            return System.Version.TryParse(value, out var version) ? version : null;
         }
 
         static string GetProductCodeMsiLocation(System.Guid productCode, string sid = null, uint installContext = 0)
