@@ -137,7 +137,8 @@ public sealed class FavoritesManagerBackgroundService : EventHandlingBackgroundS
             return false; // don't add devices with empty primaryConnectionBusDeviceId as they are disconnected and not ready for favorites operations
         }
 
-        return this.cameraDeviceIdToBusId.TryAdd(deviceId, primaryConnectionBusDeviceId);
+        this.cameraDeviceIdToBusId[deviceId] = primaryConnectionBusDeviceId;
+        return true;
     }
 
     private void PublishFavoriteSetting(string deviceId, List<string> possibleValues, string value)
