@@ -280,7 +280,7 @@ namespace LensControlService.Devices
                 await Task.WhenAll(data.Select(d =>
                 {
                     this.logger.LogDebug("Device {DeviceName} enumerated in {DeviceState} state", d.Name, d.State);
-                    return CreateDeviceAsync(d);
+                    return TryCreateEnumeratedDeviceAsync(d);
                 }).ToList());
 
                 if (!idToActiveDevice.IsEmpty)
@@ -294,6 +294,18 @@ namespace LensControlService.Devices
             catch (Exception ex)
             {
                 logger.LogError(ex, "Failed to handle enumerated devices");
+            }
+        }
+
+        private async Task TryCreateEnumeratedDeviceAsync(DeviceNotificationData data)
+        {
+            try
+            {
+                await CreateDeviceAsync(data);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "Failed to create enumerated device {DeviceName}", data.Name);
             }
         }
 
