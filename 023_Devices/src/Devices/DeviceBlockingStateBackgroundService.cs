@@ -22,6 +22,7 @@ namespace LensControlService.Devices
         private readonly ConcurrentDictionary<string, string> deviceCallStatusSettings = new();
         private readonly ConcurrentDictionary<string, string> deviceBusIds = new();
         private readonly ConcurrentDictionary<string, bool> deviceInCallStates = new();
+        private readonly ConcurrentDictionary<string, bool> devicesDfuInProgress = new();
 
         public DeviceBlockingStateBackgroundService(
             ILogger<DeviceBlockingStateBackgroundService> logger,
@@ -182,6 +183,7 @@ namespace LensControlService.Devices
                 status.ScheduleStatus == DfuStatus.PreparingDevice ||
                 status.DfuFileDownloadStatus == DownloadStatus.InProgress)
             {
+                devicesDfuInProgress[status.DeviceId] = true;
                 if (!deviceBlockingState.IsDeviceDfuInProgress)
                 {
                     tasksTracker.Add(deviceBlockingState.SetDeviceDfuInProgress(true));
@@ -190,11 +192,16 @@ namespace LensControlService.Devices
             }
             else if (status.ScheduleStatus == DfuStatus.NotNeeded || status.ScheduleStatus == DfuStatus.Succeeded || status.ScheduleStatus == DfuStatus.Failed)
             {
-                if (deviceBlockingState.IsDeviceDfuInProgress)
+                devicesDfuInProgress.TryRemove(status.DeviceId, out _);
+                if (deviceBlockingState.IsDeviceDfuInProgress && devicesDfuInProgress.IsEmpty)
                 {
                     tasksTracker.Add(deviceBlockingState.SetDeviceDfuInProgress(false));
                     logger.LogInformation("Device DFU completed for device {DeviceId} with status {Status}. Any pending DFU operations can now resume if needed.", status.DeviceId, status.ScheduleStatus);
                 }
+            }
+            else if (status.ScheduleStatus == DfuStatus.Canceled)
+            {
+                devicesDfuInProgress.TryRemove(status.DeviceId, out _);
             }
         }
 
