@@ -328,7 +328,7 @@ namespace LensControlService.Devices.Favorites
             }
 
             favoriteEntry.PossibleValues.Remove(favoriteEntry.Value);
-            favoriteEntry.FavoriteSettings.Remove(favoriteEntry.FavoriteSettings.Where(x => x.FavoriteName == favoriteEntry.Value).First());
+            favoriteEntry.FavoriteSettings.Remove(favoriteEntry.FavoriteSettings.Where(x => x.FavoriteName == favoriteEntry.Value).FirstOrDefault());
 
             var updatedFavoriteEntry = favoriteEntry with
             {
