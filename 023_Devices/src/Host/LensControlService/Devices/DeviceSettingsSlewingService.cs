@@ -263,7 +263,7 @@ public sealed class DeviceSettingsSlewingService : EventHandlingBackgroundServic
         OnSlewUpdate(request, currentValue, true);
 
         // 6. Fire back output change update so consumers know the loop ended
-        setting = await deviceOperations.GetSettingAsync(device.PrimaryConnectionBusDeviceId, request.SettingName, cancellationToken);
+        setting = await deviceOperations.GetSettingAsync(device.PrimaryConnectionBusDeviceId, request.SettingName, gracefulShutdownToken);
         if (setting != null)
         {
             subscription.Publish(new DeviceSettingValueRead
@@ -273,6 +273,9 @@ public sealed class DeviceSettingsSlewingService : EventHandlingBackgroundServic
             });
         }
 
-        StopSlew(request.DeviceId);
+        if (!cancellationToken.IsCancellationRequested)
+        {
+            StopSlew(request.DeviceId);
+        }
     }
 }
