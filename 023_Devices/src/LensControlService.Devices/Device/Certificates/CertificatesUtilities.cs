@@ -31,7 +31,7 @@ public class CertificatesUtilities : ICertificatesUtilities
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Unexpected exception during certificate export to TripleDes3KeyPkcs12: {message}", ex.Message);
-                    return true;
+                    return false;
                 }
             }
 
