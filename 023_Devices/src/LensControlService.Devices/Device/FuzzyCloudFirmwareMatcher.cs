@@ -278,9 +278,10 @@ internal class FuzzyCloudFirmwareMatcher
         IEnumerable<(string Version, FirmwareComponentsVersions Components)> allCloudFirmwareData,
         FirmwareComponentsVersions deviceComponents)
     {
+        versionToScore.Clear();
         foreach (var (cloudVersion, cloudComponents) in allCloudFirmwareData)
         {
-            versionToScore.Add(cloudVersion, 0);
+            versionToScore.TryAdd(cloudVersion, 0);
             CheckAndScore(cloudComponents.Base, cloudVersion, deviceComponents.Base);
             CheckAndScore(cloudComponents.Usb, cloudVersion, deviceComponents.Usb);
             CheckAndScore(cloudComponents.Bluetooth, cloudVersion, deviceComponents.Bluetooth);
@@ -338,10 +339,10 @@ internal class FuzzyCloudFirmwareMatcher
             .Replace("0X", "");
         int parsedCloudComponementIntHexFormat = int.Parse(cloudComponent, System.Globalization.NumberStyles.HexNumber);
         int parsedDeviceComponementIntHexFormat = int.Parse(deviceComponent, System.Globalization.NumberStyles.HexNumber);
-        int parsedDeviceComponentIntNormalFormat = int.Parse(deviceComponent, System.Globalization.NumberStyles.Integer);
+        bool isDeviceComponentNormalFormat = int.TryParse(deviceComponent, System.Globalization.NumberStyles.Integer, null, out int parsedDeviceComponentIntNormalFormat);
 
         if (parsedCloudComponementIntHexFormat == parsedDeviceComponementIntHexFormat ||
-            parsedCloudComponementIntHexFormat == parsedDeviceComponentIntNormalFormat)
+            (isDeviceComponentNormalFormat && parsedCloudComponementIntHexFormat == parsedDeviceComponentIntNormalFormat))
         {
             versionToScore[cloudVersion]++;
         }
