@@ -173,7 +173,7 @@ internal abstract class SettingConfigBase : IDisposable
         {
             return (await Task.WhenAll(settingsTasks)).Where(setting => !setting.Empty).ToList();
         }
-        catch (AggregateException)
+        catch (Exception)
         {
             var settings = new List<Setting>();
             foreach (var settingTask in settingsTasks)
