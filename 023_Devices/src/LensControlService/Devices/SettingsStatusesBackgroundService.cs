@@ -16,6 +16,9 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
     // Stores statuses per device; uses HashSet to avoid duplicates.
     private readonly ConcurrentDictionary<string, HashSet<SettingStatus>> deviceIdToStatuses = new();
 
+    // Tracks whether the user is currently in a call, so newly attached devices get the status.
+    private volatile bool isInCall;
+
     // Maps DFU warnings to their corresponding device settings statuses.
     private readonly Dictionary<DFUWarning, SettingStatus> dfuWarningToDeviceStatus = new()
     {
@@ -33,7 +36,10 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
 
     private void HandleDeviceAttached(DeviceAttached deviceAttached)
     {
-        deviceIdToStatuses.TryAdd(deviceAttached.Properties.DeviceId, []);
+        if (deviceIdToStatuses.TryAdd(deviceAttached.Properties.DeviceId, []) && isInCall)
+        {
+            AddStatusToDevice(deviceAttached.Properties.DeviceId, SettingStatus.UserIsInCall);
+        }
     }
 
     private void HandleDeviceDetached(DeviceDetached deviceDetached)
@@ -80,6 +86,7 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
 
     private void HandleInCallUpdated(InCallUpdated inCallUpdated)
     {
+        isInCall = inCallUpdated.IsInCall;
         if (inCallUpdated.IsInCall)
         {
             AddStatusToAllDevices(SettingStatus.UserIsInCall);
@@ -129,7 +136,7 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
             subscription.Publish(new DeviceStatusUpdate
             {
                 DeviceId = deviceId,
-                Statuses = statuses
+                Statuses = new HashSet<SettingStatus>(statuses)
             });
         }
     }
