@@ -94,7 +94,7 @@ public sealed class DeviceImageDownloaderBackgroundService : BaseDeviceImageBack
         // Start image download task first before loading cached images.
         this.downloadDeviceImageTask = Task.Factory.StartNew(
             async () => { await DownloadDeviceImagesProcessAsync(); },
-            TaskCreationOptions.LongRunning);
+            TaskCreationOptions.LongRunning).Unwrap();
 
         if (!this.fileSystem.DirectoryExists(this.productImagesPath))
         {
