@@ -21,7 +21,7 @@ namespace LensControlService.Database.System
             this.logger = logger;
 
             LoadRegistryPlistFiles(this.configuration.GetSection("MacRegistryPlistFiles")?.Get<List<string>>());
-            this.logger.LogInformation("Loaded registry plist data: {String}", string.Join(',', registryPlistData));
+            this.logger.LogInformation("Loaded registry plist data: {String}", string.Join(',', registryPlistData.Keys));
         }
 
         private void LoadRegistryPlistFiles(List<string> plistFilesConfig)
@@ -46,7 +46,7 @@ namespace LensControlService.Database.System
                         {
                             if (!string.IsNullOrEmpty(source.Value.Value))
                             {
-                                registryPlistData.Add(source.Key.Value, source.Value.Value.Trim());
+                                registryPlistData.TryAdd(source.Key.Value, source.Value.Value.Trim());
                             }
                         }
                     }
