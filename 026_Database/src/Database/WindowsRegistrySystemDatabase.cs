@@ -112,7 +112,7 @@ public class WindowsRegistrySystemDatabase(ILogger<WindowsRegistrySystemDatabase
 
             string[]? paths = _registryTool.GetValue(view64Key, name) as string[];
             if (paths == null)
-                return;
+                paths = [];
 
             List<string> logFolders = [.. paths];
             if (!logFolders.Any(item => item == path))
