@@ -30,7 +30,8 @@ namespace CallControl.Utilities.Pipe.Message
             
             while (!cancellationToken.IsCancellationRequested)
             {
-                int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
+                // Read one byte at a time so no bytes of a following message are consumed.
+                int bytesRead = await stream.ReadAsync(buffer, 0, 1, cancellationToken);
                 if (bytesRead == 0)
                     throw new EndOfStreamException(); 
                 
