@@ -22,6 +22,10 @@ namespace CallControl.Utilities.Pipe
 
             var bytes = Encoding.Unicode.GetBytes(value);
             var length = System.Array.IndexOf(bytes, (byte)0);
+            if (length >= 0 && bytes.Skip(length).Any(b => b != 0))
+            {
+                return value;
+            }
             try
             {
                 return StrictUtf8.GetString(bytes, 0, length < 0 ? bytes.Length : length);
