@@ -94,7 +94,7 @@ namespace CallControl.LcsDevices
         {
             lock (serviceDeviceListLock)
             {
-                return serviceDeviceList.AsReadOnly();
+                return new List<Device>(serviceDeviceList).AsReadOnly();
             }
         }
 
