@@ -75,6 +75,7 @@ public class JsonSocketClient : IMessageClient<JsonMessage>, IDisposable
     private readonly IKeyValueDatabase? database;
     private readonly ConcurrentDictionary<string, ConcurrentDictionary<Guid, Action<IMessage>>> handlersForMessageType = [];
     private readonly JsonMessageParser<JsonMessage> parser = new();
+    private readonly Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
     private readonly string hostname = IPAddress.Loopback.ToString();
     private TcpClient? tcpClient;
     private CancellationTokenSource cancellation = new();
@@ -444,6 +445,7 @@ public class JsonSocketClient : IMessageClient<JsonMessage>, IDisposable
         messagesTask = Task.Run(async () =>
         {
             var leftovers = string.Empty; // What could not be read during the first read attempt
+            utf8Decoder.Reset();
 
             while (!cancellation.IsCancellationRequested)
             {
@@ -494,7 +496,9 @@ public class JsonSocketClient : IMessageClient<JsonMessage>, IDisposable
 
         var hasDataEnd = buffer[readBytesCount - 1] == MessageDelimiterByte;
 
-        var rawDataText = Encoding.UTF8.GetString(buffer, 0, readBytesCount);
+        var decodedChars = new char[utf8Decoder.GetCharCount(buffer, 0, readBytesCount)];
+        var decodedCount = utf8Decoder.GetChars(buffer, 0, readBytesCount, decodedChars, 0);
+        var rawDataText = new string(decodedChars, 0, decodedCount);
 
         if (!string.IsNullOrWhiteSpace(leftovers))
         {

@@ -151,6 +151,7 @@ namespace CallControl.Plugin.GaldeviaWorkplace
         {
             byte[] buffer = new byte[4096];
             StringBuilder messageBuilder = new StringBuilder();
+            Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
 
             while (currentStream != null && !cancellationToken.IsCancellationRequested)
             {
@@ -165,7 +166,8 @@ namespace CallControl.Plugin.GaldeviaWorkplace
                     }
 
                     // Append received data
-                    string data = Encoding.UTF8.GetString(buffer, 0, bytesRead).Replace("\0", string.Empty);
+                    char[] chars = new char[utf8Decoder.GetCharCount(buffer, 0, bytesRead)];
+                    string data = new string(chars, 0, utf8Decoder.GetChars(buffer, 0, bytesRead, chars, 0)).Replace("\0", string.Empty);
                     messageBuilder.Append(data);
 
                     // Process complete JSON messages

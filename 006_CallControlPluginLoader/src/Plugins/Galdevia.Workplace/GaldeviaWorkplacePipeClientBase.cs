@@ -134,6 +134,7 @@ public abstract class GaldeviaWorkplacePipeClientBase : IGaldeviaWorkplacePipeCl
     {
         var buffer = new byte[4096];
         var messageBuilder = new StringBuilder();
+        var utf8Decoder = Encoding.UTF8.GetDecoder();
 
         while (currentStream != null && !cancellationToken.IsCancellationRequested)
         {
@@ -147,7 +148,8 @@ public abstract class GaldeviaWorkplacePipeClientBase : IGaldeviaWorkplacePipeCl
                     break;
                 }
 
-                var chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead).Replace("\0", string.Empty);
+                var chars = new char[utf8Decoder.GetCharCount(buffer, 0, bytesRead)];
+                var chunk = new string(chars, 0, utf8Decoder.GetChars(buffer, 0, bytesRead, chars, 0)).Replace("\0", string.Empty);
                 messageBuilder.Append(chunk);
 
                 var accumulatedMessage = messageBuilder.ToString();

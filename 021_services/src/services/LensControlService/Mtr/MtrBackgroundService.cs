@@ -180,6 +180,7 @@ public sealed class MtrBackgroundService : EventProducingBackgroundService, IDis
     {
         byte[] buffer = new byte[BufferSize];
         StringBuilder messageData = new();
+        Decoder decoder = Encoding.UTF8.GetDecoder();
 
         //Mtr messages can be larger than pipe MTU, so incomplete messages should be read until they are complete
         do
@@ -190,7 +191,8 @@ public sealed class MtrBackgroundService : EventProducingBackgroundService, IDis
                 //The connection to MTR over named pipe has been dropped
                 throw new EndOfStreamException();
             }
-            _ = messageData.Append(Encoding.UTF8.GetString(buffer, 0, readSize));
+            char[] chars = new char[decoder.GetCharCount(buffer, 0, readSize)];
+            _ = messageData.Append(chars, 0, decoder.GetChars(buffer, 0, readSize, chars, 0));
         } while (!clientStream.IsMessageComplete);
 
         string messageString = messageData.ToString();
@@ -223,6 +225,7 @@ public sealed class MtrBackgroundService : EventProducingBackgroundService, IDis
     {
         byte[] buffer = new byte[BufferSize];
         StringBuilder messageData = new();
+        Decoder decoder = Encoding.UTF8.GetDecoder();
 
         //Mtr messages can be larger than pipe MTU, so incomplete messages should be read until they are complete
         do
@@ -233,7 +236,8 @@ public sealed class MtrBackgroundService : EventProducingBackgroundService, IDis
                 //The connection to MTR over named pipe has been dropped
                 throw new EndOfStreamException();
             }
-            _ = messageData.Append(Encoding.UTF8.GetString(buffer, 0, readSize));
+            char[] chars = new char[decoder.GetCharCount(buffer, 0, readSize)];
+            _ = messageData.Append(chars, 0, decoder.GetChars(buffer, 0, readSize, chars, 0));
         } while (!clientStream.IsMessageComplete);
 
         string messageString = messageData.ToString();
