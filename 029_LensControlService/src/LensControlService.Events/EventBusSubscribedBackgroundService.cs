@@ -179,7 +179,10 @@ public abstract class EventBusSubscribedBackgroundService : BackgroundService
         {
             await InitializeAsync(gracefulShutdownToken);
             OnInitialized?.Invoke();
-            await RunAsync(gracefulShutdownToken);
+            try
+            {await RunAsync(gracefulShutdownToken);}
+            catch (OperationCanceledException) when (gracefulShutdownToken.IsCancellationRequested)
+            {logger.LogDebug("Service {Name} run cancelled, shutting down", name);}
 
             if (ungracefulShutdown == null)
             {
@@ -205,9 +208,9 @@ public abstract class EventBusSubscribedBackgroundService : BackgroundService
 
             logger.LogDebug("Finished executing {Name}", name);
         }
-        catch (OperationCanceledException) when (serviceHostGracefulShutdownToken.IsCancellationRequested)
+        catch (OperationCanceledException) when (gracefulShutdownToken.IsCancellationRequested)
         {
-            //We swallowing the exception because: we don't need to break the running host; cancellation by service host is waste.
+            //We swallowing the exception because: we don't need to break the running host; cancellation by service host or by the service itself is waste.
             logger.LogDebug("Service {Name} gracefully cancelled during shutdown", name);
         }
         catch (Exception e)
