@@ -181,6 +181,7 @@ public class MacLensDesktopInstaller : ILensDesktopInstaller
                     }
                     catch (TaskCanceledException)
                     {
+                        break;
                     }
                 }
             }
