@@ -185,7 +185,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
         logger.LogInformation("Successfully got download url: {FirmwareInfoUrl} for {Component} version {Version}",
             firmwareInfo.Url, component, version);
 
-        if (await TryDownloadAndInstallAsync(firmwareInfo, gracefulShutdownToken, updateKey))
+        if (await TryDownloadAndInstallAsync(firmwareInfo, cancellationSource!.Token, updateKey))
         {
             logger.LogInformation("Update completed successfully for {Component} to version {Version}", component, version);
             ResetFailedAttempts(updateKey);
@@ -379,7 +379,8 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
 
         Action cancelHandler = () => DownloadCancelHandler(updateKey);
         Action<string> failHandler = (string errorMessage) => DownloadFailHandler(errorMessage, updateKey);
-        Action<string> successHandler = (string path) => DownloadSuccessHandlerAsync(path, updateKey);
+        Task<bool>? installTask = null;
+        Action<string> successHandler = (string path) => installTask = HandleDownloadSuccessAsync(path, updateKey);
 
         try
         {
@@ -391,7 +392,7 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
 
             await webFileDownloader.DownloadAsync(url, dfuProgramDataPath, cancellationToken);
 
-            return true;
+            return installTask != null && await installTask;
         }
         catch (Exception ex)
         {
