@@ -276,7 +276,8 @@ class DfuRequestHandler
 
             firmwareInfo = new SteppedFirmwareInfo
             {
-                Url = firmwareFromCloud.Url, Id = firmwareFromCloud.Id ?? string.Empty
+                Url = firmwareFromCloud.Url, Id = firmwareFromCloud.Id ?? string.Empty,
+                Version = firmwareFromCloud.Version ?? string.Empty
             };
         }
         else if (!string.IsNullOrWhiteSpace(dfuRequest.FirmwareVersion))
