@@ -710,8 +710,8 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
     {
         try
         {
-            await ExecuteUpdateIfNewer(request.Component, request.TargetVersion, false, false);
-            subscription.Publish(new LensDesktopUpdateStatusEvent { UpdateInProgress = false, Version = request.TargetVersion, Success = true });
+            bool result = await ExecuteUpdateIfNewer(request.Component, request.TargetVersion, false, false);
+            subscription.Publish(new LensDesktopUpdateStatusEvent { UpdateInProgress = false, Version = request.TargetVersion, Success = result });
         }
         catch (Exception ex)
         {
