@@ -226,7 +226,8 @@ internal class DfuScheduler : IDisposable, IDfuDeviceProvider
         
         deviceIdToDeviceData[deviceData.DeviceId] = deviceData;
 
-        if (DeviceEnteredDfuMode(previousState, deviceData.State) && !(ignorePolicyDfuAndUseReleaseChannel && shouldIgnore))
+        if (DeviceEnteredDfuMode(previousState, deviceData.State) && !(ignorePolicyDfuAndUseReleaseChannel && shouldIgnore) &&
+            dfuRequestIdToDfuData.Values.Any(dfu => dfu.Request.DeviceId == deviceData.DeviceId))
         {
             ExecuteDfu(deviceData.DeviceId);
         }
