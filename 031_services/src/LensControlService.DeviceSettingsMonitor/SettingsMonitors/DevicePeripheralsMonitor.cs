@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using LensControlService.Events;
 using LensControlService.BraroRa;
@@ -36,6 +37,7 @@ namespace LensControlService.DeviceSettingsMonitor.SettingsMonitors
             return new DeviceAttachedPeripheralsChanged() { NewDevices = newDevices, OldDevices = oldDevices };
         }
         DeviceAttachedPeripheralsChanged cachedEvent = new DeviceAttachedPeripheralsChanged();
+        private readonly ConditionalWeakTable<Setting, DeviceAttachedPeripheralsChanged> cachedEvents = new ConditionalWeakTable<Setting, DeviceAttachedPeripheralsChanged>();
         public override bool ShouldSendUpdate(Setting? newSettingValue, Setting? oldSettingValue)
         {
             var newDevices = this.GetAttachedPeripherals(newSettingValue);
@@ -51,13 +53,17 @@ namespace LensControlService.DeviceSettingsMonitor.SettingsMonitors
                 }
             }
 
-            cachedEvent = result ? new DeviceAttachedPeripheralsChanged() : PrepareEvent(newDevices, oldDevices);
+            var preparedEvent = result ? new DeviceAttachedPeripheralsChanged() : PrepareEvent(newDevices, oldDevices);
+            cachedEvent = preparedEvent;
+            if (newSettingValue != null)
+                cachedEvents.AddOrUpdate(newSettingValue, preparedEvent);
             return !result;
         }
 
         public override IEvent GetSettingUpdatedEvent(DeviceData device, Setting? newSettingValue)
         {
-            return this.cachedEvent with { DeviceId = device.LensDeviceId, Mac = device.LensDeviceId };
+            var preparedEvent = newSettingValue != null && this.cachedEvents.TryGetValue(newSettingValue, out var found) ? found : this.cachedEvent;
+            return preparedEvent with { DeviceId = device.LensDeviceId, Mac = device.LensDeviceId };
         }
     }
 }
