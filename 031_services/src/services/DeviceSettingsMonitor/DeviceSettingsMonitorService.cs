@@ -91,12 +91,17 @@ public sealed class DeviceSettingsIntermittentMonitorService : EventHandlingBack
             return;
         }
 
-        registeredSettings.Clear();
+        lock (registeredSettings)
+        {
+            registeredSettings.Clear();
+        }
         foreach (var myType in Assembly.GetAssembly(typeof(SettingMonitorBase)).GetTypes()
             .Where(myType => myType.IsClass && !myType.IsAbstract && myType.IsSubclassOf(typeof(SettingMonitorBase))))
         {
             RegisterMonitor(Activator.CreateInstance(myType) as SettingMonitorBase);
         }
+
+        RescanMonitors();
     }
 
     private void UnregisterAllMonitors()
@@ -107,7 +112,10 @@ public sealed class DeviceSettingsIntermittentMonitorService : EventHandlingBack
         }
 
         settingsMonitorTokens.Clear();
-        registeredSettings.Clear();
+        lock (registeredSettings)
+        {
+            registeredSettings.Clear();
+        }
     }
 
     private static string MonitorId(string devicePath, SettingMonitorBase settingMonitor) => devicePath + "/" + settingMonitor.SettingName;
@@ -202,21 +210,24 @@ public sealed class DeviceSettingsIntermittentMonitorService : EventHandlingBack
 
     private void RescanMonitors()
     {
-        // remove monitors for detached devices
-        var newMonitors = new List<string>();
-        foreach (var deviceId in attachedDevices.Keys)
+        lock (registeredSettings)
         {
-            foreach (var settingMonitor in registeredSettings.Where(s => DeviceSupportsSetting(deviceId, s.SettingName)))
+            // remove monitors for detached devices
+            var newMonitors = new List<string>();
+            foreach (var deviceId in attachedDevices.Keys)
             {
-                newMonitors.Add(MonitorDeviceSetting(attachedDevices[deviceId], settingMonitor));
+                foreach (var settingMonitor in registeredSettings.Where(s => DeviceSupportsSetting(deviceId, s.SettingName)))
+                {
+                    newMonitors.Add(MonitorDeviceSetting(attachedDevices[deviceId], settingMonitor));
+                }
             }
-        }
 
-        foreach (var monitorId in settingsMonitorTokens.Keys)
-        {
-            if (!newMonitors.Contains(monitorId))
+            foreach (var monitorId in settingsMonitorTokens.Keys)
             {
-                ForgetDeviceMonitor(monitorId);
+                if (!newMonitors.Contains(monitorId))
+                {
+                    ForgetDeviceMonitor(monitorId);
+                }
             }
         }
     }
@@ -229,7 +240,10 @@ public sealed class DeviceSettingsIntermittentMonitorService : EventHandlingBack
         }
 
         logger.LogInformation("Registering intermittent settings monitor for setting: {SettingName}", settingMonitor.SettingName);
-        registeredSettings.Add(settingMonitor);
+        lock (registeredSettings)
+        {
+            registeredSettings.Add(settingMonitor);
+        }
     }
 
     private void ForgetDeviceMonitor(string monitorId)
