@@ -146,7 +146,8 @@ public sealed class DfuSupportedDevicesHelper : IDfuSupportedDevicesHelper
   private static bool IsUsbDeviceSupported(DfuExecutorSupportedDeviceDefinition executorSupportedDevice, DfuExecutorDeviceData deviceToCheck)
   {
     return (deviceToCheck.DeviceConnectionTypeToHostPc == "USB" || deviceToCheck.HasUsbConnection) &&
-           executorSupportedDevice?.UsbId?.Pid == deviceToCheck.Pid &&
+           executorSupportedDevice?.UsbId != null &&
+           executorSupportedDevice.UsbId.Pid == deviceToCheck.Pid &&
            executorSupportedDevice?.UsbId?.Vid == deviceToCheck.Vid;
   }
 
@@ -154,13 +155,15 @@ public sealed class DfuSupportedDevicesHelper : IDfuSupportedDevicesHelper
   {
     return deviceToCheck.DeviceConnectionTypeToHostPc == "Bluetooth" &&
            deviceToCheck.HasUsbConnection == false &&
-           executorSupportedDevice?.BluetoothId?.Pid == deviceToCheck.Pid;
+           executorSupportedDevice?.BluetoothId != null &&
+           executorSupportedDevice.BluetoothId.Pid == deviceToCheck.Pid;
   }
 
   private static bool IsPipeDeviceSupported(DfuExecutorSupportedDeviceDefinition executorSupportedDevice, DfuExecutorDeviceData deviceToCheck)
   {
     return deviceToCheck.DeviceConnectionTypeToHostPc == "IP" &&
-           executorSupportedDevice?.LensProductId == deviceToCheck.LensProductId;
+           !string.IsNullOrEmpty(executorSupportedDevice?.LensProductId) &&
+           executorSupportedDevice.LensProductId == deviceToCheck.LensProductId;
   }
 
   private DfuExecutorDeviceSupportInfo? FindExecutorByDeckardProtocolType(
