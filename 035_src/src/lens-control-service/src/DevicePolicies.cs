@@ -182,9 +182,9 @@ namespace LensControlService.DevicePolicies
             {
                 if (this.lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToLower(), out var deviceId)
                         || this.lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToUpper(), out deviceId)
-                        || lensDeviceIds.Contains(this.appDeviceId.ToLower()))
+                        || lensDeviceId == this.appDeviceId.ToLower())
                 {
-                    if (lensDeviceIds.Contains(this.appDeviceId.ToLower()))
+                    if (lensDeviceId == this.appDeviceId.ToLower())
                     {
                         deviceId = this.appDeviceId;
                     }
