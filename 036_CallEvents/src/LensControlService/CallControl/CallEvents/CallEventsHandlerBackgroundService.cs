@@ -197,7 +197,13 @@ public sealed class CallEventsHandlerBackgroundService : EventHandlingBackground
     private void SendBatchedEventsAndClear<T, T2>(global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.List<T2>> batchedData)
         where T : IBatchedAcousticEvent<T2>, IEvent, new()
     {
-        foreach (var batch in batchedData)
+        global::System.Collections.Generic.List<global::System.Collections.Generic.KeyValuePair<string, global::System.Collections.Generic.List<T2>>> snapshot;
+        lock (batchedData)
+        {
+            snapshot = batchedData.ToList();
+            batchedData.Clear();
+        }
+        foreach (var batch in snapshot)
         {
             subscription.Publish(new T
             {
@@ -205,7 +211,6 @@ public sealed class CallEventsHandlerBackgroundService : EventHandlingBackground
                 BatchedData = batch.Value
             });
         }
-        batchedData.Clear();
     }
 
     private void HandleDeviceAttached(DeviceAttached deviceAttached)
@@ -228,6 +233,10 @@ public sealed class CallEventsHandlerBackgroundService : EventHandlingBackground
         if (!string.IsNullOrEmpty(parentDeviceData?.PrimaryConnectionBusDeviceId))
         {
             this.pathToDeviceDataDictionary.Remove(parentDeviceData.PrimaryConnectionBusDeviceId);
+        }
+        if (!string.IsNullOrEmpty(parentDeviceData?.UsbConnectionBusDeviceId))
+        {
+            this.pathToDeviceDataDictionary.Remove(parentDeviceData.UsbConnectionBusDeviceId);
         }
     }
 
@@ -287,22 +296,25 @@ public sealed class CallEventsHandlerBackgroundService : EventHandlingBackground
     {
         if (this.TryGetLensDeviceIdFromDictionaryByPath(acousticIncidentOccurred.DevicePath, nameof(AcousticIncidentOccurred), out var lensDeviceId))
         {
-            if (!this.acousticIncidentBatch.TryGetValue(lensDeviceId, out var incidents))
+            lock (this.acousticIncidentBatch)
             {
-                this.acousticIncidentBatch[lensDeviceId] = [];
+                if (!this.acousticIncidentBatch.TryGetValue(lensDeviceId, out var incidents))
+                {
+                    this.acousticIncidentBatch[lensDeviceId] = [];
+                }
+                this.acousticIncidentBatch[lensDeviceId].Add(new AcousticIncidentProcessed
+                {
+                    LimiterBitMask = acousticIncidentOccurred.ActiveLimiters,
+                    ActiveLimiters = this.GetActiveLimiters(acousticIncidentOccurred.ActiveLimiters),
+                    IncidentDuration = acousticIncidentOccurred.Duration,
+                    GainThreshold = acousticIncidentOccurred.GainThreshold,
+                    DurationThreshold = acousticIncidentOccurred.DurationThreshold,
+                    AudioLevelBeforeLimiting = acousticIncidentOccurred.PreLimiterSplEstimate,
+                    AudioLevelAfterLimiting = acousticIncidentOccurred.PostLimiterSplEstimate,
+                    IncidentTime = acousticIncidentOccurred.EventTime,
+                    CallId = acousticIncidentOccurred.CallId
+                });
             }
-            this.acousticIncidentBatch[lensDeviceId].Add(new AcousticIncidentProcessed
-            {
-                LimiterBitMask = acousticIncidentOccurred.ActiveLimiters,
-                ActiveLimiters = this.GetActiveLimiters(acousticIncidentOccurred.ActiveLimiters),
-                IncidentDuration = acousticIncidentOccurred.Duration,
-                GainThreshold = acousticIncidentOccurred.GainThreshold,
-                DurationThreshold = acousticIncidentOccurred.DurationThreshold,
-                AudioLevelBeforeLimiting = acousticIncidentOccurred.PreLimiterSplEstimate,
-                AudioLevelAfterLimiting = acousticIncidentOccurred.PostLimiterSplEstimate,
-                IncidentTime = acousticIncidentOccurred.EventTime,
-                CallId = acousticIncidentOccurred.CallId
-            });
         }
     }
 
@@ -310,36 +322,39 @@ public sealed class CallEventsHandlerBackgroundService : EventHandlingBackground
     {
         if (this.TryGetLensDeviceIdFromDictionaryByPath(conversationAnalyticsEventOccurred.DevicePath, nameof(ConversationAnalyticsEventOccurred), out var lensDeviceId))
         {
-            if (!this.conversationAnalyticsBatch.TryGetValue(lensDeviceId, out var incidents))
+            lock (this.conversationAnalyticsBatch)
             {
-                this.conversationAnalyticsBatch[lensDeviceId] = [];
+                if (!this.conversationAnalyticsBatch.TryGetValue(lensDeviceId, out var incidents))
+                {
+                    this.conversationAnalyticsBatch[lensDeviceId] = [];
+                }
+                this.conversationAnalyticsBatch[lensDeviceId].Add(new ConversationAnalyticsEventProcessed
+                {
+                    IncidentTime = conversationAnalyticsEventOccurred.EventTime,
+                    Periodicity = conversationAnalyticsEventOccurred.Periodicity,
+                    FarTalk = conversationAnalyticsEventOccurred.FarTalk,
+                    NearTalk = conversationAnalyticsEventOccurred.NearTalk,
+                    OverTalk = conversationAnalyticsEventOccurred.OverTalk,
+                    TxLevelIn = conversationAnalyticsEventOccurred.TxLevelIn,
+                    TxLevelOut = conversationAnalyticsEventOccurred.TxLevelOut,
+                    RxLevelIn = conversationAnalyticsEventOccurred.RxLevelIn,
+                    RxLevelOut = conversationAnalyticsEventOccurred.RxLevelOut,
+                    TxNoiseIn = conversationAnalyticsEventOccurred.TxNoiseIn,
+                    TxNoiseOut = conversationAnalyticsEventOccurred.TxNoiseOut,
+                    RxNoiseIn = conversationAnalyticsEventOccurred.RxNoiseIn,
+                    RxNoiseOut = conversationAnalyticsEventOccurred.RxNoiseOut,
+                    TxPeakIn = conversationAnalyticsEventOccurred.TxPeakIn,
+                    TxPeakOut = conversationAnalyticsEventOccurred.TxPeakOut,
+                    RxPeakIn = conversationAnalyticsEventOccurred.RxPeakIn,
+                    RxPeakOut = conversationAnalyticsEventOccurred.RxPeakOut,
+                    TxVolume = conversationAnalyticsEventOccurred.TxVolume,
+                    RxVolume = conversationAnalyticsEventOccurred.RxVolume,
+                    SideToneVolume = conversationAnalyticsEventOccurred.SideToneVolume,
+                    CallId = conversationAnalyticsEventOccurred.CallId,
+                    LineType = conversationAnalyticsEventOccurred.LineType,
+                    Type = conversationAnalyticsEventOccurred.Type,
+                });
             }
-            this.conversationAnalyticsBatch[lensDeviceId].Add(new ConversationAnalyticsEventProcessed
-            {
-                IncidentTime = conversationAnalyticsEventOccurred.EventTime,
-                Periodicity = conversationAnalyticsEventOccurred.Periodicity,
-                FarTalk = conversationAnalyticsEventOccurred.FarTalk,
-                NearTalk = conversationAnalyticsEventOccurred.NearTalk,
-                OverTalk = conversationAnalyticsEventOccurred.OverTalk,
-                TxLevelIn = conversationAnalyticsEventOccurred.TxLevelIn,
-                TxLevelOut = conversationAnalyticsEventOccurred.TxLevelOut,
-                RxLevelIn = conversationAnalyticsEventOccurred.RxLevelIn,
-                RxLevelOut = conversationAnalyticsEventOccurred.RxLevelOut,
-                TxNoiseIn = conversationAnalyticsEventOccurred.TxNoiseIn,
-                TxNoiseOut = conversationAnalyticsEventOccurred.TxNoiseOut,
-                RxNoiseIn = conversationAnalyticsEventOccurred.RxNoiseIn,
-                RxNoiseOut = conversationAnalyticsEventOccurred.RxNoiseOut,
-                TxPeakIn = conversationAnalyticsEventOccurred.TxPeakIn,
-                TxPeakOut = conversationAnalyticsEventOccurred.TxPeakOut,
-                RxPeakIn = conversationAnalyticsEventOccurred.RxPeakIn,
-                RxPeakOut = conversationAnalyticsEventOccurred.RxPeakOut,
-                TxVolume = conversationAnalyticsEventOccurred.TxVolume,
-                RxVolume = conversationAnalyticsEventOccurred.RxVolume,
-                SideToneVolume = conversationAnalyticsEventOccurred.SideToneVolume,
-                CallId = conversationAnalyticsEventOccurred.CallId,
-                LineType = conversationAnalyticsEventOccurred.LineType,
-                Type = conversationAnalyticsEventOccurred.Type,
-            });
         }
     }
 
@@ -347,21 +362,24 @@ public sealed class CallEventsHandlerBackgroundService : EventHandlingBackground
     {
         if (this.TryGetLensDeviceIdFromDictionaryByPath(linkQualityEventOccurred.DevicePath, nameof(LinkQualityEventOccurred), out var lensDeviceId))
         {
-            if (!this.linkQualityBatch.TryGetValue(lensDeviceId, out var incidents))
+            lock (this.linkQualityBatch)
             {
-                this.linkQualityBatch[lensDeviceId] = [];
+                if (!this.linkQualityBatch.TryGetValue(lensDeviceId, out var incidents))
+                {
+                    this.linkQualityBatch[lensDeviceId] = [];
+                }
+                this.linkQualityBatch[lensDeviceId].Add(new LinkQualityEventProcessed()
+                {
+                    Periodicity = linkQualityEventOccurred.Periodicity,
+                    RSSI = linkQualityEventOccurred.RSSI,
+                    LFOM = linkQualityEventOccurred.LFOM,
+                    RawLinkQuality = linkQualityEventOccurred.RawLinkQuality,
+                    IncidentTime = linkQualityEventOccurred.EventTime,
+                    LinkQualityVersion = linkQualityEventOccurred.LinkQualityVersion,
+                    CallId = linkQualityEventOccurred.CallId,
+                    Type = linkQualityEventOccurred.Type
+                });
             }
-            this.linkQualityBatch[lensDeviceId].Add(new LinkQualityEventProcessed()
-            {
-                Periodicity = linkQualityEventOccurred.Periodicity,
-                RSSI = linkQualityEventOccurred.RSSI,
-                LFOM = linkQualityEventOccurred.LFOM,
-                RawLinkQuality = linkQualityEventOccurred.RawLinkQuality,
-                IncidentTime = linkQualityEventOccurred.EventTime,
-                LinkQualityVersion = linkQualityEventOccurred.LinkQualityVersion,
-                CallId = linkQualityEventOccurred.CallId,
-                Type = linkQualityEventOccurred.Type
-            });
         }
     }
 
@@ -369,21 +387,24 @@ public sealed class CallEventsHandlerBackgroundService : EventHandlingBackground
     {
         if (this.TryGetLensDeviceIdFromDictionaryByPath(twaEvent.DevicePath, nameof(TwaEventOccurred), out var lensDeviceId))
         {
-            if (!this.twaEventBatch.TryGetValue(lensDeviceId, out var incidents))
+            lock (this.twaEventBatch)
             {
-                this.twaEventBatch[lensDeviceId] = [];
+                if (!this.twaEventBatch.TryGetValue(lensDeviceId, out var incidents))
+                {
+                    this.twaEventBatch[lensDeviceId] = [];
+                }
+                this.twaEventBatch[lensDeviceId].Add(new TwaEventProcessed
+                {
+                    Periodicity = twaEvent.Periodicity,
+                    AudioLevelBeforeLimiting = twaEvent.PreLimiterSplEstimate,
+                    AudioLevelAfterLimiting = twaEvent.PostLimiterSplEstimate,
+                    Duration = twaEvent.TwaDuration,
+                    DurationThreshold = twaEvent.TwaThreshold,
+                    IncidentTime = twaEvent.EventTime,
+                    CallId = twaEvent.CallId,
+                    LineType = twaEvent.LineType
+                });
             }
-            this.twaEventBatch[lensDeviceId].Add(new TwaEventProcessed
-            {
-                Periodicity = twaEvent.Periodicity,
-                AudioLevelBeforeLimiting = twaEvent.PreLimiterSplEstimate,
-                AudioLevelAfterLimiting = twaEvent.PostLimiterSplEstimate,
-                Duration = twaEvent.TwaDuration,
-                DurationThreshold = twaEvent.TwaThreshold,
-                IncidentTime = twaEvent.EventTime,
-                CallId = twaEvent.CallId,
-                LineType = twaEvent.LineType
-            });
         }
     }
 
