@@ -350,8 +350,16 @@ namespace CallControl.CallControlApp
 
                 if (callList.Count > 0)
                 {
-                    callList.Last().SetCallEnded();
-                    RemoveCall(callList.Last());
+                    var call = callList.FirstOrDefault(c => c.Id == callId)
+                        ?? (callId == Guid.Empty ? callList.Last() : null);
+                    if (call == null)
+                    {
+                        this.logger.LogError("SetCallEnded(): Call {@callId} not found in call list.", callId);
+                        return;
+                    }
+
+                    call.SetCallEnded();
+                    RemoveCall(call);
                 }
                 else
                 {
