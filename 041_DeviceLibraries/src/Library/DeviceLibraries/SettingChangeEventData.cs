@@ -20,6 +20,6 @@ public record SettingChangeEventData()
 
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return Path?.GetHashCode() ?? 0;
     }
 }
