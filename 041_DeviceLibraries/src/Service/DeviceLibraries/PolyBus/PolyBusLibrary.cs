@@ -76,7 +76,7 @@ public sealed class PolyBusLibrary : IDeviceLibrary,
         this.settingVerifier = settingVerifier;
         this.settingChangeNotificationDebouncer = notificationDebouncerFactory.Create<(string Path, Setting Setting)>(SettingChangeNotificationDebouncerConfigKey);
         this.isRoom = clientContextProvider.IsRoom;
-        notificationsRouter = new PolyBusNotificationsRouter(logger, dll);
+        notificationsRouter = new PolyBusNotificationsRouter(logger, this.dll);
         notificationsRouter.Attached += OnDeviceAttached;
         notificationsRouter.Updated += OnDeviceUpdated;
         notificationsRouter.Detached += OnDeviceDetached;
@@ -714,7 +714,7 @@ public sealed class PolyBusLibrary : IDeviceLibrary,
     private async Task<string> FindDeviceFirmwareVersionAsync(string path, CancellationToken cancellationToken)
     {
         // Standard Firmware Version
-        var firmwareVersion = ((object)(await GetGenericSettingAsync(path, "Firmware Version", cancellationToken)).Value).ToString() ?? string.Empty;
+        var firmwareVersion = GetGenericSettingValueAsString(await GetGenericSettingAsync(path, "Firmware Version", cancellationToken));
         if (!string.IsNullOrWhiteSpace(firmwareVersion))
             return firmwareVersion;
 
@@ -751,7 +751,7 @@ public sealed class PolyBusLibrary : IDeviceLibrary,
 
 
         // All Peripherals after EOL date
-        var firmwareVersionsList = ((object)(await GetGenericSettingAsync(path, "firmwareVersionsList", cancellationToken)).Value).ToString();
+        var firmwareVersionsList = GetGenericSettingValueAsString(await GetGenericSettingAsync(path, "firmwareVersionsList", cancellationToken));
         var firmwareVersionsListSetIdValue = string.Empty;
 
         if (!string.IsNullOrEmpty(firmwareVersionsList))
