@@ -1172,7 +1172,7 @@ internal class DeviceSettingsProcessor
 				{
 					Data = new PropertyData<int?>
 					{
-						Value = int.Parse(deviceSoftwareSettings.AllowUpdatePostponeTimes),
+						Value = int.TryParse(deviceSoftwareSettings.AllowUpdatePostponeTimes, out var postponeTimes) ? postponeTimes : (int?)null,
 						Mutable = true,
 						Readable = true,
 						Constraints = new ConstraintsData
