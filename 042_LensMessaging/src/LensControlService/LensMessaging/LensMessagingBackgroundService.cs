@@ -1205,6 +1205,8 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         {
             if (message.Status.Code != 200)
             {
+                logger.LogWarning("INIT response returned status code {StatusCode}", message.Status.Code);
+                initResponseReceived.Set();
                 return;
             }
 
