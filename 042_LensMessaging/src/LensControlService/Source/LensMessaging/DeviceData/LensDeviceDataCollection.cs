@@ -11,7 +11,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
     private readonly ConcurrentDictionary<string, DeviceNode> allDevices = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, string> mostRecentUpdate = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, string> updates = new(StringComparer.OrdinalIgnoreCase);
-    private readonly ConcurrentDictionary<string, ConcurrentBag<string>> parentToChildren = new();
+    private readonly ConcurrentDictionary<string, ConcurrentBag<string>> parentToChildren = new(StringComparer.OrdinalIgnoreCase);
     private string proxyAgentId = string.Empty;
     private string proxyAgentVersion = string.Empty;
     private string proxyAgent = string.Empty;
@@ -58,6 +58,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
 
     public void Reset()
     {
+        Ready.Reset();
         proxyAgent = string.Empty;
         proxyAgentId = string.Empty;
         proxyAgentVersion = string.Empty;
@@ -667,6 +668,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
 
     public void RemoveParent(string childDeviceId)
     {
+        childDeviceId = childDeviceId.ToLower();
         foreach (string parentDeviceId in parentToChildren.Keys)
         {
             if (!parentToChildren.TryGetValue(parentDeviceId, out ConcurrentBag<string>? childIds))
