@@ -189,13 +189,13 @@ internal class LensAuthLoginless : ILensAuthLoginless, IDisposable
             string existingJwt = null;
             lock (authDetailsLock)
             {
-                if (currentAuthDetails != null && currentAuthDetails.TenantToken == tenantToken)
+                if (currentAuthDetails != null && currentAuthDetails.TenantToken == tenantToken && !ReferenceEquals(currentAuthDetails, localAuthDetails))
                 {
                     existingJwt = currentAuthDetails.JWT;
                 }
             }
 
-            if (existingJwt != null)
+            if (existingJwt != null && await lensAuth.IsJWTValid(existingJwt))
             {
                 logger.LogDebug("Token was acquired by another thread");
                 return existingJwt;
