@@ -105,13 +105,14 @@ public sealed class InCallStateBackgroundService : EventHandlingBackgroundServic
             var frequencyMilliseconds = onBattery
                 ? OnBatteryCallMonitorFrequencyMilliseconds
                 : OnAcPowerCallMonitorFrequencyMilliseconds;
+            var pollingToken = cancelPollingTask.Token;
             tasksTracker.Add(Task.Run(async () =>
             {
-                while (!cancelPollingTask.IsCancellationRequested)
+                while (!pollingToken.IsCancellationRequested)
                 {
                     try
                     {
-                        await Task.Delay(TimeSpan.FromMilliseconds(frequencyMilliseconds), cancelPollingTask.Token);
+                        await Task.Delay(TimeSpan.FromMilliseconds(frequencyMilliseconds), pollingToken);
                     }
                     catch (TaskCanceledException)
                     {
@@ -120,7 +121,7 @@ public sealed class InCallStateBackgroundService : EventHandlingBackgroundServic
 
                     await deviceBlockingState.RefreshCallState(false);
                 }
-            }, cancelPollingTask.Token));
+            }, pollingToken));
         }
         else
         {
