@@ -213,6 +213,7 @@ namespace LensControlService.MtrSettings.Monitor
 
         public bool IsUserAnAdministrator(string username)
         {
+            var userSid = TryGetSid(username);
             username = username.Substring(username.LastIndexOf('\\') + 1);
             var machineName = Environment.MachineName;
 
@@ -232,7 +233,8 @@ namespace LensControlService.MtrSettings.Monitor
                             using (var user = new DirectoryEntry((object)adObject))
                             {
                                 var userName = user.Name;
-                                if (username.Equals(userName, StringComparison.CurrentCultureIgnoreCase))
+                                if (userSid != null && user.Properties["objectSid"].Value is byte[] sidBytes
+                                    && userSid.Equals(new SecurityIdentifier(sidBytes, 0)))
                                     return true;
                             }
                         }
@@ -240,6 +242,18 @@ namespace LensControlService.MtrSettings.Monitor
 
                     return false;
                 }
+            }
+        }
+
+        private static SecurityIdentifier? TryGetSid(string accountName)
+        {
+            try
+            {
+                return (SecurityIdentifier)new NTAccount(accountName).Translate(typeof(SecurityIdentifier));
+            }
+            catch (Exception)
+            {
+                return null;
             }
         }
 
@@ -414,7 +428,8 @@ namespace LensControlService.MtrSettings.Monitor
 
                             if (waitForProcResult)
                             {
-                                uint wait = wtsMethods.CallWaitForSingleObject(processInfo.hProcess, NativeMethods.INFINITE);
+                                uint wait = wtsMethods.CallWaitForSingleObject(processInfo.hProcess,
+                                    timeInSecondsToWaitFor.HasValue ? timeInSecondsToWaitFor.Value * 1000 : NativeMethods.INFINITE);
                                 if (0xFFFFFFFF == wait)
                                 {
                                     var waitForProcErrorCode = Marshal.GetLastWin32Error();
