@@ -15,6 +15,8 @@ namespace SessionEventMonitor
         private const int WTS_SESSION_LOCK = 0x7;
         private const int WTS_SESSION_UNLOCK = 0x8;
         private const int NOTIFY_FOR_ALL_SESSIONS = 1;
+        private const int WM_DESTROY = 0x0002;
+        private const int WM_CLOSE = 0x0010;
 
         private IntPtr windowHandle = IntPtr.Zero;
         private Thread? windowThread = null;
@@ -41,6 +43,12 @@ namespace SessionEventMonitor
 
         [DllImport("user32.dll")]
         private static extern bool DestroyWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        private static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        private static extern void PostQuitMessage(int nExitCode);
 
         [DllImport("user32.dll")]
         private static extern IntPtr DefWindowProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
@@ -84,7 +92,7 @@ namespace SessionEventMonitor
         {
             if (windowHandle != IntPtr.Zero)
             {
-                DestroyWindow(windowHandle);
+                _ = PostMessage(windowHandle, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
                 windowHandle = 0;
             }
         }
@@ -129,6 +137,11 @@ namespace SessionEventMonitor
             {
                 int eventReason = wParam.ToInt32();
                 HandleSessionChange(eventReason);
+            }
+            else if (msg == WM_DESTROY)
+            {
+                _ = WTSUnRegisterSessionNotification(hwnd);
+                PostQuitMessage(0);
             }
             return DefWindowProc(hwnd, msg, wParam, lParam);
         }
