@@ -111,6 +111,8 @@ namespace DisplayManagerTransport
 
                         ReadFromPipe(_cancellationTokenSource.Token);
                         _sendTask.Wait();
+                        _pipeClient.Dispose();
+                        _pipeClient = new NamedPipeClientStream(".", this._pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                     }
                 }
                 catch (TimeoutException)
@@ -160,10 +162,10 @@ namespace DisplayManagerTransport
                 return null;
             }
 
-            byte[] lengthBuffer = new byte[4];
-            int bytesRead = _pipeClient.Read(lengthBuffer, 0, lengthBuffer.Length);
+            byte[] lengthBuffer = ReadMessageBytes(4);
+            int bytesRead = lengthBuffer.Length;
 
-            if (bytesRead == lengthBuffer.Length)
+            if (bytesRead == 4)
             {
                 int length = BitConverter.ToInt32(lengthBuffer, 0);
                 if (length < 0)
