@@ -140,6 +140,19 @@ public class CallControlAppTests
         app.WaitFor("ActivateDefaultDeviceForPlugin(Galdevia IX Workplace) Device activated: Simulated USB Headset");
     }
 
+    [Fact]
+    public void IXWorkplaceEventsThatArriveTogetherAreEachDelivered()
+    {
+        using var service = new ServiceProcess();
+        using var app = new AppProcess(service);
+        using var workplace = new SoftphonePeer("workplace");
+        workplace.Do("incoming 5");
+        workplace.Do("mute");
+        app.StartSoftphone("Galdevia IX Workplace");
+        app.WaitFor("\"callState\":\"alerting\",\"muted\":\"false\"");
+        app.WaitFor("\"callState\":\"established\",\"muted\":\"true\"");
+    }
+
     /// <summary>The device stand-in's state file with a Bluetooth headset (Bluetooth address 0017F0A1B2C3) added.</summary>
     private static string StateWithBluetoothHeadset()
     {

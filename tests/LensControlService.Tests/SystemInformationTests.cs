@@ -70,4 +70,15 @@ public class SystemInformationTests
         Assert.Contains("Proxy to 'https://api.lens.example/': 'http://127.0.0.1:3128/'", service.Output);
         Assert.Contains("Proxy to 'https://updates.lens.local/': direct access (no proxy)", service.Output);
     }
+
+    [Fact]
+    public void TheMacSettingsFileIsReadPastARepeatedKeyAndItsTenantTokenIsNotLogged()
+    {
+        var plist = Path.Combine(Directory.CreateTempSubdirectory("lcs-test-").FullName, "settings.plist");
+        File.WriteAllText(plist, "<plist><dict><key>Tenant Token</key><string>secret-tenant-token</string><key>Tenant Token</key><string>again</string><key>Oem-Tracing</key><string>on</string></dict></plist>");
+        using var service = new ServiceProcess(settings: new() { ["MacRegistryPlistFiles__0"] = plist });
+        service.WaitUntil(() => service.Output.Contains("Loaded registry plist data"));
+        Assert.Contains("Oem-Tracing", service.Output);
+        Assert.DoesNotContain("secret-tenant-token", service.Output);
+    }
 }
