@@ -11,7 +11,7 @@ namespace LensControlService.Utilities
         CloudConnector = 6,
         DeviceLanguageService = 7,
         DeviceLibrary = 8,
-        // cloud (issue 6)
+        // cloud
         LensMessaging = 9
     }
 }

@@ -20,7 +20,7 @@ public enum DeviceState
   Connected,
   Disconnected,
   Error,
-  // cloud (issue 6): the device states Lens Cloud reports
+  // the device states Lens Cloud reports
   Disabled,
   CONNECTED,
   DISCONNECTED

@@ -26,7 +26,7 @@ public enum DFUWarning
   MultipleDevicesError,
   Error,
 DfuPending,
-  // cloud (issue 6): the DFU statuses Lens Cloud reads for a newer firmware
+  // the DFU statuses Lens Cloud reads for a newer firmware
   NewestConcurrent,
   VersionTooOld,
   VersionNotAvailable

@@ -25,7 +25,7 @@ namespace LensControlService.LensServiceApi.Messages
         CustomFirmwareFile,
         Immediate,
 
-        // cloud (issue 6): a DFU that a Lens Cloud software update policy asks for
+        // a DFU that a Lens Cloud software update policy asks for
         SoftwareUpdate
     }
 }

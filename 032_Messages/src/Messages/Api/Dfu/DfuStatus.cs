@@ -51,7 +51,7 @@ namespace LensControlService.LensServiceApi.Messages
         /// </summary>
         Canceled,
 
-        // cloud (issue 6): the final state that Lens Cloud reports
+        // the final state that Lens Cloud reports
         Executed
     }
 }
