@@ -5,7 +5,7 @@ namespace LensControlService;
 
 public static partial class DependencyInjection
 {
-    public static IServiceCollection UserCallControlPrimaryDeviceSupport(this IServiceCollection services)
+    public static IServiceCollection UseCallControlPrimaryDeviceSupport(this IServiceCollection services)
     {
         return services.AddSingleton<IPrimaryDeviceRepository, PrimaryDeviceRepository>()
             .AddHostedService<PrimaryDeviceBackgroundService>();

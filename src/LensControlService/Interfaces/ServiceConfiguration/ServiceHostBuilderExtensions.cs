@@ -68,7 +68,7 @@ internal static class ServiceHostBuilderExtensions
             .AddSingleton<SoftphoneRegistry>()
             .AddSingleton<ISoftphoneRegistry>(provider => provider.GetRequiredService<SoftphoneRegistry>())
             .AddHostedService(provider => provider.GetRequiredService<SoftphoneRegistry>())
-            .UserCallControlPrimaryDeviceSupport()
+            .UseCallControlPrimaryDeviceSupport()
             .AddHostedService<SocketServerBackgroundService>();
 
         // The device library (041): one PolyBusLibrary behind all its interfaces, its settings caches, setting verifier and notification debouncer
