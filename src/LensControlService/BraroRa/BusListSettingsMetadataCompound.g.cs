@@ -53,7 +53,7 @@ public record BusListSettingsMetadataCompound
 			&& DefaultStringValue == other.DefaultStringValue
 			&& DefaultBoolValue == other.DefaultBoolValue
 			&& DefaultEnumValue == other.DefaultEnumValue
-			&& StructArrayEquals(DefaultStructArrayValue, other.DefaultStructArrayValue)
+			&& Utilities.NullableJaggedArrayEquals(DefaultStructArrayValue, other.DefaultStructArrayValue)
 			&& GetParam == other.GetParam
 			&& IsAction == other.IsAction
 			&& IsWritable == other.IsWritable
@@ -63,29 +63,6 @@ public record BusListSettingsMetadataCompound
 			&& MaxRange == other.MaxRange
 			&& RangeStep == other.RangeStep
 			&& Type == other.Type;
-	}
-
-	private static bool StructArrayEquals(BusListSettingsValueCompound[][]? a, BusListSettingsValueCompound[][]? b)
-	{
-		if (a is null || b is null)
-		{
-			return Utilities.NullableSequenceEquals<BusListSettingsValueCompound[]>(a, b);
-		}
-
-		if (a.Length != b.Length)
-		{
-			return false;
-		}
-
-		for (var i = 0; i < a.Length; i++)
-		{
-			if (!Utilities.NullableSequenceEquals<BusListSettingsValueCompound>(a[i], b[i]))
-			{
-				return false;
-			}
-		}
-
-		return true;
 	}
 
 	public override int GetHashCode()

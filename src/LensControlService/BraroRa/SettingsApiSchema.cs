@@ -58,12 +58,7 @@ public record BusListSettingsMetadata
         return
             other != default &&
             Utilities.Utilities.NullableSequenceEquals(Compound, other.Compound) &&
-            (DefaultStructArrayValue == null
-                ? other.DefaultStructArrayValue == null
-                : other.DefaultStructArrayValue != null &&
-                  DefaultStructArrayValue.Length == other.DefaultStructArrayValue.Length &&
-                  DefaultStructArrayValue.Zip(other.DefaultStructArrayValue)
-                      .All(p => Utilities.Utilities.NullableSequenceEquals(p.First, p.Second))) &&
+            Utilities.Utilities.NullableJaggedArrayEquals(DefaultStructArrayValue, other.DefaultStructArrayValue) &&
             Utilities.Utilities.NullableSequenceEquals(PossibleValues, other.PossibleValues) &&
             DefaultIntValue == other.DefaultIntValue &&
             DefaultStringValue == other.DefaultStringValue &&

@@ -180,9 +180,13 @@ public abstract class EventBusSubscribedBackgroundService : BackgroundService
             await InitializeAsync(gracefulShutdownToken);
             OnInitialized?.Invoke();
             try
-            {await RunAsync(gracefulShutdownToken);}
+            {
+                await RunAsync(gracefulShutdownToken);
+            }
             catch (OperationCanceledException) when (gracefulShutdownToken.IsCancellationRequested)
-            {logger.LogDebug("Service {Name} run cancelled, shutting down", name);}
+            {
+                logger.LogDebug("Service {Name} run cancelled, shutting down", name);
+            }
 
             if (ungracefulShutdown == null)
             {

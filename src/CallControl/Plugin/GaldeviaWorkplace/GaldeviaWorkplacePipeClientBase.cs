@@ -198,19 +198,6 @@ public abstract class GaldeviaWorkplacePipeClientBase : IGaldeviaWorkplacePipeCl
         }
     }
 
-    private static bool IsCompleteJsonMessage(string message)
-    {
-        try
-        {
-            using var doc = JsonDocument.Parse(message);
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
     private int disposed;
     public void Dispose()
     {

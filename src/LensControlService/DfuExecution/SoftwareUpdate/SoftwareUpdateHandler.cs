@@ -451,19 +451,6 @@ public class SoftwareUpdateHandler : ISoftwareUpdateHandler
         RecordFailedAttempt(updateKey);
     }
 
-    private async void DownloadSuccessHandlerAsync(string path, string updateKey)
-    {
-        try
-        {
-            await HandleDownloadSuccessAsync(path, updateKey);
-        }
-
-        catch (Exception ex)
-        {
-            logger.LogError(ex, "Unhandled exception in download success handler for {UpdateKey}", updateKey);
-        }
-    }
-
     private void PublishErrorStatus(SoftwareUpdateErrorReason errorReason)
     {
         logger.LogError("Update failed with reason: {ErrorReason}", errorReason);
