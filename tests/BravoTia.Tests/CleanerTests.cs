@@ -98,5 +98,30 @@ namespace Valnenex.Lens.Cleaner.Tests
             }
             Assert.Contains("There are no installed products for current user.", output.ToString());
         }
+
+        [Fact]
+        public void LogsOnTheConsoleWhenTheLogFileCannotBeOpened()
+        {
+            // folders where the log files of the next seconds would be, so that the log file cannot be opened
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valnenex", "Logs", "BravoTia");
+            var blocked = Enumerable.Range(0, 10).Select(second => Path.Combine(dir, "MSI_valnenex_lens_cleaner_1x_"
+                + DateTimeOffset.Now.AddSeconds(second).ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".log")).ToList();
+            blocked.ForEach(path => Directory.CreateDirectory(path));
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Logging.Logger.InitFileLogging();
+                Logging.Logger.Info("Seaching for Lens 1.x installed per-user for all users on system");
+            }
+            finally
+            {
+                Console.SetOut(console);
+                blocked.ForEach(path => Directory.Delete(path));
+            }
+            Assert.Contains("Seaching for Lens 1.x installed per-user for all users on system", output.ToString());
+            Assert.Contains("ERROR: Cant write to file", output.ToString());
+        }
     }
 }

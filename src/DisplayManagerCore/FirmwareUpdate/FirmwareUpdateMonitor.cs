@@ -38,14 +38,14 @@ namespace DisplayManagerCore.FirmwareUpdate
 
         public static void Dispose()
         {
+            if (IsRunning)
+            {
+                Log.Information("Disposing FirmwareUpdateMonitor: stopping firmware update monitoring thread.");
+                _cancellationTokenSource?.Cancel();
+                _fwthread.Join();
+            }
             lock (_serialsLock)
             {
-                if (_fwthread?.IsAlive ?? false)
-                {
-                    Log.Information("Disposing FirmwareUpdateMonitor: stopping firmware update monitoring thread.");
-                    _cancellationTokenSource?.Cancel();
-                    _fwthread.Join();
-                }
                 _cancellationTokenSource?.Dispose();
                 _cancellationTokenSource = null;
                 _fwthread = null;

@@ -45,12 +45,11 @@ public class ProtectedStorage(IKeyValueDatabase database,
                     var plainData = await ReadFileDataAsync(fs, cancellationToken);
                     using Aes aes = GenerateAes();
                     byte[] protectedData = EncryptData(plainData, aes);
+                    using CngKey key = GetOrCreateCngKey(useMicrosoftSoftwareKeyStorageProvider);
 
                     await SaveEncryptedDataToDatabaseAsync(database, logger, protectedData, aes.IV, cancellationToken);
-                    await ClearFileContentsAsync(fs);
-
-                    using CngKey key = GetOrCreateCngKey(useMicrosoftSoftwareKeyStorageProvider);
                     await SaveEncryptedAesKeyToDatabaseAsync(database, aes.Key, key, cancellationToken);
+                    await ClearFileContentsAsync(fs);
                 }
             }
             catch (CryptographicException cex)

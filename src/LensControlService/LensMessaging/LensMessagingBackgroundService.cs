@@ -108,6 +108,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
     private bool lensMessageTaskRunning;
     private bool snapshotEnabled;
     private readonly SemaphoreSlim resetInProgressSemaphore = new SemaphoreSlim(1, 1);
+    private readonly SemaphoreSlim lensCommunicationTasksSemaphore = new SemaphoreSlim(1, 1);
 
     private Task lensRegistrationTask = Task.CompletedTask;
     private Task lensMessagesReceivingTask = Task.CompletedTask;
@@ -318,6 +319,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
                 cloudDiagnosticComplete.Dispose();
                 lensCommunicationTasksCancellation.Dispose();
                 resetInProgressSemaphore.Dispose();
+                lensCommunicationTasksSemaphore.Dispose();
                 policyCheckTimer?.Dispose();
             }
         }
@@ -445,6 +447,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
         using var perfLogger = new PerformanceLogger(logger, nameof(LensRegisterAndConnect), LogLevel.Trace);
 
         devicePolicyRegistrationCoordinator.Start();
+        lensCommunicationTasksSemaphore.Wait();
         CancelLensCommunicationTasks();
 
         lensRegistrationTask = tasksTracker.Add(Task.Run(async () =>
@@ -519,6 +522,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
 
             logger.LogDebug("Done with Lens Cloud registration");
         }));
+        lensCommunicationTasksSemaphore.Release();
     }
 
     private void WaitForSystemAndNetworkInformationAsync()
@@ -2270,6 +2274,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
 
     private async Task CancelLensCommunicationTasksAsync(bool withoutRegistration = false)
     {
+        await lensCommunicationTasksSemaphore.WaitAsync();
         lensCommunicationTasksCancellation.Cancel();
         if (!withoutRegistration)
         {
@@ -2285,6 +2290,7 @@ public sealed class LensMessagingBackgroundService : EventHandlingBackgroundServ
             CancellationTokenSource.CreateLinkedTokenSource(gracefulShutdownToken);
         lensCommunicationTasksCancellationToken = lensCommunicationTasksCancellation.Token;
         lensMessageTaskRunning = false;
+        lensCommunicationTasksSemaphore.Release();
     }
 
     private void DrainPendingSnapshotRequests()

@@ -48,16 +48,16 @@ namespace Valnenex.Lens.Cleaner.Logging
             {
                 return;
             }
-            using (TextWriter tw = new StreamWriter(s_log_file_path, true))
+            try
             {
-                try
+                using (TextWriter tw = new StreamWriter(s_log_file_path, true))
                 {
                     tw.WriteLine(msg);
                 }
-                catch (Exception e)
-                {
-                    Console.WriteLine("ERROR: Cant write to file " + s_log_file_path + ": " + e.Message);
-                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("ERROR: Cant write to file " + s_log_file_path + ": " + e.Message);
             }
         }
     }
