@@ -2,7 +2,10 @@
 // queries: Win32_ProcessStartTrace and Win32_ProcessStopTrace. It compares this machine's process list every 250 ms and
 // raises EventArrived with the ProcessName (with ".exe", as WMI reports it) of each process that started or stopped, on a
 // thread of its own as WMI does (not on the thread pool, which the app's blocking pipe waits can hold up for long under Mono).
+// Like WMI, the stop watcher also raises the stop of a process whose start the start watcher raised, when it ended before
+// the stop watcher's own poll saw it.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -29,6 +32,7 @@ namespace System.Management
 
     public class ManagementEventWatcher(WqlEventQuery query) : IDisposable
     {
+        private static readonly ConcurrentDictionary<int, string> raisedStarts = new();
         private readonly bool watchStarts = !query.QueryString.Contains("Win32_ProcessStopTrace");
         private ManualResetEvent? stopped;
         private Dictionary<int, string> known = new();
@@ -56,15 +60,25 @@ namespace System.Management
 
         private void Poll()
         {
+            var started = raisedStarts.ToArray(); // taken before the snapshot, so that each of them was seen running before it
             var current = Snapshot();
-            var changed = watchStarts ? current.Where(p => !known.ContainsKey(p.Key)) : known.Where(p => !current.ContainsKey(p.Key));
+            var changed = watchStarts ? current.Where(p => !known.ContainsKey(p.Key))
+                : known.Concat(started.Where(p => !known.ContainsKey(p.Key))).Where(p => !current.ContainsKey(p.Key));
             foreach (var process in changed.ToList())
             {
+                if (watchStarts)
+                {
+                    raisedStarts[process.Key] = process.Value;
+                }
                 EventArrived?.Invoke(this, new EventArrivedEventArgs(new ManagementBaseObject(new Dictionary<string, object>
                 {
                     ["ProcessName"] = process.Value + ".exe",
                     ["ProcessID"] = (uint)process.Key,
                 })));
+            }
+            foreach (var process in watchStarts ? [] : started)
+            {
+                raisedStarts.TryRemove(process.Key, out _);
             }
             known = current;
         }

@@ -192,8 +192,15 @@ public sealed class ReceivedAll<T> where T : JsonMessageClient.JsonMessage
     public T Wait(ServiceProcess service, Func<T, bool> condition, int seconds = 30, Action? ask = null)
     {
         T? found = default;
-        using var asking = ask == null ? null : new Timer(_ => ask(), null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
-        service.WaitUntil(() => (found = All.LastOrDefault(condition)) != null, seconds);
+        var asking = ask == null ? null : new Timer(_ => ask(), null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+        try
+        {
+            service.WaitUntil(() => (found = All.LastOrDefault(condition)) != null, seconds);
+        }
+        finally
+        {
+            asking?.DisposeAsync().AsTask().Wait(); // also waits for a send under way, before the caller disposes the client
+        }
         return found!;
     }
 }
