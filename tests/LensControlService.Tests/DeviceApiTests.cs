@@ -85,7 +85,13 @@ public sealed class DeviceService : IDisposable
 
     public JsonNode ReadState() => JsonNode.Parse(File.ReadAllText(StateFile))!;
 
-    public void WriteState(JsonNode state) => File.WriteAllText(StateFile, state.ToJsonString());
+    /// <summary>Writes the state beside the file and renames it over, as the stand-in saves it: the stand-in never reads it
+    /// half written, and a save of its own can no longer come in the middle of the write and take the change's place.</summary>
+    public void WriteState(JsonNode state)
+    {
+        File.WriteAllText(StateFile + ".tmp", state.ToJsonString());
+        File.Move(StateFile + ".tmp", StateFile, true);
+    }
 
     public void Dispose()
     {
